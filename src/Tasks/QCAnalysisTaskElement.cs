@@ -1,0 +1,25 @@
+using System.Xml.Serialization;
+using Microsoft.Extensions.Logging;
+using Aspex.Chemistry;
+using Aspex.Internal.EDS;
+using Aspex.Internal.Engine;
+using Aspex.Internal.Imaging;
+using Aspex.Internal.SDK.VirtualDevices;
+using Aspex.SDK.VirtualFileSystem.TIFF;
+using Aspex.SDK.Spectra.EDXOMXML;
+using ThermoScientific.AFA;
+using ThermoScientific.RAFA;
+
+namespace RAFA.Tasks
+{
+    /// <summary>
+    /// Custom is listed first, and its value is 0.
+    /// </summary>
+    public enum QCAnalysisTaskElement
+    {
+        Custom,
+        Al,
+        Cu,
+        C
+    }
+}
