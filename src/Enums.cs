@@ -34,8 +34,8 @@ namespace RAFA
         Idle,
         SelectedIncomplete,
         SelectedComplete,
-        SelectedEmpty
-
+        SelectedEmpty,
+        Aborted
     }
     public enum AnalysisGroupPropertyRule
     {
@@ -57,12 +57,6 @@ namespace RAFA
     {
         SED,
         BSED
-    }
-    public interface ITaskContextGetter
-    {
-        Aspex.Internal.EDS.EDSDetectorType GetEdsDetectorType();
-        float GetEdsIaGain();
-        ThermoScientific.AFA.Enums.SEMModelType GetSemModel();
     }
     public interface ITaskGUIParent
     {

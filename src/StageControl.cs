@@ -10,7 +10,6 @@ using Aspex.Internal.SDK.VirtualDevices;
 using ThermoScientific.File.Stage;
 using ThermoScientific.RAFA;
 using ThermoScientific.AFA.Enums;
-using Aspex.Internal.SDK.VirtualDevices.Extensions;
 using RAFA.Output;
 
 
@@ -95,7 +94,7 @@ namespace RAFA
 
 
 
-        protected override Task Kick(CancellationToken cancelToken)
+        protected override System.Threading.Tasks.Task Kick(CancellationToken cancelToken)
         {
             // Coordinates in StagePoint are divided by 1000 for the stage. For example,
             // X_Coordinate 25000 gives 25.
@@ -106,13 +105,13 @@ namespace RAFA
             return MoveStage(pointToMove, cancelToken);
         }
 
-        protected override Task MoveStage(CancellationToken cancelToken)
+        protected override System.Threading.Tasks.Task MoveStage(CancellationToken cancelToken)
         {
             StagePoint stagePoint = this.Target;
             return this.MoveStage(stagePoint, cancelToken);
         }
 
-        private Task MoveStage(StagePoint stagePoint, CancellationToken cancelToken)
+        private System.Threading.Tasks.Task MoveStage(StagePoint stagePoint, CancellationToken cancelToken)
         {
             //Create the task being tracked until the move is completed.
             var tcs = new TaskCompletionSource<AsyncVoid>();
@@ -240,7 +239,7 @@ namespace RAFA
                 });
         }
 
-        private Task AbortMoveImpl()
+        private System.Threading.Tasks.Task AbortMoveImpl()
         {
             TaskCompletionSource<AsyncVoid> tcs = new TaskCompletionSource<AsyncVoid>();
             VirtualDevice.OnVDChangedType handler = null;

@@ -74,7 +74,7 @@ namespace RAFA
 			Dispose(true);
 		}
 
-		public Task Execute()
+		public System.Threading.Tasks.Task Execute()
 		{
 			// A cancel callback, when set, replaces the stage-stopped callback, so only one of the
 			// two is ever raised.
@@ -269,7 +269,7 @@ namespace RAFA
 		/// <summary>
 		///     Method that moves the stage towards the target; executed by GoToTarget() when not at destination.
 		/// </summary>
-		protected abstract Task MoveStage(CancellationToken cancelToken);
+		protected abstract System.Threading.Tasks.Task MoveStage(CancellationToken cancelToken);
 
 		/// <summary>
 		///     Method that with simplest movement command available, tries to "kick" stage away from the position, so it can be
@@ -277,7 +277,7 @@ namespace RAFA
 		/// </summary>
 		/// <param name="cancelToken">CancelToken to propagate canceling status to waiting both move calls.</param>
 		/// <returns>Task that completes when the kick is finished.</returns>
-		protected abstract Task Kick(CancellationToken cancelToken);
+		protected abstract System.Threading.Tasks.Task Kick(CancellationToken cancelToken);
 
 		/// <summary>
 		///     Method that starts coroutine that will force exit of moveStage in case report does not finish within required

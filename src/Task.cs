@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using ThermoScientific.AFA.Particle.Tasks;
 using ThermoScientific.Image;
 using ThermoScientific.Localization;
 using ThermoScientific.Logging;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
-using ThermoScientific.RAFA.Settings;
 using ThermoScientific.Utils;
-using ThermoScientific.Xml;
 using Task = System.Threading.Tasks.Task;
 using System.ComponentModel;
 using System.Linq;
@@ -135,7 +132,7 @@ namespace RAFA
       /// </summary>
       private void RequestTaskPause() {
          if (this.OnRequestRAFAStop != null) {
-            this.OnRequestRAFAStop(this, TaskControl.Pause);
+            this.OnRequestRAFAStop((ITask)this, TaskControl.Pause);
          }
       }
 
@@ -348,7 +345,7 @@ namespace RAFA
          switch (pControl) {
             case TaskControl.Load:
                this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Loading;
-               this.Plugin.RafaDurationEstimate.StartTask(this);
+               this.Plugin.RafaDurationEstimate.StartTask((ITask)this);
                this.Load();
                this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Loaded;
                return true;
@@ -359,7 +356,8 @@ namespace RAFA
                if (!this.Start()) {
                   return false;
                }
-               this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Started;
+               if (this.CurrentStatus == ThermoScientific.RAFA.Enums.TaskStatus.Starting)
+                  this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Started;
                return true;
             case TaskControl.Resume:
                // Resume is followed by a full Load, which raises Loading and Loaded again and
@@ -385,7 +383,7 @@ namespace RAFA
                this.Unload();
                // The duration estimate is stopped after Unload so that it covers the whole of the
                // task, from Load to Unload.
-               this.Plugin.RafaDurationEstimate.StopTask(this);
+               this.Plugin.RafaDurationEstimate.StopTask((ITask)this);
                this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloaded;
                return false;
             default:

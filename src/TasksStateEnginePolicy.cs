@@ -29,9 +29,6 @@ namespace RAFA
 
       private void UpdateTaskInSummary(ThermoScientific.RAFA.ITask task)
       {
-         // Only AppMessage-style tasks are tracked; other tasks never appear in the summary.
-         if (task.Style != ThermoScientific.RAFA.Enums.TaskStyle.AppMessage)
-            return;
          var stub = task.StubName;
          var name = task.GetType().Name;
          var id = task.ID;

@@ -1,11 +1,8 @@
 using System;
 using ThermoScientific.File.Stage;
-using Aspex.Engine.SDK.Piscataway;
 using ThermoScientific.RAFA;
 using ThermoScientific.AFA.Enums;
-using ThermoScientific.File;
 using Microsoft.Win32;
-using Aspex.Engine.SDK;
 using System.Threading.Tasks;
 
 namespace RAFA

@@ -1,22 +1,21 @@
 namespace RAFA.Tasks
 {
     using System;
-    using System.Resources;
     using System.Threading.Tasks;
     using System.Windows.Controls;
-    using Quadenex.Engine.SydaLia.WorkingHours;
-    using Quadenex.Internal.SDK;
-    using Quadenex.Internal.SDK.VirtualDevices;
-    using static Quadenex.Internal.VirtualDeviceExtension;
+    using Aspex.Engine.SydaLia.WorkingHours;
+    using Aspex.Internal.SDK;
+    using Aspex.Internal.SDK.VirtualDevices;
+    using static Aspex.Internal.VirtualDeviceExtension;
     using static RAFA.Properties.Resources;
-    using static BraroTec.Localization.LocalizedString;
+    using static ThermoScientific.Localization.LocalizedString;
     using ResourceExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
 
-    [SupportedMicroscope(BraroTec.AFA.Enums.SEMModelType.SydaLiaMicrogel)]
-    [SupportedMicroscope(BraroTec.AFA.Enums.SEMModelType.SydaLia)]
-    [SupportedMicroscope(BraroTec.AFA.Enums.SEMModelType.Phenom)]
-    [SupportedMicroscope(BraroTec.AFA.Enums.SEMModelType.PhomFP)]
-    public class PowerTask : Task2, BraroTec.RAFA.ITask, BraroTec.RAFA.ITaskStatus, BraroTec.RAFA.ITaskControl
+    [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.SydaLiaMicrogel)]
+    [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.SydaLia)]
+    [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.Phenom)]
+    [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.PhomFP)]
+    public class PowerTask : Task2, ThermoScientific.RAFA.ITask, ThermoScientific.RAFA.ITaskStatus, ThermoScientific.RAFA.ITaskControl
     {
         /// <summary>
         /// Static fields read through the task type, together with the supported-microscope
@@ -37,7 +36,7 @@ namespace RAFA.Tasks
         private bool _systemOn;
 
         /// <inheritdoc />
-        public BraroTec.Localization.LocalizedString LocalizedName => ResourceManager.GetLocalizatedString("PowerTask_Name");
+        public ThermoScientific.Localization.LocalizedString LocalizedName => ResourceManager.GetLocalizatedString("PowerTask_Name");
 
         [PropertyData]
         public bool SystemOn
@@ -152,9 +151,9 @@ namespace RAFA.Tasks
             }
         }
 
-        private BraroTec.RAFA.Enums.TaskStyle style;
+        private ThermoScientific.RAFA.Enums.TaskStyle style;
 
-        public BraroTec.RAFA.Enums.TaskStyle Style
+        public ThermoScientific.RAFA.Enums.TaskStyle Style
         {
             get => style;
             set
@@ -261,7 +260,7 @@ namespace RAFA.Tasks
         {
             // On this model the power state goes through the state device asynchronously; on the
             // other models the main on/off switch is used.
-            if ((uint)RAFAPlugin.TaskVDTree.SparkyConfiguration.Calibration.SEMModel.EngineValue.Quantity == (uint)BraroTec.AFA.Enums.SEMModelType.SydaLiaMicrogel)
+            if ((uint)RAFAPlugin.TaskVDTree.SparkyConfiguration.Calibration.SEMModel.EngineValue.Quantity == (uint)ThermoScientific.AFA.Enums.SEMModelType.SydaLiaMicrogel)
             {
                 RunTask(StartInternal);
                 return true;

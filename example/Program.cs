@@ -1,0 +1,37 @@
+// The host's part: creates the instrument stand-in from the command-line settings, a message stream and the
+// output folder, hands the plug-in the tasks to run and prints what comes back.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Aspex.Internal;
+using Aspex.Internal.SDK.VirtualDevices;
+using Aspex.Message;
+using RAFA;
+using RAFA.Tasks;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
+
+if (args.Length < 2)
+{
+    Console.WriteLine("usage: example <recipe file> <output folder> [model=Phenom] [beam=on|off] [holder=loaded|empty]");
+    return 2;
+}
+var settings = args.Skip(2).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : "");
+var model = Enum.Parse<SEMModelType>(settings.GetValueOrDefault("model", "Phenom"));
+var instrument = new VirtualDeviceTree(model, settings.GetValueOrDefault("beam", "on") == "on", settings.GetValueOrDefault("holder", "loaded") == "loaded");
+var messages = new PlugInMessageStream();
+messages.Published += (subscription, msg) =>
+{
+    if (msg.mType == SEMMessage.SEMMessages.PLUGIN && msg.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaStubStatusUpdate)
+        Console.WriteLine("states: " + string.Join(", ", Serialize.rawDeserialize<TaskStatesSummary>(msg.data).Summaries.Select(s => $"{s.TaskName}#{s.TaskId} {s.State}")));
+    else
+        Console.WriteLine($"{msg.mType} {msg.mHeader.mRecipient.VALUE}: {Encoding.UTF8.GetString(msg.data ?? new byte[0])}");
+};
+var output = Path.GetFullPath(args[1]);
+var plugin = new RAFAPlugin(instrument, instrument, messages, new MessageStream(), new MessageStream(), output);
+var tasks = new List<ITask> { new PauseTask { SecondsToPause = 1 }, new PowerTask { SystemOn = settings.GetValueOrDefault("power", "on") == "on" } };
+bool completed = plugin.Run(tasks).GetAwaiter().GetResult();
+Console.WriteLine($"run {(completed ? "completed" : "stopped")}; audit file: {Path.Combine(output, "JAFAR.txt")}");
+return completed ? 0 : 1;

@@ -1,0 +1,97 @@
+// Stand-in for the host SDK's common helpers: localized strings (ThermoScientific.Localization), logger
+// creation (ThermoScientific.Logging), property notification (ThermoScientific.Utils), the persisted-setting
+// attribute and timers (Aspex.Internal.SDK, Aspex.Internal) and the crash file writer (FEI.Common.CrashHandling).
+using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace ThermoScientific.Localization
+{
+    /// <summary>A format and its arguments, formatted for a culture when shown.</summary>
+    public class LocalizedString
+    {
+        private readonly string _format;
+        private readonly object[] _args;
+
+        public LocalizedString(string format, params object[] args)
+        {
+            _format = format ?? string.Empty;
+            _args = args ?? new object[0];
+        }
+
+        public LocalizedString(LocalizedString format, params object[] args) : this(format?.ToString(), args) { }
+
+        public string ToString(CultureInfo culture)
+        {
+            if (_args.Length == 0)
+                return _format;
+            var args = _args.Select(a => a is LocalizedString l ? l.ToString(culture) : a).ToArray();
+            return string.Format(culture, _format, args);
+        }
+
+        public override string ToString() => ToString(CultureInfo.CurrentCulture);
+
+        public static implicit operator string(LocalizedString value) => value?.ToString();
+    }
+}
+
+namespace ThermoScientific.Logging
+{
+    public static class LoggerManager
+    {
+        public static ILogger Create(Type type) => NullLoggerFactory.Instance.CreateLogger(type);
+        public static ILogger<T> Create<T>() => NullLoggerFactory.Instance.CreateLogger<T>();
+    }
+}
+
+namespace ThermoScientific.Utils
+{
+    public class Notifies : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}
+
+namespace Aspex.Internal.SDK
+{
+    /// <summary>Marks a task setting that is persisted in a recipe and copied with the task.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class PropertyDataAttribute : Attribute { }
+}
+
+namespace Aspex.Internal
+{
+    using System.Timers;
+
+    public struct AsyncVoid { }
+
+    /// <summary>A one-shot timer unless AutoReset is set.</summary>
+    public class SynchronizingTimer
+    {
+        private readonly Timer _timer = new Timer { AutoReset = false };
+        public event EventHandler<ElapsedEventArgs> Elapsed;
+        public SynchronizingTimer() { _timer.Elapsed += (s, e) => Elapsed?.Invoke(this, e); }
+        public double Interval { get => _timer.Interval; set => _timer.Interval = value; }
+        public bool AutoReset { get => _timer.AutoReset; set => _timer.AutoReset = value; }
+        public void Start() => _timer.Start();
+        public void Stop() => _timer.Stop();
+    }
+}
+
+namespace FEI.Common.CrashHandling
+{
+    public static class UnhandledExceptionFactory
+    {
+        /// <summary>Writes the exception to a crash file in the temp folder.</summary>
+        public static void SaveToFile(Exception e)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "RAFA-crash-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + ".txt");
+            File.WriteAllText(path, e.ToString());
+        }
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for the host SDK's task contracts (ThermoScientific.RAFA): the interfaces through which the
+// host drives a plug-in's tasks, with the members the plug-in implements and calls.
+using ThermoScientific.Localization;
+using ThermoScientific.RAFA.Enums;
+
+namespace ThermoScientific.RAFA
+{
+    public delegate void TaskStatusHandler(ITaskStatus sender, TaskStatus status, object message);
+
+    public interface ITaskStatus
+    {
+        TaskStatus CurrentStatus { get; }
+        event TaskStatusHandler OnTaskStatus;
+    }
+
+    public interface ITaskControl
+    {
+        bool Control(TaskControl pControl, object pData);
+    }
+
+    public interface ITask : ITaskStatus, ITaskControl
+    {
+        LocalizedString LocalizedName { get; }
+        int ID { get; set; }
+        bool StopOnFailure { get; set; }
+        int TimeOutValue { get; }
+        TaskStyle Style { get; set; }
+        bool UseStub { get; set; }
+        string StubName { get; set; }
+        bool UseStubIndex { get; set; }
+        uint StubIndex { get; set; }
+        bool IsQC { get; set; }
+        bool IsAnalyzeStagePointTaskBase { get; set; }
+        void Wipe(object data = null);
+    }
+
+    public interface IUnregisterEvents
+    {
+        void UnregisterEvents();
+    }
+}
+
+namespace ThermoScientific.RAFA.Enums
+{
+    public enum TaskStatus
+    {
+        Uninitialized, Loading, Loaded, Starting, Started, Pausing, Paused, Resuming, Resumed,
+        Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed
+    }
+
+    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload }
+
+    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage }
+}

@@ -1,0 +1,500 @@
+// Stand-in for the host SDK's virtual devices (Aspex.Internal.SDK.VirtualDevices): the instrument is a
+// device and is not rebuilt. A request becomes the engine value after a short delay on the instrument's
+// own event thread and raises the change events the plug-in waits for; a device marked Stuck answers
+// with its old value.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace Aspex.Internal.SDK.VirtualDevices
+{
+    /// <summary>The SDK names one change event several ways; they share its value here.</summary>
+    public enum VDEvents
+    {
+        VD_EVENT_ENGINEVAL_CHANGED = 0,
+        EngineValue = 0, EngineValueChange = 0, VDActualValueChanged = 0, VD_ENGINE_POS_CHANGED_TO = 0,
+        VD_POS_CHANGED_TO = 0, PositionChange = 0, Curr = 0, Open = 0, Progress = 0, Action = 0, RealTimeDataChange = 0,
+        RequestedPosChange = 1
+    }
+
+    public enum ValueUnit { PIXEL, MICROMETERS }
+
+    public class VDValue
+    {
+        private readonly VirtualDevice _device;
+        internal VDValue(VirtualDevice device) { _device = device; }
+        public float Quantity => _device.Val;
+        /// <summary>Display widths are kept in micrometres; a pixel is one micrometre at magnification 1.</summary>
+        public double QtyAsUnit(ValueUnit unit) => _device.Val;
+    }
+
+    /// <summary>Runs the instrument's answers one after another, in the order they fall due.</summary>
+    public sealed class InstrumentClock
+    {
+        private readonly SortedList<(DateTime, long), Action> _due = new SortedList<(DateTime, long), Action>();
+        private long _seq;
+
+        public InstrumentClock()
+        {
+            new Thread(Loop) { IsBackground = true, Name = "Instrument" }.Start();
+        }
+
+        public void After(int milliseconds, Action action)
+        {
+            lock (_due)
+            {
+                _due.Add((DateTime.UtcNow.AddMilliseconds(milliseconds), _seq++), action);
+                Monitor.Pulse(_due);
+            }
+        }
+
+        private void Loop()
+        {
+            while (true)
+            {
+                Action next;
+                lock (_due)
+                {
+                    while (_due.Count == 0 || _due.Keys[0].Item1 > DateTime.UtcNow)
+                        Monitor.Wait(_due, _due.Count == 0 ? Timeout.Infinite : Math.Max(1, (int)(_due.Keys[0].Item1 - DateTime.UtcNow).TotalMilliseconds));
+                    next = _due.Values[0];
+                    _due.RemoveAt(0);
+                }
+                try { next(); }
+                catch (Exception e) { Console.Error.WriteLine("Instrument: an event handler threw: " + e); }
+            }
+        }
+    }
+
+    public class VirtualDevice
+    {
+        public delegate void OnVDChangedType(VirtualDevice virtualDevice, VDEvents eventType);
+        public event OnVDChangedType OnVDChanged;
+
+        private readonly InstrumentClock _clock;
+        private float _engine, _requested;
+
+        public VirtualDevice(InstrumentClock clock, string name, float initial = 0)
+        {
+            _clock = clock;
+            Name = name;
+            _engine = _requested = initial;
+            EngineValue = new VDValue(this);
+        }
+
+        public string Name { get; }
+        /// <summary>A stuck device answers every request with the value it already has.</summary>
+        public bool Stuck { get; set; }
+        /// <summary>What a request does; by default the engine takes the requested value.</summary>
+        public Action<VirtualDevice, float> Follow { get; set; }
+        public int ResponseMilliseconds { get; set; } = 5;
+
+        public VDValue EngineValue { get; }
+        public VDValue Value => EngineValue;
+        public float Val => _engine;
+        public uint EnginePos => (uint)_engine;
+        public uint Position => EnginePos;
+        public uint MaxPos { get; set; } = 1;
+
+        public float RequestedValue { get => _requested; set => Request(value); }
+        public uint RequestedPos { get => (uint)_requested; set => Request(value); }
+
+        private void Request(float value)
+        {
+            _requested = value;
+            _clock.After(0, () => Raise(VDEvents.RequestedPosChange));
+            if (Follow != null)
+                Follow(this, value);
+            else
+                _clock.After(ResponseMilliseconds, () => SetEngine(value));
+        }
+
+        /// <summary>The instrument's own report of a new value; a stuck device reports its old one.</summary>
+        public void SetEngine(float value)
+        {
+            if (!Stuck)
+                _engine = value;
+            Raise(VDEvents.VD_EVENT_ENGINEVAL_CHANGED);
+        }
+
+        public void After(int milliseconds, Action action) => _clock.After(milliseconds, action);
+
+        private void Raise(VDEvents e) => OnVDChanged?.Invoke(this, e);
+    }
+}
+
+namespace Aspex.Internal
+{
+    using System.Threading.Tasks;
+    using Aspex.Internal.SDK.VirtualDevices;
+
+    /// <summary>Awaitable requests and waits on a device.</summary>
+    public static class VirtualDeviceExtension
+    {
+        public static Task WaitForValue(this VirtualDevice device, float value, float tolerance = 1e-3f, CancellationToken cancellationToken = default)
+            => WaitFor(device, d => Math.Abs(d.Val - value) <= tolerance, cancellationToken);
+
+        public static Task WaitForPosition(this VirtualDevice device, uint position, CancellationToken cancellationToken = default)
+            => WaitFor(device, d => d.EnginePos == position, cancellationToken);
+
+        public static Task SetValue(this VirtualDevice device, float value, double tolerance = 1e-3, CancellationToken cancellationToken = default)
+        {
+            var wait = device.WaitForValue(value, (float)tolerance, cancellationToken);
+            device.RequestedValue = value;
+            return wait;
+        }
+
+        public static Task SetValue(this VirtualDevice device, float value, CancellationToken cancellationToken)
+            => device.SetValue(value, 1e-3, cancellationToken);
+
+        public static Task SetPosition(this VirtualDevice device, uint position, CancellationToken cancellationToken = default)
+        {
+            var wait = device.WaitForPosition(position, cancellationToken);
+            device.RequestedPos = position;
+            return wait;
+        }
+
+        private static Task WaitFor(VirtualDevice device, Func<VirtualDevice, bool> reached, CancellationToken token)
+        {
+            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            VirtualDevice.OnVDChangedType handler = null;
+            handler = (d, e) =>
+            {
+                if (e == VDEvents.VD_EVENT_ENGINEVAL_CHANGED && reached(d))
+                {
+                    device.OnVDChanged -= handler;
+                    tcs.TrySetResult(true);
+                }
+            };
+            device.OnVDChanged += handler;
+            token.Register(() => { device.OnVDChanged -= handler; tcs.TrySetCanceled(); });
+            if (reached(device))
+            {
+                device.OnVDChanged -= handler;
+                tcs.TrySetResult(true);
+            }
+            return tcs.Task;
+        }
+    }
+}
+
+namespace Aspex.Internal.SDK.VirtualDevices
+{
+    using Aspex.Internal.SDK;
+    using ThermoScientific.AFA.Enums;
+
+    /// <summary>
+    /// The instrument's device tree, built from the settings a host gives it (model, beam, holder).
+    /// Groups hold the devices the plug-in reads and requests.
+    /// </summary>
+    public class VirtualDeviceTree
+    {
+        public readonly InstrumentClock Clock = new InstrumentClock();
+        public readonly _SparkyConfiguration SparkyConfiguration;
+        public readonly _LocalDevices LocalDevices;
+        public readonly _VirtualOperator VirtualOperator;
+        public readonly _VirtualSEM VirtualSEM;
+        /// <summary>How long the stage takes for a move or a homing.</summary>
+        public int StageMoveMilliseconds { get; set; } = 30;
+
+        public VirtualDeviceTree(SEMModelType model, bool beamOn = true, bool holderLoaded = true)
+        {
+            SparkyConfiguration = new _SparkyConfiguration(Clock, model);
+            LocalDevices = new _LocalDevices(Clock);
+            VirtualOperator = new _VirtualOperator(Clock);
+            VirtualSEM = new _VirtualSEM(Clock, beamOn, holderLoaded);
+            JoinStage(VirtualSEM.SmallStage);
+            JoinPhenomState(VirtualSEM.Phenom);
+        }
+
+        /// <summary>Axis requests make the stage busy; after the move time the axes take them and the stage goes idle.</summary>
+        private void JoinStage(_VirtualSEM._SmallStage stage)
+        {
+            int move = 0;
+            bool moving = false;
+            var axes = new[] { stage.Bank, stage.Rotation, stage.Tilt, stage.XPosition, stage.YPosition, stage.ZPosition };
+            Action<VirtualDevice, float> startMove = (d, v) =>
+            {
+                if (moving) return;
+                moving = true;
+                int thisMove = ++move;
+                d.After(0, () => stage.StageBusy.SetEngine(1));
+                d.After(StageMoveMilliseconds, () =>
+                {
+                    if (thisMove != move) return;
+                    moving = false;
+                    foreach (var axis in axes)
+                        if (axis.Val != axis.RequestedValue) axis.SetEngine(axis.RequestedValue);
+                    stage.StageBusy.SetEngine(0);
+                });
+            };
+            foreach (var axis in axes)
+                axis.Follow = startMove;
+            stage.MotionAbort.Follow = (d, v) => d.After(1, () =>
+            {
+                move++;
+                moving = false;
+                stage.StageBusy.SetEngine(0);
+            });
+        }
+
+        /// <summary>A state request puts the system in transition until the state is reached.</summary>
+        private void JoinPhenomState(_VirtualSEM._Phenom phenom)
+        {
+            phenom.State.Follow = (d, v) =>
+            {
+                d.After(1, () => phenom.InTransition.SetEngine(1));
+                d.After(StageMoveMilliseconds, () => { d.SetEngine(v); phenom.InTransition.SetEngine(0); });
+            };
+        }
+
+        public class _SparkyConfiguration
+        {
+            public readonly _Calibration Calibration;
+            internal _SparkyConfiguration(InstrumentClock c, SEMModelType model) { Calibration = new _Calibration(c, model); }
+        }
+
+        public class _Calibration
+        {
+            public readonly VirtualDevice SEMModel;
+            internal _Calibration(InstrumentClock c, SEMModelType model) { SEMModel = new VirtualDevice(c, "SEMModel", (float)model); }
+        }
+
+        public class _LocalDevices
+        {
+            public readonly VirtualDevice DisplayWidth, EDSCalibrationFit, EDSCalibrationSpectrumOffset, EnableEDSCalibration, Magnification;
+            public readonly _AutoSpot AutoSpot;
+            internal _LocalDevices(InstrumentClock c)
+            {
+                DisplayWidth = new VirtualDevice(c, "DisplayWidth", 1000);
+                EDSCalibrationFit = new VirtualDevice(c, "EDSCalibrationFit");
+                EDSCalibrationSpectrumOffset = new VirtualDevice(c, "EDSCalibrationSpectrumOffset");
+                EnableEDSCalibration = new VirtualDevice(c, "EnableEDSCalibration");
+                Magnification = new VirtualDevice(c, "Magnification", 100);
+                AutoSpot = new _AutoSpot(c);
+            }
+        }
+
+        public class _AutoSpot
+        {
+            public readonly VirtualDevice AllowedVariance, DesiredCurrent, TaskControl, TaskStatus;
+            internal _AutoSpot(InstrumentClock c)
+            {
+                AllowedVariance = new VirtualDevice(c, "AutoSpot.AllowedVariance");
+                DesiredCurrent = new VirtualDevice(c, "AutoSpot.DesiredCurrent");
+                TaskControl = new VirtualDevice(c, "AutoSpot.TaskControl");
+                TaskStatus = new VirtualDevice(c, "AutoSpot.TaskStatus");
+            }
+        }
+
+        public class _VirtualOperator
+        {
+            public readonly _Routine AutoEDXCalib, AutoFocus, AutoGun, AutoVideo, Degauss;
+            public readonly _AutomatedFeatureAnalysis AutomatedFeatureAnalysis;
+            internal _VirtualOperator(InstrumentClock c)
+            {
+                AutoEDXCalib = new _Routine(c, "AutoEDXCalib");
+                AutoFocus = new _Routine(c, "AutoFocus");
+                AutoGun = new _Routine(c, "AutoGun");
+                AutoVideo = new _Routine(c, "AutoVideo");
+                Degauss = new _Routine(c, "Degauss");
+                AutomatedFeatureAnalysis = new _AutomatedFeatureAnalysis(c);
+            }
+        }
+
+        /// <summary>A routine of the instrument's operator, started and watched through its TaskControl device.</summary>
+        public class _Routine
+        {
+            public readonly VirtualDevice TaskControl, Result, SearchMode, StigMode, EDXCalibState, AFAMode, Element1, Element1Level, Element2, Element2Level, Status;
+            internal _Routine(InstrumentClock c, string name)
+            {
+                TaskControl = new VirtualDevice(c, name + ".TaskControl");
+                Result = new VirtualDevice(c, name + ".Result");
+                SearchMode = new VirtualDevice(c, name + ".SearchMode");
+                StigMode = new VirtualDevice(c, name + ".StigMode");
+                EDXCalibState = new VirtualDevice(c, name + ".EDXCalibState");
+                AFAMode = new VirtualDevice(c, name + ".AFAMode");
+                Element1 = new VirtualDevice(c, name + ".Element1");
+                Element1Level = new VirtualDevice(c, name + ".Element1Level");
+                Element2 = new VirtualDevice(c, name + ".Element2");
+                Element2Level = new VirtualDevice(c, name + ".Element2Level");
+                Status = new VirtualDevice(c, name + ".Status");
+            }
+        }
+
+        public class _AutomatedFeatureAnalysis
+        {
+            public readonly VirtualDevice TaskControl;
+            public readonly _ParticleSearch ParticleSearch;
+            internal _AutomatedFeatureAnalysis(InstrumentClock c)
+            {
+                TaskControl = new VirtualDevice(c, "AutomatedFeatureAnalysis.TaskControl");
+                ParticleSearch = new _ParticleSearch(c);
+            }
+        }
+
+        public class _ParticleSearch
+        {
+            public readonly VirtualDevice SplitThresholds;
+            internal _ParticleSearch(InstrumentClock c) { SplitThresholds = new VirtualDevice(c, "ParticleSearch.SplitThresholds"); }
+        }
+
+        public class _VirtualSEM
+        {
+            public readonly VirtualDevice MainOnOff;
+            public readonly _EDS EDS;
+            public readonly _Imaging Imaging;
+            public readonly _Phenom Phenom;
+            public readonly _SmallStage SmallStage;
+            public readonly _VacuumWGauge VacuumWGauge;
+            internal _VirtualSEM(InstrumentClock c, bool beamOn, bool holderLoaded)
+            {
+                MainOnOff = new VirtualDevice(c, "MainOnOff", beamOn ? 1 : 0);
+                EDS = new _EDS(c);
+                Imaging = new _Imaging(c);
+                Phenom = new _Phenom(c, beamOn);
+                SmallStage = new _SmallStage(c, holderLoaded);
+                VacuumWGauge = new _VacuumWGauge(c);
+            }
+
+            public class _EDS
+            {
+                public readonly VirtualDevice AcquisitionMode, AcquisitionTime, AmptekTotalGain, DeadPercent, DesiredTime, DetectorTilt, DetectorType, EDSStartStop, IAGain, IAMode, IAState, LiveTime, Offset;
+                internal _EDS(InstrumentClock c)
+                {
+                    AcquisitionMode = new VirtualDevice(c, "EDS.AcquisitionMode");
+                    AcquisitionTime = new VirtualDevice(c, "EDS.AcquisitionTime");
+                    AmptekTotalGain = new VirtualDevice(c, "EDS.AmptekTotalGain");
+                    DeadPercent = new VirtualDevice(c, "EDS.DeadPercent");
+                    DesiredTime = new VirtualDevice(c, "EDS.DesiredTime");
+                    DetectorTilt = new VirtualDevice(c, "EDS.DetectorTilt");
+                    DetectorType = new VirtualDevice(c, "EDS.DetectorType");
+                    EDSStartStop = new VirtualDevice(c, "EDS.EDSStartStop");
+                    IAGain = new VirtualDevice(c, "EDS.IAGain");
+                    IAMode = new VirtualDevice(c, "EDS.IAMode");
+                    IAState = new VirtualDevice(c, "EDS.IAState");
+                    LiveTime = new VirtualDevice(c, "EDS.LiveTime");
+                    Offset = new VirtualDevice(c, "EDS.Offset");
+                }
+            }
+
+            public class _Imaging
+            {
+                public readonly VirtualDevice AcquireImage, HPixelSize, VPixelSize;
+                public readonly _Mixer Mixer;
+                public readonly _Optics Optics;
+                public readonly _Scanning Scanning;
+                internal _Imaging(InstrumentClock c)
+                {
+                    AcquireImage = new VirtualDevice(c, "AcquireImage");
+                    HPixelSize = new VirtualDevice(c, "HPixelSize", 1);
+                    VPixelSize = new VirtualDevice(c, "VPixelSize", 1);
+                    Mixer = new _Mixer(c);
+                    Optics = new _Optics(c);
+                    Scanning = new _Scanning(c);
+                }
+            }
+
+            public class _Mixer
+            {
+                public readonly _Detector QuadBackscatter, Secondary;
+                internal _Mixer(InstrumentClock c) { QuadBackscatter = new _Detector(c, "BS"); Secondary = new _Detector(c, "SE"); }
+            }
+
+            public class _Detector
+            {
+                public readonly VirtualDevice BSBrightness, BSContrast, SEBrightness, SEContrast;
+                internal _Detector(InstrumentClock c, string kind)
+                {
+                    BSBrightness = SEBrightness = new VirtualDevice(c, kind + "Brightness", 50);
+                    BSContrast = SEContrast = new VirtualDevice(c, kind + "Contrast", 50);
+                }
+            }
+
+            public class _Optics
+            {
+                public readonly VirtualDevice COSpot, Condenser, WorkingDistance;
+                public readonly _TungstenFilament TungstenFilament;
+                internal _Optics(InstrumentClock c)
+                {
+                    COSpot = new VirtualDevice(c, "COSpot", 50);
+                    Condenser = new VirtualDevice(c, "Condenser", 1);
+                    WorkingDistance = new VirtualDevice(c, "WorkingDistance", 10);
+                    TungstenFilament = new _TungstenFilament(c);
+                }
+            }
+
+            public class _TungstenFilament
+            {
+                public readonly VirtualDevice BeamEnergy, Emission, FilamentDrive, FilamentTime;
+                internal _TungstenFilament(InstrumentClock c)
+                {
+                    BeamEnergy = new VirtualDevice(c, "BeamEnergy", 20);
+                    Emission = new VirtualDevice(c, "Emission", 100);
+                    FilamentDrive = new VirtualDevice(c, "FilamentDrive", 50);
+                    FilamentTime = new VirtualDevice(c, "FilamentTime");
+                }
+            }
+
+            public class _Scanning
+            {
+                public readonly VirtualDevice HPixelDim, HPixelOffset, ScanMode, ScanSelectH, ScanSelectV, ScanSpeed, VPixelDim, VPixelOffset, Zoom;
+                internal _Scanning(InstrumentClock c)
+                {
+                    HPixelDim = new VirtualDevice(c, "HPixelDim", 512);
+                    HPixelOffset = new VirtualDevice(c, "HPixelOffset", 256);
+                    ScanMode = new VirtualDevice(c, "ScanMode");
+                    ScanSelectH = new VirtualDevice(c, "ScanSelectH");
+                    ScanSelectV = new VirtualDevice(c, "ScanSelectV");
+                    ScanSpeed = new VirtualDevice(c, "ScanSpeed", 1);
+                    VPixelDim = new VirtualDevice(c, "VPixelDim", 512);
+                    VPixelOffset = new VirtualDevice(c, "VPixelOffset", 256);
+                    Zoom = new VirtualDevice(c, "Zoom", 1);
+                }
+            }
+
+            public class _Phenom
+            {
+                public readonly VirtualDevice State, InTransition, DoorAndHolderStatus;
+                internal _Phenom(InstrumentClock c, bool on)
+                {
+                    State = new VirtualDevice(c, "Phenom.State", on ? (float)SEMState.On : (float)SEMState.Standby);
+                    InTransition = new VirtualDevice(c, "Phenom.InTransition");
+                    DoorAndHolderStatus = new VirtualDevice(c, "Phenom.DoorAndHolderStatus");
+                }
+            }
+
+            public class _SmallStage
+            {
+                public readonly VirtualDevice Bank, Rotation, StageBusy, StageConnected, StageHome, Tilt, XPosition, YPosition, ZPosition, IsAFAMovement, MotionAbort;
+                internal _SmallStage(InstrumentClock c, bool holderLoaded)
+                {
+                    Bank = new VirtualDevice(c, "Stage.Bank");
+                    Rotation = new VirtualDevice(c, "Stage.Rotation");
+                    StageBusy = new VirtualDevice(c, "Stage.StageBusy");
+                    StageConnected = new VirtualDevice(c, "Stage.StageConnected", holderLoaded ? 1 : 0);
+                    StageHome = new VirtualDevice(c, "Stage.StageHome");
+                    Tilt = new VirtualDevice(c, "Stage.Tilt");
+                    XPosition = new VirtualDevice(c, "Stage.XPosition");
+                    YPosition = new VirtualDevice(c, "Stage.YPosition");
+                    ZPosition = new VirtualDevice(c, "Stage.ZPosition");
+                    IsAFAMovement = new VirtualDevice(c, "Stage.IsAFAMovement");
+                    MotionAbort = new VirtualDevice(c, "Stage.MotionAbort");
+                }
+            }
+
+            public class _VacuumWGauge
+            {
+                public readonly VirtualDevice SamplePressure, VPOnOff, VPSetPoint, VpSetPointProgress;
+                internal _VacuumWGauge(InstrumentClock c)
+                {
+                    SamplePressure = new VirtualDevice(c, "Vacuum.SamplePressure");
+                    VPOnOff = new VirtualDevice(c, "Vacuum.VPOnOff");
+                    VPSetPoint = new VirtualDevice(c, "Vacuum.VPSetPoint");
+                    VpSetPointProgress = new VirtualDevice(c, "Vacuum.VpSetPointProgress");
+                }
+            }
+        }
+
+    }
+}

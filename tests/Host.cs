@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aspex.Internal;
+using Aspex.Internal.SDK.VirtualDevices;
+using Aspex.Message;
+using RAFA;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RAFA.Tests
+{
+    /// <summary>The host's part for a test: an instrument stand-in, the plug-in on it and what it publishes.</summary>
+    public class Host
+    {
+        public readonly VirtualDeviceTree Instrument;
+        public readonly RAFAPlugin Plugin;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "rafa-test-" + Guid.NewGuid().ToString("N"));
+        public readonly ConcurrentQueue<SEMMessage> Published = new ConcurrentQueue<SEMMessage>();
+        public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
+
+        public Host(SEMModelType model = SEMModelType.Phenom, bool beamOn = true, bool holderLoaded = true)
+        {
+            Instrument = new VirtualDeviceTree(model, beamOn, holderLoaded);
+            var messages = new PlugInMessageStream();
+            messages.Published += (subscription, msg) => Published.Enqueue(msg);
+            Plugin = new RAFAPlugin(Instrument, Instrument, messages, ImageStream, EdsStream, Folder);
+        }
+
+        public bool Run(params ITask[] tasks)
+        {
+            var run = Plugin.Run(tasks);
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "the run did not end");
+            return run.Result;
+        }
+
+        public IEnumerable<TaskStatesSummary> Announcements => Published
+            .Where(m => m.mType == SEMMessage.SEMMessages.PLUGIN && m.mHeader.mRecipient.VALUE == 10022)
+            .Select(m => Serialize.rawDeserialize<TaskStatesSummary>(m.data));
+    }
+}
