@@ -59,9 +59,27 @@ namespace ThermoScientific.Utils
 
 namespace Aspex.Internal.SDK
 {
+    using System.Collections.Generic;
+    using System.Reflection;
+
     /// <summary>Marks a task setting that is persisted in a recipe and copied with the task.</summary>
     [AttributeUsage(AttributeTargets.Property)]
-    public class PropertyDataAttribute : Attribute { }
+    public class PropertyData : Attribute { }
+
+    /// <summary>The public properties of an object that carry one of the given attributes, as name and invariant text.</summary>
+    public class ObjectSummary
+    {
+        public List<string[]> Properties { get; } = new List<string[]>();
+
+        public static ObjectSummary Summarize(object value, Type[] attributeTypes)
+        {
+            var summary = new ObjectSummary();
+            foreach (var property in value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                if (attributeTypes.Any(a => property.IsDefined(a, true)))
+                    summary.Properties.Add(new[] { property.Name, Convert.ToString(property.GetValue(value, null), CultureInfo.InvariantCulture) });
+            return summary;
+        }
+    }
 }
 
 namespace Aspex.Internal
