@@ -31,7 +31,6 @@ messages.Published += (subscription, msg) =>
 };
 var output = Path.GetFullPath(args[1]);
 var plugin = new RAFAPlugin(instrument, instrument, messages, new MessageStream(), new MessageStream(), output);
-var tasks = new List<ITask> { new PauseTask { SecondsToPause = 1 }, new PowerTask { SystemOn = settings.GetValueOrDefault("power", "on") == "on" } };
-bool completed = plugin.Run(tasks).GetAwaiter().GetResult();
+bool completed = plugin.RunRecipe(Path.GetFullPath(args[0])).GetAwaiter().GetResult();
 Console.WriteLine($"run {(completed ? "completed" : "stopped")}; audit file: {Path.Combine(output, "JAFAR.txt")}");
 return completed ? 0 : 1;

@@ -30,6 +30,7 @@ namespace RAFA
       public static VirtualDeviceTree VDTree { get; private set; }
       public static VirtualDeviceTree TaskVDTree { get; private set; }
       public static string CurrentAnalysisDirectory { get; private set; }
+      public static string CurrentRecipeFileName { get; private set; }
 
       private readonly TasksStateHandler _stateHandler;
 
@@ -82,6 +83,46 @@ namespace RAFA
          var msg = SEMMessage.getDefaultMessage(SEMMessage.SEMMessages.ProgressBar, 0, 0);
          msg.data = Serialize.rawSerialize(new { Show = pShow, Message = pMessage, ButtonMode = pButtonMode.ToString(), Modal = pModal, Mode = pMode.ToString() });
          PlugInMessageStream.PublishMessage(SubscriptionType.MULTIPLE, msg);
+      }
+
+      /// <summary>
+      /// Loads the recipe file the host hands over with its stage file, checks it and runs its execution list.
+      /// A recipe that can't be loaded or run is reported with its issues.
+      /// </summary>
+      public async Task<bool> RunRecipe(string recipeFileName)
+      {
+         RafaRecipe recipe;
+         try
+         {
+            recipe = RAFAFile.LoadFromFile(RafaXmlFile.Open(recipeFileName));
+         }
+         catch (Exception e)
+         {
+            OutputRecord.LogMessage("RecipeLoad", e.Message);
+            PublishString(LogLevel.Error, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_ThereWasAnErrorLoadingARAFAFilePleaseTryAgain"));
+            return false;
+         }
+         CurrentRecipeFileName = recipeFileName;
+         OutputRecord.LogFileEvent(JAFARFileTypes.RAFA, JAFARFileActions.Loaded, recipeFileName);
+         StageFile = null;
+         if (File.Exists(recipe.StageFileName))
+         {
+            try
+            {
+               StageFile = StgFile.Load(recipe.StageFileName);
+               OutputRecord.LogFileEvent(JAFARFileTypes.Stage, JAFARFileActions.Loaded, recipe.StageFileName);
+            }
+            catch (Exception)
+            {
+               foreach (var task in recipe.AllTasks)
+                  task.AddStageIssue(new RecipeIssue(Resources.Corrupted_Stage, RecipeIssue.IssueKind.Error));
+            }
+         }
+         foreach (var issue in recipe.GetIssues())
+            PublishString(issue.Kind == RecipeIssue.IssueKind.Error ? LogLevel.Error : LogLevel.Warning, new LocalizedString("{0} {1}", issue.Property, issue.Message));
+         if (!recipe.CanBeRun)
+            return false;
+         return await Run(recipe.ExpandToExecutionTasks().Cast<ITask>().ToList());
       }
 
       /// <summary>

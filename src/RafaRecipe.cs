@@ -499,9 +499,8 @@ namespace RAFA
 				}
 			};
 
-			// The stage file is skipped when its name is the text "null" or empty; a null name is
-			// not caught here and is still added.
-			if (this.stageFileName != "null" && this.stageFileName != "")
+			// The stage file is skipped when its name is the text "null", empty or missing.
+			if (this.stageFileName != "null" && !string.IsNullOrEmpty(this.stageFileName))
 				tDataFiles.Add(new DataFileFormat
 				{
 					FileName = this.StageFileName!,

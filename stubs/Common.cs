@@ -50,10 +50,43 @@ namespace ThermoScientific.Logging
 
 namespace ThermoScientific.Utils
 {
+    using System.Collections.Generic;
+
     public class Notifies : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        /// <summary>Tells listeners that the named property changed.</summary>
+        public void Announce(string propertyName) => OnPropertyChanged(propertyName);
+    }
+
+    /// <summary>One pass of an analysis named by its key, with its number.</summary>
+    public class Pass
+    {
+        public Pass(string key, int value) { Key = key; Value = value; }
+        public string Key { get; }
+        public int Value { get; }
+    }
+
+    public static class StringExtensions
+    {
+        public static List<string> Split(this string text, string separator) => text.Split(new[] { separator }, StringSplitOptions.None).ToList();
+
+        public static string ToParsableString(this IEnumerable<Pass> passes, string keyValueSeparator, string itemSeparator)
+            => string.Join(itemSeparator, passes.Select(p => p.Key + keyValueSeparator + p.Value.ToString(CultureInfo.InvariantCulture)));
+    }
+}
+
+namespace ThermoScientific.KnowledgeBase
+{
+    using System.Collections.Generic;
+
+    /// <summary>The facts a recipe keeps for its rules.</summary>
+    public class Blackboard
+    {
+        private readonly List<object> _facts = new List<object>();
+        public IEnumerable<object> Facts => _facts;
+        public void Add(object fact) => _facts.Add(fact);
     }
 }
 

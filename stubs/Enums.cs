@@ -22,4 +22,7 @@ namespace Aspex.Internal.EDS
 namespace Aspex.Internal.SDK
 {
     public enum SEMState { Off, Standby, On }
+
+    /// <summary>Where the sample holder stands.</summary>
+    public enum PhenomState { SampleExchangePosition = 10, Hovered = 11 }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace ThermoScientific.File.Stage
 {
@@ -46,6 +47,29 @@ namespace ThermoScientific.File.Stage
     {
         public Dictionary<string, Stub> Stubs { get; } = new Dictionary<string, Stub>();
         public Stub this[string name] => Stubs[name];
+
+        /// <summary>
+        /// Reads a stage file: &lt;StageFile&gt; with &lt;Stub Name Type&gt; elements holding &lt;Point&gt; and
+        /// &lt;DefPoint&gt; elements (attributes X, Y, Z, R, T, B, WD).
+        /// </summary>
+        public static StgFile Load(string path)
+        {
+            var file = new StgFile();
+            foreach (var element in XDocument.Load(path).Root.Elements("Stub"))
+            {
+                var stub = new Stub { Name = (string)element.Attribute("Name"), StubType = (StageStubType)Enum.Parse(typeof(StageStubType), (string)element.Attribute("Type") ?? "Circle") };
+                stub.Points.AddRange(element.Elements("Point").Select(ReadPoint));
+                stub.DefPoints.AddRange(element.Elements("DefPoint").Select(ReadPoint));
+                file.Stubs.Add(stub.Name, stub);
+            }
+            return file;
+        }
+
+        private static StagePoint ReadPoint(XElement e)
+        {
+            float F(string name) => (float?)e.Attribute(name) ?? 0f;
+            return new StagePoint((int?)e.Attribute("X") ?? 0, (int?)e.Attribute("Y") ?? 0, F("Z"), F("R"), F("T"), F("B"), F("WD"));
+        }
     }
 
     public static class StageController

@@ -238,13 +238,13 @@ namespace Aspex.Internal.SDK.VirtualDevices
             });
         }
 
-        /// <summary>A state request puts the system in transition until the state is reached.</summary>
+        /// <summary>A state request puts the system in transition until the state, and with it the holder, is reached.</summary>
         private void JoinPhenomState(_VirtualSEM._Phenom phenom)
         {
             phenom.State.Follow = (d, v) =>
             {
                 d.After(1, () => phenom.InTransition.SetEngine(1));
-                d.After(StageMoveMilliseconds, () => { d.SetEngine(v); phenom.InTransition.SetEngine(0); });
+                d.After(StageMoveMilliseconds, () => { d.SetEngine(v); phenom.DoorAndHolderStatus.SetEngine(d.Val); phenom.InTransition.SetEngine(0); });
             };
         }
 

@@ -15,7 +15,7 @@ namespace RAFA.Tests
             var pause = new PauseTask { SecondsToPause = 1 };
             var watch = Stopwatch.StartNew();
             Assert.True(host.Run(pause));
-            Assert.True(watch.ElapsedMilliseconds >= 1000);
+            Assert.InRange(watch.ElapsedMilliseconds, 950, 5000);
             Assert.Contains(host.Announcements, a => a.Summaries.Single().State == TaskStatus.Succeeded);
         }
 

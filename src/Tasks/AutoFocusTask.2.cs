@@ -1,7 +1,4 @@
-using Aspex.Internal.SDK.VirtualFileSystem.TIFF;
-using Aspex.Internal.Imaging;
 using Aspex.Internal.SDK.VirtualDevices;
-using Aspex.Internal.Engine;
 using ThermoScientific.AFA;
 using Microsoft.Extensions.Logging;
 

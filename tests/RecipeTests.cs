@@ -1,0 +1,82 @@
+using System.IO;
+using System.Linq;
+using RAFA.Tasks;
+using ThermoScientific.RAFA.Enums;
+using ThermoScientific.Utils;
+using Xunit;
+
+namespace RAFA.Tests
+{
+    public class RecipeTests
+    {
+        private static RafaRecipe Recipe(string stageFile)
+        {
+            var recipe = new RafaRecipe { StageFileName = stageFile, AnalysisName = "Sample" };
+            recipe.StartupTasks.Add(new PowerTask { SystemOn = true });
+            recipe.EveryTimeTasks.Add(new PauseTask { SecondsToPause = 2 });
+            recipe.ShutdownTasks.Add(new MockTask { HasWarning = true, FileName = "rules.rul" });
+            return recipe;
+        }
+
+        [Fact]
+        public void SavedAndLoadedRecipeKeepsItsTasksSettingsAndReports()
+        {
+            var file = Path.GetTempFileName();
+            var recipe = Recipe("stage.stg");
+            var report = new ReportDescription { UploadedAFAFileName = "run.afa", TemplateToApply = "t.xml" };
+            report.PassesToMerge.Add(new Pass("A", 2));
+            recipe.ReportsToCreate.Add(report);
+            recipe.ReportsToCreate.Add(new ReportDescription { TemplateToApply = "nopasses.xml" });
+
+            RAFAFile.SaveToFile(recipe, file);
+            var loaded = RAFAFile.LoadFromFile(RafaXmlFile.Open(file));
+
+            Assert.Equal(("stage.stg", "Sample", file), (loaded.StageFileName, loaded.AnalysisName, loaded.FullFileName));
+            Assert.True(Assert.IsType<PowerTask>(loaded.StartupTasks.Single()).SystemOn);
+            Assert.Equal(2, Assert.IsType<PauseTask>(loaded.EveryTimeTasks.Single()).SecondsToPause);
+            var mock = Assert.IsType<MockTask>(loaded.ShutdownTasks.Single());
+            Assert.Equal((true, "rules.rul"), (mock.HasWarning, mock.FileName));
+            Assert.Equal(("run.afa", "A", 2), (loaded.ReportsToCreate[0].UploadedAFAFileName, loaded.ReportsToCreate[0].PassesToMerge.Single().Key, loaded.ReportsToCreate[0].PassesToMerge.Single().Value));
+            Assert.Equal("nopasses.xml", loaded.ReportsToCreate[1].TemplateToApply);
+        }
+
+        [Fact]
+        public void RecipeFilesListTheRecipeItsStageFileAndTaskFiles()
+        {
+            var recipe = Recipe(null);
+            recipe.FullFileName = Path.Combine(Path.GetTempPath(), "files.rafa");
+            Assert.Equal(new[] { (recipe.FullFileName, DataFileType.Recipe, (short)0), ("rules.rul", DataFileType.Other, (short)1) },
+                recipe.GetRecipeFiles().Select(f => (f.FileName, f.Type, f.RunNumber)));
+            recipe.StageFileName = "stage.stg";
+            Assert.Equal(new[] { DataFileType.Recipe, DataFileType.StageFile, DataFileType.Other },
+                RafaRecipe.GetRecipeFiles(recipe).Select(f => f.Type));
+        }
+
+        [Fact]
+        public void MissingStageFileMakesTheRecipeUnrunnable()
+        {
+            var recipe = Recipe(Path.Combine(Path.GetTempPath(), "missing.stg"));
+            new Host();
+            Assert.False(recipe.CanBeRun);
+            Assert.Contains(recipe.GetIssues(), i => i.Message == Properties.Resources.InvalidStageFile);
+            Assert.True(recipe.HasWarnings);
+        }
+
+        [Fact]
+        public void RecipeFileRunsToItsLastTask()
+        {
+            var host = new Host(beamOn: false);
+            var file = Path.GetTempFileName();
+            var stage = Path.GetTempFileName();
+            File.WriteAllText(stage, "<StageFile/>");
+            var recipe = Recipe(stage);
+            recipe.ShutdownTasks.Clear();
+            recipe.ShutdownTasks.Add(new PauseTask { SecondsToPause = 1 });
+            RAFAFile.SaveToFile(recipe, file);
+
+            Assert.True(host.Plugin.RunRecipe(file).Wait(30000));
+            Assert.Equal(1u, host.Instrument.VirtualSEM.MainOnOff.EnginePos);
+            Assert.Contains(host.Announcements, a => a.Summaries.Count == 2 && a.Summaries[1].TaskName == "PauseTask" && a.Summaries[1].State == TaskStatus.Succeeded);
+        }
+    }
+}
