@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Aspex.Internal;
+using Aspex.Internal.SDK.Interfaces;
 using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Message;
 using RAFA;
@@ -24,11 +25,22 @@ var instrument = new VirtualDeviceTree(model, settings.GetValueOrDefault("beam",
 var messages = new PlugInMessageStream();
 messages.Published += (subscription, msg) =>
 {
-    if (msg.mType == SEMMessage.SEMMessages.PLUGIN && msg.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaStubStatusUpdate)
-        Console.WriteLine("states: " + string.Join(", ", Serialize.rawDeserialize<TaskStatesSummary>(msg.data).Summaries.Select(s => $"{s.TaskName}#{s.TaskId} {s.State}")));
-    else
-        Console.WriteLine($"{msg.mType} {msg.mHeader.mRecipient.VALUE}: {Encoding.UTF8.GetString(msg.data ?? new byte[0])}");
+    if (msg.mType == SEMMessage.SEMMessages.PLUGIN && msg.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaRunningSampleMessage)
+        Console.WriteLine($"remaining time: {Serialize.rawDeserialize<TimeSpan>(msg.data)}");
+    else if (msg.mType != SEMMessage.SEMMessages.PLUGIN)
+        Console.WriteLine($"{msg.mType}: {Encoding.UTF8.GetString(msg.data ?? new byte[0])}");
 };
+// The client's view: task states and stub states as the client node receives them.
+var client = new TaskClientStateHandler(new SEMClientNode(messages));
+var shown = new Dictionary<string, AQCStubState>();
+void Show(string what, AQCStubState state)
+{
+    if (shown.TryGetValue(what, out var last) ? last != state : state != AQCStubState.Empty)
+        Console.WriteLine($"{what}: {state}");
+    shown[what] = state;
+}
+client.TaskStatusChanged += (task, id, state) => Show($"task {task} #{id}", state);
+client.OnEngineStateChanged += (stub, state) => Show($"stub {stub}", state);
 var output = Path.GetFullPath(args[1]);
 var plugin = new RAFAPlugin(instrument, instrument, messages, new MessageStream(), new MessageStream(), output);
 bool completed = plugin.RunRecipe(Path.GetFullPath(args[0])).GetAwaiter().GetResult();
