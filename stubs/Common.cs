@@ -1,6 +1,7 @@
 // Stand-in for the host SDK's common helpers: localized strings (ThermoScientific.Localization), logger
 // creation (ThermoScientific.Logging), property notification (ThermoScientific.Utils), the persisted-setting
-// attribute and timers (Aspex.Internal.SDK, Aspex.Internal) and the crash file writer (FEI.Common.CrashHandling).
+// attribute, collection helpers and timers (Aspex.Internal.SDK, Aspex.Internal), optional values
+// (ThermoScientific.Utils.Option) and the crash file writer (FEI.Common.CrashHandling).
 using System;
 using System.ComponentModel;
 using System.Globalization;
@@ -53,7 +54,7 @@ namespace ThermoScientific.Utils
     public class Notifies : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
 
@@ -61,6 +62,15 @@ namespace Aspex.Internal.SDK
 {
     using System.Collections.Generic;
     using System.Reflection;
+
+    public static class CollectionExtensions
+    {
+        public static void AddItems(this System.Collections.IList list, System.Collections.IEnumerable items)
+        {
+            foreach (var item in items)
+                list.Add(item);
+        }
+    }
 
     /// <summary>Marks a task setting that is persisted in a recipe and copied with the task.</summary>
     [AttributeUsage(AttributeTargets.Property)]
@@ -79,6 +89,20 @@ namespace Aspex.Internal.SDK
                     summary.Properties.Add(new[] { property.Name, Convert.ToString(property.GetValue(value, null), CultureInfo.InvariantCulture) });
             return summary;
         }
+    }
+}
+
+namespace ThermoScientific.Utils.Option
+{
+    /// <summary>A value or none; a null value converts to none.</summary>
+    public struct Option<T>
+    {
+        private readonly T _value;
+        private Option(T value) { _value = value; HasValue = value != null; }
+        public static Option<T> None => default;
+        public bool HasValue { get; }
+        public T Value => HasValue ? _value : throw new InvalidOperationException("The option has no value.");
+        public static implicit operator Option<T>(T value) => new Option<T>(value);
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the host SDK's enumerations (ThermoScientific.AFA.Enums, Aspex.Internal.EDS, Aspex.Internal.SDK):
-// microscope models, stage movement owners, EDS detectors and system states. Where the sources name one value
-// two ways, both names share it.
+// microscope models, stage movement owners, DPerp measuring styles, EDS detectors and system states. Where the
+// sources name one value two ways, both names share it.
 namespace ThermoScientific.AFA.Enums
 {
     public enum SEMModelType
@@ -12,6 +12,8 @@ namespace ThermoScientific.AFA.Enums
     }
 
     public enum AFAMovement { AFAMovement__None, AFAMovement_RAFA_Stage }
+
+    public enum DPerpStyle { Classic, Mic }
 }
 
 namespace Aspex.Internal.EDS

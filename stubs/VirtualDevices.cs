@@ -324,19 +324,28 @@ namespace Aspex.Internal.SDK.VirtualDevices
 
         public class _AutomatedFeatureAnalysis
         {
-            public readonly VirtualDevice TaskControl;
-            public readonly _ParticleSearch ParticleSearch;
+            /// <summary>Technique 1 is RCA, any other CFA.</summary>
+            public readonly VirtualDevice TaskControl, Technique;
+            public readonly _ParticleSearch ParticleSearch, RotatingChords;
             internal _AutomatedFeatureAnalysis(InstrumentClock c)
             {
                 TaskControl = new VirtualDevice(c, "AutomatedFeatureAnalysis.TaskControl");
-                ParticleSearch = new _ParticleSearch(c);
+                Technique = new VirtualDevice(c, "AutomatedFeatureAnalysis.Technique");
+                ParticleSearch = new _ParticleSearch(c, "ParticleSearch");
+                RotatingChords = new _ParticleSearch(c, "RotatingChords");
             }
         }
 
+        /// <summary>A detection pass (search or measure) with its grey-level threshold band.</summary>
         public class _ParticleSearch
         {
-            public readonly VirtualDevice SplitThresholds;
-            internal _ParticleSearch(InstrumentClock c) { SplitThresholds = new VirtualDevice(c, "ParticleSearch.SplitThresholds"); }
+            public readonly VirtualDevice SplitThresholds, LowerThreshold, UpperThreshold;
+            internal _ParticleSearch(InstrumentClock c, string name)
+            {
+                SplitThresholds = new VirtualDevice(c, name + ".SplitThresholds");
+                LowerThreshold = new VirtualDevice(c, name + ".LowerThreshold");
+                UpperThreshold = new VirtualDevice(c, name + ".UpperThreshold", 255);
+            }
         }
 
         public class _VirtualSEM

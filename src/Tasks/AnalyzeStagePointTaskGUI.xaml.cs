@@ -5,14 +5,11 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Aspex.Internal.SDK.UserControls;
 using Aspex.Internal.SDK.VirtualDevices;
 using Microsoft.Extensions.Logging;
 using UserControlMessaging;
-using util;
+using ThermoScientific.AFA.Enums;
 using ThermoScientific.EDS;
-using ThermoScientific.Logging.Loggers;
-using ThermoScientific.Utils.Extensions;
 
 namespace RAFA.Tasks
 {
@@ -43,6 +40,23 @@ namespace RAFA.Tasks
         }
 
         public AnalyzeStagePointTask Task => _task;
+
+        public AnalyzeStagePointTaskGUI(AnalyzeStagePointTask task, ITaskGUIParent parent)
+        {
+            _task = task;
+            _parent = parent;
+            _rcaRasterModes = (RcaRasterMode[])Enum.GetValues(typeof(RcaRasterMode));
+            _cfaRasterModes = (CfaRasterMode[])Enum.GetValues(typeof(CfaRasterMode));
+            var afa = parent.VDTree.VirtualOperator.AutomatedFeatureAnalysis;
+            _searchWrapper = new ThresholdVDTreeWrapper(task.SearchThreshold, afa.ParticleSearch.LowerThreshold, afa.ParticleSearch.UpperThreshold);
+            _measureWrapper = new ThresholdVDTreeWrapper(task.MeasureThreshold, afa.RotatingChords.LowerThreshold, afa.RotatingChords.UpperThreshold);
+            FieldSizeWrapper = new AFAFieldSizeWrapper(task, HorizFieldSize);
+            AfaTechnique = afa.Technique.EnginePos;
+            InitializeComponent();
+            Loaded += AnalyzeStagePointTaskGUI_Loaded;
+            Unloaded += OnUnloaded;
+            MessagingManager.Instance.Subscribe(this);
+        }
 
         public ObservableCollection<string> ObsEdsRaster
         {

@@ -1,14 +1,13 @@
 namespace RAFA.Tasks;
 
 using System;
-using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Quadenex.Internal.AFA;
-using Quadenex.Internal.SDK;
-using BraroTec.AFA.Enums;
-using BraroTec.RAFA.Enums;
+using Aspex.Internal.AFA;
+using Aspex.Internal.SDK;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA.Enums;
 using static RAFA.Properties.Resources;
 
 [SupportedMicroscope(SEMModelType.SydaLiaMicrogel)]
@@ -24,7 +23,7 @@ public class PhenomAfaTask : AnalyzeStagePointTaskBase
 
     private bool _forceSquareImages;
 
-    public override BraroTec.Localization.LocalizedString LocalizedName => ResourceManager.GetLocalizatedString("PhenomAfaTask_Name");
+    public override ThermoScientific.Localization.LocalizedString LocalizedName => ResourceManager.GetLocalizatedString("PhenomAfaTask_Name");
 
     [PropertyData]
     public bool ForceSquareImages
@@ -44,10 +43,10 @@ public class PhenomAfaTask : AnalyzeStagePointTaskBase
         {
             "1x1",
         };
-        // The field size depends on the magnification, for example 1000 / 270 in integer division
-        // is 3, times 100 gives 300.
+        // The field size depends on the magnification, for example 1000 / 270 times 100 gives
+        // about 370.
         Magnification = 270;
-        FieldSize = (1000 / Magnification) * 100;
+        AfaFieldSize = (1000 / Magnification) * 100;
     }
 
     /// <summary>
@@ -83,14 +82,14 @@ public class PhenomAfaTask : AnalyzeStagePointTaskBase
             DoEds = CollectEDS,
             EdsVectorFile = VectorFileName,
             EdsRuleFile = ClassRuleFileName,
-            EdsFormat = (BraroTec.EDS.EDSResultFormatEnum)EDSResultFormat,
+            EdsFormat = (ThermoScientific.EDS.EDSResultFormatEnum)EDSResultFormat,
             ElementThreshold = (double)ElementThreshold,
             MinimumEdsTime = TimeSpan.FromSeconds(MinEDS),
             MaximumEdsTime = TimeSpan.FromSeconds(MaxEDS),
             MinimumEdsCounts = (uint)MinEDSCounts,
             TargetEdsCounts = (uint)TargetCounts,
             RasterMode = RasterMode,
-            DPerpStyle = (BraroTec.AFA.Enums.DPerpStyle)DPerpStyle,
+            DPerpStyle = (ThermoScientific.AFA.Enums.DPerpStyle)DPerpStyle,
             EnableFeretMax = EnableFeretMax,
             ForceSquareImages = ForceSquareImages,
             Brightness = Brightness,

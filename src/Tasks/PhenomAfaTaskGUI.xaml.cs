@@ -13,18 +13,13 @@ using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.RuleEngine;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.TabControl;
-using ThermoScientific.AuditBase.General;
 using ThermoScientific.EDS;
 using ThermoScientific.KnowledgeBase;
 using ThermoScientific.RAFA;
 using UserControlMessaging;
-using XTUserControls;
-using ThermoScientific.AuditBase;
 using ThermoScientific.AFA;
 using RAFA.Properties;
 using RAFA.Tasks;
-using RAFA.Controls;
 using ThermoScientific.Utils.Option;
 
 namespace RAFA.Tasks
@@ -68,6 +63,28 @@ namespace RAFA.Tasks
 		}
 
 		public PhenomAfaTask Task { get; }
+
+		public PhenomAfaTaskGUI(PhenomAfaTask task, ITaskGUIParent parent)
+		{
+			Task = task;
+			_parent = parent;
+			VdTree = parent.VDTree;
+			AllRules = new ObservableCollection<ZrrRule>();
+			_cfaRasterModes = (CfaRasterMode[])Enum.GetValues(typeof(CfaRasterMode));
+			ObsEdsRaster = new ObservableCollection<string>(_cfaRasterModes.Select(e => e.ToString().Replace("_", " ")));
+			var afa = VdTree.VirtualOperator.AutomatedFeatureAnalysis;
+			SearchWrapper = new ThresholdVDTreeWrapper(task.SearchThreshold, afa.ParticleSearch.LowerThreshold, afa.ParticleSearch.UpperThreshold);
+			MeasureWrapper = new ThresholdVDTreeWrapper(task.MeasureThreshold, afa.RotatingChords.LowerThreshold, afa.RotatingChords.UpperThreshold);
+			FieldSizeWrapper = new AFAFieldSizeWrapper(task, GetDisplayWidthInPixels);
+			InitializeComponent();
+			SetupAnalysisGroups();
+			LoadAllRulesFromRuleFile();
+			RetrieveSelectedRulesFromAnalysisGroup();
+			_onTabSelected += PhenomAfaTaskGUI__onTabSelected;
+			Loaded += AnalyzeStagePointTaskGUI_Loaded;
+			Unloaded += OnUnloaded;
+			MessagingManager.Instance.Subscribe(this);
+		}
 
 		public ObservableCollection<string> ObsEdsRaster
 		{
@@ -129,10 +146,10 @@ namespace RAFA.Tasks
 		[PropertyData]
 		public bool EnableFeretMax
 		{
-			get => _enableFeretMax;
+			get => Task.EnableFeretMax;
 			set
 			{
-				_enableFeretMax = value;
+				Task.EnableFeretMax = value;
 				OnPropertyChanged();
 			}
 		}
@@ -171,7 +188,6 @@ namespace RAFA.Tasks
 		public VirtualDeviceTree VdTree { get; }
 
 		private bool _enableAnalysisGroup;
-		private bool _enableFeretMax;
 		private RafaAnalysesGroupRule _selectedAnalysisGroup;
 
 		/// <summary>
@@ -253,11 +269,11 @@ namespace RAFA.Tasks
 				}
 				catch (Exception)
 				{
-					// On a load failure the rule list is emptied and the file name dropped, so no
-					// rules from a bad file are left selectable.
+					// On a load failure the rule list is emptied and the file name dropped ("null"
+					// means no file), so no rules from a bad file are left selectable.
 					MessageBox.Show(Properties.Resources.PhenomAfaTaskGui_UnableToLoadRuleFile);
 					AllRules.Clear();
-					Task.ClassRuleFileName = null;
+					Task.ClassRuleFileName = "null";
 				}
 			}
 		}

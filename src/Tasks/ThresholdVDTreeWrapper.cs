@@ -1,7 +1,6 @@
 using System;
 using Aspex.Internal.SDK.VirtualDevices;
 using ThermoScientific.AFA;
-using ThermoScientific.CommandTransactions.VirtualDevices;
 using ThermoScientific.Image;
 using ThermoScientific.Utils;
 
