@@ -191,7 +191,7 @@ namespace RAFA
 			ReportsToCreate.CollectionChanged += this.reportsChanged;
 
 			// Tasks passed in here were never added through the collections, so the collection
-			// handlers did not subscribe them and it is done here.
+			// handlers did not subscribe them or set their style, and it is done here.
 			foreach (var task in tStartup)
 				task.PropertyChanged += this.taskIssuesChanged;
 			foreach (var task in tEverytime)
@@ -200,6 +200,10 @@ namespace RAFA
 				task.PropertyChanged += this.taskIssuesChanged;
 			foreach (var task in tShutdown)
 				task.PropertyChanged += this.taskIssuesChanged;
+			foreach (ITask task in this.StartupTasks) task.Style = TaskStyle.Startup;
+			foreach (ITask task in this.EveryTimeTasks) task.Style = TaskStyle.EveryTime;
+			foreach (ITask task in this.RunTasks) task.Style = TaskStyle.Run;
+			foreach (ITask task in this.ShutdownTasks) task.Style = TaskStyle.Shutdown;
 
 			// Loading must leave the recipe unchanged even if the steps above raised change
 			// events.

@@ -27,6 +27,7 @@ namespace RAFA.Tests
             report.PassesToMerge.Add(new Pass("A", 2));
             recipe.ReportsToCreate.Add(report);
             recipe.ReportsToCreate.Add(new ReportDescription { TemplateToApply = "nopasses.xml" });
+            recipe.RunTasks.Add(new PhenomAfaTask { StubName = "A", MaxFields = 7 });
 
             RAFAFile.SaveToFile(recipe, file);
             var loaded = RAFAFile.LoadFromFile(RafaXmlFile.Open(file));
@@ -38,6 +39,8 @@ namespace RAFA.Tests
             Assert.Equal((true, "rules.rul"), (mock.HasWarning, mock.FileName));
             Assert.Equal(("run.afa", "A", 2), (loaded.ReportsToCreate[0].UploadedAFAFileName, loaded.ReportsToCreate[0].PassesToMerge.Single().Key, loaded.ReportsToCreate[0].PassesToMerge.Single().Value));
             Assert.Equal("nopasses.xml", loaded.ReportsToCreate[1].TemplateToApply);
+            var analysis = Assert.IsType<PhenomAfaTask>(loaded.RunTasks.Single());
+            Assert.Equal(("A", 7, TaskStyle.Run), (analysis.StubName, analysis.MaxFields, analysis.Style));
         }
 
         [Fact]
