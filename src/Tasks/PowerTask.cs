@@ -228,17 +228,17 @@ namespace RAFA.Tasks
 
         protected override void Resume(object data = null)
         {
-            // Clears files starting with POW and the task ID, and every subfolder, from the Auto
-            // folder of the current analysis.
+            // Clears files starting with POW and the task ID, except images, and every subfolder,
+            // from the Auto folder of the current analysis.
             var autoFolderPath = RAFAPlugin.CurrentAnalysisDirectory + "\\Auto";
 
             if (System.IO.Directory.Exists(autoFolderPath))
             {
                 foreach (var file in System.IO.Directory.GetFiles(autoFolderPath))
                 {
-                    if (System.IO.Path.GetExtension(file) != ".tif" || System.IO.Path.GetExtension(file) != ".bmp")
+                    if (System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp")
                     {
-                        if (file.StartsWith(string.Format("POW{0}", ID)))
+                        if (System.IO.Path.GetFileName(file).StartsWith(string.Format("POW{0}", ID)))
                         {
                             System.IO.File.Delete(file);
                         }
