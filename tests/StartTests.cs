@@ -1,4 +1,8 @@
+using System;
 using System.Diagnostics;
+using Aspex.Engine.SydaLia.WorkingHours;
+using Aspex.Internal.SDK;
+using ThermoScientific.AFA.Enums;
 using System.Linq;
 using RAFA.Tasks;
 using ThermoScientific.RAFA.Enums;
@@ -29,6 +33,20 @@ namespace RAFA.Tests
             Assert.True(host.Run(power));
             Assert.Equal(systemOn ? 1u : 0u, host.Instrument.VirtualSEM.MainOnOff.EnginePos);
             Assert.Equal(TaskStatus.Succeeded, host.Announcements.Last(a => a.Summaries[0].State != TaskStatus.Unloading && a.Summaries[0].State != TaskStatus.Unloaded).Summaries[0].State);
+        }
+
+        [Fact]
+        public void PowerOffIsSkippedRightAfterAScheduledWake()
+        {
+            var woke = DateTime.Now.AddHours(-1);
+            var day = typeof(WorkingHoursSettings).GetField(woke.DayOfWeek + "WakeEnabled");
+            var wake = new WorkingHoursSettings();
+            ((Setting<bool>)day.GetValue(wake)).Value = true;
+            ((Setting<TimeSpan>)typeof(WorkingHoursSettings).GetField(woke.DayOfWeek + "WakeTime").GetValue(wake)).Value = woke.TimeOfDay;
+            var host = new Host(SEMModelType.SydaLiaMicrogel);
+            try { Assert.True(host.Run(new PowerTask { SystemOn = false })); }
+            finally { ((Setting<bool>)day.GetValue(wake)).Value = false; }
+            Assert.Equal((float)SEMState.On, host.Instrument.VirtualSEM.Phenom.State.Val);
         }
 
         [Fact]

@@ -313,7 +313,7 @@ namespace RAFA.Tasks
         }
 
         /// <summary>
-        /// True if an enabled wake time for today or tomorrow lies between eight hours ago and now.
+        /// True if an enabled wake time for today or yesterday lies between eight hours ago and now.
         /// For example, at 03:00 with horizon 19:00 the day before, a wake at 02:00 today counts.
         /// </summary>
         private bool WasWakeScheduled()
@@ -324,7 +324,7 @@ namespace RAFA.Tasks
             var wake = this.workingHoursSettings;
 
             var today = DateTime.Today;
-            var tomorrow = today + TimeSpan.FromDays(1);
+            var yesterday = today - TimeSpan.FromDays(1);
             var now = DateTime.Now;
             // DateTime.Now is read a second time here, so the horizon can sit a tiny bit later
             // than now minus eight hours.
@@ -333,36 +333,34 @@ namespace RAFA.Tasks
             switch (today.DayOfWeek)
             {
                 case DayOfWeek.Monday:
-                    // Tomorrow's wake time only counts if it falls inside the window, which can
-                    // happen when the added time goes past 24 hours or the window reaches beyond
-                    // midnight.
+                    // Yesterday's wake time counts when the window reaches back beyond midnight.
                     return
                         wake.MondayWakeEnabled.GetValue() && inRange(today + wake.MondayWakeTime.GetValue(), horizon, now) ||
-                        wake.TuesdayWakeEnabled.GetValue() && inRange(tomorrow + wake.TuesdayWakeTime.GetValue(), horizon, now);
+                        wake.SundayWakeEnabled.GetValue() && inRange(yesterday + wake.SundayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Tuesday:
                     return
                         wake.TuesdayWakeEnabled.GetValue() && inRange(today + wake.TuesdayWakeTime.GetValue(), horizon, now) ||
-                        wake.WednesdayWakeEnabled.GetValue() && inRange(tomorrow + wake.WednesdayWakeTime.GetValue(), horizon, now);
+                        wake.MondayWakeEnabled.GetValue() && inRange(yesterday + wake.MondayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Wednesday:
                     return
                         wake.WednesdayWakeEnabled.GetValue() && inRange(today + wake.WednesdayWakeTime.GetValue(), horizon, now) ||
-                        wake.ThursdayWakeEnabled.GetValue() && inRange(tomorrow + wake.ThursdayWakeTime.GetValue(), horizon, now);
+                        wake.TuesdayWakeEnabled.GetValue() && inRange(yesterday + wake.TuesdayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Thursday:
                     return
                         wake.ThursdayWakeEnabled.GetValue() && inRange(today + wake.ThursdayWakeTime.GetValue(), horizon, now) ||
-                        wake.FridayWakeEnabled.GetValue() && inRange(tomorrow + wake.FridayWakeTime.GetValue(), horizon, now);
+                        wake.WednesdayWakeEnabled.GetValue() && inRange(yesterday + wake.WednesdayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Friday:
                     return
                         wake.FridayWakeEnabled.GetValue() && inRange(today + wake.FridayWakeTime.GetValue(), horizon, now) ||
-                        wake.SaturdayWakeEnabled.GetValue() && inRange(tomorrow + wake.SaturdayWakeTime.GetValue(), horizon, now);
+                        wake.ThursdayWakeEnabled.GetValue() && inRange(yesterday + wake.ThursdayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Saturday:
                     return
                         wake.SaturdayWakeEnabled.GetValue() && inRange(today + wake.SaturdayWakeTime.GetValue(), horizon, now) ||
-                        wake.SundayWakeEnabled.GetValue() && inRange(tomorrow + wake.SundayWakeTime.GetValue(), horizon, now);
+                        wake.FridayWakeEnabled.GetValue() && inRange(yesterday + wake.FridayWakeTime.GetValue(), horizon, now);
                 case DayOfWeek.Sunday:
                     return
                         wake.SundayWakeEnabled.GetValue() && inRange(today + wake.SundayWakeTime.GetValue(), horizon, now) ||
-                        wake.MondayWakeEnabled.GetValue() && inRange(tomorrow + wake.MondayWakeTime.GetValue(), horizon, now);
+                        wake.SaturdayWakeEnabled.GetValue() && inRange(yesterday + wake.SaturdayWakeTime.GetValue(), horizon, now);
             }
 
             return false;
