@@ -9,6 +9,7 @@ using Aspex.Message;
 using Microsoft.Extensions.Logging;
 using RAFA.Output;
 using RAFA.Properties;
+using ThermoScientific.AFA.DataTypes;
 using ThermoScientific.File.Stage;
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
@@ -19,6 +20,7 @@ namespace RAFA
 {
    public delegate void ImageRowHandler(_MSAImageRow8 pNewRow);
    public delegate void StageOverviewHandler(_MSAImage pImage);
+   public delegate void NewParticleHandler(TokenValueMap pParticle);
 
    /// <summary>
    /// The plug-in the host loads. The host hands it the instrument's device trees, its message streams and the
@@ -57,6 +59,8 @@ namespace RAFA
                OnImageRow?.Invoke(row);
             else if (msg is _MSAImage image)
                OnStageOverview?.Invoke(image);
+            else if (msg is TokenValueMap particle)
+               OnNewParticle?.Invoke(particle);
          };
       }
 
@@ -69,6 +73,7 @@ namespace RAFA
 
       public event ImageRowHandler OnImageRow;
       public event StageOverviewHandler OnStageOverview;
+      public event NewParticleHandler OnNewParticle;
 
       public void PublishString(LogLevel level, LocalizedString message)
       {
