@@ -1,5 +1,5 @@
 // Stand-in for the host SDK's common helpers: localized strings (ThermoScientific.Localization), logger
-// creation (ThermoScientific.Logging), property notification (ThermoScientific.Utils), the persisted-setting
+// creation (ThermoScientific.Logging), property notification and image types (ThermoScientific.Utils), the persisted-setting
 // attribute and timers (Aspex.Internal.SDK, Aspex.Internal) and the crash file writer (FEI.Common.CrashHandling).
 using System;
 using System.ComponentModel;
@@ -58,6 +58,12 @@ namespace ThermoScientific.Utils
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         /// <summary>Tells listeners that the named property changed.</summary>
         public void Announce(string propertyName) => OnPropertyChanged(propertyName);
+    }
+
+    public static class Utils
+    {
+        /// <summary>What a saved task image shows.</summary>
+        public enum ImageTypes { None, Live, Stage, TaskStageStubImage }
     }
 
     /// <summary>One pass of an analysis named by its key, with its number.</summary>

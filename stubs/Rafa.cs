@@ -25,9 +25,9 @@ namespace ThermoScientific.RAFA
         bool StopOnFailure { get; set; }
         int TimeOutValue { get; }
         TaskStyle Style { get; set; }
-        bool UseStub { get; set; }
+        bool UseStub { get; }
         string StubName { get; set; }
-        bool UseStubIndex { get; set; }
+        bool UseStubIndex { get; }
         uint StubIndex { get; set; }
         bool IsQC { get; set; }
         bool IsAnalyzeStagePointTaskBase { get; set; }

@@ -207,7 +207,10 @@ namespace Aspex.Internal.SDK.VirtualDevices
             JoinPhenomState(VirtualSEM.Phenom);
         }
 
-        /// <summary>Axis requests make the stage busy; after the move time the axes take them and the stage goes idle.</summary>
+        /// <summary>
+        /// Axis requests make the stage busy; after the move time the axes take them and the stage goes idle.
+        /// Homing is a move of every axis to 0.
+        /// </summary>
         private void JoinStage(_VirtualSEM._SmallStage stage)
         {
             int move = 0;
@@ -230,6 +233,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
             };
             foreach (var axis in axes)
                 axis.Follow = startMove;
+            stage.StageHome.Follow = (d, v) => { foreach (var axis in axes) axis.RequestedValue = 0; };
             stage.MotionAbort.Follow = (d, v) => d.After(1, () =>
             {
                 move++;
