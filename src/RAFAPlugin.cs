@@ -86,6 +86,27 @@ namespace RAFA
       }
 
       /// <summary>
+      /// Saves a task's image as an uncompressed 8-bit grayscale TIF, named by the task's ID and the image type,
+      /// in the Auto folder of the analysis.
+      /// </summary>
+      public static void SaveTaskBitmapImageAsTif(int id, ThermoScientific.Image.GrayscaleBitmap image, ThermoScientific.Utils.Utils.ImageTypes type = ThermoScientific.Utils.Utils.ImageTypes.None)
+      {
+         var directory = CurrentAnalysisDirectory + "\\Auto";
+         Directory.CreateDirectory(directory);
+         using (var w = new BinaryWriter(File.Create(Path.Combine(directory, $"IMG{id}_{type}.tif"))))
+         {
+            w.Write(0x002A4949); // "II", 42
+            w.Write(8);          // the directory follows the header
+            var tags = new (short Tag, short Kind, int Value)[] { (256, 4, image.Width), (257, 4, image.Height), (258, 3, 8), (259, 3, 1),
+               (262, 3, 1), (273, 4, 8 + 2 + 9 * 12 + 4), (277, 3, 1), (278, 4, image.Height), (279, 4, image.Pixels.Length) };
+            w.Write((short)tags.Length);
+            foreach (var t in tags) { w.Write(t.Tag); w.Write(t.Kind); w.Write(1); w.Write(t.Value); }
+            w.Write(0);
+            w.Write(image.Pixels);
+         }
+      }
+
+      /// <summary>
       /// Loads the recipe file the host hands over with its stage file, checks it and runs its execution list.
       /// A recipe that can't be loaded or run is reported with its issues.
       /// </summary>

@@ -113,7 +113,7 @@ namespace RAFA
 
 		private Task<StageMoveResult> HandleAbort()
 		{
-			return AbortMove().Then(HandleMoveAbort);
+			return AbortMove().Then(abortedCleanly => HandleMoveAbort(!abortedCleanly));
 		}
 
 		#region GoToMethods

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Controls;
 using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
-using ThermoScientific.Communications;
 using System.Resources;
 using RAFA.Properties;
 using ThermoScientific.Localization;
@@ -13,7 +12,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using ThermoScientific.Image;
 using ThermoScientific.Utils;
-using static ThermoScientific.AFA.Enums;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
 
 namespace RAFA.Tasks
 {
@@ -201,7 +201,7 @@ namespace RAFA.Tasks
         {
             if (pResponse != null)
             {
-                RAFAPlugin.SaveTaskBitmapImageAsTif(this.ID, pResponse, Utils.ImageTypes.TaskStageStubImage);
+                RAFAPlugin.SaveTaskBitmapImageAsTif(this.ID, pResponse, ThermoScientific.Utils.Utils.ImageTypes.TaskStageStubImage);
             }
            
             OnTaskSucceeded();
@@ -228,7 +228,7 @@ namespace RAFA.Tasks
 
         /// <summary>
         /// Clears leftover IMG{ID} files, except .tif and .bmp, and removes every subfolder of the
-        /// Auto directory. StartsWith is tested on the full path returned by GetFiles.
+        /// Auto directory.
         /// </summary>
         protected override void Resume(object data = null)
         {
@@ -238,7 +238,7 @@ namespace RAFA.Tasks
                 foreach (var item in Directory.GetFiles(sDirectory))
                 {
                     if (Path.GetExtension(item) != ".tif" && Path.GetExtension(item) != ".bmp") //don't delete these
-                        if (item.StartsWith(string.Format("IMG{0}", this.ID)))
+                        if (Path.GetFileName(item).StartsWith(string.Format("IMG{0}", this.ID)))
                             File.Delete(item);
                 }
                

@@ -51,6 +51,8 @@ namespace RAFA.Tasks
                     // Jumps below the starting field, since the fields from it upward were already
                     // visited.
                     stageFieldIndex = startingField - 1;
+                    if (stageFieldIndex < 0)
+                        return true;
                 }
             }
             return false;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ThermoScientific.File.Stage;
+using Point = (double X, double Y); // WPF's Point does not load off Windows
 
 namespace RAFA.Tasks
 {
@@ -32,19 +33,19 @@ namespace RAFA.Tasks
             int result;
             if (stub.StubType == StageStubType.Circle && stub.DefPoints.Count == 3)
             {
-                var pt0 = new System.Windows.Point(
+                var pt0 = new Point(
                     stub.DefPoints[0].X_Coordinate,
                     stub.DefPoints[0].Y_Coordinate);
 
-                var pt1 = new System.Windows.Point(
+                var pt1 = new Point(
                     stub.DefPoints[1].X_Coordinate,
                     stub.DefPoints[1].Y_Coordinate);
 
-                var pt2 = new System.Windows.Point(
+                var pt2 = new Point(
                     stub.DefPoints[2].X_Coordinate,
                     stub.DefPoints[2].Y_Coordinate);
 
-                System.Windows.Point midPoint = circleCenter(pt0, pt1, pt2);
+                Point midPoint = circleCenter(pt0, pt1, pt2);
                 result = FindNearestValue(midPoint, stageFields);
             }
             else
@@ -59,7 +60,7 @@ namespace RAFA.Tasks
         /// AB and BC meet. For A(0,0), B(2,0) and C(0,2), AB is horizontal, so X = 1, and the BC
         /// bisector gives Y = 1.
         /// </summary>
-        private static System.Windows.Point circleCenter(System.Windows.Point A, System.Windows.Point B, System.Windows.Point C)
+        private static Point circleCenter(Point A, Point B, Point C)
         {
             double slopeAB = B.Y - A.Y;
             double denomAB = B.X - A.X;
@@ -67,15 +68,15 @@ namespace RAFA.Tasks
             double slopeBC = C.Y - B.Y;
             double denomBC = C.X - B.X;
 
-            System.Windows.Point center = new System.Windows.Point(0, 0);
+            Point center = new Point(0, 0);
 
             // Dividing doubles by zero yields infinity or NaN rather than throwing. The branches
             // below choose formulas for horizontal or vertical pairs.
             double slopeAB_Half = slopeAB / denomAB;
             double slopeBC_Half = slopeBC / denomBC;
 
-            var midAB = new System.Windows.Point((A.X + B.X) / 2, (A.Y + B.Y) / 2);
-            var midBC = new System.Windows.Point((B.X + C.X) / 2, (B.Y + C.Y) / 2);
+            var midAB = new Point((A.X + B.X) / 2, (A.Y + B.Y) / 2);
+            var midBC = new Point((B.X + C.X) / 2, (B.Y + C.Y) / 2);
 
             if (slopeAB == 0)/* A and B lie on the same horizontal line */
             {
@@ -128,7 +129,7 @@ namespace RAFA.Tasks
         /// Squared distance is enough because it orders points the same way as true distance. An
         /// empty list returns 0.
         /// </summary>
-        private static int FindNearestValue( System.Windows.Point center, List<StageField> fieldList)
+        private static int FindNearestValue( Point center, List<StageField> fieldList)
         {
             int result = 0;
             double minDistance = double.MaxValue;
