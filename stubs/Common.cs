@@ -1,5 +1,5 @@
 // Stand-in for the host SDK's common helpers: localized strings (ThermoScientific.Localization), logger
-// creation (ThermoScientific.Logging), property notification (ThermoScientific.Utils), the persisted-setting
+// creation (ThermoScientific.Logging), property notification and image types (ThermoScientific.Utils), the persisted-setting
 // attribute, collection helpers and timers (Aspex.Internal.SDK, Aspex.Internal), optional values
 // (ThermoScientific.Utils.Option) and the crash file writer (FEI.Common.CrashHandling).
 using System;
@@ -59,6 +59,12 @@ namespace ThermoScientific.Utils
         protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         /// <summary>Tells listeners that the named property changed.</summary>
         public void Announce(string propertyName) => OnPropertyChanged(propertyName);
+    }
+
+    public static class Utils
+    {
+        /// <summary>What a saved task image shows.</summary>
+        public enum ImageTypes { None, Live, Stage, TaskStageStubImage }
     }
 
     /// <summary>One pass of an analysis named by its key, with its number.</summary>
