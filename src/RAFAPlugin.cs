@@ -52,6 +52,14 @@ namespace RAFA
          catch (InvalidOperationException) { TaskContext.Instance.Values = contextGetter; }
 
          OutputRecord = new JuxtaposedAutomatedFeatureAnalysisRecord(Path.Combine(analysisDirectory, "JAFAR.txt"));
+         ProgressTxt = new ProgressFileManager(Path.Combine(analysisDirectory, "progress.txt"));
+         ProgressTxt.ProgressFileUpdated += (sender, text) =>
+         {
+            OutputRecord.LogFileEvent(JAFARFileTypes.Progress, JAFARFileActions.Saved, Path.Combine(analysisDirectory, "progress.txt"));
+            var msg = SEMMessage.getDefaultMessage(SEMMessage.SEMMessages.PLUGIN, (uint)RAFAMessageTypes.rafaProgressTxtFile, 0);
+            msg.data = Serialize.rawSerialize(text);
+            PlugInMessageStream.PublishMessage(SubscriptionType.MULTIPLE, msg);
+         };
          _stateHandler = new TasksStateHandler(plugInMessageStream);
          imageStream.AllMessagesEvent += (msg, type) =>
          {
@@ -68,6 +76,7 @@ namespace RAFA
       public MessageStream ImageStream { get; }
       public MessageStream EDSStream { get; }
       public JuxtaposedAutomatedFeatureAnalysisRecord OutputRecord { get; }
+      public ProgressFileManager ProgressTxt { get; }
       public RafaDurationEstimate RafaDurationEstimate { get; } = new RafaDurationEstimate();
       public StgFile StageFile { get; private set; }
 

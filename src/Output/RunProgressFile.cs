@@ -6,23 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-using ThermoScientific.AFA.Particle;
-using ThermoScientific.Aspex.AFA;
-using ThermoScientific.Aspex.AFA.ParticleAnalyzer;
-using ThermoScientific.Aspex.AFA.Stitching;
-using ThermoScientific.Aspex.File.Stage;
-using ThermoScientific.Aspex.Image;
-using ThermoScientific.Aspex.Localization;
-using ThermoScientific.Aspex.Logging;
-using ThermoScientific.Aspex.SEMMessaging;
-using ThermoScientific.Aspex.Settings;
-using ThermoScientific.Aspex.Utils;
-using ThermoScientific.Aspex.Xml;
-using ThermoScientific.Output;
 using ThermoScientific.RAFA;
-using ThermoScientific.RAFA.Analysis;
-using ThermoScientific.RAFA.TungstenFilamentDiagnostics;
-using ThermoScientific.SEMBridgeUtilities;
 using ThermoScientific.Utils;
 
 namespace RAFA.Output
