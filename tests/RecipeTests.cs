@@ -44,6 +44,22 @@ namespace RAFA.Tests
         }
 
         [Fact]
+        public void ExpansionPutsEveryTimeClonesBeforeEachRunTaskWithItsStub()
+        {
+            var recipe = Recipe("stage.stg");
+            recipe.EveryTimeTasks.Add(new DriveToStagePointTask { UseNextStub = true, StubName = "X", StubIndex = 3 });
+            recipe.RunTasks.Add(new PhenomAfaTask { StubName = "A" });
+            recipe.RunTasks.Add(new PhenomAfaTask { StubName = "B" });
+
+            var tasks = recipe.ExpandToExecutionTasks().Cast<ThermoScientific.RAFA.ITask>();
+
+            Assert.Equal(new[] { "PowerTask 1 ", "PauseTask 1 ", "DriveToStagePointTask 1 A0", "PhenomAfaTask 1 A", "PauseTask 2 ",
+                "DriveToStagePointTask 2 B0", "PhenomAfaTask 2 B", "MockTask 1 " },
+                tasks.Select(t => $"{t.GetType().Name} {t.ID} {t.StubName}{(t is DriveToStagePointTask d ? d.StubIndex.ToString() : "")}"));
+            Assert.Equal(TaskStyle.EveryTime, tasks.ElementAt(2).Style);
+        }
+
+        [Fact]
         public void RecipeFilesListTheRecipeItsStageFileAndTaskFiles()
         {
             var recipe = Recipe(null);
