@@ -59,7 +59,7 @@ namespace RAFA
 
       /// <summary>
       /// Precedence is Error, then Active, then Paused, then Complete only when every task is
-      /// complete, otherwise Incomplete. A paused task makes the stub Error here, not Paused.
+      /// complete, otherwise Incomplete.
       /// </summary>
       private static AQCStubState StateForTasksInStub(TaskStatusSummary[] stubGroup)
       {
@@ -69,7 +69,7 @@ namespace RAFA
          else if (stubGroup.Any(x => ClientStatusForTask(x) == AQCStubState.Active))
             result = AQCStubState.Active;
          else if (stubGroup.Any(x => ClientStatusForTask(x) == AQCStubState.Paused))
-            result = AQCStubState.Error;
+            result = AQCStubState.Paused;
          else if (stubGroup.All(x => ClientStatusForTask(x) == AQCStubState.Complete))
             result = AQCStubState.Complete;
          else

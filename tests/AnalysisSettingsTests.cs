@@ -23,11 +23,12 @@ namespace RAFA.Tests
         }
 
         [Theory]
-        [InlineData(SEMModelType.SydaLia, typeof(AnalyzeStagePointTask), false)]
-        [InlineData(SEMModelType.Phenom, typeof(AnalyzeStagePointTask), true)]
-        [InlineData(SEMModelType.Phenom, typeof(PhenomAfaTask), false)]
-        public void NewTaskReportsItsIssuesUntilItsSettingsAreSet(SEMModelType model, Type type, bool unsupported)
+        [InlineData("SydaLia", typeof(AnalyzeStagePointTask), false)]
+        [InlineData("Phenom", typeof(AnalyzeStagePointTask), true)]
+        [InlineData("Phenom", typeof(PhenomAfaTask), false)]
+        public void NewTaskReportsItsIssuesUntilItsSettingsAreSet(string modelName, Type type, bool unsupported)
         {
+            var model = Enum.Parse<SEMModelType>(modelName);
             new Host(model);
             var task = (AnalyzeStagePointTaskBase)Activator.CreateInstance(type);
             var expected = new[] { Resources.Task_IssueStubNotSelected, Resources.AnalyzeStagePointTaskBase_IssueDataRunsSectionOnly, Resources.AnalyzeStagePointTaskBase_IssueMorphologyFileNotSet };

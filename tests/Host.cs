@@ -11,8 +11,6 @@ using ThermoScientific.AFA.Enums;
 using ThermoScientific.RAFA;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RAFA.Tests
 {
     /// <summary>The host's part for a test: an instrument stand-in, the plug-in on it and what it publishes.</summary>
@@ -22,14 +20,14 @@ namespace RAFA.Tests
         public readonly RAFAPlugin Plugin;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rafa-test-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<SEMMessage> Published = new ConcurrentQueue<SEMMessage>();
+        public readonly PlugInMessageStream Messages = new PlugInMessageStream();
         public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
 
         public Host(SEMModelType model = SEMModelType.Phenom, bool beamOn = true, bool holderLoaded = true)
         {
             Instrument = new VirtualDeviceTree(model, beamOn, holderLoaded);
-            var messages = new PlugInMessageStream();
-            messages.Published += (subscription, msg) => Published.Enqueue(msg);
-            Plugin = new RAFAPlugin(Instrument, Instrument, messages, ImageStream, EdsStream, Folder);
+            Messages.Published += (subscription, msg) => Published.Enqueue(msg);
+            Plugin = new RAFAPlugin(Instrument, Instrument, Messages, ImageStream, EdsStream, Folder);
         }
 
         public bool Run(params ITask[] tasks)
