@@ -55,7 +55,7 @@ namespace ThermoScientific.Utils
     public class Notifies : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         /// <summary>Tells listeners that the named property changed.</summary>
         public void Announce(string propertyName) => OnPropertyChanged(propertyName);
     }

@@ -1,6 +1,6 @@
-// Stand-in for the host SDK's enumerations (ThermoScientific.AFA.Enums, Aspex.Internal.EDS, Aspex.Internal.SDK):
-// microscope models, stage movement owners, EDS detectors and system states. Where the sources name one value
-// two ways, both names share it.
+// Stand-in for the host SDK's enumerations (ThermoScientific.AFA.Enums, Aspex.Internal.EDS, Aspex.Internal.SDK,
+// Aspex.Internal): microscope models, stage movement owners, degauss positions, EDS detectors and IA modes and
+// system states. Where the sources name one value two ways, both names share it.
 namespace ThermoScientific.AFA.Enums
 {
     public enum SEMModelType
@@ -12,11 +12,13 @@ namespace ThermoScientific.AFA.Enums
     }
 
     public enum AFAMovement { AFAMovement__None, AFAMovement_RAFA_Stage }
+
+    public enum DegaussPos { Degauss_ReadyForDegauss, Degauss_DegaussFinished }
 }
 
 namespace Aspex.Internal.EDS
 {
-    public enum EDSDetectorType { None, Unknown }
+    public enum EDSDetectorType { None, Unknown, EDSDETECTOR_UNKNOWN = Unknown }
 }
 
 namespace Aspex.Internal.SDK
@@ -25,4 +27,9 @@ namespace Aspex.Internal.SDK
 
     /// <summary>Where the sample holder stands.</summary>
     public enum PhenomState { SampleExchangePosition = 10, Hovered = 11 }
+}
+
+namespace Aspex.Internal
+{
+    public enum XIAMode { Fast, Medium, Slow }
 }

@@ -25,9 +25,9 @@ namespace ThermoScientific.RAFA
         bool StopOnFailure { get; set; }
         int TimeOutValue { get; }
         TaskStyle Style { get; set; }
-        bool UseStub { get; set; }
+        bool UseStub { get; }
         string StubName { get; set; }
-        bool UseStubIndex { get; set; }
+        bool UseStubIndex { get; }
         uint StubIndex { get; set; }
         bool IsQC { get; set; }
         bool IsAnalyzeStagePointTaskBase { get; set; }
@@ -42,13 +42,15 @@ namespace ThermoScientific.RAFA
 
 namespace ThermoScientific.RAFA.Enums
 {
+    /// <summary>Tasks written against the older vocabulary (Init, Run, Stop, Terminate) name the same values.</summary>
     public enum TaskStatus
     {
         Uninitialized, Loading, Loaded, Starting, Started, Pausing, Paused, Resuming, Resumed,
-        Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed
+        Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed,
+        Initializing = Loading, Initialized = Loaded, Running = Started, Stopping = Aborting, Stopped = Aborted
     }
 
-    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload }
+    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload, Restart, Init = Load, Run = Start, Stop = Abort, Terminate = Unload }
 
     public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage }
 }

@@ -1,18 +1,14 @@
 using System.Windows.Controls;
 using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
-using ThermoScientific.Communications;
 using System.Resources;
 using RAFA.Properties;
 using ThermoScientific.Localization;
 using ThermoScientific.Utils;
-using ThermoScientific.AutoVacDevices;
-using Aspex.Internal.SDK.Notifications;
-using RAFAShared;
 using ThermoScientific.Image;
 using System.Timers;
-using Aspex.SDK.Helpers;
-using static ThermoScientific.AFA.Enums;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
 
 namespace RAFA.Tasks
 {

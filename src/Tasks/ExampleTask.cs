@@ -99,5 +99,39 @@ namespace RAFA.Tasks
         public bool IsQC { get { return false; } set { } }
 
         public bool IsAnalyzeStagePointTaskBase { get { return false; } set { } }
+
+        public void Wipe(object data = null)
+        {
+        }
+
+        protected override void Load()
+        {
+        }
+
+        protected override bool Start()
+        {
+            OnTaskSucceeded();
+            return true;
+        }
+
+        protected override void Pause()
+        {
+        }
+
+        protected override void Resume(object data = null)
+        {
+        }
+
+        protected override void Stop()
+        {
+        }
+
+        protected override void StatusReport()
+        {
+        }
+
+        protected override void Unload()
+        {
+        }
     }
 }

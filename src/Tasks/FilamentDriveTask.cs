@@ -3,17 +3,15 @@ using System.IO;
 using System.Windows.Controls;
 using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
-using ThermoScientific.Communications;
 using System.Resources;
 using RAFA.Properties;
 using ThermoScientific.Localization;
 using ThermoScientific.Utils;
 using Aspex.Internal;
 using System.Windows.Markup;
-using ThermoScientific.AutoVacDevices;
-using Aspex.Internal.SDK.Notifications;
 using System.Timers;
-using static ThermoScientific.AFA.Enums;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
 
 namespace RAFA.Tasks
 {

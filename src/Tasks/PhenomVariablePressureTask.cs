@@ -8,7 +8,6 @@ using Aspex.Internal.SDK.VirtualDevices;
 using RAFA.Tasks.VariablePressure;
 using ThermoScientific.AFA;
 using ThermoScientific.AFA.Enums;
-using ThermoScientific.CommandTransactions.VirtualDevices;
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
@@ -214,12 +213,12 @@ namespace RAFA.Tasks
 
             // Fixed 10-second pause before polling, so the progress device has time to leave zero
             // after the new setpoint; a cancel here throws rather than returning Failed.
-            await Task.Delay(10000, _tokenSrc.Token);
+            await System.Threading.Tasks.Task.Delay(10000, _tokenSrc.Token);
 
 
             // Gives up after 10 minutes and returns a timeout failure instead of waiting without
             // limit.
-            if (!await AwaitTaskWithDelay(vacuum.VpSetPointProgress, 0, TimeSpan.FromMinutes(10), _tokenSrc.Token))
+            if (!await AwaitTaskWithDelay(vacuum.VpSetPointProgress, 0, System.TimeSpan.FromMinutes(10), _tokenSrc.Token))
             {
                 return TaskFinished.Failed(Properties.Resources.ResourceManager.GetLocalizatedString(nameof(Properties.Resources.Task_TaskCouldntFinishWithinTimeout)));
             }
@@ -245,7 +244,7 @@ namespace RAFA.Tasks
                 var eventTask = device.WaitForPosition(awaitedValue, joinedTokensSrc.Token);
                 // Whichever finishes first wins; the delay shares the linked token, so cancelling
                 // it also ends the pending wait.
-                var completedTask = await Task.WhenAny(eventTask, Task.Delay(timeout, joinedTokensSrc.Token)); // instead of device.WaitForPosition(...);
+                var completedTask = await System.Threading.Tasks.Task.WhenAny(eventTask, System.Threading.Tasks.Task.Delay(timeout, joinedTokensSrc.Token)); // instead of device.WaitForPosition(...);
 
                 if (completedTask == eventTask)
                 {

@@ -21,7 +21,7 @@ namespace RAFA.Tasks
             _desiredMode = desiredMode;
         }
 
-        public Task Execute(CancellationToken cancellation)
+        public System.Threading.Tasks.Task Execute(CancellationToken cancellation)
         {
             var position = (uint) _desiredMode;
             // Already in the desired mode, so it returns at once without waiting for a state

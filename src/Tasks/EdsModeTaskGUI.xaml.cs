@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Controls;
+using Aspex.Internal;
+
+namespace RAFA.Tasks
+{
+   /// <summary>
+   /// Settings of an EdsModeTask: the EDS IA mode, its timeout and whether a failure stops the run.
+   /// </summary>
+   public partial class EdsModeTaskGUI : UserControl
+   {
+      public EdsModeTaskGUI(EdsModeTask task, ITaskGUIParent parent)
+      {
+         DataContext = task;
+         InitializeComponent();
+         cmbDesiredEdsMode.ItemsSource = Enum.GetValues(typeof(XIAMode));
+      }
+   }
+}
