@@ -127,7 +127,8 @@ namespace Aspex.Internal
         private readonly Timer _timer = new Timer { AutoReset = false };
         public event EventHandler<ElapsedEventArgs> Elapsed;
         public SynchronizingTimer() { _timer.Elapsed += (s, e) => Elapsed?.Invoke(this, e); }
-        public double Interval { get => _timer.Interval; set => _timer.Interval = value; }
+        /// <summary>An interval of 0 elapses at once.</summary>
+        public double Interval { get => _timer.Interval; set => _timer.Interval = Math.Max(1, value); }
         public bool AutoReset { get => _timer.AutoReset; set => _timer.AutoReset = value; }
         public void Start() => _timer.Start();
         public void Stop() => _timer.Stop();

@@ -196,6 +196,8 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public readonly _VirtualSEM VirtualSEM;
         /// <summary>How long the stage takes for a move or a homing.</summary>
         public int StageMoveMilliseconds { get; set; } = 30;
+        /// <summary>How long a routine of the operator runs, a change of EDS IA mode or of vacuum takes.</summary>
+        public int RoutineMilliseconds { get; set; } = 30;
 
         public VirtualDeviceTree(SEMModelType model, bool beamOn = true, bool holderLoaded = true)
         {
@@ -205,6 +207,58 @@ namespace Aspex.Internal.SDK.VirtualDevices
             VirtualSEM = new _VirtualSEM(Clock, beamOn, holderLoaded);
             JoinStage(VirtualSEM.SmallStage);
             JoinPhenomState(VirtualSEM.Phenom);
+            JoinRoutine(VirtualOperator.Degauss);
+            JoinEdsMode(VirtualSEM.EDS);
+            JoinVacuum(VirtualSEM.VacuumWGauge);
+        }
+
+        /// <summary>
+        /// Requesting 1 runs a routine: after the routine time its result devices take its Outcome and its TaskControl
+        /// comes back to its EndPos (0, idle). Other requests (0 stop, 2 pause) are taken as they are.
+        /// </summary>
+        private void JoinRoutine(_Routine routine, params VirtualDevice[] results)
+        {
+            int run = 0;
+            routine.TaskControl.Follow = (d, v) =>
+            {
+                int thisRun = ++run;
+                d.After(1, () => d.SetEngine(v));
+                if (v == 1)
+                    d.After(RoutineMilliseconds, () =>
+                    {
+                        if (thisRun != run) return;
+                        foreach (var result in results)
+                            result.SetEngine(routine.Outcome);
+                        d.SetEngine(routine.EndPos);
+                    });
+            };
+        }
+
+        /// <summary>A new IA mode closes the IA (state 1) until it has switched, then it opens again (state 0).</summary>
+        private void JoinEdsMode(_VirtualSEM._EDS eds)
+        {
+            eds.IAMode.Follow = (d, v) =>
+            {
+                d.After(1, () => { eds.IAState.SetEngine(1); d.SetEngine(v); });
+                d.After(RoutineMilliseconds, () => eds.IAState.SetEngine(0));
+            };
+        }
+
+        /// <summary>
+        /// A new set point or VP switch puts the set point in progress (1); after the settle time the sample pressure is
+        /// the set point while VP is on, high vacuum (0) while it is off, and the progress is done (0).
+        /// </summary>
+        private void JoinVacuum(_VirtualSEM._VacuumWGauge vacuum)
+        {
+            vacuum.VPOnOff.Follow = vacuum.VPSetPoint.Follow = (d, v) =>
+            {
+                d.After(1, () => { d.SetEngine(v); vacuum.VpSetPointProgress.SetEngine(1); });
+                d.After(RoutineMilliseconds, () =>
+                {
+                    vacuum.SamplePressure.SetEngine(vacuum.VPOnOff.Val > 0 ? vacuum.VPSetPoint.Val : 0);
+                    vacuum.VpSetPointProgress.SetEngine(0);
+                });
+            };
         }
 
         /// <summary>Axis requests make the stage busy; after the move time the axes take them and the stage goes idle.</summary>
@@ -306,6 +360,9 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public class _Routine
         {
             public readonly VirtualDevice TaskControl, Result, SearchMode, StigMode, EDXCalibState, AFAMode, Element1, Element1Level, Element2, Element2Level, Status;
+            /// <summary>What the routine leaves when it ends: the value of its result devices and the position of its TaskControl.</summary>
+            public float Outcome { get; set; }
+            public uint EndPos { get; set; }
             internal _Routine(InstrumentClock c, string name)
             {
                 TaskControl = new VirtualDevice(c, name + ".TaskControl");
