@@ -14,7 +14,7 @@ namespace RAFA.Tasks
     [SupportedMicroscope(SEMModelType.XFEG)]
     [SupportedMicroscope(SEMModelType.IFEG)]
     [SupportedMicroscope(SEMModelType.ThermalFieldEmitter)]
-    public class ExampleTask : Task2
+    public class ExampleTask : Task2, ITask
     {
         /// <summary>
         /// Name, category, and is enabled

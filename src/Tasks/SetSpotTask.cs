@@ -18,7 +18,7 @@ namespace RAFA.Tasks
     [SupportedMicroscope(SEMModelType.XFEG)]
     [SupportedMicroscope(SEMModelType.IFEG)]
     [SupportedMicroscope(SEMModelType.ThermalFieldEmitter)]
-    public class SetSpotTask : Task2
+    public class SetSpotTask : Task2, ITask
     {
         /// <summary>
         /// Default spot requested when no value is set; Start keeps it between 0 and 149.
