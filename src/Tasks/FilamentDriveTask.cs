@@ -94,6 +94,7 @@ namespace RAFA.Tasks
             {
                 initialDrive = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Optics.TungstenFilament.FilamentDrive.EngineValue.Quantity;
                 amountPer = (this.filamentDriveToUse - initialDrive) / maxTicks;
+                tick = 1;
                 // Integer division, so a ramp shorter than maxTicks milliseconds gives an interval
                 // of 0.
                 _rampTimer.Interval = (RampMinutes * 60 * 1000 + RampSeconds * 1000) / maxTicks;
@@ -104,9 +105,8 @@ namespace RAFA.Tasks
         }
 
         /// <summary>
-        /// tick starts at 1 and is never reset, so a second run with the same instance goes
-        /// straight to the check. After the last step, which reaches the target, the handler is
-        /// swapped for the tolerance check at 800 ms.
+        /// tick starts at 1 on each ramp. After the last step, which reaches the target, the
+        /// handler is swapped for the tolerance check at 800 ms.
         /// </summary>
         private void rampTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -218,8 +218,8 @@ namespace RAFA.Tasks
                 case ThermoScientific.RAFA.Enums.TaskControl.Init:
                     //Status Initializing
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Initializing;
-                    //Set up timer
-                    _rampTimer = new SynchronizingTimer();
+                    //Set up a repeating timer: the ramp steps on each tick, each phase stops it
+                    _rampTimer = new SynchronizingTimer { AutoReset = true };
                     //Status Initialized
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Initialized;
                     return true;
@@ -254,6 +254,7 @@ namespace RAFA.Tasks
                     // TaskStatus Stopping
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Stopping;
                     //End Task
+                    _rampTimer.Stop();
                     // TaskStatus Stopped
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Stopped;
                     return true;
@@ -293,11 +294,11 @@ namespace RAFA.Tasks
                     return true;
 
                 case ThermoScientific.RAFA.Enums.TaskControl.Terminate:
-                    // TaskStatus: Resuming
-                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Resuming;
+                    // TaskStatus: Unloading
+                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloading;
                     //End Task
-                    // TaskStatus Resumed
-                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Resumed;
+                    // TaskStatus Unloaded
+                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloaded;
                     return true;
 
                 default:

@@ -330,8 +330,9 @@ namespace RAFA.Tasks
 
       protected override void Stop()
       {
-         // Stop and Pause leave the pressure subscription attached, so an in-band reading can
-         // still report success after stopping.
+         // Pause leaves the pressure subscription attached, so an in-band reading can still
+         // report success while paused; Stop detaches it.
+         RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.SamplePressure.OnVDChanged -= samplePressureChange;
          _tskTimer.Stop();
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(initalWaitTick);
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(settleWaitTick);
