@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Aspex.Internal;
+using Aspex.Internal.EDS;
+using Aspex.Message;
+using RAFA.Properties;
+using RAFA.Tasks;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
+using ThermoScientific.RAFA.Enums;
+using Xunit;
+
+namespace RAFA.Tests
+{
+    public class ColumnTests
+    {
+        [Theory]
+        [InlineData("column.rafa", SEMModelType.Quattro, 3)]
+        [InlineData("column-spot.rafa", SEMModelType.DSEM, 1)]
+        [InlineData("column-vp.rafa", SEMModelType.Versa, 1)]
+        [InlineData("column-phenom.rafa", SEMModelType.Phenom, 1)]
+        public void ExampleRecipeRunsItsColumnTasksToSuccess(string recipe, SEMModelType model, int tasks)
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "example", recipe)))
+                root = Path.GetDirectoryName(root);
+            Directory.SetCurrentDirectory(root);
+            var host = new Host(model);
+            Assert.True(host.Plugin.RunRecipe(Path.Combine("example", recipe)).Wait(60000));
+            Assert.Equal(tasks, host.Announcements.SelectMany(a => a.Summaries).Where(s => s.State == TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count());
+        }
+
+        [Theory]
+        [InlineData(0, nameof(Resources.DegaussTask_DidntFinishSuccesfully))]
+        [InlineData(1, nameof(Resources.Task_DidntFitWillageRoomForFilamentDrive))]
+        [InlineData(2, nameof(Resources.VariablePressureTask_HardwareIsNotDetected))]
+        [InlineData(3, nameof(Resources.VariablePressureTask_VacuumCouldntLevelOut))]
+        public void ColumnTaskFailsOnTheFaultItChecks(int fault, string message)
+        {
+            var host = new Host();
+            var sem = host.Instrument.VirtualSEM;
+            host.Instrument.VirtualOperator.Degauss.EndPos = 2;
+            sem.Imaging.Optics.TungstenFilament.FilamentDrive.Stuck = true;
+            sem.VacuumWGauge.VPOnOff.MaxPos = fault == 2 ? 0u : 1u;
+            sem.VacuumWGauge.SamplePressure.Stuck = true;
+            var task = new ITask[] { new DegaussTask(), new FilamentDriveTask { FilamentDriveToUse = 60, RampSeconds = 1 },
+                new VariablePressureTask(), new VariablePressureTask { DesiredPressure = 0.3f, MinuteDelayBeforeChecking = 0, MinuteTimeToSettle = 0 } }[fault];
+            task.StopOnFailure = true;
+            Assert.False(host.Run(task));
+            Assert.Contains(host.Published, m => m.mType == SEMMessage.SEMMessages.LogMessage && Serialize.rawDeserialize<string>(m.data) == Resources.ResourceManager.GetString(message));
+        }
+
+        [Fact]
+        public void SetSpotClampsAndWaitsUntilTheSpotLiesWithinOne()
+        {
+            var host = new Host();
+            var spot = host.Instrument.VirtualSEM.Imaging.Optics.COSpot;
+            spot.Stuck = true;
+            var task = new SetSpotTask { DesiredSpot = 200 };
+            var run = host.Plugin.Run(new ITask[] { task });
+            Assert.False(run.Wait(300));
+            Assert.Equal((149f, 149f, TaskStatus.Started), (task.DesiredSpot, spot.RequestedValue, task.CurrentStatus));
+            spot.Stuck = false;
+            spot.SetEngine(148.5f);
+            Assert.True(run.Wait(5000));
+        }
+
+        [Theory]
+        [InlineData(SEMModelType.Apreo, 0, EDSDetectorType.None, true)]
+        [InlineData(SEMModelType.Apreo, 1, EDSDetectorType.None, false)]
+        [InlineData(SEMModelType.Quattro, 0, EDSDetectorType.EDSDETECTOR_UNKNOWN, true)]
+        [InlineData(SEMModelType.Quattro, 0, EDSDetectorType.None, false)]
+        public void EdsModeNeedsAnXiaDetector(SEMModelType model, float gain, EDSDetectorType detector, bool issue)
+        {
+            var host = new Host(model);
+            host.Instrument.VirtualSEM.EDS.IAGain.SetEngine(gain);
+            host.Instrument.VirtualSEM.EDS.DetectorType.SetEngine((float)detector);
+            Assert.Equal(issue, new EdsModeTask().Issues.Any(i => i.Message == Resources.EdsModeTask_IssueXIACompatibleDetectorOnly));
+        }
+
+        [Fact]
+        public void FilamentDriveRampsAgainOnASecondRun()
+        {
+            var host = new Host();
+            var task = new FilamentDriveTask { FilamentDriveToUse = 60, RampSeconds = 1, StopOnFailure = true };
+            Assert.True(host.Run(task));
+            task.FilamentDriveToUse = 40;
+            Assert.True(host.Run(task));
+            Assert.Equal(40f, host.Instrument.VirtualSEM.Imaging.Optics.TungstenFilament.FilamentDrive.Val);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AbortedTaskDrivesAndReportsNothingMore(bool vp)
+        {
+            var host = new Host();
+            var sem = host.Instrument.VirtualSEM;
+            sem.VacuumWGauge.SamplePressure.Stuck = true;
+            ITask task = vp ? new VariablePressureTask { DesiredPressure = 0.3f, MinuteDelayBeforeChecking = 0 } : new FilamentDriveTask { FilamentDriveToUse = 80, RampSeconds = 1 };
+            var run = host.Plugin.Run(new[] { task });
+            Thread.Sleep(300);
+            task.Control(TaskControl.Abort, null);
+            var drive = sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val;
+            sem.VacuumWGauge.SamplePressure.Stuck = false;
+            sem.VacuumWGauge.SamplePressure.SetEngine(0.3f);
+            Assert.False(run.Wait(1500));
+            Assert.Equal((TaskStatus.Aborted, drive), (task.CurrentStatus, sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val));
+        }
+    }
+}
