@@ -3,17 +3,15 @@ using System.IO;
 using System.Windows.Controls;
 using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
-using ThermoScientific.Communications;
 using System.Resources;
 using RAFA.Properties;
 using ThermoScientific.Localization;
 using ThermoScientific.Utils;
 using Aspex.Internal;
 using System.Windows.Markup;
-using ThermoScientific.AutoVacDevices;
-using Aspex.Internal.SDK.Notifications;
 using System.Timers;
-using static ThermoScientific.AFA.Enums;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA;
 
 namespace RAFA.Tasks
 {
@@ -96,6 +94,7 @@ namespace RAFA.Tasks
             {
                 initialDrive = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Optics.TungstenFilament.FilamentDrive.EngineValue.Quantity;
                 amountPer = (this.filamentDriveToUse - initialDrive) / maxTicks;
+                tick = 1;
                 // Integer division, so a ramp shorter than maxTicks milliseconds gives an interval
                 // of 0.
                 _rampTimer.Interval = (RampMinutes * 60 * 1000 + RampSeconds * 1000) / maxTicks;
@@ -106,9 +105,8 @@ namespace RAFA.Tasks
         }
 
         /// <summary>
-        /// tick starts at 1 and is never reset, so a second run with the same instance goes
-        /// straight to the check. After the last step, which reaches the target, the handler is
-        /// swapped for the tolerance check at 800 ms.
+        /// tick starts at 1 on each ramp. After the last step, which reaches the target, the
+        /// handler is swapped for the tolerance check at 800 ms.
         /// </summary>
         private void rampTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -220,8 +218,8 @@ namespace RAFA.Tasks
                 case ThermoScientific.RAFA.Enums.TaskControl.Init:
                     //Status Initializing
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Initializing;
-                    //Set up timer
-                    _rampTimer = new SynchronizingTimer();
+                    //Set up a repeating timer: the ramp steps on each tick, each phase stops it
+                    _rampTimer = new SynchronizingTimer { AutoReset = true };
                     //Status Initialized
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Initialized;
                     return true;
@@ -256,6 +254,7 @@ namespace RAFA.Tasks
                     // TaskStatus Stopping
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Stopping;
                     //End Task
+                    _rampTimer.Stop();
                     // TaskStatus Stopped
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Stopped;
                     return true;
@@ -295,11 +294,11 @@ namespace RAFA.Tasks
                     return true;
 
                 case ThermoScientific.RAFA.Enums.TaskControl.Terminate:
-                    // TaskStatus: Resuming
-                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Resuming;
+                    // TaskStatus: Unloading
+                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloading;
                     //End Task
-                    // TaskStatus Resumed
-                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Resumed;
+                    // TaskStatus Unloaded
+                    this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloaded;
                     return true;
 
                 default:

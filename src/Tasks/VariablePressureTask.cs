@@ -4,13 +4,9 @@ using System.Timers;
 using Microsoft.Extensions.Logging;
 using Aspex.Internal;
 using Aspex.Internal.SDK;
-using Aspex.Message.SEMMessage;
+using static Aspex.Message.SEMMessage;
 using System.Windows.Controls;
 using RAFA.Properties;
-using RAFA.UI;
-using RAFA.UI.Controls;
-using ThermoScientific.Communications.Messages.Associated;
-using ThermoScientific.Configuration;
 using ThermoScientific.Logging;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
@@ -334,8 +330,9 @@ namespace RAFA.Tasks
 
       protected override void Stop()
       {
-         // Stop and Pause leave the pressure subscription attached, so an in-band reading can
-         // still report success after stopping.
+         // Pause leaves the pressure subscription attached, so an in-band reading can still
+         // report success while paused; Stop detaches it.
+         RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.SamplePressure.OnVDChanged -= samplePressureChange;
          _tskTimer.Stop();
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(initalWaitTick);
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(settleWaitTick);
