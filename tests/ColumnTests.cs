@@ -103,6 +103,7 @@ namespace RAFA.Tests
             var run = host.Plugin.Run(new[] { task });
             Thread.Sleep(300);
             task.Control(TaskControl.Abort, null);
+            Thread.Sleep(100); // a request made before the abort still lands
             var drive = sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val;
             sem.VacuumWGauge.SamplePressure.Stuck = false;
             sem.VacuumWGauge.SamplePressure.SetEngine(0.3f);
