@@ -1,5 +1,5 @@
-// The host's part: creates the instrument stand-in from the command-line settings, a message stream and the
-// output folder, hands the plug-in the tasks to run and prints what comes back.
+// The host's part: creates the instrument stand-in (with its message streams) from the command-line settings and
+// the output folder, hands the plug-in the tasks to run and prints what comes back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,7 @@ if (args.Length < 2)
 var settings = args.Skip(2).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : "");
 var model = Enum.Parse<SEMModelType>(settings.GetValueOrDefault("model", "Phenom"));
 var instrument = new VirtualDeviceTree(model, settings.GetValueOrDefault("beam", "on") == "on", settings.GetValueOrDefault("holder", "loaded") == "loaded");
-var messages = new PlugInMessageStream();
+var messages = instrument.PlugInStream;
 messages.Published += (subscription, msg) =>
 {
     if (msg.mType == SEMMessage.SEMMessages.PLUGIN && msg.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaRunningSampleMessage)
@@ -42,7 +42,7 @@ void Show(string what, AQCStubState state)
 client.TaskStatusChanged += (task, id, state) => Show($"task {task} #{id}", state);
 client.OnEngineStateChanged += (stub, state) => Show($"stub {stub}", state);
 var output = Path.GetFullPath(args[1]);
-var plugin = new RAFAPlugin(instrument, instrument, messages, new MessageStream(), new MessageStream(), output);
+var plugin = new RAFAPlugin(instrument, instrument, messages, instrument.ImageStream, instrument.EdsStream, output);
 bool completed = plugin.RunRecipe(Path.GetFullPath(args[0])).GetAwaiter().GetResult();
 Console.WriteLine($"run {(completed ? "completed" : "stopped")}; audit file: {Path.Combine(output, "JAFAR.txt")}");
 return completed ? 0 : 1;

@@ -8,6 +8,7 @@ namespace ThermoScientific.AFA.DataTypes
     {
         ApaAnalysisMatchRuleSaveParticleOption, ApaClassificationRuleMatch, ApaFastEDSMaxInt, ApaFieldTotalMagnification,
         ApaParticleDensity, ApaParticleMass, ApaTknContoured_Particle_Bound_Box_Min_X, ApaTknContoured_Particle_Bound_Box_Min_Y,
+        ApaTknContoured_Particle_Bound_Box_Width, ApaTknContoured_Particle_Bound_Box_Height,
         ApaEdsSpecies_Atomic, ApaEdsSpecies_Atomic0, ApaEdsSpecies_Atomic1, ApaEdsSpecies_Atomic2, ApaEdsSpecies_Atomic3, ApaEdsSpecies_AtomicPercent,
         ApaEdsSpecies_Weight, ApaEdsSpecies_Weight0, ApaEdsSpecies_Weight1, ApaEdsSpecies_Weight2, ApaEdsSpecies_Weight3,
         ApaEdsWT_Percent0, ApaEdsWT_Percent1, ApaEdsWT_Percent2, ApaEdsWT_Percent3

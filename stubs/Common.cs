@@ -97,6 +97,9 @@ namespace Aspex.Internal.SDK
             foreach (var item in items)
                 list.Add(item);
         }
+
+        /// <summary>The items in the order of the given indices.</summary>
+        public static IEnumerable<T> Reorder<T>(this IList<T> items, IEnumerable<int> order) => order.Select(i => items[i]);
     }
 
     /// <summary>Marks a task setting that is persisted in a recipe and copied with the task.</summary>

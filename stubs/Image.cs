@@ -1,5 +1,5 @@
-// Stand-in for the host SDK's image types (ThermoScientific.Image): an 8-bit grayscale bitmap and a grey-level
-// threshold band.
+// Stand-in for the host SDK's image types (ThermoScientific.Image): an 8-bit grayscale bitmap, its binarisation by a
+// grey-level threshold band, and the band.
 using System.Globalization;
 
 namespace ThermoScientific.Image
@@ -14,6 +14,17 @@ namespace ThermoScientific.Image
         public byte[] Pixels { get; }
         public int Width { get; }
         public int Height { get; }
+
+        public byte GetColorAt(int x, int y) => Pixels[y * Width + x];
+
+        /// <summary>A binary image: 255 where the grey level lies in the band (ends included), 0 elsewhere.</summary>
+        public GrayscaleBitmap ThresholdImage(Threshold threshold)
+        {
+            var binary = new byte[Pixels.Length];
+            for (int i = 0; i < Pixels.Length; i++)
+                binary[i] = (byte)(Pixels[i] >= threshold.X && Pixels[i] <= threshold.Y ? 255 : 0);
+            return new GrayscaleBitmap(binary, Width, Height);
+        }
     }
 
     /// <summary>A grey-level band from X (lower) to Y (upper); its text form is "X,Y".</summary>

@@ -15,9 +15,9 @@ namespace Aspex.Message
 
     public class SEMMessage
     {
-        public enum SEMMessages { PLUGIN, AcquireOverview_009, ChemistryFileData, ProgressBar, LogMessage }
+        public enum SEMMessages { PLUGIN, AcquireOverview_009, ChemistryFileData, ProgressBar, LogMessage, SetMorphologyFile }
         public enum ProgressBarButonMode { NoButton, None = NoButton }
-        public enum ProgressBarMode { MarqueeMode, Blocking }
+        public enum ProgressBarMode { MarqueeMode, Blocking, Percentage }
 
         public class Recipient { public uint VALUE; }
         public class Header
@@ -50,7 +50,7 @@ namespace Aspex.Message
     /// <summary>A whole encoded image, such as the stage overview.</summary>
     public class _MSAImage
     {
-        public byte[] mData;
+        public byte[] byteArray;
     }
 
     public static class SEMModel

@@ -1,5 +1,6 @@
 // Stand-in for the host SDK's task contracts (ThermoScientific.RAFA): the interfaces through which the
-// host drives a plug-in's tasks, with the members the plug-in implements and calls.
+// host drives a plug-in's tasks, with the members the plug-in implements and calls. Where the sources name a
+// control or status two ways (Stop, Report), both names share it.
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA.Enums;
 
@@ -45,10 +46,10 @@ namespace ThermoScientific.RAFA.Enums
     public enum TaskStatus
     {
         Uninitialized, Loading, Loaded, Starting, Started, Pausing, Paused, Resuming, Resumed,
-        Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed
+        Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed, Stopping = Aborting, Stopped = Aborted
     }
 
-    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload }
+    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload, Stop = Abort, Report = StatusReport }
 
-    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage }
+    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage, Spot, TimedActive }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the host SDK's virtual devices (Aspex.Internal.SDK.VirtualDevices): the instrument is a
 // device and is not rebuilt. A request becomes the engine value after a short delay on the instrument's
 // own event thread and raises the change events the plug-in waits for; a device marked Stuck answers
-// with its old value.
+// with its old value. The instrument scans images of a generated sample onto the host's image stream,
+// runs its auto-focus and particle-search routines on that sample and answers a stage overview request.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -180,7 +181,14 @@ namespace Aspex.Internal
 
 namespace Aspex.Internal.SDK.VirtualDevices
 {
+    using System.Drawing;
+    using System.Drawing.Imaging;
+    using System.IO;
+    using System.Linq;
     using Aspex.Internal.SDK;
+    using Aspex.Internal.VirtualTasks;
+    using Aspex.Message;
+    using ThermoScientific.AFA.DataTypes;
     using ThermoScientific.AFA.Enums;
 
     /// <summary>
@@ -196,6 +204,14 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public readonly _VirtualSEM VirtualSEM;
         /// <summary>How long the stage takes for a move or a homing.</summary>
         public int StageMoveMilliseconds { get; set; } = 30;
+        /// <summary>The host's streams (images, overviews and particles; spectra) and the plug-in's stream the instrument answers.</summary>
+        public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
+        public readonly PlugInMessageStream PlugInStream = new PlugInMessageStream();
+        /// <summary>The working distance at which the sample's images are sharpest.</summary>
+        public float BestFocusWorkingDistance { get; set; } = 10.4f;
+        /// <summary>How many particles each field of the sample shows; a field without any has nothing to focus on.</summary>
+        public int ParticlesPerField { get; set; } = 3;
+        private const byte Ground = 40, ParticleLevel = 200;
 
         public VirtualDeviceTree(SEMModelType model, bool beamOn = true, bool holderLoaded = true)
         {
@@ -205,6 +221,128 @@ namespace Aspex.Internal.SDK.VirtualDevices
             VirtualSEM = new _VirtualSEM(Clock, beamOn, holderLoaded);
             JoinStage(VirtualSEM.SmallStage);
             JoinPhenomState(VirtualSEM.Phenom);
+            JoinImaging(VirtualSEM.Imaging);
+            JoinAutoFocus(VirtualOperator.AutoFocus);
+            JoinParticleSearch(VirtualOperator.AutomatedFeatureAnalysis);
+            PlugInStream.Published += (subscription, msg) =>
+            {
+                if (msg.mType == SEMMessage.SEMMessages.AcquireOverview_009)
+                    Clock.After(StageMoveMilliseconds, () => ImageStream.Deliver(new _MSAImage { byteArray = Overview() }));
+            };
+        }
+
+        /// <summary>
+        /// With the beam on, an acquisition scans ScanSpeed + 2 frames of the square image (HPixelDim wide) onto the
+        /// image stream, row by row.
+        /// </summary>
+        private void JoinImaging(_VirtualSEM._Imaging imaging)
+        {
+            imaging.AcquireImage.Follow = (d, v) => d.After(d.ResponseMilliseconds, () =>
+            {
+                d.SetEngine(v);
+                if (v != 1 || VirtualSEM.MainOnOff.EnginePos != 1)
+                    return;
+                int n = (int)imaging.Scanning.HPixelDim.Val, frames = (int)imaging.Scanning.ScanSpeed.Val + 2;
+                var image = ScanImage(n);
+                for (int frame = 0; frame < frames; frame++)
+                    for (int row = 0; row < n; row++)
+                        ImageStream.Deliver(new _MSAImageRow8 { mRowNum = row, mRowLen = n, byteArray = image.Skip(row * n).Take(n).ToArray() });
+            });
+        }
+
+        /// <summary>The particles of the field under the beam (centre and radius in field widths), seeded by the stage position.</summary>
+        private (float X, float Y, float R)[] FieldParticles()
+        {
+            var random = new Random((int)(VirtualSEM.SmallStage.XPosition.Val * 1000) * 7919 + (int)(VirtualSEM.SmallStage.YPosition.Val * 1000));
+            return Enumerable.Range(0, ParticlesPerField)
+                .Select(i => (0.2f + 0.6f * (float)random.NextDouble(), 0.2f + 0.6f * (float)random.NextDouble(), 0.02f + 0.04f * (float)random.NextDouble())).ToArray();
+        }
+
+        /// <summary>
+        /// The field's particles as bright discs on a dark ground, seen through the zoom window (Zoom wide, centred on
+        /// the pixel offsets), their edges the softer the further the working distance is from the best focus.
+        /// </summary>
+        private byte[] ScanImage(int n)
+        {
+            var scanning = VirtualSEM.Imaging.Scanning;
+            float zoom = Math.Min(1, scanning.Zoom.Val), edge = 0.002f + 0.02f * Math.Abs(VirtualSEM.Imaging.Optics.WorkingDistance.Val - BestFocusWorkingDistance);
+            float cx = Math.Min(Math.Max(scanning.HPixelOffset.Val / n, zoom / 2), 1 - zoom / 2), cy = Math.Min(Math.Max(scanning.VPixelOffset.Val / n, zoom / 2), 1 - zoom / 2);
+            var particles = FieldParticles();
+            var pixels = new byte[n * n];
+            for (int y = 0; y < n; y++)
+                for (int x = 0; x < n; x++)
+                {
+                    float u = cx + ((x + 0.5f) / n - 0.5f) * zoom, v = cy + ((y + 0.5f) / n - 0.5f) * zoom, cover = 0;
+                    foreach (var p in particles)
+                        cover = Math.Max(cover, Math.Min(1, Math.Max(0, (p.R - (float)Math.Sqrt((u - p.X) * (u - p.X) + (v - p.Y) * (v - p.Y))) / edge + 0.5f)));
+                    pixels[y * n + x] = (byte)(Ground + (ParticleLevel - Ground) * cover);
+                }
+            return pixels;
+        }
+
+        /// <summary>
+        /// The auto-focus routine: started through its TaskControl, it focuses on the field (the working distance goes to
+        /// the best focus) and comes back to 0 with Result set; a field without particles gives not enough signal.
+        /// </summary>
+        private void JoinAutoFocus(_Routine autoFocus)
+        {
+            autoFocus.TaskControl.Follow = (d, v) => d.After(1, () =>
+            {
+                d.SetEngine(v);
+                if (v == 1)
+                    d.After(StageMoveMilliseconds, () =>
+                    {
+                        if (d.EnginePos != 1) return;
+                        if (ParticlesPerField > 0)
+                            VirtualSEM.Imaging.Optics.WorkingDistance.SetEngine(BestFocusWorkingDistance);
+                        autoFocus.Result.SetEngine((float)(ParticlesPerField > 0 ? AutoFocusResult.Success : AutoFocusResult.NotEnoughSignal));
+                        d.SetEngine(0);
+                    });
+            });
+        }
+
+        /// <summary>
+        /// The feature-analysis routine takes a start or stop at once; running, it reports each particle of the field
+        /// whose grey level lies in the search band as its bound box (in pixels of the search resolution) on the image
+        /// stream, then ends by putting its TaskControl back to 0.
+        /// </summary>
+        private void JoinParticleSearch(_AutomatedFeatureAnalysis afa)
+        {
+            afa.TaskControl.Follow = (d, v) =>
+            {
+                d.SetEngine(v);
+                if (v == 1)
+                    d.After(StageMoveMilliseconds, () =>
+                    {
+                        float resolution = afa.ParticleSearch.Resolution.Val;
+                        if (ParticleLevel >= afa.ParticleSearch.LowerThreshold.Val && ParticleLevel <= afa.ParticleSearch.UpperThreshold.Val)
+                            foreach (var p in FieldParticles())
+                            {
+                                if (d.EnginePos != 1) return;
+                                var particle = new TokenValueMap();
+                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_X] = (p.X - p.R) * resolution;
+                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y] = (p.Y - p.R) * resolution;
+                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width] = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height] = 2 * p.R * resolution;
+                                ImageStream.Deliver(particle);
+                            }
+                        if (d.EnginePos == 1) d.RequestedPos = 0;
+                    });
+            };
+        }
+
+        /// <summary>The navigation camera's picture (PNG): the holder (50 mm across), with the stage position marked.</summary>
+        private byte[] Overview()
+        {
+            using (var bitmap = new Bitmap(256, 256))
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var stream = new MemoryStream())
+            {
+                graphics.Clear(Color.Black);
+                graphics.FillEllipse(Brushes.LightGray, 28, 28, 200, 200);
+                graphics.FillRectangle(Brushes.Red, 126 + 4 * VirtualSEM.SmallStage.XPosition.Val, 126 - 4 * VirtualSEM.SmallStage.YPosition.Val, 4, 4);
+                bitmap.Save(stream, ImageFormat.Png);
+                return stream.ToArray();
+            }
         }
 
         /// <summary>
@@ -329,26 +467,65 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public class _AutomatedFeatureAnalysis
         {
             /// <summary>Technique 1 is RCA, any other CFA.</summary>
-            public readonly VirtualDevice TaskControl, Technique;
+            public readonly VirtualDevice TaskControl, Technique, AcceptLargeParticles, BackLevel, CurrentEField, CurrentEFieldParticleCount, CurrentRunDuration,
+                CurrentTotalParticleCount, EFields, Fill, GuardBand, ImageDwell, MaxPartPerField;
             public readonly _ParticleSearch ParticleSearch, RotatingChords;
+            public readonly _ComplexConfig ComplexConfig;
+            public readonly _EDSAnalysis EDSAnalysis;
             internal _AutomatedFeatureAnalysis(InstrumentClock c)
             {
                 TaskControl = new VirtualDevice(c, "AutomatedFeatureAnalysis.TaskControl");
                 Technique = new VirtualDevice(c, "AutomatedFeatureAnalysis.Technique");
+                AcceptLargeParticles = new VirtualDevice(c, "AutomatedFeatureAnalysis.AcceptLargeParticles");
+                BackLevel = new VirtualDevice(c, "AutomatedFeatureAnalysis.BackLevel");
+                CurrentEField = new VirtualDevice(c, "AutomatedFeatureAnalysis.CurrentEField");
+                CurrentEFieldParticleCount = new VirtualDevice(c, "AutomatedFeatureAnalysis.CurrentEFieldParticleCount");
+                CurrentRunDuration = new VirtualDevice(c, "AutomatedFeatureAnalysis.CurrentRunDuration");
+                CurrentTotalParticleCount = new VirtualDevice(c, "AutomatedFeatureAnalysis.CurrentTotalParticleCount");
+                EFields = new VirtualDevice(c, "AutomatedFeatureAnalysis.EFields");
+                Fill = new VirtualDevice(c, "AutomatedFeatureAnalysis.Fill");
+                GuardBand = new VirtualDevice(c, "AutomatedFeatureAnalysis.GuardBand");
+                ImageDwell = new VirtualDevice(c, "AutomatedFeatureAnalysis.ImageDwell");
+                MaxPartPerField = new VirtualDevice(c, "AutomatedFeatureAnalysis.MaxPartPerField");
                 ParticleSearch = new _ParticleSearch(c, "ParticleSearch");
                 RotatingChords = new _ParticleSearch(c, "RotatingChords");
+                ComplexConfig = new _ComplexConfig(c);
+                EDSAnalysis = new _EDSAnalysis(c);
             }
         }
 
         /// <summary>A detection pass (search or measure) with its grey-level threshold band.</summary>
         public class _ParticleSearch
         {
-            public readonly VirtualDevice SplitThresholds, LowerThreshold, UpperThreshold;
+            public readonly VirtualDevice SplitThresholds, LowerThreshold, UpperThreshold, Dwell, Resolution;
             internal _ParticleSearch(InstrumentClock c, string name)
             {
                 SplitThresholds = new VirtualDevice(c, name + ".SplitThresholds");
                 LowerThreshold = new VirtualDevice(c, name + ".LowerThreshold");
                 UpperThreshold = new VirtualDevice(c, name + ".UpperThreshold", 255);
+                Dwell = new VirtualDevice(c, name + ".Dwell");
+                Resolution = new VirtualDevice(c, name + ".Resolution", 256);
+            }
+        }
+
+        public class _ComplexConfig
+        {
+            public readonly VirtualDevice DMaxOnOff, DMinOnOff;
+            internal _ComplexConfig(InstrumentClock c)
+            {
+                DMaxOnOff = new VirtualDevice(c, "ComplexConfig.DMaxOnOff");
+                DMinOnOff = new VirtualDevice(c, "ComplexConfig.DMinOnOff");
+            }
+        }
+
+        public class _EDSAnalysis
+        {
+            public readonly VirtualDevice MinEDS, MinCounts, TargetCounts;
+            internal _EDSAnalysis(InstrumentClock c)
+            {
+                MinEDS = new VirtualDevice(c, "EDSAnalysis.MinEDS");
+                MinCounts = new VirtualDevice(c, "EDSAnalysis.MinCounts");
+                TargetCounts = new VirtualDevice(c, "EDSAnalysis.TargetCounts");
             }
         }
 

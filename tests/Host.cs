@@ -22,14 +22,12 @@ namespace RAFA.Tests
         public readonly RAFAPlugin Plugin;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rafa-test-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<SEMMessage> Published = new ConcurrentQueue<SEMMessage>();
-        public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
 
         public Host(SEMModelType model = SEMModelType.Phenom, bool beamOn = true, bool holderLoaded = true)
         {
             Instrument = new VirtualDeviceTree(model, beamOn, holderLoaded);
-            var messages = new PlugInMessageStream();
-            messages.Published += (subscription, msg) => Published.Enqueue(msg);
-            Plugin = new RAFAPlugin(Instrument, Instrument, messages, ImageStream, EdsStream, Folder);
+            Instrument.PlugInStream.Published += (subscription, msg) => Published.Enqueue(msg);
+            Plugin = new RAFAPlugin(Instrument, Instrument, Instrument.PlugInStream, Instrument.ImageStream, Instrument.EdsStream, Folder);
         }
 
         public bool Run(params ITask[] tasks)
