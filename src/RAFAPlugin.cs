@@ -35,6 +35,8 @@ namespace RAFA
       public static string CurrentRecipeFileName { get; private set; }
 
       private readonly TasksStateHandler _stateHandler;
+      /// <summary>The task the run loop is running; its images are named after it.</summary>
+      private static ITask _runningTask;
 
       public RAFAPlugin(VirtualDeviceTree vdTree, VirtualDeviceTree taskVdTree, PlugInMessageStream plugInMessageStream,
          MessageStream imageStream, MessageStream edsStream, string analysisDirectory)
@@ -91,24 +93,45 @@ namespace RAFA
       }
 
       /// <summary>
-      /// Saves a task's image as an uncompressed 8-bit grayscale TIF, named by the task's ID and the image type,
-      /// in the Auto folder of the analysis.
+      /// Saves an image of the running task as a TIF named by the task, its ID (counted per task type) and the image
+      /// type in the Auto folder of the analysis.
       /// </summary>
       public static void SaveTaskBitmapImageAsTif(int id, ThermoScientific.Image.GrayscaleBitmap image, ThermoScientific.Utils.Utils.ImageTypes type = ThermoScientific.Utils.Utils.ImageTypes.None)
       {
          var directory = CurrentAnalysisDirectory + "\\Auto";
          Directory.CreateDirectory(directory);
-         using (var w = new BinaryWriter(File.Create(Path.Combine(directory, $"IMG{id}_{type}.tif"))))
-         {
-            w.Write(0x002A4949); // "II", 42
-            w.Write(8);          // the directory follows the header
-            var tags = new (short Tag, short Kind, int Value)[] { (256, 4, image.Width), (257, 4, image.Height), (258, 3, 8), (259, 3, 1),
-               (262, 3, 1), (273, 4, 8 + 2 + 9 * 12 + 4), (277, 3, 1), (278, 4, image.Height), (279, 4, image.Pixels.Length) };
-            w.Write((short)tags.Length);
-            foreach (var t in tags) { w.Write(t.Tag); w.Write(t.Kind); w.Write(1); w.Write(t.Value); }
-            w.Write(0);
-            w.Write(image.Pixels);
-         }
+         var tiff = new ThermoScientific.File.TIFF.TiffBuilder(Path.Combine(directory, $"{_runningTask?.GetType().Name}{id}_{type}.tif"));
+         tiff.SetImage(image);
+         tiff.Save();
+      }
+
+      /// <summary>
+      /// Saves the stage overview the host delivered as a PNG in the analysis folder.
+      /// </summary>
+      public static void SaveStageOverviewImage(System.Drawing.Image image)
+      {
+         image.Save(Path.Combine(CurrentAnalysisDirectory, "StageOverview.png"), System.Drawing.Imaging.ImageFormat.Png);
+      }
+
+      /// <summary>
+      /// Puts the scan back to the whole field at the given square resolution, centred and unzoomed.
+      /// </summary>
+      public static void ResetScanningSettings(VirtualDeviceTree vdTree, uint resolution = 512)
+      {
+         var scanning = vdTree.VirtualSEM.Imaging.Scanning;
+         scanning.Zoom.RequestedValue = 1;
+         scanning.HPixelDim.RequestedPos = scanning.VPixelDim.RequestedPos = resolution;
+         scanning.HPixelOffset.RequestedPos = scanning.VPixelOffset.RequestedPos = resolution / 2;
+      }
+
+      /// <summary>
+      /// Hands the feature-analysis engine the morphology rule file it applies to the particles it finds.
+      /// </summary>
+      public void SetMorphologyFileToEngine(string morphologyFile)
+      {
+         var msg = SEMMessage.getDefaultMessage(SEMMessage.SEMMessages.SetMorphologyFile, 0, 0);
+         msg.data = Serialize.rawSerialize(morphologyFile);
+         PlugInMessageStream.PublishMessage(SubscriptionType.SEMPANDA, msg);
       }
 
       /// <summary>
@@ -206,6 +229,7 @@ namespace RAFA
          TaskRunStatusDataHandler onRunStatus = (type, runName, runNo, tile, particles) =>
             OutputRecord.LogMessage("RunStatus", $"{type} {runName} {runNo} {tile} {particles}");
 
+         _runningTask = task;
          rafaTask.SetRafaPlugin(this);
          rafaTask.OnTaskStatus += onStatus;
          rafaTask.OnRequestRAFAStop += onStop;

@@ -6,6 +6,7 @@ using RAFA.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,7 +26,7 @@ namespace RAFA.Tasks
     [SupportedMicroscope(SEMModelType.Phenom)]
     [SupportedMicroscope(SEMModelType.Quattro)]
     [SupportedMicroscope(SEMModelType.Helios)]
-    public sealed class AutoFineFocusTask : Task2, ICanUseAnalysisStub
+    public sealed class AutoFineFocusTask : Task2, ITask, ICanUseAnalysisStub
     {
         private float _searchMagnification = 100;
         private Threshold searchThreshold = new Threshold(128, 255);
@@ -129,7 +130,7 @@ namespace RAFA.Tasks
             foreach (var stageField in fieldsToAutoFine)
             {
                 RecordMessage(LogLevel.Information, "Fine auto focus", new LocalizedString(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.AutoFineFocusTask_MovingToStageFieldNo)), stageField.Index + 1));
-                if (await Utils.MoveStageTo(Plugin, stageField.StageFieldCenterPoint) != MovementResult.Success)
+                if (await Utils.MoveStageTo(Plugin, stageField.StageFieldCenterPoint) != StageMoveResult.Succeeded)
                     return TaskFinished.Failed(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.Task_FailedToReachStagePoint)));
                 await SaveCurrentImage();
                 RecordMessage(LogLevel.Information, "Fine auto focus", Resources.ResourceManager.GetLocalizatedString(nameof(Resources.AutoFineFocusTask_SearchingForParticle)));
@@ -137,7 +138,10 @@ namespace RAFA.Tasks
                 ZoomboxSetting? particleBox;
                 using (var particleSearch = new ParticleSearchAFA(this.Plugin, this.SearchThreshold, this.SearchThreshold))
                 {
-                    particleBox = null;
+                    // The first particle found that a zoom box twice its size fits around is focused on.
+                    particleBox = await particleSearch.Execute(_cancellation.Token)
+                        .Select(p => ZoomboxSetting.CalculateZoombox(p.PositionX + p.SizeX / 2 - ZOOMBOX_RESOLUTION / 2, p.PositionY + p.SizeY / 2 - ZOOMBOX_RESOLUTION / 2, 2 * Math.Max(p.SizeX, p.SizeY), ZOOMBOX_RESOLUTION, ZOOMBOX_RESOLUTION))
+                        .FirstOrDefaultAsync(box => box != null);
                     await particleSearch.EnsureStopped();
                 }
                 if (particleBox != null)
@@ -163,7 +167,7 @@ namespace RAFA.Tasks
             return stageFields.Reorder(fieldCounter.AsEnumeration());
         }
 
-        private async Task SaveCurrentImage()
+        private async System.Threading.Tasks.Task SaveCurrentImage()
         {
             if (!SaveImages)
                 return;
@@ -173,13 +177,13 @@ namespace RAFA.Tasks
             RAFAPlugin.SaveTaskBitmapImageAsTif(ID, binarised);
         }
 
-        private async Task SetResolution(uint resolution)
+        private async System.Threading.Tasks.Task SetResolution(uint resolution)
         {
             await RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.HPixelDim.SetPosition(resolution);
             await RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.VPixelDim.SetPosition(resolution);
         }
 
-        private async Task ZoomTo(ZoomboxSetting setting)
+        private async System.Threading.Tasks.Task ZoomTo(ZoomboxSetting setting)
         {
             RecordMessage(LogLevel.Information, "Zoombox", new LocalizedString(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.AutoFineFocusTask_SettingZoomboxToZoom)), setting.Zoom, setting.OffsetX, setting.OffsetY));
             await RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.Zoom.SetValue(setting.Zoom);
@@ -187,7 +191,7 @@ namespace RAFA.Tasks
             await RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.VPixelOffset.SetPosition(setting.OffsetY);
         }
 
-        private async Task CancelZoom()
+        private async System.Threading.Tasks.Task CancelZoom()
         {
             await RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.Zoom.SetValue(1);
             var resolution = RAFAPlugin.VDTree.VirtualSEM.Imaging.Scanning.HPixelDim.Position;
@@ -257,10 +261,10 @@ namespace RAFA.Tasks
                 foreach (var file in currentFiles)
                 {
                     var ext = System.IO.Path.GetExtension(file);
-                    if (ext != ".tif" || ext != ".bmp")
+                    if (ext != ".tif" && ext != ".bmp")
                     {
                         var currentIndex = string.Format("AST{0}", ID);
-                        if (file.StartsWith(currentIndex))
+                        if (System.IO.Path.GetFileName(file).StartsWith(currentIndex))
                         {
                             System.IO.File.Delete(file);
                         }

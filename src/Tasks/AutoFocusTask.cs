@@ -12,13 +12,10 @@ using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Internal.VirtualTasks;
 using Microsoft.Extensions.Logging;
 
-using ThermoScientific.Chemistry;
 
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
-using ThermoScientific.RAFA.Events;
-using ThermoScientific.RAFA.Tasks;
 
 using RAFA.Properties;
 using ThermoScientific.Image;
@@ -26,6 +23,7 @@ using ThermoScientific.Utils;
 using ThermoScientific.EDS;
 using TaskStatus = ThermoScientific.RAFA.Enums.TaskStatus;
 using ThermoScientific.AFA.Enums;
+using ThermoScientific.AFA;
 
 namespace RAFA.Tasks
 {
@@ -59,8 +57,7 @@ namespace RAFA.Tasks
         private bool saveStageImage;
         private bool _disposed;
         /// <summary>
-        /// This flag is never reset, so after one out-of-window retry a later run on the same
-        /// instance fails immediately instead of retrying.
+        /// Set after one out-of-window retry of the focus on a point or field.
         /// </summary>
         private bool bFailedOnceFlag;
 
@@ -201,7 +198,7 @@ namespace RAFA.Tasks
                 return await RunAutoFocus();
             }
 
-            if (await Utils.MoveStageTo(Plugin, stagePoint) == Utils.StageMovementResult.Success)
+            if (await Utils.MoveStageTo(Plugin, stagePoint) == StageMoveResult.Succeeded)
             {
                 return await RunAutoFocus();
             }
@@ -221,13 +218,13 @@ namespace RAFA.Tasks
             for (int attempt = 1; attempt <= tenMoveAttempts; ++attempt)
             {
                 ThermoScientific.File.Stage.StagePoint point = stageFields[fieldCounter.stageFieldIndex].StageFieldCenterPoint;
-                if (await Utils.MoveStageTo(Plugin, point) != Utils.StageMovementResult.Success)
+                if (await Utils.MoveStageTo(Plugin, point) != StageMoveResult.Succeeded)
                 {
                     return TaskFinished.Failed(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("Task_FailedToReachStagePoint"));
                 }
 
                 var autoFocusResult = await RunAutoFocus();
-                if (autoFocusResult.Status == RAFA.Enums.TaskFinishedStatus.Success)
+                if (autoFocusResult.Status == TaskFinished.StatusE.Success)
                 {
                     return autoFocusResult;
                 }
@@ -245,6 +242,7 @@ namespace RAFA.Tasks
 
         private async Task<TaskFinished> RunAutoFocus()
         {
+            bFailedOnceFlag = false;
             while (true)
             {
                 AutoFocusResult afResult = await new PerformMagnifiedAutoFocus(Mag, AutoFocusType.Coarse, RAFAPlugin.TaskVDTree).Execute(_cancellation.Token);
@@ -284,7 +282,7 @@ namespace RAFA.Tasks
         private async System.Threading.Tasks.Task RequestStageImage()
         {
             var image = await RequestImage();
-            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, image, Utils.ImageTypes.Stage);
+            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, image, ThermoScientific.Utils.Utils.ImageTypes.Stage);
         }
 
         protected override void GetIssues(Task.IssuesCollection issues)
@@ -431,5 +429,25 @@ namespace RAFA.Tasks
         }
 
         #endregion  ITaskControl implementation
+    }
+
+    /// <summary>
+    /// Lists the auto-focus modes, from the coarse pass to the finer searching passes.
+    /// </summary>
+    public enum AutoFocusType
+    {
+        Coarse,
+        SearchingFine,
+        SearchingFineWithEdgeCheck,
+        CoarseWithZAdjustment
+    }
+    /// <summary>
+    /// Lets a task be given a stub, by name and index, or told to take the next one.
+    /// </summary>
+    public interface ICanUseAnalysisStub
+    {
+        bool UseNextStub { get; set; }
+        string StubName { get; set; }
+        uint StubIndex { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using Aspex.Internal;
-using Aspex.Internal.EngineUtils;
 using Aspex.Internal.SDK;
 using Aspex.Internal.VirtualTasks;
 using Microsoft.Extensions.Logging;
@@ -15,7 +14,6 @@ using ThermoScientific.Image;
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
-using ThermoScientific.RAFA.Generics;
 using ThermoScientific.Utils;
 using ThermoScientific.Utils.Option;
 
@@ -25,7 +23,7 @@ namespace RAFA.Tasks
     [SupportedMicroscope(SEMModelType.Phenom)]
     [SupportedMicroscope(SEMModelType.Quattro)]
     [SupportedMicroscope(SEMModelType.Helios)]
-    public class AutoStigmateTask : Task2, ICanUseAnalysisStub, IDisposable
+    public class AutoStigmateTask : Task2, ITask, ICanUseAnalysisStub, IDisposable
     {
         private float mag = 500;
         public const float MaxMag = 3000F;
@@ -156,7 +154,7 @@ namespace RAFA.Tasks
         private async Task<Option<TaskFinished>> RunFocusOnField(int stagePointIndex, StagePoint stagePoint)
         {
             RecordMessage(LogLevel.Information, "Fine auto focus", new LocalizedString(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.AutoFineFocusTask_MovingToStageFieldNo)), stagePointIndex));
-            if (await Utils.MoveStageTo(Plugin, stagePoint) != MovementResult.Success)
+            if (await Utils.MoveStageTo(Plugin, stagePoint) != StageMoveResult.Succeeded)
                 return TaskFinished.Failed(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.Task_FailedToReachStagePoint)));
             var focusResult = await new PerformMagnifiedAutoFocus(mag, AutoFocusType.SearchingFineWithEdgeCheck, RAFAPlugin.TaskVDTree).Execute(_cancellation.Token);
             RAFAPlugin.ResetScanningSettings(RAFAPlugin.TaskVDTree);
@@ -182,10 +180,10 @@ namespace RAFA.Tasks
             return Option<TaskFinished>.None;
         }
 
-        private async Task RequestStageImage()
+        private async System.Threading.Tasks.Task RequestStageImage()
         {
             var gb = await RequestImage();
-            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, gb,ImageTypes.Stage);
+            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, gb, ThermoScientific.Utils.Utils.ImageTypes.Stage);
         }
 
         protected override void GetIssues(Task.IssuesCollection issues)

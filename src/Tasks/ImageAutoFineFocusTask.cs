@@ -18,7 +18,6 @@ using ThermoScientific.Image;
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
-using ThermoScientific.RAFA.Tasks;
 using ThermoScientific.Utils;
 using RAFA.Properties;
 using static ThermoScientific.Utils.Utils;
@@ -168,7 +167,7 @@ namespace RAFA.Tasks
                 RecordMessage(LogLevel.Information, "Image fine focus", new LocalizedString(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("AutoFineFocusTask_MovingToStageFieldNo"), stageField.Index + 1));
                 // A single failed stage move ends the whole task; it does not fall through to the
                 // next field.
-                if (await Utils.MoveStageTo(Plugin, stageField.StageFieldCenterPoint) != Utils.StageMovementResult.Success)
+                if (await Utils.MoveStageTo(Plugin, stageField.StageFieldCenterPoint) != StageMoveResult.Succeeded)
                 {
                     return TaskFinished.Failed(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("Task_FailedToReachStagePoint"));
                 }
@@ -451,7 +450,7 @@ namespace RAFA.Tasks
                     Utils.CancelCurrentMovement();
                     CurrentStatus = TaskStatus.Stopped;
                     return true;
-                case TaskControl.Unload:
+                case TaskControl.Report:
                     {
                         string currentAutoDir = String.Format(@"{0}\Auto", RAFAPlugin.CurrentAnalysisDirectory);
                         if (Directory.Exists(currentAutoDir))
@@ -487,10 +486,8 @@ namespace RAFA.Tasks
                     return true;
                 case TaskControl.Resume:
                     return true;
-                case TaskControl.Report:
+                case TaskControl.Unload:
                     CurrentStatus = TaskStatus.Unloading;
-                    // The Report control is the one that cancels a running search here, and its
-                    // status goes through Unloading.
                     _cancellation?.Cancel();
                     CurrentStatus = TaskStatus.Unloaded;
                     return true;

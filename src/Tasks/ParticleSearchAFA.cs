@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using ThermoScientific.AFA.DataTypes;
@@ -42,6 +43,7 @@ namespace RAFA.Tasks
         private readonly RAFAPlugin _plugin;
         private readonly Threshold _searchThreshold;
         private readonly Threshold _measureThreshold;
+        private readonly Subject<ParticleSearchResult> _found = new Subject<ParticleSearchResult>();
 
 
         /// <summary>
@@ -110,7 +112,7 @@ namespace RAFA.Tasks
         /// Execute AFA task in threshold determination mode.
         /// </summary>
         /// <param name="token">Task cancellation token.</param>
-        /// <returns>Always null; found particles are not streamed yet.</returns>
+        /// <returns>The particles found, until the search ends.</returns>
         public IObservable<ParticleSearchResult> Execute(CancellationToken token)
         {
             // If the token is already cancelled, Register runs CancelledHandler at once, before
@@ -132,7 +134,7 @@ namespace RAFA.Tasks
             // Start.
             RAFAPlugin.TaskVDTree.VirtualOperator.AutomatedFeatureAnalysis.TaskControl.RequestedPos = 1;
 
-            return null;
+            return _found;
          }
 
         /// <summary>
@@ -161,8 +163,9 @@ namespace RAFA.Tasks
             var x = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_X];
             var y = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y];
 
-            var width = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y];
-            var height = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y];
+            var width = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width];
+            var height = foundParticle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height];
+            _found.OnNext(ParticleSearchResult.FoundParticle(x, y, width, height));
         }
 
         private void TaskControlOnOnVDChanged(VirtualDevice afaTaskControl, VDEvents eventType)
@@ -197,7 +200,7 @@ namespace RAFA.Tasks
         {
             RAFAPlugin.TaskVDTree.VirtualOperator.AutomatedFeatureAnalysis.TaskControl.OnVDChanged -= TaskControlOnOnVDChanged;
             this._plugin.OnNewParticle -= PluginOnOnNewParticle;
-
+            _found.OnCompleted();
         }
 
         /// <summary>

@@ -3,9 +3,9 @@ namespace RAFA.Tasks
     using System;
     using System.Threading;
     using System.Threading.Tasks;
-    using Quadenex.Internal.SDK.VirtualDevices;
-    using Quadenex.Internal.VirtualTasks;
-    using static Quadenex.Internal.VirtualDeviceExtension;
+    using Aspex.Internal.SDK.VirtualDevices;
+    using Aspex.Internal.VirtualTasks;
+    using static Aspex.Internal.VirtualDeviceExtension;
 
     /// <summary>
     /// The purpose of this class is to start the Autofocus routine. 

@@ -2,9 +2,9 @@ namespace RAFA.Tasks
 {
     using System.Threading;
     using System.Threading.Tasks;
-    using Quadenex.Internal.SDK.VirtualDevices;
-    using Quadenex.Internal.VirtualTasks;
-    using static Quadenex.Internal.VirtualDeviceExtension;
+    using Aspex.Internal.SDK.VirtualDevices;
+    using Aspex.Internal.VirtualTasks;
+    using static Aspex.Internal.VirtualDeviceExtension;
 
     /// <summary>
     /// Performs an autofocus at a specific mag.

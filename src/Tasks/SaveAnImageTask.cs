@@ -187,7 +187,7 @@ namespace RAFA.Tasks
             {
                 // A null image is skipped here, yet success is still reported, so a missing image
                 // does not fail the task.
-                RAFAPlugin.SaveTaskBitmapImageAsTif(ID, pResponse, Utils.ImageTypes.Live);
+                RAFAPlugin.SaveTaskBitmapImageAsTif(ID, pResponse, ThermoScientific.Utils.Utils.ImageTypes.Live);
             }
 
             // Success is signalled whether or not an image was saved.
@@ -239,14 +239,12 @@ namespace RAFA.Tasks
                 foreach (var fileName in fileNames)
                 {
                     var fileExt = Path.GetExtension(fileName);
-                    if (fileExt != ".tif" || fileExt != ".bmp")
+                    if (fileExt != ".tif" && fileExt != ".bmp")
                     {
                         // Files are matched by the IGS prefix followed by this task's ID, so with
                         // ID 3 a file named IGS3 matches, and so does IGS31.
                         var file = $"IGS{ID}";
-                        // GetFiles returns full paths, so the prefix is compared against the whole
-                        // path string, not just the file name.
-                        if (fileName.StartsWith(file))
+                        if (Path.GetFileName(fileName).StartsWith(file))
                         {
                             File.Delete(fileName);
                         }
@@ -283,9 +281,8 @@ namespace RAFA.Tasks
             var image = await RequestImage();
             // The file is tied to this task's ID and stored as a live image type; the FileName
             // property is not used here.
-            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, image, Utils.ImageTypes.Live);
-            // The success message reuses another task's name resource as its text.
-            return TaskFinished.Success(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("SaveStageOverviewTask_Name"));
+            RAFAPlugin.SaveTaskBitmapImageAsTif(ID, image, ThermoScientific.Utils.Utils.ImageTypes.Live);
+            return TaskFinished.Success(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("SaveAnImageTask_Name"));
         }
 
         /// <summary>

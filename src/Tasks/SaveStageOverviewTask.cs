@@ -18,7 +18,7 @@ namespace RAFA.Tasks
     /// TimeOutValue minutes.
     /// </summary>
     [SupportedMicroscope(SEMModelType.DSEM)]
-    public class SaveStageOverviewTask : Task2
+    public class SaveStageOverviewTask : Task2, ITask
     {
         private bool _disposed;
 
@@ -194,6 +194,8 @@ namespace RAFA.Tasks
             }
             else
             {
+                // A stop cancels the delay too: awaiting it then ends the task quietly instead of as a timeout.
+                await timeOutTask;
                 taskResult = TaskFinished.Failed(Resources.ResourceManager.GetLocalizatedString("Task_TaskFailedDueToTimeout"));
             }
 
