@@ -1,5 +1,6 @@
 // Stand-in for the host SDK's task contracts (ThermoScientific.RAFA): the interfaces through which the
-// host drives a plug-in's tasks, with the members the plug-in implements and calls.
+// host drives a plug-in's tasks, with the members the plug-in implements and calls. Where the sources name a
+// control or status two ways (Stop, Report), both names share it.
 using ThermoScientific.Localization;
 using ThermoScientific.RAFA.Enums;
 
@@ -50,7 +51,7 @@ namespace ThermoScientific.RAFA.Enums
         Initializing = Loading, Initialized = Loaded, Running = Started, Stopping = Aborting, Stopped = Aborted
     }
 
-    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload, Restart, Init = Load, Run = Start, Stop = Abort, Terminate = Unload }
+    public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload, Restart, Init = Load, Run = Start, Stop = Abort, Terminate = Unload, Report = StatusReport }
 
-    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage }
+    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage, Spot, TimedActive }
 }

@@ -20,14 +20,13 @@ namespace RAFA.Tests
         public readonly RAFAPlugin Plugin;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rafa-test-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<SEMMessage> Published = new ConcurrentQueue<SEMMessage>();
-        public readonly PlugInMessageStream Messages = new PlugInMessageStream();
-        public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
+        public PlugInMessageStream Messages => Instrument.PlugInStream;
 
         public Host(SEMModelType model = SEMModelType.Phenom, bool beamOn = true, bool holderLoaded = true)
         {
             Instrument = new VirtualDeviceTree(model, beamOn, holderLoaded);
-            Messages.Published += (subscription, msg) => Published.Enqueue(msg);
-            Plugin = new RAFAPlugin(Instrument, Instrument, Messages, ImageStream, EdsStream, Folder);
+            Instrument.PlugInStream.Published += (subscription, msg) => Published.Enqueue(msg);
+            Plugin = new RAFAPlugin(Instrument, Instrument, Instrument.PlugInStream, Instrument.ImageStream, Instrument.EdsStream, Folder);
         }
 
         public bool Run(params ITask[] tasks)
