@@ -20,7 +20,7 @@ namespace ThermoScientific.AFA.Enums
 
 namespace Aspex.Internal.EDS
 {
-    public enum EDSDetectorType { None, Unknown, EDSDETECTOR_UNKNOWN = Unknown }
+    public enum EDSDetectorType { None, Unknown, EDSDETECTOR_UNKNOWN = Unknown, Xia }
 }
 
 namespace Aspex.Internal.SDK

@@ -229,6 +229,10 @@ namespace Aspex.Internal.SDK.VirtualDevices
             JoinImaging(VirtualSEM.Imaging);
             JoinAutoFocus(VirtualOperator.AutoFocus);
             JoinParticleSearch(VirtualOperator.AutomatedFeatureAnalysis);
+            JoinRoutine(VirtualOperator.AutoGun);
+            JoinRoutine(VirtualOperator.AutoEDXCalib, VirtualOperator.AutoEDXCalib.EDXCalibState);
+            JoinAutoVideo(VirtualOperator.AutoVideo, VirtualSEM.Imaging.Mixer.QuadBackscatter);
+            JoinAutoSpot(LocalDevices.AutoSpot, VirtualSEM.Imaging.Optics.COSpot);
             PlugInStream.Published += (subscription, msg) =>
             {
                 if (msg.mType == SEMMessage.SEMMessages.AcquireOverview_009)
@@ -256,6 +260,51 @@ namespace Aspex.Internal.SDK.VirtualDevices
                         d.SetEngine(routine.EndPos);
                     });
             };
+        }
+
+        /// <summary>
+        /// The auto-video routine ends with its Outcome in Status; a successful run sets the backscatter brightness and
+        /// contrast so that the video level (brightness + contrast × atomic number) of both reference elements is theirs.
+        /// </summary>
+        private void JoinAutoVideo(_Routine autoVideo, _VirtualSEM._Detector detector)
+        {
+            JoinRoutine(autoVideo, autoVideo.Status);
+            autoVideo.Status.OnVDChanged += (d, e) =>
+            {
+                float z1 = autoVideo.Element1.Val, z2 = autoVideo.Element2.Val;
+                if (e != VDEvents.EngineValue || autoVideo.TaskControl.EnginePos != 1 || d.EnginePos != (uint)AutoVideoStatus.Succeeded || z1 == z2)
+                    return;
+                float contrast = (autoVideo.Element2Level.Val - autoVideo.Element1Level.Val) / (z2 - z1);
+                detector.BSContrast.SetEngine(contrast);
+                detector.BSBrightness.SetEngine(autoVideo.Element1Level.Val - contrast * z1);
+            };
+        }
+
+        /// <summary>
+        /// The auto-spot routine (TaskControl 1) reports running (TaskStatus 1) and, after the routine time, sets the spot
+        /// whose sample current, a hundredth of the spot (0 to 149), is the desired current. After the routine time again
+        /// it reports success (3) if the current of the spot reached lies within the allowed variance, else failure (2),
+        /// and comes back to 0.
+        /// </summary>
+        private void JoinAutoSpot(_AutoSpot autoSpot, VirtualDevice spot)
+        {
+            autoSpot.TaskControl.Follow = (d, v) => d.After(1, () =>
+            {
+                d.SetEngine(v);
+                if (v != 1) return;
+                autoSpot.TaskStatus.SetEngine(1);
+                d.After(RoutineMilliseconds, () =>
+                {
+                    if (d.EnginePos != 1) return;
+                    spot.RequestedValue = Math.Min(149, Math.Max(0, autoSpot.DesiredCurrent.Val * 100));
+                    d.After(RoutineMilliseconds, () =>
+                    {
+                        if (d.EnginePos != 1) return;
+                        autoSpot.TaskStatus.SetEngine(Math.Abs(spot.Val / 100 - autoSpot.DesiredCurrent.Val) <= autoSpot.AllowedVariance.Val ? 3 : 2);
+                        d.SetEngine(0);
+                    });
+                });
+            });
         }
 
         /// <summary>A new IA mode closes the IA (state 1) until it has switched, then it opens again (state 0).</summary>
@@ -615,7 +664,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
                     DeadPercent = new VirtualDevice(c, "EDS.DeadPercent");
                     DesiredTime = new VirtualDevice(c, "EDS.DesiredTime");
                     DetectorTilt = new VirtualDevice(c, "EDS.DetectorTilt");
-                    DetectorType = new VirtualDevice(c, "EDS.DetectorType");
+                    DetectorType = new VirtualDevice(c, "EDS.DetectorType", (float)Aspex.Internal.EDS.EDSDetectorType.Xia);
                     EDSStartStop = new VirtualDevice(c, "EDS.EDSStartStop");
                     IAGain = new VirtualDevice(c, "EDS.IAGain");
                     IAMode = new VirtualDevice(c, "EDS.IAMode");
