@@ -81,6 +81,7 @@ namespace RAFA
       public ProgressFileManager ProgressTxt { get; }
       public RafaDurationEstimate RafaDurationEstimate { get; } = new RafaDurationEstimate();
       public StgFile StageFile { get; private set; }
+      public ThermoScientific.AFA.Enums.SEMModelType SEMModel => TaskContext.Instance.Values.GetSemModel();
 
       public event ImageRowHandler OnImageRow;
       public event StageOverviewHandler OnStageOverview;
@@ -124,8 +125,10 @@ namespace RAFA
 
       /// <summary>
       /// Puts the scan back to the whole field at the given square resolution, centred and unzoomed.
+      /// The auto-video and QC tasks pass -50 as a third setting; what it sets can't be told from them or from the
+      /// devices, so nothing is set from it.
       /// </summary>
-      public static void ResetScanningSettings(VirtualDeviceTree vdTree, uint resolution = 512)
+      public static void ResetScanningSettings(VirtualDeviceTree vdTree, uint resolution = 512, double? unknownSetting = null)
       {
          var scanning = vdTree.VirtualSEM.Imaging.Scanning;
          scanning.Zoom.RequestedValue = 1;

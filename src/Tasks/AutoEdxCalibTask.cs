@@ -13,7 +13,6 @@ using ThermoScientific.AFA.Enums;
 
 using RAFA.Properties;
 
-using Aspex.Engine.PhenomWorld;
 using Aspex.Internal;
 using Aspex.Internal.SDK;
 using Aspex.Internal.SDK.VirtualDevices;
@@ -75,7 +74,7 @@ namespace RAFA.Tasks
     {
       RecordMessage(LogLevel.Information, "Stage", Resources.ResourceManager.GetLocalizatedString("AutoEDXCalibTask_MoveToStagePoint"));
       var result = await Utils.MoveStageTo(Plugin, RAFAStage[StubName][(int)StubIndex], false);
-      if (result != XError.NO_ERROR)
+      if (result != StageMoveResult.Succeeded)
       {
         return TaskFinished.Failed(Resources.ResourceManager.GetLocalizatedString("Task_FailedToReachStagePoint"));
       }

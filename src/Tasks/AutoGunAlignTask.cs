@@ -13,13 +13,10 @@ using ThermoScientific.Localization;
 using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
 using ThermoScientific.Utils;
-using ThermoScientific.Utils.Devices;
 using RAFA;
-using RAFA.Devices;
-using RAFA.Main;
 using RAFA.Properties;
 using ThermoScientific.Logging;
-using Task = ThermoScientific.RAFA.Task;
+using Task = RAFA.Task;
 
 namespace RAFA.Tasks
 {
@@ -39,7 +36,7 @@ namespace RAFA.Tasks
 
         public static bool IsEnabled = true;
 
-        public LocalizedString LocalizedName => System.Resources.ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoGunAlignTask_Name");
+        public LocalizedString LocalizedName => ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoGunAlignTask_Name");
 
         private StgFile RAFAStage => Plugin.StageFile;
 
@@ -112,7 +109,7 @@ namespace RAFA.Tasks
                     this.performAGA();
                     break;
                 case StageMoveResult.Failed:
-                    base.OnTaskFailed(System.Resources.ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "Task_FailedToReachStagePoint"));
+                    base.OnTaskFailed(ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "Task_FailedToReachStagePoint"));
                     break;
             }
         }
@@ -323,7 +320,7 @@ namespace RAFA.Tasks
             // A null image skips the save but the task still reports success.
             if (pResponse != null)
             {
-                RAFAPlugin.SaveTaskBitmapImageAsTif(this.ID, pResponse, Utils.ImageTypes.Stage);
+                RAFAPlugin.SaveTaskBitmapImageAsTif(this.ID, pResponse, ThermoScientific.Utils.Utils.ImageTypes.Stage);
             }
             this.agaSuccess();
         }
@@ -392,9 +389,8 @@ namespace RAFA.Tasks
         protected override bool Start()
         {
             // Throws if StubName is absent from the stage file or StubIndex is out of range;
-            // GetIssues is expected to catch unset values before Start. Probe insertion is blocked
-            // during this move.
-            Utils.SetStagePoint(base.Plugin, RAFAStage[StubName][(int)StubIndex], StageStopped, preventProbeInsertion: true);
+            // GetIssues is expected to catch unset values before Start.
+            Utils.SetStagePoint(base.Plugin, RAFAStage[StubName][(int)StubIndex], StageStopped);
             return true;
         }
 

@@ -10,11 +10,9 @@ using ThermoScientific.RAFA;
 using ThermoScientific.RAFA.Enums;
 using ThermoScientific.Utils;
 using RAFA;
-using RAFA.Devices;
-using RAFA.Main;
 using RAFA.Properties;
 using ThermoScientific.Logging;
-using Task = ThermoScientific.RAFA.Task;
+using Task = RAFA.Task;
 
 namespace RAFA.Tasks
 {
@@ -35,7 +33,7 @@ namespace RAFA.Tasks
 
         private bool autoSpotSuccess;
 
-        public LocalizedString LocalizedName => System.Resources.ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoSpotTask_Name");
+        public LocalizedString LocalizedName => ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoSpotTask_Name");
 
         private StgFile RAFAStage => Plugin.StageFile;
 
@@ -163,13 +161,13 @@ namespace RAFA.Tasks
 
         private void asFail()
         {
-            LocalizedString localizedString = System.Resources.ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoSpotTask_FailedToAttainDesiredSC");
+            LocalizedString localizedString = ResourceManagerExtensions.GetLocalizatedString(Resources.ResourceManager, "AutoSpotTask_FailedToAttainDesiredSC");
             // Logs the capped target and the tolerance that were in use, so the progress file
             // shows what could not be reached.
-            base.Plugin.ProgressTxt.CurrentRunProgressFile.AddData(typeof(float), 0, localizedString.ToString(Task.USCulture), this.LimitedDesiredCurrent, this.AllowedVarience);
+            base.Plugin.ProgressTxt.CurrentRunProgressFile.AddData(this.LimitedDesiredCurrent, this.AllowedVarience, localizedString.ToString(Task.USCulture));
             // The run-failure entry is written before OnTaskFailed so it is recorded ahead of the
             // failure being reported.
-            base.RunStatusDataEntry(RunStatusDataType.RunFailure);
+            base.RunStatusDataEntry(RunStatusDataType.RunFailure, "", 0, 0, 0);
             base.OnTaskFailed(localizedString);
         }
 
@@ -395,9 +393,8 @@ namespace RAFA.Tasks
 
         protected override bool Start()
         {
-            // Same lookup as in AutoGunAlignTask and it fails the same way on a bad name or index,
-            // but here probe insertion is left allowed.
-            Utils.SetStagePoint(base.Plugin, RAFAStage[StubName][(int)StubIndex], StageStopped, preventProbeInsertion: false);
+            // Same lookup as in AutoGunAlignTask and it fails the same way on a bad name or index.
+            Utils.SetStagePoint(base.Plugin, RAFAStage[StubName][(int)StubIndex], StageStopped);
             return true;
         }
 

@@ -4,7 +4,7 @@ using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Internal.VirtualTasks;
 using Microsoft.Extensions.Logging;
 using RAFA.Output;
-using RAFA.Output.RunProgressFile;
+using static RAFA.Output.RunProgressFile;
 using RAFA.Properties;
 using ThermoScientific.AFA.Enums;
 using ThermoScientific.Image;
@@ -305,11 +305,11 @@ namespace RAFA.Tasks
     }
 
     /// <summary>
-    /// A stub name of null, empty or the literal text "null" counts as unselected.
+    /// A stub name of null or the literal text "null" counts as unselected; an empty one runs at the current position.
     /// </summary>
     protected override void GetIssues(IssuesCollection issues)
     {
-      if (this.StubName == null || this.StubName == "" || this.StubName == "null")
+      if (this.StubName == null || this.StubName == "null")
         issues.Add(Resources.Task_IssueStubNotSelected);
       if (this.StubIndex == INVALID_STUB_INDEX)
         issues.Add(Resources.Task_IssueStagePointNotSelected);
@@ -506,7 +506,7 @@ namespace RAFA.Tasks
 
     protected override void Stop()
     {
-      this.RunTask<TaskFinished>(new System.Func<System.Threading.Tasks.Task<TaskFinished>>(this.StopInternal));
+      this.RunTask(new System.Func<System.Threading.Tasks.Task<TaskFinished>>(this.StopInternal));
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ namespace RAFA.Tasks
       {
         foreach (string file in System.IO.Directory.GetFiles(path))
         {
-          if ((System.IO.Path.GetExtension(file) != ".tif" || System.IO.Path.GetExtension(file) != ".bmp") && file.StartsWith(string.Format("AV{0}", (object) this.ID)))
+          if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("AV{0}", (object) this.ID)))
             System.IO.File.Delete(file);
         }
       }

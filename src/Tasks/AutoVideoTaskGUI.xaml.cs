@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Aspex.Client.Common.Logger;
 using FEI.Common.CrashHandling;
 using RAFA.Properties;
 using ThermoScientific.RAFA;
-using ThermoScientific.RAFA.SDK2.EDSInfo;
-using ThermoScientific.RAFA.SDK2.FileAccessors;
-using ThermoScientific.RAFA.SDK2.Session;
-using ThermoScientific.RAFA.SDK2.Tasks;
-using ThermoScientific.Settings;
 using UserControlMessaging;
 
 namespace RAFA.Tasks
