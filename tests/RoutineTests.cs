@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using Aspex.Internal.VirtualTasks;
+using Aspex.Internal;
+using Aspex.Message;
+using RAFA.Properties;
+using ThermoScientific.AFA.Enums;
+using ThermoScientific.RAFA.Enums;
+using Xunit;
+
+namespace RAFA.Tests
+{
+    public class RoutineTests
+    {
+        [Theory]
+        [InlineData("routines-quanta.rafa", "Quanta", 2)]
+        [InlineData("routines-versa.rafa", "Versa", 1)]
+        [InlineData("routines-apreo.rafa", "Apreo", 1)]
+        public void ExampleRecipeRunsItsRoutinesToSuccess(string recipe, string model, int tasks)
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "example", recipe)))
+                root = Path.GetDirectoryName(root);
+            Directory.SetCurrentDirectory(root);
+            var host = new Host(Enum.Parse<SEMModelType>(model));
+            Assert.True(host.Plugin.RunRecipe(Path.Combine("example", recipe)).Wait(60000));
+            Assert.Equal(tasks, host.Announcements.SelectMany(a => a.Summaries).Where(s => s.State == TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count());
+            var sem = host.Instrument.VirtualSEM;
+            Assert.Equal(model == "Quanta" ? 80 : 50, sem.Imaging.Optics.COSpot.Val, 0.01); // the spot of 0.8 nA
+            Assert.Equal(model == "Versa" ? 4.52 : 50, sem.Imaging.Mixer.QuadBackscatter.BSContrast.Val, 0.01); // C 16, Cu 120 (last)
+        }
+
+        [Theory]
+        [InlineData("Quanta", "AutoSpotTask><DesiredCurrent>5</DesiredCurrent", "", nameof(Resources.AutoSpotTask_FailedToAttainDesiredSC), "Failed to set sample current to 5 ± 0.2")]
+        [InlineData("Quanta", "AutoSpotTask", "stage", null, null)]
+        [InlineData("Quanta", "AutoGunAlignTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), null)]
+        [InlineData("Apreo", "AutoEdxCalibTask", "calibration", nameof(Resources.Task_CheckCalibrationSettingsAndVerifySampleIsCopper), null)]
+        [InlineData("Apreo", "AutoEdxCalibTask", "detector", nameof(Resources.Task_EDSDetectorIsNotAvailable), null)]
+        [InlineData("Apreo", "AutoEdxCalibTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), null)]
+        [InlineData("Versa", "AutoVideoTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), "Couldn't reach AutoVideo point")]
+        [InlineData("Versa", "AutoVideoTask", "TerminatedUnexpectedly", nameof(Resources.Task_TerminatedUnexpectly), null)]
+        [InlineData("Versa", "AutoVideoTask", "OutOfRange", nameof(Resources.Task_ContrastOrBrightnessIsOutOfPossibleRangeCheckEmissionCurrent), null)]
+        [InlineData("Versa", "AutoVideoTask", "FailedToConverge", nameof(Resources.Task_FailedToConverge), null)]
+        [InlineData("Versa", "AutoVideoTask", "UserSetupError", nameof(Resources.Task_UserSetupError), null)]
+        [InlineData("Versa", "AutoVideoTask", "CalibrationError", nameof(Resources.Task_CalibrationError), null)]
+        [InlineData("Versa", "AutoVideoTask", "TooNoisy", nameof(Resources.Task_ImageIsTooNoisyToPerformAutoVideo), null)]
+        [InlineData("Versa", "AutoVideoTask", "NoBSED", nameof(Resources.Task_NoBSEDAvailableOnSystem), null)]
+        public void RoutineFailsOnTheFaultItReports(string model, string task, string fault, string message, string progress)
+        {
+            var host = new Host(Enum.Parse<SEMModelType>(model));
+            var instrument = host.Instrument;
+            instrument.VirtualSEM.SmallStage.XPosition.Stuck = fault == "stage";
+            if (fault == "detector")
+                instrument.VirtualSEM.EDS.DetectorType.SetEngine(0);
+            instrument.VirtualOperator.AutoEDXCalib.Outcome = fault == "calibration" ? 1 : 0;
+            instrument.VirtualOperator.AutoVideo.Outcome = Enum.TryParse<AutoVideoStatus>(fault, out var status) ? (float)status : 0;
+            var record = host.Plugin.ProgressTxt.GetOrCreateNextRunProgressFile("Routines");
+            var stage = Path.GetTempFileName();
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"12000\" Y=\"8000\" /><DefPoint X=\"11000\" Y=\"8000\" /></Stub></StageFile>");
+            var recipe = Path.GetTempFileName();
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><{task}><StubName>A</StubName><StubIndex>0</StubIndex></{task.Split('>')[0]}></StartupTasks></RafaRecipe>");
+            Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
+            Assert.Equal(TaskStatus.Failed, host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State);
+            Assert.True(message == null || host.Published.Any(m => m.mType == SEMMessage.SEMMessages.LogMessage && Serialize.rawDeserialize<string>(m.data) == Resources.ResourceManager.GetString(message)), message);
+            Assert.Contains(progress ?? "", record.GetProgressTxt());
+        }
+
+        [Fact]
+        public void VideoAtTheCurrentPositionResumesDeletingItsFilesButKeepingImages()
+        {
+            var host = new Host(SEMModelType.Versa);
+            var task = new RAFA.Tasks.AutoVideoTask { StubName = "" };
+            Assert.True(host.Run(task));
+            var auto = host.Folder + "\\Auto";
+            File.WriteAllText(Path.Combine(auto, "AV0.txt"), "");
+            File.WriteAllText(Path.Combine(auto, "AV0.tif"), "");
+            task.Control(TaskControl.Resume, null);
+            Assert.Equal(new[] { "AV0.tif", "AutoVideoTask0_None.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void GunAlignmentThatDoesNotEndKeepsTheTaskRunning()
+        {
+            var host = new Host(SEMModelType.Quanta);
+            host.Instrument.VirtualOperator.AutoGun.EndPos = 1;
+            var stage = Path.GetTempFileName();
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"0\" Y=\"0\" /></Stub></StageFile>");
+            var recipe = Path.GetTempFileName();
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><AutoGunAlignTask><StubName>A</StubName></AutoGunAlignTask></StartupTasks></RafaRecipe>");
+            var run = host.Plugin.RunRecipe(recipe);
+            Assert.False(run.Wait(1000));
+            Assert.Equal(TaskStatus.Started, host.Announcements.Last().Summaries[0].State);
+        }
+    }
+}
