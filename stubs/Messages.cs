@@ -1,5 +1,5 @@
-// Stand-in for the host SDK's messaging (Aspex.Message, Aspex.Internal): the messages and streams through
-// which the host, the instrument and the plug-in talk. Serialisation hands on to Newtonsoft.Json.
+// Stand-in for the host SDK's messaging (Aspex.Message, Aspex.Internal, Aspex.Version1_0): the messages and streams
+// through which the host, the instrument and the plug-in talk. Serialisation hands on to Newtonsoft.Json.
 using System;
 using System.Text;
 using Newtonsoft.Json;
@@ -84,5 +84,18 @@ namespace Aspex.Internal
         private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
         public static byte[] rawSerialize(object value) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, Settings));
         public static T rawDeserialize<T>(byte[] data) => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data), Settings);
+    }
+}
+
+namespace Aspex.Version1_0
+{
+    /// <summary>Who a message is for; the ADM (BECKHOFF) forwards what it receives to the client.</summary>
+    public enum SubscriberType : uint { CLIENT, BECKHOFF }
+
+    /// <summary>A text file sent as message data.</summary>
+    public class GeneralTxtFile
+    {
+        public GeneralTxtFile(byte[] data) { Data = data; }
+        public byte[] Data { get; }
     }
 }

@@ -2,7 +2,8 @@
 // device and is not rebuilt. A request becomes the engine value after a short delay on the instrument's
 // own event thread and raises the change events the plug-in waits for; a device marked Stuck answers
 // with its old value. Operator routines run and come back idle with a steerable outcome. The instrument scans images of a generated sample onto the host's image stream,
-// runs its auto-focus and particle-search routines on that sample and answers a stage overview request.
+// runs its auto-focus and particle-search routines on that sample and answers a stage overview request. Its EDS
+// detector acquires spectra of the sample's elements on its (steerably drifting) energy scale.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -190,6 +191,8 @@ namespace Aspex.Internal.SDK.VirtualDevices
     using Aspex.Message;
     using ThermoScientific.AFA.DataTypes;
     using ThermoScientific.AFA.Enums;
+    using ThermoScientific.Chemistry;
+    using ThermoScientific.EDS;
 
     /// <summary>
     /// The instrument's device tree, built from the settings a host gives it (model, beam, holder).
@@ -213,6 +216,12 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public float BestFocusWorkingDistance { get; set; } = 10.4f;
         /// <summary>How many particles each field of the sample shows; a field without any has nothing to focus on.</summary>
         public int ParticlesPerField { get; set; } = 3;
+        /// <summary>The elements (atomic numbers) of the sample under the beam, whose lines an EDS spectrum shows.</summary>
+        public int[] EdsSampleElements { get; set; } = { 29 };
+        /// <summary>How far the detector's true channel width is off its gain setting (0.05: 5 % wider); a drift miscalibrates it.</summary>
+        public float EdsGainDrift { get; set; }
+        /// <summary>How long a second of EDS acquisition takes.</summary>
+        public int EdsMillisecondsPerSecond { get; set; } = 1000;
         private const byte Ground = 40, ParticleLevel = 200;
 
         public VirtualDeviceTree(SEMModelType model, bool beamOn = true, bool holderLoaded = true)
@@ -229,6 +238,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
             JoinImaging(VirtualSEM.Imaging);
             JoinAutoFocus(VirtualOperator.AutoFocus);
             JoinParticleSearch(VirtualOperator.AutomatedFeatureAnalysis);
+            JoinEds(VirtualSEM.EDS);
             PlugInStream.Published += (subscription, msg) =>
             {
                 if (msg.mType == SEMMessage.SEMMessages.AcquireOverview_009)
@@ -382,6 +392,67 @@ namespace Aspex.Internal.SDK.VirtualDevices
                         if (d.EnginePos == 1) d.RequestedPos = 0;
                     });
             };
+        }
+
+        /// <summary>
+        /// An EDS start (EDSStartStop 1) acquires for DesiredTime (ms): each second the video level at the spot
+        /// (ScanSelectH/V) goes onto the image stream; at the end the spectrum goes onto the EDS stream, the times and dead
+        /// percent are set, with the calibration enabled its fit (channel width, offset), and EDSStartStop comes back to 0.
+        /// A stop (0) ends the acquisition at once.
+        /// </summary>
+        private void JoinEds(_VirtualSEM._EDS eds)
+        {
+            int run = 0;
+            eds.EDSStartStop.Follow = (d, v) => d.After(1, () =>
+            {
+                int thisRun = ++run;
+                d.SetEngine(v);
+                if (v != 1) return;
+                float seconds = eds.DesiredTime.Val / 1000;
+                var scanning = VirtualSEM.Imaging.Scanning;
+                for (int s = 1; s <= seconds; s++)
+                    d.After(s * EdsMillisecondsPerSecond, () =>
+                    {
+                        if (thisRun == run) ImageStream.Deliver(new _MSAImagePixel8 { mPixel = ScanImage((int)scanning.HPixelDim.Val)[scanning.ScanSelectV.EnginePos * (int)scanning.HPixelDim.Val + scanning.ScanSelectH.EnginePos] });
+                    });
+                d.After((int)(seconds * EdsMillisecondsPerSecond), () =>
+                {
+                    if (thisRun != run) return;
+                    float width = eds.AmptekTotalGain.Val * (1 + EdsGainDrift), rate = VirtualSEM.MainOnOff.EnginePos == 1 ? 2000 : 0, dead = rate * 1e-5f / (1 + rate * 1e-5f);
+                    EdsStream.Deliver(new _EDSSpectrumDataMessage { Spectrum = Spectrum(rate * seconds * (1 - dead), width) });
+                    eds.AcquisitionTime.SetEngine(seconds);
+                    eds.LiveTime.SetEngine(seconds * (1 - dead));
+                    eds.DeadPercent.SetEngine(dead * 100);
+                    if (LocalDevices.EnableEDSCalibration.EnginePos == 1)
+                    {
+                        LocalDevices.EDSCalibrationFit.SetEngine(width);
+                        LocalDevices.EDSCalibrationSpectrumOffset.SetEngine(eds.Offset.Val);
+                    }
+                    d.SetEngine(0);
+                });
+            });
+        }
+
+        /// <summary>
+        /// 2048 channels of the given width (eV): a fifth of the counts spread evenly, the rest in the lines of the sample's
+        /// elements, each a Gaussian of the detector's resolution (130 eV at Mn Ka) weighted by its share.
+        /// </summary>
+        private uint[] Spectrum(double counts, float width)
+        {
+            var lines = EdsSampleElements.SelectMany(z => ChemicalElements.GetElement(z).BasicEmissionLines).ToArray();
+            double weights = lines.Sum(l => l.Weight);
+            var spectrum = new uint[2048];
+            for (int c = 0; c < spectrum.Length; c++)
+            {
+                double level = counts * 0.2 / spectrum.Length;
+                foreach (var line in lines)
+                {
+                    double sigma = SpectrumFitter.Fwhm(line.Energy, 130) / 2.3548;
+                    level += counts * 0.8 * line.Weight / weights * width / (sigma * Math.Sqrt(2 * Math.PI)) * Math.Exp(-Math.Pow(c * width - line.Energy, 2) / (2 * sigma * sigma));
+                }
+                spectrum[c] = (uint)Math.Round(level);
+            }
+            return spectrum;
         }
 
         /// <summary>The navigation camera's picture (PNG): the holder (50 mm across), with the stage position marked.</summary>
@@ -604,6 +675,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 VacuumWGauge = new _VacuumWGauge(c);
             }
 
+            /// <summary>A detector of a known type (2; 0 is none) is fitted, its gain set to 10 eV per channel.</summary>
             public class _EDS
             {
                 public readonly VirtualDevice AcquisitionMode, AcquisitionTime, AmptekTotalGain, DeadPercent, DesiredTime, DetectorTilt, DetectorType, EDSStartStop, IAGain, IAMode, IAState, LiveTime, Offset;
@@ -611,11 +683,11 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 {
                     AcquisitionMode = new VirtualDevice(c, "EDS.AcquisitionMode");
                     AcquisitionTime = new VirtualDevice(c, "EDS.AcquisitionTime");
-                    AmptekTotalGain = new VirtualDevice(c, "EDS.AmptekTotalGain");
+                    AmptekTotalGain = new VirtualDevice(c, "EDS.AmptekTotalGain", 10);
                     DeadPercent = new VirtualDevice(c, "EDS.DeadPercent");
                     DesiredTime = new VirtualDevice(c, "EDS.DesiredTime");
                     DetectorTilt = new VirtualDevice(c, "EDS.DetectorTilt");
-                    DetectorType = new VirtualDevice(c, "EDS.DetectorType");
+                    DetectorType = new VirtualDevice(c, "EDS.DetectorType", 2);
                     EDSStartStop = new VirtualDevice(c, "EDS.EDSStartStop");
                     IAGain = new VirtualDevice(c, "EDS.IAGain");
                     IAMode = new VirtualDevice(c, "EDS.IAMode");
@@ -676,7 +748,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 public readonly VirtualDevice BeamEnergy, Emission, FilamentDrive, FilamentTime;
                 internal _TungstenFilament(InstrumentClock c)
                 {
-                    BeamEnergy = new VirtualDevice(c, "BeamEnergy", 20);
+                    BeamEnergy = new VirtualDevice(c, "BeamEnergy", 20000);
                     Emission = new VirtualDevice(c, "Emission", 100);
                     FilamentDrive = new VirtualDevice(c, "FilamentDrive", 50);
                     FilamentTime = new VirtualDevice(c, "FilamentTime");
