@@ -125,7 +125,7 @@ namespace RAFA
       /// <summary>
       /// Puts the scan back to the whole field at the given square resolution, centred and unzoomed.
       /// </summary>
-      public static void ResetScanningSettings(VirtualDeviceTree vdTree, uint resolution = 512)
+      public static void ResetScanningSettings(VirtualDeviceTree vdTree, uint resolution = 512, double? level = null)
       {
          var scanning = vdTree.VirtualSEM.Imaging.Scanning;
          scanning.Zoom.RequestedValue = 1;

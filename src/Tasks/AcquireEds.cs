@@ -49,7 +49,7 @@ namespace RAFA.Tasks
             EdsCalibration = -1;
         }
 
-        public async Task Execute(CancellationToken token)
+        public async System.Threading.Tasks.Task Execute(CancellationToken token)
         {
             // Captured before anything is changed so the finally block can put it back.
             _previousMag = _vdTree.LocalDevices.Magnification.EngineValue.Quantity;
@@ -106,7 +106,7 @@ namespace RAFA.Tasks
             }
         }
 
-        private Task EdsAcquire(CancellationToken token)
+        private System.Threading.Tasks.Task EdsAcquire(CancellationToken token)
         {
             _tcs = new TaskCompletionSource<AsyncVoid>();
             // Registered before the check below, so a token that is already cancelled runs

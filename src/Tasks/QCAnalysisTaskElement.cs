@@ -1,12 +1,7 @@
 using System.Xml.Serialization;
 using Microsoft.Extensions.Logging;
-using Aspex.Chemistry;
 using Aspex.Internal.EDS;
-using Aspex.Internal.Engine;
-using Aspex.Internal.Imaging;
 using Aspex.Internal.SDK.VirtualDevices;
-using Aspex.SDK.VirtualFileSystem.TIFF;
-using Aspex.SDK.Spectra.EDXOMXML;
 using ThermoScientific.AFA;
 using ThermoScientific.RAFA;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Timers;
 using ThermoScientific.AFA;
 using ThermoScientific.AFA.Enums;
-using ThermoScientific.Communications;
 using ThermoScientific.EDS;
 using ThermoScientific.Logging;
 using Microsoft.Extensions.Logging;

@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Controls;
+
+namespace RAFA.Tasks.GUI
+{
+   /// <summary>
+   /// Settings of a QCAnalysisTask: the stub point, the standard and its lines, the acquisition time, the image and
+   /// whether a failure stops the run.
+   /// </summary>
+   public partial class QCAnalysisTaskGUI : UserControl
+   {
+      public QCAnalysisTaskGUI(QCAnalysisTask task)
+      {
+         DataContext = task;
+         InitializeComponent();
+         cmbQcElement.ItemsSource = Enum.GetValues(typeof(QCAnalysisTaskElement));
+      }
+   }
+}
