@@ -250,11 +250,18 @@ namespace RAFA.Tasks
             Log.LogDebug("Moving to stage point");
             RecordMessage(LogLevel.Information, "Output", Resources.ResourceManager.GetLocalizatedString("AutoEDXCalibTask_MoveToStagePoint"));
             StagePoint pt = RAFAStage[StubName][(int) StubIndex];
-            // The move result is kept but only acted on inside the SaveStageImage branch, after
-            // the image has been taken; when SaveStageImage is false a failed move does not stop
-            // the EDS acquisition.
             StageMoveResult result = await Utils.MoveStageTo(Plugin, pt, true);
-            
+            // The failure is reported to the run progress file and run status before
+            // returning, so the client sees which stub could not be reached.
+            if (result == StageMoveResult.Failed)
+            {
+                var error = Resources.ResourceManager.GetLocalizatedString("QCAnalysisTask_CouldntReachQualityCheckPoint");
+                Log.LogError(error.ToString());
+                Plugin.ProgressTxt.CurrentRunProgressFile.AddData(RunProgressFile.NonPageError.FailedGoToStub, error.ToString(USCulture));
+                RunStatusDataEntry(RunStatusDataType.RunFailure, "", 0, 0, 0);
+                return TaskFinished.Failed(error);
+            }
+
             if (SaveStageImage)
             {
                 // Imaging is reset to a 512 setting before the scan is slowed, and the one-second
@@ -277,16 +284,6 @@ namespace RAFA.Tasks
                 _scannedImage = await RequestImage();
                 Log.LogDebug("Image completed");
                 RecordMessage(LogLevel.Information, "Output", Resources.ResourceManager.GetLocalizatedString("AnalyzeStagePointTask_ReceivedAnImage"));
-                // The failure is reported to the run progress file and run status before
-                // returning, so the client sees which stub could not be reached.
-                if (result == StageMoveResult.Failed)
-                {
-                    var error = Resources.ResourceManager.GetLocalizatedString("QCAnalysisTask_CouldntReachQualityCheckPoint");
-                    Log.LogError(error.ToString());
-                    Plugin.ProgressTxt.CurrentRunProgressFile.AddData(RunProgressFile.NonPageError.FailedGoToStub, error.ToString(USCulture));
-                    RunStatusDataEntry(RunStatusDataType.RunFailure, "", 0, 0, 0);
-                    return TaskFinished.Failed(error);
-                }
             }
             var acquiredSpectrum = await AcquireEDS(token);
             return acquiredSpectrum;
@@ -318,18 +315,18 @@ namespace RAFA.Tasks
             // Gain and offset are read from RAFAPlugin.VDTree, not TaskVDTree, and must be filled
             // before the spectrum analysis because the fitters take EdsGain as input.
             AppendEdsCalibration(RAFAPlugin.VDTree, currentEDS);
+            // The acquisition time comes first: count rates are counts per second acquired.
+            VirtualDeviceTree vdTree = RAFAPlugin.TaskVDTree;
+            currentEDS.EdsAcquisitionTime = TimeSpan.FromSeconds(vdTree.VirtualSEM.EDS.AcquisitionTime.EngineValue.Quantity);
             AnalyzeAcquiredSpectrum(acquireEds.EDSSpectrum, currentEDS);
             // _scannedImage is null when SaveStageImage is false; the Option wrapper then carries
             // no value and the video levels fall back to zero.
             AnalyzeAcquiredVideoLevels(acquireEds.VideoLevels, currentEDS, _scannedImage);
             currentEDS.DeadPercentTime = acquireEds.DeadPercentTime;
-            VirtualDeviceTree vdTree = RAFAPlugin.TaskVDTree;
-            currentEDS.EdsAcquisitionTime = TimeSpan.FromSeconds(vdTree.VirtualSEM.EDS.AcquisitionTime.EngineValue.Quantity);
             currentEDS.CollectionDate = $"{DateTime.Today.Day}/{DateTime.Today.Month}/{DateTime.Today.Year}";
-            // Twelve-hour clock text: hour 13 gives "1:05P", hour 12 stays "12:..A" and hour 0
-            // prints "0". The minute is zero padded only when below 10, reusing
-            // MINIMUM_EDS_QC_LIVETIME as that threshold.
-            currentEDS.CollectionTime = $"{(DateTime.Now.Hour > 12 ? (DateTime.Now.Hour - 12) : DateTime.Now.Hour)}:{(DateTime.Now.Minute < MINIMUM_EDS_QC_LIVETIME ? ($"0{DateTime.Now.Minute}") : DateTime.Now.Minute.ToString())}{(DateTime.Now.Hour > 12 ? 'P' : 'A')}";
+            // Twelve-hour clock text with the first letter of AM/PM: hour 13 gives "1:05P", noon
+            // "12:05P" and midnight "12:05A".
+            currentEDS.CollectionTime = DateTime.Now.ToString("h:mmt", InvariantInfo);
             currentEDS.WorkingDistance = vdTree.VirtualSEM.Imaging.Optics.WorkingDistance.EngineValue.Quantity;
             currentEDS.CondenserCurrent = vdTree.VirtualSEM.Imaging.Optics.Condenser.EngineValue.Quantity;
             currentEDS.EmissionCurrent = vdTree.VirtualSEM.Imaging.Optics.TungstenFilament.Emission.EngineValue.Quantity;
@@ -390,6 +387,7 @@ namespace RAFA.Tasks
                     AnalyzeAcquiredSpectrumAl(edsSpectrum, currentEDS);
                     break;
                 case QCAnalysisTaskElement.Cu:
+                case QCAnalysisTaskElement.Custom:
                     AnalyzeAcquiredSpectrumCu(edsSpectrum, currentEDS);
                     break;
                 case QCAnalysisTaskElement.C:
@@ -400,9 +398,8 @@ namespace RAFA.Tasks
             // The Sum is of uint values widened to long, then cast back to uint, which wraps if
             // total counts exceed uint.MaxValue.
             uint overall = (uint)edsSpectrum.Sum(item => item);
-            // Rate uses TimerInterval, not the quadrupled time used for high beam energy, so at
-            // 10–17.5 kV the rate is four times the per-second count.
-            currentEDS.OverallRate = (double)overall / (double)TimerInterval;
+            // Rate uses the time acquired, which at 10–17.5 kV is four times TimerInterval.
+            currentEDS.OverallRate = (double)overall / currentEDS.EdsAcquisitionTime.TotalSeconds;
             currentEDS.FilamentLife = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Optics.TungstenFilament.FilamentTime.EngineValue.Quantity;
 
 
@@ -458,7 +455,7 @@ namespace RAFA.Tasks
                     {
                         AtomicNumber = ChemicalElements.C.AtomicNumber,
                         Fwhm = fit.Fwhm,
-                        CountsPerSecond = (int)Math.Round(fit.Counts / TimerInterval),
+                        CountsPerSecond = (int)Math.Round(fit.Counts / currentEDS.EdsAcquisitionTime.TotalSeconds),
                         FwhmMn = fit.FwhmMn,
                         LinePosition = QcTaskSetting.CKa1Position,
                         Centroid = (int)fit.Center,
@@ -523,7 +520,7 @@ namespace RAFA.Tasks
                     {
                         AtomicNumber = ChemicalElements.Al.AtomicNumber,
                         Fwhm = fit.Fwhm,
-                        CountsPerSecond = (int)Math.Round(fit.Counts / TimerInterval),
+                        CountsPerSecond = (int)Math.Round(fit.Counts / currentEDS.EdsAcquisitionTime.TotalSeconds),
                         FwhmMn = fit.FwhmMn,
                         LinePosition = QcTaskSetting.AlKa1Position,
                         Centroid = (int)fit.Center,
@@ -570,9 +567,8 @@ namespace RAFA.Tasks
                 QcEdsLineStats qStats = new QcEdsLineStats()
                 {
                     Fwhm = fitItem.Fwhm,
-                    CountsPerSecond = (int)Math.Round(fitItem.Counts / TimerInterval),
+                    CountsPerSecond = (int)Math.Round(fitItem.Counts / currentEDS.EdsAcquisitionTime.TotalSeconds),
                     FwhmMn = fitItem.FwhmMn,
-                    LinePosition = SpectrumFitter.FindPeakNearest(_qcElement1, fitItem.Line.Id, 135),
                     Centroid = (int)fitItem.Center,
                     LineName = fitItem.Line.Id.ToString()
                 };
@@ -588,6 +584,7 @@ namespace RAFA.Tasks
                         qStats.AtomicNumber = QCElement3;
                         break;
                 }
+                qStats.LinePosition = SpectrumFitter.FindPeakNearest(qStats.AtomicNumber, fitItem.Line.Id, 135);
 
                 if (double.IsNaN(qStats.FwhmMn) || qStats.FwhmMn < 0)
                 {
@@ -751,9 +748,9 @@ namespace RAFA.Tasks
         private void CreateQcTiff(GrayscaleBitmap pImage, uint[] edsSpectrum)
         {
             DateTime dt = DateTime.Now;
-            // The file name uses ddMMMyy_hhmm plus the first letter of AM/PM, so two QC runs
-            // within the same minute overwrite the same file.
-            var filename = $@"{RAFAPlugin.CurrentAnalysisDirectory}\QC\Mt{ID}_{dt.ToString("ddMMMyy_hhmmt", InvariantInfo)}.tif";
+            // The file name uses ddMMMyy_hhmmss plus the first letter of AM/PM; a QC run takes at
+            // least its acquisition time, so no two runs share a name.
+            var filename = $@"{RAFAPlugin.CurrentAnalysisDirectory}\QC\Mt{ID}_{dt.ToString("ddMMMyy_hhmmsst", InvariantInfo)}.tif";
             var dir = Path.GetDirectoryName(filename);
             if(!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
