@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Aspex.Internal;
+using Aspex.Message;
+using Aspex.Version1_0;
+using RAFA.Tasks;
+using ThermoScientific.RAFA.Enums;
+using Xunit;
+
+namespace RAFA.Tests
+{
+    public class QcTests
+    {
+        /// <summary>Runs a QC task from a recipe in the host's folder at stub A's point; returns its outcome and the .qc text.</summary>
+        private static (TaskStatus, string) RunQc(Host host, string settings)
+        {
+            host.Instrument.EdsMillisecondsPerSecond = 10;
+            Directory.CreateDirectory(host.Folder);
+            var stage = Path.Combine(host.Folder, "qc.stg");
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1004\" Y=\"1000\" WD=\"10\" /></Stub></StageFile>");
+            var recipe = Path.Combine(host.Folder, "qc.rafa");
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><QCAnalysisTask><StubName>A</StubName><TimerInterval>10</TimerInterval>{settings}</QCAnalysisTask></StartupTasks></RafaRecipe>");
+            Assert.True(host.Plugin.RunRecipe(recipe).Wait(60000));
+            var qc = Path.Combine(host.Folder, "qc.qc");
+            return (host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State, File.Exists(qc) ? File.ReadAllText(qc) : null);
+        }
+
+        [Theory]
+        [InlineData("29", 0f, 20000, "", "10 s", "Eds calibration: 10.000 eV/ch, 0.000 (gain: 10, offset: 0) PASS", "1) Cu  Ka (8047)       8047", "Succeeded")]
+        [InlineData("29", 0.05f, 15000, "", "40 s", "Eds calibration: 10.500 eV/ch, 0.000 (gain: 10, offset: 0) FAIL", "3) Cu  La (929)        885", "Failed")]
+        [InlineData("13", 0.05f, 20000, "<QcElement>Al</QcElement>", "10 s", "Eds calibration: FAIL", "1) Al  Ka (1486)       1417", "Failed")]
+        [InlineData("26 29 30", 0f, 20000, "<QcElement>Custom</QcElement><QCElement1>26</QCElement1><QCElement2>29</QCElement2><QCLine2>0</QCLine2><QCElement3>30</QCElement3><QCLine3>0</QCLine3>",
+            "10 s", "Eds calibration: 10.000 eV/ch, 0.000 (gain: 10, offset: 0) PASS", "3) Zn  Ka (8638)       8643", "Succeeded")]
+        public void QcOnAStandardPassesOnlyOnACalibratedDetectorAndWritesItsBlock(string elements, float drift, float beamEnergy, string settings, string time, string calibration, string line, string outcome)
+        {
+            var host = new Host();
+            host.Instrument.EdsSampleElements = elements.Split(' ').Select(int.Parse).ToArray();
+            host.Instrument.EdsGainDrift = drift;
+            host.Instrument.VirtualSEM.Imaging.Optics.TungstenFilament.BeamEnergy.SetEngine(beamEnergy);
+            var (status, qc) = RunQc(host, "<SaveStageImage>" + (drift > 0) + "</SaveStageImage>" + settings);
+            Assert.Equal(Enum.Parse<TaskStatus>(outcome), status);
+            foreach (var text in new[] { "Acquisition time: " + time, "Overall Rate: 197", calibration, line })
+                Assert.Contains(text, qc);
+            var sent = host.Published.Single(m => m.mType == SEMMessage.SEMMessages.ChemistryFileData);
+            Assert.Equal(qc, Encoding.UTF8.GetString(Serialize.rawDeserialize<GeneralTxtFile>(sent.data).Data));
+            Assert.Equal(drift > 0, Directory.GetFiles(Path.GetTempPath()).Any(f => f.StartsWith(host.Folder + "\\QC\\Mt1_")));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void QcWithoutDetectorOrItsPointFailsWithoutAcquiring(bool detector)
+        {
+            var host = new Host();
+            if (detector)
+                host.Instrument.VirtualSEM.SmallStage.YPosition.Stuck = true;
+            else
+                host.Instrument.VirtualSEM.EDS.DetectorType.SetEngine(0);
+            var (status, qc) = RunQc(host, "<SaveStageImage>False</SaveStageImage>");
+            Assert.Equal((TaskStatus.Failed, null, detector ? 1.004f : 0f), (status, qc, host.Instrument.VirtualSEM.SmallStage.XPosition.Val));
+        }
+
+        [Fact]
+        public void QcEdsStatsLogLineHasItsFieldsInOrder()
+        {
+            var stats = new QcEdsStats { OverallRate = 1.5, DeadPercentTime = 2, VideoLevelAverage = 3, VideoLevelStandardDeviation = 4, FilamentLifeString = "5", FilamentLife = 6,
+                CondenserCurrent = 7, FilamentDrive = 8, WorkingDistance = 9, CollectionTime = "10:05A", EmissionCurrent = 11, QCRunComment = "c", CollectionDate = "1/2/2026",
+                EdsCalibrationSpectrumGain = 10.001, EdsCalibrationSpectrumOffset = -0.5, EdsGain = 10, EdsOffset = 1, EdsAcquisitionTime = TimeSpan.FromSeconds(30), Success = true };
+            stats.Lines.Add(new QcEdsLineStats { LinePosition = 8047.8, LineName = "Ka", AtomicNumber = 29, Fwhm = 149.5, FwhmMn = 129, CountsPerSecond = 1225, Centroid = 8047 });
+            Assert.Equal("1.5;2;3;4;5;6;7;8;9;10:05A;11;c;1/2/2026;10.001;-0.5;10;1;00:00:30;True;8047.8;Ka;Cu;149.5;129;1225;8047", stats.ToLogMessage());
+        }
+    }
+}
