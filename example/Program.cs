@@ -16,12 +16,18 @@ using ThermoScientific.RAFA;
 
 if (args.Length < 2)
 {
-    Console.WriteLine("usage: example <recipe file> <output folder> [model=Phenom] [beam=on|off] [holder=loaded|empty]");
+    Console.WriteLine("usage: example <recipe file> <output folder> [model=Phenom] [beam=on|off] [holder=loaded|empty] [particle=x,y,r] [resume]");
     return 2;
 }
 var settings = args.Skip(2).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : "");
 var model = Enum.Parse<SEMModelType>(settings.GetValueOrDefault("model", "Phenom"));
 var instrument = new VirtualDeviceTree(model, settings.GetValueOrDefault("beam", "on") == "on", settings.GetValueOrDefault("holder", "loaded") == "loaded");
+// A particle placed on the sample (stage position and radius in micrometres), such as one across two fields.
+if (settings.TryGetValue("particle", out var particle))
+{
+    var p = particle.Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+    instrument.SampleParticles.Add((p[0], p[1], p[2]));
+}
 var messages = instrument.PlugInStream;
 messages.Published += (subscription, msg) =>
 {
@@ -43,6 +49,9 @@ client.TaskStatusChanged += (task, id, state) => Show($"task {task} #{id}", stat
 client.OnEngineStateChanged += (stub, state) => Show($"stub {stub}", state);
 var output = Path.GetFullPath(args[1]);
 var plugin = new RAFAPlugin(instrument, instrument, messages, instrument.ImageStream, instrument.EdsStream, output);
-bool completed = plugin.RunRecipe(Path.GetFullPath(args[0])).GetAwaiter().GetResult();
+var recipe = Path.GetFullPath(args[0]);
+bool completed = (settings.ContainsKey("resume") ? plugin.ResumeRecipe(recipe) : plugin.RunRecipe(recipe)).GetAwaiter().GetResult();
 Console.WriteLine($"run {(completed ? "completed" : "stopped")}; audit file: {Path.Combine(output, "JAFAR.txt")}");
+foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories).Order())
+    Console.WriteLine($"file: {Path.GetRelativePath(output, file)}");
 return completed ? 0 : 1;

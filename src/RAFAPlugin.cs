@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Aspex.Internal;
 using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Message;
 using Microsoft.Extensions.Logging;
 using RAFA.Output;
 using RAFA.Properties;
+using RAFA.Tasks;
 using ThermoScientific.AFA.DataTypes;
 using ThermoScientific.File.Stage;
 using ThermoScientific.Localization;
@@ -25,7 +27,9 @@ namespace RAFA
    /// <summary>
    /// The plug-in the host loads. The host hands it the instrument's device trees, its message streams and the
    /// analysis folder; the plug-in then runs lists of tasks on the instrument, announces their states, keeps the
-   /// audit record and passes on what the host's streams deliver.
+   /// audit record and passes on what the host's streams deliver. A run keeps its files in the analysis folder: the
+   /// progress file, the resume (P2) file and, when it analyses stubs, a run folder under AFAData with the analyses'
+   /// template, the run status and a folder per analysis.
    /// </summary>
    public class RAFAPlugin
    {
@@ -33,10 +37,15 @@ namespace RAFA
       public static VirtualDeviceTree TaskVDTree { get; private set; }
       public static string CurrentAnalysisDirectory { get; private set; }
       public static string CurrentRecipeFileName { get; private set; }
+      /// <summary>The folder of the analysis that runs (or ran last).</summary>
+      public static string CurrentRunDirectory { get; internal set; }
 
       private readonly TasksStateHandler _stateHandler;
       /// <summary>The task the run loop is running; its images are named after it.</summary>
       private static ITask _runningTask;
+      /// <summary>Where the run stands, kept in the resume file as it goes.</summary>
+      private SRAFAFile _resumeFile;
+      private bool _stopRequested;
 
       public RAFAPlugin(VirtualDeviceTree vdTree, VirtualDeviceTree taskVdTree, PlugInMessageStream plugInMessageStream,
          MessageStream imageStream, MessageStream edsStream, string analysisDirectory)
@@ -81,6 +90,14 @@ namespace RAFA
       public ProgressFileManager ProgressTxt { get; }
       public RafaDurationEstimate RafaDurationEstimate { get; } = new RafaDurationEstimate();
       public StgFile StageFile { get; private set; }
+      /// <summary>The recipe the host handed over last.</summary>
+      public RafaRecipe Recipe { get; private set; }
+      /// <summary>The tasks of the run, in the order they run.</summary>
+      public IList<ITask> ExecutionTasks { get; private set; } = new List<ITask>();
+      /// <summary>The run's folder and its analyses' template; the run status file (RunStatus.xml) is written beside it.</summary>
+      public string RunDirectory { get; private set; }
+      public string RunFullName { get; private set; }
+      private string ResumeFileName => Path.Combine(CurrentAnalysisDirectory, "RAFA.p2");
 
       public event ImageRowHandler OnImageRow;
       public event StageOverviewHandler OnStageOverview;
@@ -147,7 +164,26 @@ namespace RAFA
       /// Loads the recipe file the host hands over with its stage file, checks it and runs its execution list.
       /// A recipe that can't be loaded or run is reported with its issues.
       /// </summary>
-      public async Task<bool> RunRecipe(string recipeFileName)
+      public async Task<bool> RunRecipe(string recipeFileName) => await RunRecipe(recipeFileName, null);
+
+      /// <summary>
+      /// The host's resume: the recipe runs again from the task the resume file names, in the run folder it names, its
+      /// analysis skipping the fields it visited. A missing resume file is reported and nothing runs.
+      /// </summary>
+      public async Task<bool> ResumeRecipe(string recipeFileName)
+      {
+         var resume = SRAFAFile.CreateFromP2File(ResumeFileName);
+         if (resume == null)
+         {
+            PublishString(LogLevel.Error, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_CantFindSRAFAFile"));
+            return false;
+         }
+         OutputRecord.LogFileEvent(JAFARFileTypes.RAFA, JAFARFileActions.Loaded, ResumeFileName);
+         PublishString(LogLevel.Information, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAResuming"));
+         return await RunRecipe(recipeFileName, resume);
+      }
+
+      private async Task<bool> RunRecipe(string recipeFileName, SRAFAFile resume)
       {
          RafaRecipe recipe;
          try
@@ -161,6 +197,7 @@ namespace RAFA
             return false;
          }
          CurrentRecipeFileName = recipeFileName;
+         Recipe = recipe;
          OutputRecord.LogFileEvent(JAFARFileTypes.RAFA, JAFARFileActions.Loaded, recipeFileName);
          StageFile = null;
          if (File.Exists(recipe.StageFileName))
@@ -180,30 +217,91 @@ namespace RAFA
             PublishString(issue.Kind == RecipeIssue.IssueKind.Error ? LogLevel.Error : LogLevel.Warning, new LocalizedString("{0} {1}", issue.Property, issue.Message));
          if (!recipe.CanBeRun)
             return false;
-         return await Run(recipe.ExpandToExecutionTasks().Cast<ITask>().ToList());
+         return await Run(recipe.ExpandToExecutionTasks().Cast<ITask>().ToList(), resume);
+      }
+
+      /// <summary>The host's resume of a paused run: the paused task goes on.</summary>
+      public void Resume() => _runningTask?.Control(TaskControl.Resume, null);
+
+      /// <summary>The host's stop: the running (or paused) task is stopped and no further task starts.</summary>
+      public void Stop()
+      {
+         _stopRequested = true;
+         _runningTask?.Control(TaskControl.Abort, null);
+      }
+
+      /// <summary>An analysis finished a field: the resume file keeps it.</summary>
+      public void FieldVisited(int fieldIndex)
+      {
+         _resumeFile.VisitedFields.Add(fieldIndex);
+         SaveResumeFile();
+      }
+
+      private void SaveResumeFile()
+      {
+         if (_resumeFile.CreateP2File(ResumeFileName))
+            OutputRecord.LogFileEvent(JAFARFileTypes.RAFA, JAFARFileActions.Saved, ResumeFileName);
+      }
+
+      /// <summary>
+      /// Makes the run's records: the progress record the run's tasks write to and, for a run with analyses, its folder,
+      /// the template listing the analyses and the run status file made from it (kept as it is when the run resumes).
+      /// </summary>
+      private void StartRunFiles(IList<ITask> tasks, SRAFAFile resume)
+      {
+         ProgressTxt.GetOrCreateNextRunProgressFile(null);
+         RunDirectory = resume?.CurrentDirectory ?? Path.Combine(CurrentAnalysisDirectory, "AFAData", Recipe?.AnalysisName ?? "RAFA");
+         _resumeFile = new SRAFAFile { CurrentDirectory = RunDirectory, VisitedFields = new List<int>() };
+         var analyses = tasks.OfType<AnalyzeStagePointTaskBase>().ToList();
+         RunFullName = RunDirectory + "\\" + Path.GetFileName(RunDirectory) + ".afa";
+         if (analyses.Count == 0 || resume != null)
+            return;
+         Directory.CreateDirectory(RunDirectory);
+         new XDocument(new XElement("AFAConfiguration", new XElement("AnalysisList", analyses.Select(a => new XElement("Analysis", new XAttribute("Name", a.RunName))))))
+            .Save(RunFullName);
+         OutputRecord.LogFileEvent(JAFARFileTypes.AFA, JAFARFileActions.Created, RunFullName);
+         RunStatusFile.OutputDataToRunStatus(RunFullName, RunStatusFile.RunStatusDataType.Initial, 0, 1, 0, 0);
+         OutputRecord.LogFileEvent(JAFARFileTypes.RunStatus, JAFARFileActions.Created, RunDirectory + "\\RunStatus.xml");
       }
 
       /// <summary>
       /// Runs the tasks one after another: each is loaded, started, awaited until it succeeds or fails, and unloaded.
-      /// A failed task marked StopOnFailure ends the run. Returns whether every task ran.
+      /// A failed task marked StopOnFailure, or the host's stop, ends the run. A resumed run starts at the resume file's
+      /// task, which is resumed with it. The resume file names the task about to run. Returns whether every task ran.
       /// </summary>
-      public async Task<bool> Run(IList<ITask> tasks)
+      public async Task<bool> Run(IList<ITask> tasks, SRAFAFile resume = null)
       {
          PublishString(LogLevel.Information, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAStarted"));
-         RafaDurationEstimate.SetExecutionTasks(tasks.ToList(), () => StageFile, FieldWidth, FieldWidth,
+         int first = Math.Min(Math.Max(resume?.CurrentTaskIndex ?? 0, 0), tasks.Count);
+         ExecutionTasks = tasks;
+         RafaDurationEstimate.SetExecutionTasks(tasks.Skip(first).ToList(), () => StageFile, FieldWidth, FieldWidth,
             () => VDTree.LocalDevices.DisplayWidth.EngineValue.Quantity, SendRemainingTime);
          RafaDurationEstimate.StartRafa();
          _stateHandler.SetTasks(tasks);
+         StartRunFiles(tasks, resume);
+         _stopRequested = false;
 
          bool completed = true;
-         foreach (var task in tasks)
+         for (int i = first; i < tasks.Count; i++)
          {
-            if (await RunTask(task, tasks) == TaskStatus.Failed && task.StopOnFailure)
+            var task = tasks[i];
+            _resumeFile.CurrentTaskIndex = i;
+            _resumeFile.VisitedFields = i == first && resume?.VisitedFields != null ? resume.VisitedFields : new List<int>();
+            SaveResumeFile();
+            if (await RunTask(task, tasks, i == first ? resume : null) == TaskStatus.Failed && (task.StopOnFailure || _stopRequested))
             {
-               PublishString(LogLevel.Error, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAFailedATaskFailedWhichWasMarkedStopOnFailure"));
+               if (!_stopRequested)
+                  PublishString(LogLevel.Error, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAFailedATaskFailedWhichWasMarkedStopOnFailure"));
                completed = false;
                break;
             }
+         }
+         if (completed)
+         {
+            _resumeFile.CurrentTaskIndex = tasks.Count;
+            SaveResumeFile();
+            if (tasks.OfType<AnalyzeStagePointTaskBase>().Any())
+               RunStatusFile.OutputDataToRunStatus(RunFullName, RunStatusFile.RunStatusDataType.Overall, 0, tasks.OfType<AnalyzeStagePointTaskBase>().Count(), 0, 0);
          }
          PublishString(LogLevel.Information, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAFinished"));
          return completed;
@@ -221,7 +319,7 @@ namespace RAFA
 
       private float FieldWidth() => VDTree.LocalDevices.DisplayWidth.EngineValue.Quantity / VDTree.LocalDevices.Magnification.EngineValue.Quantity;
 
-      private async Task<TaskStatus> RunTask(ITask task, IList<ITask> tasks)
+      private async Task<TaskStatus> RunTask(ITask task, IList<ITask> tasks, SRAFAFile resume)
       {
          var finished = new TaskCompletionSource<TaskStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
          var rafaTask = (Task)task;
@@ -235,8 +333,12 @@ namespace RAFA
                finished.TrySetResult(status);
          };
          TaskRequestRAFAStop onStop = (sender, control) => sender.Control(control, null);
+         // A stage field is one e-field (1x1) here, so the e-field count is the field count.
          TaskRunStatusDataHandler onRunStatus = (type, runName, runNo, tile, particles) =>
-            OutputRecord.LogMessage("RunStatus", $"{type} {runName} {runNo} {tile} {particles}");
+         {
+            RunStatusFile.OutputDataToRunStatus(runName, (RunStatusFile.RunStatusDataType)type, tile, runNo, tile, particles);
+            OutputRecord.LogFileEvent(JAFARFileTypes.RunStatus, JAFARFileActions.Edited, runName.Substring(0, runName.LastIndexOf('\\')) + "\\RunStatus.xml");
+         };
 
          _runningTask = task;
          rafaTask.SetRafaPlugin(this);
@@ -245,7 +347,7 @@ namespace RAFA
          rafaTask.OnRunStatusDataEntry += onRunStatus;
          try
          {
-            task.Control(TaskControl.Load, null);
+            task.Control(resume != null ? TaskControl.Resume : TaskControl.Load, resume);
             task.Control(TaskControl.Start, null);
             var outcome = await finished.Task;
             task.Control(TaskControl.Unload, null);

@@ -27,5 +27,8 @@ namespace RAFA
       public static TaskFinished Success(LocalizedString message) => new TaskFinished(StatusE.Success, message);
 
       public static TaskFinished Failed(LocalizedString message) => new TaskFinished(StatusE.Failure, message);
+
+      /// <summary>Asks the plug-in to pause the run (Task.RunTask passes it on as a pause request).</summary>
+      public static TaskFinished Pause(LocalizedString message) => new TaskFinished(StatusE.Pause, message);
    }
 }

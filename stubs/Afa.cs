@@ -1,6 +1,6 @@
 // Stand-in for the host SDK's feature-analysis engines (Aspex.Internal.AFA), the locator through which a task
 // finds the engine the instrument offers (Aspex.Internal.SDK) and the EDS settings' enumerations
-// (ThermoScientific.EDS).
+// (ThermoScientific.EDS). The instrument registers its Phenom engine (see VirtualDevices.cs).
 using System;
 using System.Collections.Generic;
 using ThermoScientific.AFA.Enums;
@@ -9,7 +9,14 @@ using ThermoScientific.Image;
 
 namespace Aspex.Internal.AFA
 {
-    public interface IAfaAnalysis { }
+    public interface IAfaAnalysis
+    {
+        /// <summary>
+        /// Analyses the field under the beam; the particles found arrive on the host's image stream. Ends true when the
+        /// field is done or the token stopped it, false when the instrument paused the analysis.
+        /// </summary>
+        System.Threading.Tasks.Task<bool> AnalyzeField(System.Threading.CancellationToken token);
+    }
 
     public interface IPhenomAfaAnalysis : IAfaAnalysis
     {

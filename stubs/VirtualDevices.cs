@@ -185,9 +185,12 @@ namespace Aspex.Internal.SDK.VirtualDevices
     using System.Drawing.Imaging;
     using System.IO;
     using System.Linq;
+    using System.Threading.Tasks;
+    using Aspex.Internal.AFA;
     using Aspex.Internal.SDK;
     using Aspex.Internal.VirtualTasks;
     using Aspex.Message;
+    using Aspex.RuleEngine;
     using ThermoScientific.AFA.DataTypes;
     using ThermoScientific.AFA.Enums;
 
@@ -213,7 +216,11 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public float BestFocusWorkingDistance { get; set; } = 10.4f;
         /// <summary>How many particles each field of the sample shows; a field without any has nothing to focus on.</summary>
         public int ParticlesPerField { get; set; } = 3;
+        /// <summary>Particles placed on the sample besides the generated ones: stage position and radius in micrometres.</summary>
+        public List<(float X, float Y, float R)> SampleParticles { get; } = new List<(float X, float Y, float R)>();
         private const byte Ground = 40, ParticleLevel = 200;
+        /// <summary>The morphology rules the feature analysis classifies the particles it reports by.</summary>
+        private ZrrRuleEngine _morphology;
 
         public VirtualDeviceTree(SEMModelType model, bool beamOn = true, bool holderLoaded = true)
         {
@@ -229,10 +236,13 @@ namespace Aspex.Internal.SDK.VirtualDevices
             JoinImaging(VirtualSEM.Imaging);
             JoinAutoFocus(VirtualOperator.AutoFocus);
             JoinParticleSearch(VirtualOperator.AutomatedFeatureAnalysis);
+            JoinPhenomAfa();
             PlugInStream.Published += (subscription, msg) =>
             {
                 if (msg.mType == SEMMessage.SEMMessages.AcquireOverview_009)
                     Clock.After(StageMoveMilliseconds, () => ImageStream.Deliver(new _MSAImage { byteArray = Overview() }));
+                else if (msg.mType == SEMMessage.SEMMessages.SetMorphologyFile)
+                    _morphology = Rules(Serialize.rawDeserialize<string>(msg.data));
             };
         }
 
@@ -304,12 +314,54 @@ namespace Aspex.Internal.SDK.VirtualDevices
             });
         }
 
-        /// <summary>The particles of the field under the beam (centre and radius in field widths), seeded by the stage position.</summary>
+        /// <summary>
+        /// The particles of the field under the beam (centre and radius in field widths): the generated ones, seeded by the stage
+        /// position, and the sample particles the field covers.
+        /// </summary>
         private (float X, float Y, float R)[] FieldParticles()
         {
             var random = new Random((int)(VirtualSEM.SmallStage.XPosition.Val * 1000) * 7919 + (int)(VirtualSEM.SmallStage.YPosition.Val * 1000));
+            float width = FieldWidth, x = VirtualSEM.SmallStage.XPosition.Val * 1000, y = VirtualSEM.SmallStage.YPosition.Val * 1000;
             return Enumerable.Range(0, ParticlesPerField)
-                .Select(i => (0.2f + 0.6f * (float)random.NextDouble(), 0.2f + 0.6f * (float)random.NextDouble(), 0.02f + 0.04f * (float)random.NextDouble())).ToArray();
+                .Select(i => (0.2f + 0.6f * (float)random.NextDouble(), 0.2f + 0.6f * (float)random.NextDouble(), 0.02f + 0.04f * (float)random.NextDouble()))
+                .Concat(SampleParticles.Select(p => ((p.X - x) / width + 0.5f, 0.5f - (p.Y - y) / width, p.R / width)))
+                .Where(p => p.Item1 + p.Item3 > 0 && p.Item1 - p.Item3 < 1 && p.Item2 + p.Item3 > 0 && p.Item2 - p.Item3 < 1).ToArray();
+        }
+
+        /// <summary>The width of the field under the beam in micrometres (display width over magnification).</summary>
+        private float FieldWidth => LocalDevices.DisplayWidth.Val / LocalDevices.Magnification.Val;
+
+        /// <summary>
+        /// Reports each particle of the field, while running says so, on the image stream: its bound box cut at the field's
+        /// edges in pixels of the search resolution, its area (the ellipse in that box, square micrometres) and the first
+        /// morphology rule it meets. Nothing is found with the beam off or a grey level outside the search band.
+        /// </summary>
+        private void DeliverFieldParticles(float resolution, float lower, float upper, Func<bool> running)
+        {
+            if (VirtualSEM.MainOnOff.EnginePos != 1 || ParticleLevel < lower || ParticleLevel > upper)
+                return;
+            float width = FieldWidth;
+            foreach (var p in FieldParticles())
+            {
+                if (!running()) return;
+                float x0 = Math.Max(0, p.X - p.R), x1 = Math.Min(1, p.X + p.R), y0 = Math.Max(0, p.Y - p.R), y1 = Math.Min(1, p.Y + p.R);
+                var particle = new TokenValueMap();
+                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_X] = x0 * resolution;
+                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y] = y0 * resolution;
+                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width] = (x1 - x0) * resolution;
+                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height] = (y1 - y0) * resolution;
+                particle[ApaTokens.ApaParticleArea] = (float)(Math.PI / 4 * (x1 - x0) * (y1 - y0) * width * width);
+                int match = _morphology?.Match(particle) ?? -1;
+                if (match >= 0)
+                    particle[ApaTokens.ApaClassificationRuleMatch] = match;
+                ImageStream.Deliver(particle);
+            }
+        }
+
+        private static ZrrRuleEngine Rules(string fileName)
+        {
+            try { return new ZrrRuleEngine(fileName, true); }
+            catch (Exception) { return null; }
         }
 
         /// <summary>
@@ -356,32 +408,53 @@ namespace Aspex.Internal.SDK.VirtualDevices
         }
 
         /// <summary>
-        /// The feature-analysis routine takes a start or stop at once; running, it reports each particle of the field
-        /// whose grey level lies in the search band as its bound box (in pixels of the search resolution) on the image
-        /// stream, then ends by putting its TaskControl back to 0.
+        /// The feature-analysis routine takes a start, stop (0) or pause (2) at once; running, it reports the field's particles
+        /// in the search band, then ends by putting its TaskControl back to 0.
         /// </summary>
         private void JoinParticleSearch(_AutomatedFeatureAnalysis afa)
         {
+            int run = 0;
             afa.TaskControl.Follow = (d, v) =>
             {
+                int thisRun = ++run;
                 d.SetEngine(v);
                 if (v == 1)
                     d.After(StageMoveMilliseconds, () =>
                     {
-                        float resolution = afa.ParticleSearch.Resolution.Val;
-                        if (ParticleLevel >= afa.ParticleSearch.LowerThreshold.Val && ParticleLevel <= afa.ParticleSearch.UpperThreshold.Val)
-                            foreach (var p in FieldParticles())
-                            {
-                                if (d.EnginePos != 1) return;
-                                var particle = new TokenValueMap();
-                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_X] = (p.X - p.R) * resolution;
-                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y] = (p.Y - p.R) * resolution;
-                                particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width] = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height] = 2 * p.R * resolution;
-                                ImageStream.Deliver(particle);
-                            }
-                        if (d.EnginePos == 1) d.RequestedPos = 0;
+                        Func<bool> running = () => d.EnginePos == 1 && thisRun == run;
+                        DeliverFieldParticles(afa.ParticleSearch.Resolution.Val, afa.ParticleSearch.LowerThreshold.Val, afa.ParticleSearch.UpperThreshold.Val, running);
+                        if (running()) d.RequestedPos = 0;
                     });
             };
+        }
+
+        /// <summary>The instrument offers its Phenom feature-analysis engine to the plug-in's tasks.</summary>
+        private void JoinPhenomAfa() => VirtualTaskLocator.Register<IPhenomAfaAnalysis>(() => new PhenomAfaEngine(this));
+
+        /// <summary>The Phenom's engine: it analyses a field with its settings after the routine time, on the instrument's thread.</summary>
+        private sealed class PhenomAfaEngine : IPhenomAfaAnalysis
+        {
+            private readonly VirtualDeviceTree _tree;
+            private PhenomAfaSettings _settings;
+
+            public PhenomAfaEngine(VirtualDeviceTree tree) { _tree = tree; }
+
+            public void SetupSettings(PhenomAfaSettings settings)
+            {
+                _settings = settings;
+                _tree._morphology = Rules(settings.MorphologyRuleFile);
+            }
+
+            public Task<bool> AnalyzeField(CancellationToken token)
+            {
+                var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _tree.Clock.After(_tree.StageMoveMilliseconds, () =>
+                {
+                    _tree.DeliverFieldParticles(_settings.SearchResolution, _settings.SearchThreshold.X, _settings.SearchThreshold.Y, () => !token.IsCancellationRequested);
+                    done.SetResult(true);
+                });
+                return done.Task;
+            }
         }
 
         /// <summary>The navigation camera's picture (PNG): the holder (50 mm across), with the stage position marked.</summary>
@@ -676,7 +749,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 public readonly VirtualDevice BeamEnergy, Emission, FilamentDrive, FilamentTime;
                 internal _TungstenFilament(InstrumentClock c)
                 {
-                    BeamEnergy = new VirtualDevice(c, "BeamEnergy", 20);
+                    BeamEnergy = new VirtualDevice(c, "BeamEnergy", 20000);
                     Emission = new VirtualDevice(c, "Emission", 100);
                     FilamentDrive = new VirtualDevice(c, "FilamentDrive", 50);
                     FilamentTime = new VirtualDevice(c, "FilamentTime");

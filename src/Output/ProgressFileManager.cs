@@ -58,7 +58,7 @@ namespace RAFA.Output
                 else
                 {
                     // Otherwise create a new one.
-                    runProgressFile = new RunProgressFile(analysisDescription ?? new AfaAnalysisDescription());
+                    runProgressFile = new RunProgressFile(analysisDescription ?? new AfaAnalysisDescription { AnalysisName = runName ?? "" });
                     // Records stay in creation order; the lookups by last entry and the output
                     // order depend on it.
                     RunProgressFiles.Add(runProgressFile);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml.Linq;
 using ThermoScientific.AFA.Enums;
 using ThermoScientific.Logging;
-using ThermoScientific.Output.Xml;
 
 namespace RAFA.Output
 {

@@ -1,10 +1,7 @@
-using Aspex.AFA.Feret;
 using Aspex.Engine.AFA;
-using Aspex.Engine.AFA.Classification;
 using Aspex.Engine.AFA.Eds;
 using Aspex.Engine.AFA.Stitching;
 using Aspex.Internal.AFA;
-using Aspex.Internal.AFA.Feret;
 using Aspex.Internal.EDS;
 using Aspex.RuleEngine;
 using RAFA.Properties;
@@ -12,8 +9,6 @@ using ThermoScientific.AFA;
 using ThermoScientific.AFA.DataTypes;
 using ThermoScientific.AFA.Enums;
 using ThermoScientific.AFA.Particle;
-using ThermoScientific.AFA.Stitching;
-using ThermoScientific.AFA.Util;
 using ThermoScientific.Chemistry;
 using ThermoScientific.EDS;
 using ThermoScientific.EDS.Quant;
@@ -27,7 +22,6 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using Microsoft.Extensions.Logging;
-using ThermoScientific.Output;
 using ThermoScientific.Utils;
 using AStitchedAfaParticle = Aspex.Internal.AFA.StitchedAfaParticle;
 

@@ -2,8 +2,13 @@ namespace RAFA.Tasks
 {
     using System.ComponentModel;
     using System.IO;
+    using System.Threading;
+    using System.Threading.Tasks;
     using System.Windows.Controls;
+    using Aspex.Internal.AFA;
     using Aspex.Internal.SDK;
+    using Aspex.Internal.SDK.VirtualDevices;
+    using RAFA.Output;
     using ThermoScientific.AFA.Enums;
     using ThermoScientific.Localization;
     using static RAFA.Properties.Resources;
@@ -49,6 +54,82 @@ namespace RAFA.Tasks
         [PropertyData] public string Comment { get => _comment; set => Set(ref _comment, value); }
 
         public override UserControl CreateSettingsGUI(ITaskGUIParent parent) => new AnalyzeStagePointTaskGUI(this, parent);
+
+        /// <summary>The run folder is named by the sample number or the description when the settings choose one that is set.</summary>
+        public override string RunName =>
+            RunFolderNaming == RunFolderNaming.BySampleNumber && SampleNumber != string.Empty ? SampleNumber
+            : RunFolderNaming == RunFolderNaming.ByDescription && Description != string.Empty ? Description
+            : base.RunName;
+
+        protected override void Describe(AfaAnalysisDescription description)
+        {
+            base.Describe(description);
+            description.AnalysisSampleNumber = SampleNumber;
+            description.SampleGroup = SampleGroup;
+            description.SampleDescription = SampleDescription;
+            description.AnalysisComment = Comment;
+        }
+
+        /// <summary>
+        /// The instrument's own feature analysis: the task's settings go to its devices the way ParticleSearchAFA writes its
+        /// run (requests only), and its morphology file to the engine.
+        /// </summary>
+        protected override IAfaAnalysis CreateAnalysisInstance()
+        {
+            var afa = RAFAPlugin.TaskVDTree.VirtualOperator.AutomatedFeatureAnalysis;
+            afa.Technique.RequestedPos = 0;
+            afa.EFields.RequestedPos = 1;
+            afa.ParticleSearch.LowerThreshold.RequestedValue = SearchThreshold.X;
+            afa.ParticleSearch.UpperThreshold.RequestedValue = SearchThreshold.Y;
+            afa.ParticleSearch.Resolution.RequestedValue = SearchDimensions;
+            afa.ParticleSearch.Dwell.RequestedPos = (uint)SearchQuality;
+            afa.RotatingChords.LowerThreshold.RequestedValue = MeasureThreshold.X;
+            afa.RotatingChords.UpperThreshold.RequestedValue = MeasureThreshold.Y;
+            afa.RotatingChords.Dwell.RequestedPos = (uint)MeasureQuality;
+            afa.GuardBand.RequestedValue = (float)GuardBand;
+            afa.MaxPartPerField.RequestedValue = MaxParticlesPerEField;
+            afa.AcceptLargeParticles.RequestedPos = ShouldAcceptLargeParticles ? 1u : 0u;
+            afa.ComplexConfig.DMaxOnOff.RequestedPos = DMaxUse ? 1u : 0u;
+            afa.ComplexConfig.DMinOnOff.RequestedPos = DMinUse ? 1u : 0u;
+            afa.EDSAnalysis.MinEDS.RequestedValue = (float)MinEDS;
+            afa.EDSAnalysis.MinCounts.RequestedValue = MinEDSCounts;
+            afa.EDSAnalysis.TargetCounts.RequestedValue = TargetCounts;
+            Plugin.SetMorphologyFileToEngine(MorphologyFileName);
+            return new DeviceAnalysis(afa.TaskControl);
+        }
+
+        /// <summary>A field analysed by starting the instrument's routine (1) and waiting until it ends (0) or pauses (2).</summary>
+        private sealed class DeviceAnalysis : IAfaAnalysis
+        {
+            private readonly VirtualDevice _control;
+
+            public DeviceAnalysis(VirtualDevice control) { _control = control; }
+
+            public async Task<bool> AnalyzeField(CancellationToken token)
+            {
+                if (token.IsCancellationRequested)
+                    return true;
+                var ended = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
+                VirtualDevice.OnVDChangedType watch = (device, eventType) =>
+                {
+                    if (eventType == VDEvents.VD_EVENT_ENGINEVAL_CHANGED && device.EnginePos != 1)
+                        ended.TrySetResult(device.EnginePos);
+                };
+                _control.OnVDChanged += watch;
+                try
+                {
+                    using (token.Register(() => _control.RequestedPos = 0))
+                    {
+                        _control.RequestedPos = 1;
+                        return await ended.Task != 2;
+                    }
+                }
+                finally
+                {
+                    _control.OnVDChanged -= watch;
+                }
+            }
+        }
 
         /// <summary>
         /// Takes the persisted settings from a template (.atp): one "Name=Value" line per setting, values in

@@ -9,15 +9,31 @@ namespace RAFA.Tasks
     using System.Security.Cryptography;
     using System.Threading;
     using System.Threading.Tasks;
+    using Aspex.Engine.AFA.Stitching;
+    using Aspex.Internal;
     using Aspex.Internal.AFA;
     using Aspex.Internal.SDK;
+    using Aspex.Internal.SDK.VirtualDevices;
+    using Aspex.RuleEngine;
+    using Microsoft.Extensions.Logging;
+    using RAFA.Output;
+    using ThermoScientific.AFA.DataTypes;
+    using ThermoScientific.AFA.Particle;
+    using ThermoScientific.EDS;
+    using ThermoScientific.EDS.Quant;
+    using ThermoScientific.EDS.Vector;
+    using ThermoScientific.File.Stage;
     using ThermoScientific.Image;
     using ThermoScientific.Localization;
     using ThermoScientific.RAFA.Enums;
+    using ThermoScientific.Utils.Geometry;
     using static RAFA.Properties.Resources;
 
     /// <summary>
-    /// A feature analysis of one stub: the settings a recipe keeps for it and the issues they raise.
+    /// A feature analysis of one stub: the settings a recipe keeps for it and the issues they raise, and its run. The run
+    /// lays the stub out in fields, analyses them one after another with the engine CreateAnalysisInstance gives, takes
+    /// the particles the plug-in reports, and ends at the last field or at its limits; particles cut by field edges are
+    /// stitched when it ends. Its records go to the run's progress record, run status and particle file.
     /// </summary>
     public abstract class AnalyzeStagePointTaskBase : Task2, ThermoScientific.RAFA.ITask, ITaskWithFiles
     {
@@ -164,18 +180,277 @@ namespace RAFA.Tasks
             InvalidateIssues();
         }
 
-        // The analysis run (ANALYSIS-RUN) overrides these.
+        /// <summary>The engine that analyses a field.</summary>
         protected virtual IAfaAnalysis CreateAnalysisInstance() => VirtualTaskLocator.Locate<IAfaAnalysis>();
-        protected virtual Task SystemAnalysisPause(CancellationToken token) => Task.CompletedTask;
+
+        /// <summary>Holds a run the instrument paused until the token is cancelled (a resume or stop of the run).</summary>
+        protected virtual Task SystemAnalysisPause(CancellationToken token) => Task.Delay(Timeout.Infinite, token);
+
         protected virtual float GetScanSpeedValue() => StageImageQuality;
 
-        protected override void Load() { }
-        protected override bool Start() { OnTaskFailed(null); return false; }
-        protected override void Pause() { }
-        protected override void Resume(object data = null) { }
-        protected override void Stop() { }
-        protected override void StatusReport() { }
-        protected override void Unload() { }
+        /// <summary>The name of the analysis's run: its record, its folder and its entry in the run's analysis template.</summary>
+        public virtual string RunName => $"{StubName}_{ID}";
+
+        /// <summary>What the run's progress record tells of the analysis.</summary>
+        protected virtual void Describe(AfaAnalysisDescription description)
+        {
+            description.AnalysisStubName = StubName;
+            description.AnalysisDetector = "BSED";
+            description.AnalysisInstrument = TaskContext.Instance.Values.GetSemModel().ToString();
+            description.AnalysisSEMOperator = Environment.UserName;
+        }
+
+        private readonly object _particleLock = new object();
+        private readonly List<int> _visitedFields = new List<int>();
+        private CancellationTokenSource _stop, _duration, _field, _resume;
+        private IAfaAnalysis _analysis;
+        private List<StageField> _fields;
+        private RunProgressFile _record;
+        private ScannedAreaCalculation _area;
+        private StitchingDataSource _stitching;
+        private AnalysisParticleOutput _output;
+        private ZrrRuleEngine _morphology, _classRules;
+        private List<ParticleClass> _classes;
+        private LocalizedString _fault;
+        private double _fieldMagnification, _pixelSize, _originX, _originY;
+        private int _runNo, _fieldsDone, _particles, _fieldParticles, _wholeParticles;
+
+        protected override void Load() => _analysis = CreateAnalysisInstance();
+
+        protected override bool Start()
+        {
+            _stop = new CancellationTokenSource();
+            RunTask(Analyze);
+            return true;
+        }
+
+        /// <summary>The instrument paused the run: it waits, its pause recorded, until the plug-in resumes or stops it.</summary>
+        protected override void Pause()
+        {
+            _resume = new CancellationTokenSource();
+            _record.AddData(RunProgressFile.PageInformationals.AnalysisPaused, string.Empty);
+            RunStatusDataEntry(RunStatusDataType.Pause, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+            RunTask(async () =>
+            {
+                try { await SystemAnalysisPause(_resume.Token); }
+                catch (OperationCanceledException) { }
+                return await AnalyzeFields();
+            });
+        }
+
+        /// <summary>Continues a paused run; a run resumed from the plug-in's resume file skips the fields it visited.</summary>
+        protected override void Resume(object data = null)
+        {
+            if (data is SRAFAFile saved && saved.VisitedFields != null)
+                _visitedFields.AddRange(saved.VisitedFields);
+            _resume?.Cancel();
+        }
+
+        protected override void Stop()
+        {
+            RecordMessage(LogLevel.Information, "Analysis", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_WaitingForAllAnalysisComponentsToStop)));
+            _stop?.Cancel();
+            _resume?.Cancel();
+        }
+
+        /// <summary>Brings the run status up to the fields and particles counted so far.</summary>
+        protected override void StatusReport()
+        {
+            if (_record != null)
+                RunStatusDataEntry(RunStatusDataType.EField, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+        }
+
+        protected override void Unload()
+        {
+            _visitedFields.Clear();
+            _analysis = null;
+            _record = null;
+        }
+
+        private async Task<TaskFinished> Analyze()
+        {
+            var vdTree = RAFAPlugin.VDTree;
+            RecordMessage(LogLevel.Information, "Analysis", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_BeginningAnalysis)));
+            if (vdTree.VirtualSEM.MainOnOff.EnginePos != 1)
+                return TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_WHenBeamIsOff)));
+            if (Plugin.StageFile == null || !Plugin.StageFile.Stubs.TryGetValue(StubName, out var stub))
+                return TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(Task_CouldntReachStubPosition)));
+
+            // A field is one image at the analysis magnification; with a field size that image is the field size wide. An
+            // adjustable overscan lays the fields by field size whatever the magnification.
+            float displayWidth = vdTree.LocalDevices.DisplayWidth.EngineValue.Quantity;
+            _fieldMagnification = UseMagnification ? Magnification : displayWidth / AfaFieldSize;
+            RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_SettingMagnification)), _fieldMagnification));
+            await vdTree.LocalDevices.Magnification.SetValue((float)_fieldMagnification);
+            await vdTree.VirtualSEM.Imaging.Scanning.ScanSpeed.SetValue(GetScanSpeedValue());
+            RecordMessage(LogLevel.Information, "Analysis", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_MagnificationSet)));
+            bool byMagnification = UseMagnification && !AdjustableOverscan;
+            _fields = vdTree.CreateRAFAStageFields(stub, byMagnification, Magnification, AfaFieldSize, SearchDimensions).ToList();
+            if (_fields.Count == 0)
+                return TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(Task_SelectedStubInStageFileDidntContainAnyFields)));
+            _pixelSize = displayWidth / _fieldMagnification / SearchDimensions;
+
+            var analyses = Plugin.ExecutionTasks.OfType<AnalyzeStagePointTaskBase>().ToList();
+            _runNo = analyses.IndexOf(this) + 1;
+            RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}/{2}", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_StartingAnalysisIndexOf)), _runNo, analyses.Count));
+            var runDirectory = RAFAPlugin.CurrentRunDirectory = Path.Combine(Plugin.RunDirectory, RunName);
+            Directory.CreateDirectory(runDirectory);
+            _record = Plugin.ProgressTxt.GetOrCreateNextRunProgressFile(RunName);
+            Describe(_record.AnalysisDescription);
+            _record.AFACurrentRunBaseDirectory = runDirectory;
+            _record.Start(vdTree);
+            _area = new ScannedAreaCalculation(byMagnification ? displayWidth / Magnification : AfaFieldSize, 1, (uint)MaxParticlesPerEField);
+            _area.TotalAreaScannedChanged += area => _record.AreaScanned = area / 1e6f;
+            _morphology = new ZrrRuleEngine(MorphologyFileName, true);
+            _classRules = CollectEDS ? new ZrrRuleEngine(ClassRuleFileName, true) : _morphology;
+            _classes = _classRules.Rules.Select(r => new ParticleClass { ClassName = r.RuleName }).ToList();
+            _stitching = new StitchingDataSource(Path.Combine(runDirectory, "Stitching"), Plugin.Recipe?.AnalysisName ?? RunName, RunName, _pixelSize);
+            _output = new AnalysisParticleOutput(Path.Combine(runDirectory, "particles.txt"));
+            Plugin.OutputRecord.LogFileEvent(JAFARFileTypes.PXZ, JAFARFileActions.Created, Path.Combine(runDirectory, "particles.txt"));
+            _fieldsDone = _particles = _wholeParticles = 0;
+            _fault = null;
+            _duration = new CancellationTokenSource(TimeSpan.FromMinutes(MaxDuration));
+            Plugin.OnNewParticle += OnParticle;
+            vdTree.VirtualSEM.MainOnOff.OnVDChanged += WatchBeam;
+            vdTree.VirtualSEM.Imaging.Optics.TungstenFilament.Emission.OnVDChanged += WatchBeam;
+            RunStatusDataEntry(RunStatusDataType.RunStart, Plugin.RunFullName, _runNo, 0, 0);
+            return await AnalyzeFields();
+        }
+
+        /// <summary>Analyses the fields not yet visited, in their layout order, until the last or a limit.</summary>
+        private async Task<TaskFinished> AnalyzeFields()
+        {
+            for (int i = 0; i < _fields.Count; i++)
+            {
+                if (_visitedFields.Contains(i))
+                    continue;
+                var reason = Fault() ?? LimitReached();
+                if (reason != null)
+                    return Finish(reason);
+                var center = _fields[i].StageFieldCenterPoint;
+                RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}/{2}", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_MovingToStageField)), i + 1, _fields.Count));
+                if (await Utils.MoveStageTo(Plugin, center) != StageMoveResult.Succeeded)
+                    return Finish(TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_CouldntReachStagePoint))));
+
+                double fieldWidth = _pixelSize * SearchDimensions;
+                lock (_particleLock)
+                {
+                    _originX = center.X_Coordinate - fieldWidth / 2;
+                    _originY = center.Y_Coordinate + fieldWidth / 2;
+                    _fieldParticles = 0;
+                    _field = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, _duration.Token);
+                }
+                Plugin.RafaDurationEstimate.StartField();
+                _area.FieldStarted(new Position(center.X_Coordinate, center.Y_Coordinate));
+                bool ended = await _analysis.AnalyzeField(_field.Token);
+                lock (_particleLock)
+                    _field.Cancel();
+                _fieldsDone++;
+                _area.EfieldEnded();
+                RunStatusDataEntry(RunStatusDataType.EField, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+                Plugin.RafaDurationEstimate.StopField();
+                RunStatusDataEntry(RunStatusDataType.StageFieldEnd, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+                _visitedFields.Add(i);
+                Plugin.FieldVisited(i);
+                RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}/{2}: {3} particles, {4} in all", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_MoreFieldsToScan)), i + 1, _fields.Count, _fieldParticles, _particles));
+                if (!ended)
+                    return TaskFinished.Pause(ResourceManager.GetLocalizatedString(nameof(Task_TaskWasInterrupted)));
+            }
+            return Finish(Fault() ?? TaskFinished.Success(ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_NoMoreFieldsEnding))));
+        }
+
+        private TaskFinished Fault()
+        {
+            if (_stop.IsCancellationRequested)
+                return TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(Task_Manually_Stopped)));
+            lock (_particleLock)
+                return _fault != null ? TaskFinished.Failed(_fault) : null;
+        }
+
+        private TaskFinished LimitReached()
+        {
+            if (_particles >= MaxParticles)
+                return TaskFinished.Success(ResourceManager.GetLocalizatedString(nameof(Task_MaxParticlesPerRunReached)));
+            if (_duration.IsCancellationRequested)
+                return TaskFinished.Success(ResourceManager.GetLocalizatedString(nameof(Task_MaxAnalysisDurationReached)));
+            if (_fieldsDone < MaxFields)
+                return null;
+            _record.AddData(RunProgressFile.Informational.ExceededMax, string.Empty);
+            return TaskFinished.Success(ResourceManager.GetLocalizatedString(nameof(Task_MaxFieldsReached)));
+        }
+
+        /// <summary>
+        /// A particle of the field being analysed: counted, its area taken into the scanned area, kept as a fragment when it
+        /// touches the field's edge, else saved with its class. The field ends at its particle limit or the run's.
+        /// </summary>
+        private void OnParticle(TokenValueMap particle)
+        {
+            lock (_particleLock)
+            {
+                if (_field == null || _field.IsCancellationRequested)
+                    return;
+                _particles++;
+                _fieldParticles++;
+                Plugin.RafaDurationEstimate.AddParticle();
+                float x = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_X], y = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Min_Y];
+                float width = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width], height = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height];
+                _area.UpdateScannedEfieldArea(new Position((float)(_originX + (x + width / 2) * _pixelSize), (float)(_originY - (y + height / 2) * _pixelSize)), (float)(width * _pixelSize), (float)(height * _pixelSize));
+                if (x <= 0 || y <= 0 || x + width >= SearchDimensions || y + height >= SearchDimensions)
+                    _stitching.AddFragment(new CFAFragmentRecord(particle, _originX, _originY));
+                else
+                {
+                    var match = particle.HasToken(ApaTokens.ApaClassificationRuleMatch) ? (int)particle[ApaTokens.ApaClassificationRuleMatch] : -1;
+                    var particleClass = match >= 0 && match < _classes.Count ? _classes[match] : null;
+                    if (particleClass != null)
+                        particleClass.Classified++;
+                    _output.SaveParticle(particle, ++_wholeParticles, particleClass?.ClassName ?? "Unclassified");
+                }
+                if (_particles >= MaxParticles || _fieldParticles >= MaxParticlesPerEField)
+                    _field.Cancel();
+            }
+        }
+
+        /// <summary>The beam switched off or the emission gone ends the field and fails the run.</summary>
+        private void WatchBeam(VirtualDevice device, VDEvents eventType)
+        {
+            var optics = RAFAPlugin.VDTree.VirtualSEM;
+            if (eventType != VDEvents.VD_EVENT_ENGINEVAL_CHANGED || (optics.MainOnOff.EnginePos == 1 && optics.Imaging.Optics.TungstenFilament.Emission.Val > 0))
+                return;
+            bool beamOff = optics.MainOnOff.EnginePos != 1;
+            RecordMessage(LogLevel.Error, "Analysis", ResourceManager.GetLocalizatedString(beamOff ? nameof(AnalyzeStagePointTask_MainOnOffTurnedOff) : nameof(AnalyzeStagePointTask_NotEnoughEmissionCurrent)));
+            lock (_particleLock)
+            {
+                _fault = _fault ?? ResourceManager.GetLocalizatedString(beamOff ? nameof(AnalyzeStagePointTask_TheBeamNoLongerHasPower) : nameof(AnalyzeStagePointTask_TheFilamentEmissionIsBad));
+                _field?.Cancel();
+            }
+        }
+
+        /// <summary>Ends the run: its records are completed, the particles cut by field edges stitched and the progress file written.</summary>
+        private TaskFinished Finish(TaskFinished result)
+        {
+            var vdTree = RAFAPlugin.VDTree;
+            Plugin.OnNewParticle -= OnParticle;
+            vdTree.VirtualSEM.MainOnOff.OnVDChanged -= WatchBeam;
+            vdTree.VirtualSEM.Imaging.Optics.TungstenFilament.Emission.OnVDChanged -= WatchBeam;
+            _area.AnalysisFinished();
+            _record.UpdateDataFromVdTree(vdTree);
+            if (_record.EmissionDriftedBool)
+                RecordMessage(LogLevel.Warning, "Analysis", new LocalizedString("{0} {1} {2}", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_EmissionDriftInititalNow)), _record.Emissioninitial, _record.PostRunEmission));
+            bool succeeded = result.Status == TaskFinished.StatusE.Success;
+            _record.AddData(succeeded ? RunProgressFile.PageInformationals.AnalysisCompleted : RunProgressFile.PageInformationals.AnalysisTerminated, result.Message);
+            _record.RunFinished = true;
+            RunStatusDataEntry(succeeded ? RunStatusDataType.RunSuccess : RunStatusDataType.RunFailure, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+
+            var report = Plugin.Recipe?.ReportsToCreate.FirstOrDefault(r => r.PassesToMerge.Any(p => p.Key == StubName && p.Value == ID));
+            new StitchingPostProcessor(_stitching.FindStitches(), _stitching, _output, Plugin.ProgressTxt, _record, CollectEDS, _morphology,
+                CollectEDS ? new VectorFile(VectorFileName) : null, _classRules, (ulong)MinEDSCounts, SpectrumQuantificationType.Standardless,
+                LimitedCorrectionType.ZAF, (EDSResultFormatEnum)EDSResultFormat, ElementThreshold, _classRules.Rules, _fieldMagnification, 1, RasterMode,
+                _pixelSize, (ThermoScientific.AFA.Enums.DPerpStyle)DPerpStyle, _wholeParticles, _classes, null, EnableFeretMax, RunName, ID, StubName,
+                RAFAPlugin.CurrentRunDirectory, report != null, Plugin.Recipe, report).Execute();
+            Plugin.OutputRecord.LogFileEvent(JAFARFileTypes.PXZ, JAFARFileActions.Saved, Path.Combine(RAFAPlugin.CurrentRunDirectory, "particles.txt"));
+            RecordMessage(LogLevel.Information, "Analysis", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_AnalysisEnding)));
+            return result;
+        }
 
         #region ITask
         public int ID { get; set; }
