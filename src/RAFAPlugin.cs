@@ -126,9 +126,11 @@ namespace RAFA
       {
          var directory = CurrentAnalysisDirectory + "\\Auto";
          Directory.CreateDirectory(directory);
-         var tiff = new ThermoScientific.File.TIFF.TiffBuilder(Path.Combine(directory, $"{_runningTask?.GetType().Name}{id}_{type}.tif"));
+         var fileName = Path.Combine(directory, $"{_runningTask?.GetType().Name}{id}_{type}.tif");
+         var tiff = new ThermoScientific.File.TIFF.TiffBuilder(fileName);
          tiff.SetImage(image);
          tiff.Save();
+         (_runningTask as Task)?.Plugin?.OutputRecord.LogFileEvent(JAFARFileTypes.TIFF, JAFARFileActions.Saved, fileName);
       }
 
       /// <summary>

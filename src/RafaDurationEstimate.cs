@@ -156,12 +156,12 @@ namespace RAFA
             // Tasks with different overscans that have the same time limits, will have different numbers of afa fields.
             var groupedByTimeLimitsKey = tasks.GroupBy(AfaTimeLimitsKey.Create).ToList();
             // Field counts per stub and AFA settings, found by laying out the fields on the stage
-            // file. Whether every group ignores UseMagnification depends on AdjustableOverscan of
-            // the first analyze task in the list.
+            // file. A group whose task has AdjustableOverscan lays its fields by field size,
+            // whatever UseMagnification says.
             var afaFieldsCountDb = tasks.Where(t => t is AnalyzeStagePointTaskBase).Cast<AnalyzeStagePointTaskBase>().GroupBy(AfaFieldsForStubKey.Create).ToDictionary(v => v.Key, v =>
             {
                 // Check if analyze stage point task base wants to do "more" afa fields than the common tasks that use above magnification as search dimension basis
-                if (tasks.Where(t => t is AnalyzeStagePointTaskBase).Cast<AnalyzeStagePointTaskBase>().First().AdjustableOverscan)
+                if (v.First().AdjustableOverscan)
                 {
                     return CreateRAFAStageFields(_getStageFile()[v.Key.StubName], false, v.Key.Magnification, v.Key.FieldSize, v.Key.SearchDimensions).Count();
                 }

@@ -295,7 +295,7 @@ namespace RAFA.Output
             get => areaScanned;
             set
             {
-                areaScanned = value; OnPropertyChanged(" ");
+                areaScanned = value; OnPropertyChanged("AreaScanned");
             }
         }
 
@@ -538,13 +538,13 @@ namespace RAFA.Output
 
             if (existingData.ruleName != "FAKE DATA POINT")
             {
-                existingData.particleCount += pNewCounts;
+                // The entry is updated in place, so a rule keeps one line in the table.
+                Rules[Rules.IndexOf(existingData)] = new RuleStruct { ruleName = pRuleName, particleCount = existingData.particleCount + pNewCounts };
             }
             else
             {
-                existingData = new RuleStruct { ruleName = pRuleName, particleCount = pNewCounts };
+                Rules.Add(new RuleStruct { ruleName = pRuleName, particleCount = pNewCounts });
             }
-            Rules.Add(existingData);
         }
 
         void addUnknown(Unknowns pUnknowns, string pDescription)
@@ -584,13 +584,10 @@ namespace RAFA.Output
             // The second test is a relative change. For an initial value of 50 and a post-run
             // value of 55, it gives 5 / 50 = 0.1. Because the bound is an int, this ratio is
             // compared against a whole number. An initial value of zero makes the division produce
-            // infinity or NaN.
+            // infinity or NaN. Out of bounds the drift is recorded as an error and flagged.
             if (PostRunEmission > pBoundsUpper || Math.Abs(PostRunEmission - Emissioninitial) / Emissioninitial > pBoundsLower)
             {
                 addError(Errors.EmissionDrift, $"Emission drift: Initial = {Emissioninitial} Now = {PostRunEmission}");
-            }
-            else
-            {
                 EmissionDriftedBool = true;
             }
         }
