@@ -89,8 +89,10 @@ namespace RAFA.Tests
             Assert.Contains(Resources.AnalyzeStagePointTask_TheBeamNoLongerHasPower, Analysis.Messages(host));
         }
 
-        [Fact]
-        public void AnalysisPausedByTheInstrumentCompletesWhenResumed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnalysisPausedByTheInstrumentCompletesWhenResumedOrFailsWhenStopped(bool stop)
         {
             var host = new Host(SEMModelType.SydaLia);
             var control = host.Instrument.VirtualOperator.AutomatedFeatureAnalysis.TaskControl;
@@ -99,10 +101,10 @@ namespace RAFA.Tests
             new Thread(() =>
             {
                 SpinWait.SpinUntil(() => { Thread.Sleep(20); try { return Analysis.RunStatus(host).Status == (int)RunStatus.Pause; } catch (Exception) { return false; } }, 30000);
-                host.Plugin.Resume();
+                if (stop) host.Plugin.Stop(); else host.Plugin.Resume();
             }).Start();
-            Assert.True(Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask")));
-            Assert.Equal(((int)RunStatus.RunComplete, 3), (Analysis.RunStatus(host).Status, Analysis.RunStatus(host).Field));
+            Assert.Equal(!stop, Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", "<StopOnFailure>True</StopOnFailure>")));
+            Assert.Equal(stop ? ((int)RunStatus.RunAbort, 1) : ((int)RunStatus.RunComplete, 3), (Analysis.RunStatus(host).Status, Analysis.RunStatus(host).Field));
             Assert.Contains("A_1 paused at", File.ReadAllText(Path.Combine(host.Folder, "progress.txt")));
         }
     }

@@ -307,7 +307,8 @@ namespace RAFA.Tasks
             _stitching = new StitchingDataSource(Path.Combine(runDirectory, "Stitching"), Plugin.Recipe?.AnalysisName ?? RunName, RunName, _pixelSize);
             _output = new AnalysisParticleOutput(Path.Combine(runDirectory, "particles.txt"));
             Plugin.OutputRecord.LogFileEvent(JAFARFileTypes.PXZ, JAFARFileActions.Created, Path.Combine(runDirectory, "particles.txt"));
-            _fieldsDone = _particles = _wholeParticles = 0;
+            _fieldsDone = _visitedFields.Count;
+            _particles = _wholeParticles = 0;
             _fault = null;
             _duration = new CancellationTokenSource(TimeSpan.FromMinutes(MaxDuration));
             Plugin.OnNewParticle += OnParticle;
