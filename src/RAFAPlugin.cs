@@ -302,8 +302,9 @@ namespace RAFA
          {
             _resumeFile.CurrentTaskIndex = tasks.Count;
             SaveResumeFile();
-            if (tasks.OfType<AnalyzeStagePointTaskBase>().Any())
-               RunStatusFile.OutputDataToRunStatus(RunFullName, RunStatusFile.RunStatusDataType.Overall, 0, tasks.OfType<AnalyzeStagePointTaskBase>().Count(), 0, 0);
+            int analyses = tasks.OfType<AnalyzeStagePointTaskBase>().Count();
+            if (analyses > 0)
+               RunStatusFile.OutputDataToRunStatus(RunFullName, RunStatusFile.RunStatusDataType.Overall, 0, analyses, 0, 0);
          }
          PublishString(LogLevel.Information, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAFinished"));
          return completed;
