@@ -38,9 +38,9 @@ namespace ThermoScientific.Chemistry
 
     public static class ChemicalElements
     {
-        private const string Symbols = "H He Li Be B C N O F Ne Na Mg Al Si P S Cl Ar K Ca Sc Ti V Cr Mn Fe Co Ni Cu Zn Ga Ge As Se Br Kr " +
+        public static readonly string[] Symbols = ("H He Li Be B C N O F Ne Na Mg Al Si P S Cl Ar K Ca Sc Ti V Cr Mn Fe Co Ni Cu Zn Ga Ge As Se Br Kr " +
             "Rb Sr Y Zr Nb Mo Tc Ru Rh Pd Ag Cd In Sn Sb Te I Xe Cs Ba La Ce Pr Nd Pm Sm Eu Gd Tb Dy Ho Er Tm Yb Lu Hf Ta W Re Os Ir Pt Au Hg " +
-            "Tl Pb Bi Po At Rn Fr Ra Ac Th Pa U";
+            "Tl Pb Bi Po At Rn Fr Ra Ac Th Pa U").Split(' ');
 
         private static readonly (EmissionLineId, double, double)[][] Lines = new (EmissionLineId, double, double)[93][];
 
@@ -67,6 +67,6 @@ namespace ThermoScientific.Chemistry
         public static ChemicalElement Cu => GetElement(29);
 
         public static ChemicalElement GetElement(int atomicNumber)
-            => new ChemicalElement(atomicNumber, Symbols.Split(' ')[atomicNumber - 1], Lines[atomicNumber] ?? new (EmissionLineId, double, double)[0]);
+            => new ChemicalElement(atomicNumber, Symbols[atomicNumber - 1], Lines[atomicNumber] ?? new (EmissionLineId, double, double)[0]);
     }
 }

@@ -55,7 +55,6 @@ namespace RAFA.Tests
                 instrument.VirtualSEM.EDS.DetectorType.SetEngine(0);
             instrument.VirtualOperator.AutoEDXCalib.Outcome = fault == "calibration" ? 1 : 0;
             instrument.VirtualOperator.AutoVideo.Outcome = Enum.TryParse<AutoVideoStatus>(fault, out var status) ? (float)status : 0;
-            var record = host.Plugin.ProgressTxt.GetOrCreateNextRunProgressFile("Routines");
             var stage = Path.GetTempFileName();
             File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"12000\" Y=\"8000\" /><DefPoint X=\"11000\" Y=\"8000\" /></Stub></StageFile>");
             var recipe = Path.GetTempFileName();
@@ -63,7 +62,7 @@ namespace RAFA.Tests
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
             Assert.Equal(TaskStatus.Failed, host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State);
             Assert.True(message == null || host.Published.Any(m => m.mType == SEMMessage.SEMMessages.LogMessage && Serialize.rawDeserialize<string>(m.data) == Resources.ResourceManager.GetString(message)), message);
-            Assert.Contains(progress ?? "", record.GetProgressTxt());
+            Assert.Contains(progress ?? "", host.Plugin.ProgressTxt.CurrentRunProgressFile.GetProgressTxt());
         }
 
         [Fact]
