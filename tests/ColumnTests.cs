@@ -23,13 +23,8 @@ namespace RAFA.Tests
         [InlineData("column-phenom.rafa", "Phenom", 1)]
         public void ExampleRecipeRunsItsColumnTasksToSuccess(string recipe, string model, int tasks)
         {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "example", recipe)))
-                root = Path.GetDirectoryName(root);
-            Directory.SetCurrentDirectory(root);
-            var host = new Host(Enum.Parse<SEMModelType>(model));
-            Assert.True(host.Plugin.RunRecipe(Path.Combine("example", recipe)).Wait(60000));
-            Assert.Equal(tasks, host.Announcements.SelectMany(a => a.Summaries).Where(s => s.State == TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count());
+            var host = Host.RunExample(recipe, model);
+            Assert.Equal(tasks, host.SucceededTaskTypes);
         }
 
         [Theory]

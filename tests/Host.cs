@@ -36,6 +36,22 @@ namespace RAFA.Tests
             return run.Result;
         }
 
+        /// <summary>Runs a recipe of example/ (its paths are relative to the checkout's root) on a new host of the model.</summary>
+        public static Host RunExample(string recipe, string model)
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "example", recipe)))
+                root = Path.GetDirectoryName(root);
+            Directory.SetCurrentDirectory(root);
+            var host = new Host(Enum.Parse<SEMModelType>(model));
+            Assert.True(host.Plugin.RunRecipe(Path.Combine("example", recipe)).Wait(60000));
+            return host;
+        }
+
+        /// <summary>How many kinds of task reached Succeeded.</summary>
+        public int SucceededTaskTypes => Announcements.SelectMany(a => a.Summaries)
+            .Where(s => s.State == ThermoScientific.RAFA.Enums.TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count();
+
         public IEnumerable<TaskStatesSummary> Announcements => Published
             .Where(m => m.mType == SEMMessage.SEMMessages.PLUGIN && m.mHeader.mRecipient.VALUE == 10022)
             .Select(m => Serialize.rawDeserialize<TaskStatesSummary>(m.data));

@@ -19,13 +19,8 @@ namespace RAFA.Tests
         [InlineData("routines-apreo.rafa", "Apreo", 1)]
         public void ExampleRecipeRunsItsRoutinesToSuccess(string recipe, string model, int tasks)
         {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "example", recipe)))
-                root = Path.GetDirectoryName(root);
-            Directory.SetCurrentDirectory(root);
-            var host = new Host(Enum.Parse<SEMModelType>(model));
-            Assert.True(host.Plugin.RunRecipe(Path.Combine("example", recipe)).Wait(60000));
-            Assert.Equal(tasks, host.Announcements.SelectMany(a => a.Summaries).Where(s => s.State == TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count());
+            var host = Host.RunExample(recipe, model);
+            Assert.Equal(tasks, host.SucceededTaskTypes);
             var sem = host.Instrument.VirtualSEM;
             Assert.Equal(model == "Quanta" ? 80 : 50, sem.Imaging.Optics.COSpot.Val, 0.01); // the spot of 0.8 nA
             Assert.Equal(model == "Versa" ? 4.52 : 50, sem.Imaging.Mixer.QuadBackscatter.BSContrast.Val, 0.01); // C 16, Cu 120 (last)
