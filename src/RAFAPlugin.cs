@@ -120,14 +120,17 @@ namespace RAFA
       }
 
       /// <summary>
-      /// Saves an image of the running task as a TIF named by the task, its ID (counted per task type) and the image
-      /// type in the Auto folder of the analysis.
+      /// Saves an image of the running task as a TIF named by the task, its ID (counted per task type), the image
+      /// type and a number that keeps each save its own file, in the Auto folder of the analysis.
       /// </summary>
       public static void SaveTaskBitmapImageAsTif(int id, ThermoScientific.Image.GrayscaleBitmap image, ThermoScientific.Utils.Utils.ImageTypes type = ThermoScientific.Utils.Utils.ImageTypes.None)
       {
          var directory = CurrentAnalysisDirectory + "\\Auto";
          Directory.CreateDirectory(directory);
-         var fileName = Path.Combine(directory, $"{_runningTask?.GetType().Name}{id}_{type}.tif");
+         string fileName;
+         int number = 0;
+         do fileName = Path.Combine(directory, $"{_runningTask?.GetType().Name}{id}_{type}_{++number}.tif");
+         while (File.Exists(fileName));
          var tiff = new ThermoScientific.File.TIFF.TiffBuilder(fileName);
          tiff.SetImage(image);
          tiff.Save();
@@ -270,7 +273,7 @@ namespace RAFA
       }
 
       /// <summary>
-      /// Runs the tasks one after another: each is loaded, started, awaited until it succeeds or fails, and unloaded.
+      /// Runs the tasks one after another: each is loaded, started, awaited until it succeeds, fails or is aborted, and unloaded.
       /// A failed task marked StopOnFailure, or the host's stop, ends the run. A resumed run starts at the resume file's
       /// task, which is resumed with it. The resume file names the task about to run. Returns whether every task ran.
       /// </summary>
@@ -293,7 +296,8 @@ namespace RAFA
             _resumeFile.CurrentTaskIndex = i;
             _resumeFile.VisitedFields = i == first && resume?.VisitedFields != null ? resume.VisitedFields : new List<int>();
             SaveResumeFile();
-            if (await RunTask(task, tasks, i == first ? resume : null) == TaskStatus.Failed && (task.StopOnFailure || _stopRequested))
+            var outcome = await RunTask(task, tasks, i == first ? resume : null);
+            if (_stopRequested || outcome == TaskStatus.Failed && task.StopOnFailure)
             {
                if (!_stopRequested)
                   PublishString(LogLevel.Error, Resources.ResourceManager.GetLocalizatedString("RafaPlugin_RAFAFailedATaskFailedWhichWasMarkedStopOnFailure"));
@@ -325,6 +329,8 @@ namespace RAFA
 
       private float FieldWidth() => VDTree.LocalDevices.DisplayWidth.EngineValue.Quantity / VDTree.LocalDevices.Magnification.EngineValue.Quantity;
 
+      private const int StopGraceMilliseconds = 2000;
+
       private async Task<TaskStatus> RunTask(ITask task, IList<ITask> tasks, SRAFAFile resume)
       {
          var finished = new TaskCompletionSource<TaskStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -332,11 +338,18 @@ namespace RAFA
          TaskStatusHandler onStatus = (sender, status, message) =>
          {
             OutputRecord.LogMessage(task.GetType().Name + " " + task.ID, status + (message is LocalizedString why ? ": " + why : ""));
-            _stateHandler.Update(tasks);
+            // The client keeps a task's outcome: its unloading after the outcome is not announced.
+            if (status != TaskStatus.Unloading && status != TaskStatus.Unloaded)
+               _stateHandler.Update(new[] { task });
             if (message is LocalizedString text)
                PublishString(status == TaskStatus.Failed ? LogLevel.Error : LogLevel.Information, text);
             if (status == TaskStatus.Succeeded || status == TaskStatus.Failed)
                finished.TrySetResult(status);
+            else if (status == TaskStatus.Aborted && !rafaTask.IsWorking)
+               finished.TrySetResult(status);
+            else if (status == TaskStatus.Aborted)
+               // Work still on its way winds down and reports the outcome; work that ends without one has ended a moment later.
+               System.Threading.Tasks.Task.Delay(StopGraceMilliseconds).ContinueWith(_ => finished.TrySetResult(status));
          };
          TaskRequestRAFAStop onStop = (sender, control) => sender.Control(control, null);
          // A stage field is one e-field (1x1) here, so the e-field count is the field count.
@@ -356,8 +369,17 @@ namespace RAFA
          rafaTask.OnRunStatusDataEntry += onRunStatus;
          try
          {
-            task.Control(resume != null ? TaskControl.Resume : TaskControl.Load, resume);
-            task.Control(TaskControl.Start, null);
+            try
+            {
+               task.Control(resume != null ? TaskControl.Resume : TaskControl.Load, resume);
+               task.Control(TaskControl.Start, null);
+            }
+            catch (Exception e)
+            {
+               // A task whose Load or Start throws fails as a task whose work throws does.
+               FEI.Common.CrashHandling.UnhandledExceptionFactory.SaveToFile(e);
+               rafaTask.OnTaskFailed(Resources.ResourceManager.GetLocalizatedString("Task_ExceptionThrownWhenRunningTheTask"));
+            }
             var outcome = await finished.Task;
             task.Control(TaskControl.Unload, null);
             return outcome;

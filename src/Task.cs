@@ -122,7 +122,12 @@ namespace RAFA
       [Obsolete("Use Task version instead.")]
       protected void RequestImage(Action<GrayscaleBitmap> continuation)
       {
-         RequestImage().Then(continuation);
+         // A refused request, or a continuation that throws, fails the task with its reason.
+         RequestImage().Then(continuation).ContinueWith(request =>
+         {
+            FEI.Common.CrashHandling.UnhandledExceptionFactory.SaveToFile(request.Exception.InnerException);
+            OnTaskFailed(new LocalizedString("{0}", request.Exception.InnerException.Message));
+         }, TaskContinuationOptions.OnlyOnFaulted);
       }         
 
       public event TaskRequestRAFAStop OnRequestRAFAStop;
@@ -267,6 +272,7 @@ namespace RAFA
             OnTaskFailed(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("Task_SampleHolderNotLoaded"));
             return;
          }
+         System.Threading.Interlocked.Increment(ref _works);
          try {
             var result = await taskExecution();
             switch (result.Status) {
@@ -290,7 +296,14 @@ namespace RAFA
             Log.LogError(default(EventId), e, RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("Task_ExceptionThrownWhenRunningTheTask"));
             OnTaskFailed(RAFA.Properties.Resources.ResourceManager.GetLocalizatedString("Task_ExceptionThrownWhenRunningTheTask"));
          }
+         finally {
+            System.Threading.Interlocked.Decrement(ref _works);
+         }
       }
+
+      private int _works;
+      /// <summary>Whether work started through RunTask is still on its way to report the task's outcome.</summary>
+      internal bool IsWorking => _works > 0;
 
       /// <summary>
       /// A task with no SupportedMicroscope attribute is never supported, so it always reports a

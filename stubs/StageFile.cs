@@ -46,7 +46,8 @@ namespace ThermoScientific.File.Stage
     public class StgFile
     {
         public Dictionary<string, Stub> Stubs { get; } = new Dictionary<string, Stub>();
-        public Stub this[string name] => Stubs[name];
+        /// <summary>The named stub, or null when the file has none of that name.</summary>
+        public Stub this[string name] => Stubs.TryGetValue(name, out var stub) ? stub : null;
 
         /// <summary>
         /// Reads a stage file: &lt;StageFile&gt; with &lt;Stub Name Type&gt; elements holding &lt;Point&gt; and
@@ -74,9 +75,11 @@ namespace ThermoScientific.File.Stage
 
     public static class StageController
     {
-        /// <summary>Lays fields on a square grid of the given spacing over the stub, row by row.</summary>
+        /// <summary>Lays fields on a square grid of the given spacing over the stub, row by row; no stub has no fields.</summary>
         public static IEnumerable<StageField> CreateStageFields(Stub source, float fieldWidth, float fieldHeight, float spacing)
         {
+            if (source == null)
+                yield break;
             var p = source.DefPoints;
             double cx, cy, radius = double.MaxValue, minX, maxX, minY, maxY;
             if (source.StubType == StageStubType.Circle && p.Count == 3)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Aspex.Internal;
+using Aspex.Internal.SDK.Interfaces;
 using Aspex.Message;
 using RAFA.Properties;
 using ThermoScientific.AFA.Enums;
@@ -106,6 +107,9 @@ namespace RAFA.Tests
             Assert.Equal(!stop, Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", "<StopOnFailure>True</StopOnFailure>")));
             Assert.Equal(stop ? ((int)RunStatus.RunAbort, 1) : ((int)RunStatus.RunComplete, 3), (Analysis.RunStatus(host).Status, Analysis.RunStatus(host).Field));
             Assert.Contains("A_1 paused at", File.ReadAllText(Path.Combine(host.Folder, "progress.txt")));
+            var client = new TasksStateClientPolicy();
+            client.TaskStatusUpdate(host.Announcements.Last());
+            Assert.Equal(stop ? AQCStubState.Error : AQCStubState.Complete, client.StubStates[AQCStub.A]);
         }
     }
 }

@@ -89,7 +89,7 @@ namespace RAFA.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void AbortedTaskDrivesAndReportsNothingMore(bool vp)
+        public void StoppedTaskDrivesNothingMoreAndEndsTheRun(bool vp)
         {
             var host = new Host();
             var sem = host.Instrument.VirtualSEM;
@@ -97,13 +97,13 @@ namespace RAFA.Tests
             ITask task = vp ? new VariablePressureTask { DesiredPressure = 0.3f, MinuteDelayBeforeChecking = 0 } : new FilamentDriveTask { FilamentDriveToUse = 80, RampSeconds = 1 };
             var run = host.Plugin.Run(new[] { task });
             Thread.Sleep(300);
-            task.Control(TaskControl.Abort, null);
-            Thread.Sleep(100); // a request made before the abort still lands
+            host.Plugin.Stop();
+            Thread.Sleep(100); // a request made before the stop still lands
             var drive = sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val;
             sem.VacuumWGauge.SamplePressure.Stuck = false;
             sem.VacuumWGauge.SamplePressure.SetEngine(0.3f);
-            Assert.False(run.Wait(1500));
-            Assert.Equal((TaskStatus.Aborted, drive), (task.CurrentStatus, sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val));
+            Assert.True(run.Wait(1500));
+            Assert.Equal((false, TaskStatus.Unloaded, drive), (run.Result, task.CurrentStatus, sem.Imaging.Optics.TungstenFilament.FilamentDrive.Val));
         }
     }
 }

@@ -40,15 +40,15 @@ namespace RAFA.Tests
         }
 
         [Theory]
-        [InlineData("PhenomPure", "<SaveAnImageTask />", 3, "\\Auto/SaveAnImageTask1_Live.tif", true)]
+        [InlineData("PhenomPure", "<SaveAnImageTask />", 3, "\\Auto/SaveAnImageTask1_Live_1.tif", true)]
         [InlineData("DSEM", "<SaveStageOverviewTask />", 3, "/StageOverview.png", true)]
-        [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><SaveStageImage>True</SaveStageImage></AutoFocusTask>", 3, "\\Auto/AutoFocusTask1_Stage.tif", true)]
+        [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><SaveStageImage>True</SaveStageImage></AutoFocusTask>", 3, "\\Auto/AutoFocusTask1_Stage_1.tif", true)]
         [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><UseWDAid>True</UseWDAid></AutoFocusTask>", 3, null, false)]
-        [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></AutoStigmateTask>", 3, "\\Auto/AutoStigmateTask1_Stage.tif", true)]
+        [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></AutoStigmateTask>", 3, "\\Auto/AutoStigmateTask1_Stage_1.tif", true)]
         [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoStigmateTask>", 0, null, false)]
-        [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></AutoFineFocusTask>", 3, "\\Auto/AutoFineFocusTask1_None.tif", true)]
+        [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></AutoFineFocusTask>", 3, "\\Auto/AutoFineFocusTask1_None_2.tif", true)]
         [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoFineFocusTask>", 0, null, false)]
-        [InlineData("S_TEN_0", "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></ImageAutoFineFocusTask>", 3, "\\Auto/ImageAutoFineFocusTask1_Stage.tif", true)]
+        [InlineData("S_TEN_0", "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></ImageAutoFineFocusTask>", 3, "\\Auto/ImageAutoFineFocusTask1_Stage_2.tif", true)]
         [InlineData("S_TEN_0", "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask>", 0, null, false)]
         public void ImagingTaskRunsFromARecipe(string model, string task, int particles, string file, bool succeeds)
         {
@@ -67,7 +67,7 @@ namespace RAFA.Tests
             host.Instrument.BestFocusWorkingDistance = best;
             Assert.Equal(TaskStatus.Succeeded, RunRecipe(host, "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask>"));
             Assert.Equal(best, host.Instrument.VirtualSEM.Imaging.Optics.WorkingDistance.Val, 0.05f);
-            Assert.Equal(TaskStatus.Unloaded, host.Announcements.Last().Summaries[0].State);
+            Assert.Equal(TaskStatus.Succeeded, host.Announcements.Last().Summaries[0].State);
         }
 
         [Fact]
@@ -86,11 +86,10 @@ namespace RAFA.Tests
             var host = new Host(SEMModelType.DSEM);
             host.Instrument.StageMoveMilliseconds = 5000;
             var task = new SaveStageOverviewTask();
-            host.Plugin.Run(new[] { task });
+            var run = host.Plugin.Run(new[] { task });
             SpinWait.SpinUntil(() => task.CurrentStatus == TaskStatus.Started, 5000);
-            task.Control(TaskControl.Abort, null);
-            Thread.Sleep(300);
-            Assert.Equal(TaskStatus.Aborted, task.CurrentStatus);
+            host.Plugin.Stop();
+            Assert.True(run.Wait(3000));
             Assert.DoesNotContain("timeout", File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt")));
         }
 

@@ -70,7 +70,7 @@ namespace RAFA.Tests
             File.WriteAllText(Path.Combine(auto, "AV0.txt"), "");
             File.WriteAllText(Path.Combine(auto, "AV0.tif"), "");
             task.Control(TaskControl.Resume, null);
-            Assert.Equal(new[] { "AV0.tif", "AutoVideoTask0_None.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+            Assert.Equal(new[] { "AV0.tif", "AutoVideoTask0_None_1.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
         }
 
         [Fact]

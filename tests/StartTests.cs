@@ -4,6 +4,11 @@ using Aspex.Engine.SydaLia.WorkingHours;
 using Aspex.Internal.SDK;
 using ThermoScientific.AFA.Enums;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using Aspex.Message;
+using RAFA.Properties;
+using ThermoScientific.RAFA;
 using RAFA.Tasks;
 using ThermoScientific.RAFA.Enums;
 using Xunit;
@@ -50,14 +55,50 @@ namespace RAFA.Tests
         }
 
         [Fact]
-        public void PowerThatTheSwitchDoesNotFollowFailsAndStopsTheRun()
+        public void PowerThatTheSwitchDoesNotFollowFailsAndStopsTheRecipe()
         {
             var host = new Host(beamOn: false);
             host.Instrument.VirtualSEM.MainOnOff.Stuck = true;
-            var pause = new PauseTask();
-            Assert.False(host.Run(new PowerTask { SystemOn = true, StopOnFailure = true }, pause));
-            Assert.Equal(TaskStatus.Uninitialized, pause.CurrentStatus);
+            Assert.False(Analysis.Run(host, "", startupTasks: "<PowerTask><SystemOn>True</SystemOn><StopOnFailure>True</StopOnFailure></PowerTask><PauseTask />"));
+            Assert.Equal(new[] { TaskStatus.Unloaded, TaskStatus.Uninitialized }, host.Plugin.ExecutionTasks.Select(t => t.CurrentStatus));
             Assert.Contains(host.Announcements, a => a.Summaries[0].State == TaskStatus.Failed && a.Summaries[0].WasFailed);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HostStopEndsTheRunWithoutAProgressBarLeft(bool home)
+        {
+            var host = new Host();
+            host.Instrument.StageMoveMilliseconds = 5000;
+            ITask first = home ? new HomeStageTask() : new PauseTask { SecondsToPause = 5 }, next = new PauseTask();
+            var run = host.Plugin.Run(new[] { first, next });
+            SpinWait.SpinUntil(() => first.CurrentStatus == TaskStatus.Started, 5000);
+            host.Plugin.Stop();
+            Assert.True(run.Wait(3000), "the run did not end");
+            Assert.False(run.Result);
+            Assert.Equal(TaskStatus.Uninitialized, next.CurrentStatus);
+            Assert.Equal("RAFA finished", Analysis.Messages(host).Last());
+            Assert.DoesNotContain("\"Show\":true", Encoding.UTF8.GetString(host.Published.LastOrDefault(m => m.mType == SEMMessage.SEMMessages.ProgressBar)?.data ?? new byte[0]));
+        }
+
+        [Fact]
+        public void TaskThatThrowsOnAStubTheStageFileLacksFailsAndTheRunGoesOn()
+        {
+            var host = new Host();
+            Assert.True(Analysis.Run(host, Analysis.Task("PhenomAfaTask").Replace(">A<", ">Z<"), startupTasks: "<DriveToStagePointTask><StubName>Z</StubName></DriveToStagePointTask>"));
+            Assert.Equal(new[] { TaskStatus.Failed, TaskStatus.Failed }, host.Announcements.Last().Summaries.Select(s => s.State));
+            Assert.Contains(Resources.Task_ExceptionThrownWhenRunningTheTask, Analysis.Messages(host));
+            Assert.Contains(Resources.Task_CouldntReachStubPosition, Analysis.Messages(host));
+        }
+
+        [Fact]
+        public void RefusedImageRequestFailsTheTaskWithItsReason()
+        {
+            var host = new Host(beamOn: false);
+            Assert.True(Analysis.Run(host, "", startupTasks: "<DriveToStagePointTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></DriveToStagePointTask>"));
+            Assert.Equal(TaskStatus.Failed, host.Announcements.Last().Summaries[0].State);
+            Assert.Contains("Attempting to request image when beam is turned off!", Analysis.Messages(host));
         }
     }
 }

@@ -29,8 +29,7 @@ namespace RAFA.Tests
 
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
 
-            Assert.Contains((AQCStub.A, AQCStubState.Complete), seen);
-            Assert.Contains((AQCStub.B, AQCStubState.Error), seen);
+            Assert.Equal((AQCStubState.Complete, AQCStubState.Error), (client.StubStates[AQCStub.A], client.StubStates[AQCStub.B]));
             Assert.DoesNotContain(seen, s => s.Stub > AQCStub.B && s.State != AQCStubState.Empty);
             var remaining = host.Published.Where(m => m.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaRunningSampleMessage)
                 .Select(m => Serialize.rawDeserialize<TimeSpan>(m.data)).ToList();

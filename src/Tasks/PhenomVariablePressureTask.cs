@@ -76,6 +76,7 @@ namespace RAFA.Tasks
 
         public int ID { get; set; }
 
+        [PropertyData]
         public bool StopOnFailure { get; set; }
 
         public int TimeOutValue { get; private set; }

@@ -120,6 +120,7 @@ namespace RAFA.Tasks
 
         private bool stopOnFailure;
 
+        [PropertyData]
         public bool StopOnFailure
         {
             get => stopOnFailure;

@@ -82,6 +82,7 @@ namespace RAFA.Tasks
         /// <summary>
         /// <see cref="RAFA.ITask.StopOnFailure" />
         /// </summary>
+        [PropertyData]
         public bool StopOnFailure { get; set; }
         /// <summary>
         /// <see cref="RAFA.ITask.TimeOutValue" />

@@ -144,6 +144,7 @@ namespace RAFA.Tasks
             set { progress = value; OnPropertyChanged(nameof(Progress)); }
         }
 
+        [PropertyData]
         public bool StopOnFailure
         {
             get { return stopOnFailure; }
