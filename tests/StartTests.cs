@@ -78,7 +78,7 @@ namespace RAFA.Tests
             Assert.True(run.Wait(3000), "the run did not end");
             Assert.False(run.Result);
             Assert.Equal(TaskStatus.Uninitialized, next.CurrentStatus);
-            Assert.Equal("RAFA finished", Analysis.Messages(host).Last());
+            Assert.Equal(Resources.RafaPlugin_RAFAFinished, Analysis.Messages(host).Last());
             Assert.DoesNotContain("\"Show\":true", Encoding.UTF8.GetString(host.Published.LastOrDefault(m => m.mType == SEMMessage.SEMMessages.ProgressBar)?.data ?? new byte[0]));
         }
 

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class AutoEDXCalibTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoEdxCalibTask Task { get; }
+
       public AutoEDXCalibTaskGUI(AutoEdxCalibTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class AutoFineFocusTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoFineFocusTask Task { get; }
+
       public AutoFineFocusTaskGUI(AutoFineFocusTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

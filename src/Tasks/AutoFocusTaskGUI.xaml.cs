@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class AutoFocusTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoStigmateTask Task { get; }
+
       public AutoFocusTaskGUI(AutoStigmateTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

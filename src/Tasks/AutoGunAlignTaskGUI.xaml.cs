@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class AutoGunAlignTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoGunAlignTask Task { get; }
+
       public AutoGunAlignTaskGUI(AutoGunAlignTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

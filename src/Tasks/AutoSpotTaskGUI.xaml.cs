@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class AutoSpotTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoSpotTask Task { get; }
+
       public AutoSpotTaskGUI(AutoSpotTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

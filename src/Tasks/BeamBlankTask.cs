@@ -218,7 +218,7 @@ namespace RAFA.Tasks
         return;
       foreach (string file in System.IO.Directory.GetFiles(path))
       {
-        if ((System.IO.Path.GetExtension(file) != ".tif" || System.IO.Path.GetExtension(file) != ".bmp") && file.StartsWith(string.Format("BB{0}", (object) this.ID)))
+        if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("BB{0}", (object) this.ID)))
           System.IO.File.Delete(file);
       }
       foreach (string directory in System.IO.Directory.GetDirectories(path))

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class CoarseAutoFocusTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public AutoFocusTask Task { get; }
+
       public CoarseAutoFocusTaskGUI(AutoFocusTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class DriveToStagePointTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public DriveToStagePointTask Task { get; }
+
       public DriveToStagePointTaskGUI(DriveToStagePointTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

@@ -9,9 +9,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class EdsModeTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public EdsModeTask Task { get; }
+
       public EdsModeTaskGUI(EdsModeTask task, ITaskGUIParent parent)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
          cmbDesiredEdsMode.ItemsSource = Enum.GetValues(typeof(XIAMode));
       }

@@ -266,7 +266,7 @@ namespace RAFA.Tasks
                         foreach (var item in Directory.GetFiles(sDirectory))
                         {
                             if (Path.GetExtension(item) != ".tif" && Path.GetExtension(item) != ".bmp") //don't delete these
-                                if (item.StartsWith(string.Format("FIL{0}", this.ID)))
+                                if (Path.GetFileName(item).StartsWith(string.Format("FIL{0}", this.ID)))
                                     File.Delete(item);
                         }
 

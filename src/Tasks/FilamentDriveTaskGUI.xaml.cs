@@ -8,9 +8,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class FilamentDriveTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public FilamentDriveTask Task { get; }
+
       public FilamentDriveTaskGUI(FilamentDriveTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

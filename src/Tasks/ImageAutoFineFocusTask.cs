@@ -457,12 +457,10 @@ namespace RAFA.Tasks
                         {
                             foreach (string autoFile in Directory.GetFiles(currentAutoDir))
                             {
-                                // This condition is true for every file, because no extension can
-                                // equal both ".tif" and ".bmp". The file-name prefix is the only
-                                // test that takes effect.
-                                if (Path.GetExtension(autoFile) != ".tif" || Path.GetExtension(autoFile) != ".bmp")
+                                // Images (.tif, .bmp) are kept.
+                                if (Path.GetExtension(autoFile) != ".tif" && Path.GetExtension(autoFile) != ".bmp")
                                 {
-                                    if (autoFile.StartsWith(String.Format("AST{0}", ID)))
+                                    if (Path.GetFileName(autoFile).StartsWith(String.Format("AST{0}", ID)))
                                     {
                                         File.Delete(autoFile);
                                     }

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class ImageAutoFineFocusTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public ImageAutoFineFocusTask Task { get; }
+
       public ImageAutoFineFocusTaskGUI(ImageAutoFineFocusTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

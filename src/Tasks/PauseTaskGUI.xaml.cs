@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class PauseTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public PauseTask Task { get; }
+
       public PauseTaskGUI(PauseTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }

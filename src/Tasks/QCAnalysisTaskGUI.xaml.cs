@@ -9,9 +9,13 @@ namespace RAFA.Tasks.GUI
    /// </summary>
    public partial class QCAnalysisTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public QCAnalysisTask Task { get; }
+
       public QCAnalysisTaskGUI(QCAnalysisTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
          cmbQcElement.ItemsSource = Enum.GetValues(typeof(QCAnalysisTaskElement));
       }

@@ -7,9 +7,13 @@ namespace RAFA.Tasks
    /// </summary>
    public partial class SaveStageOverviewTaskGUI : UserControl
    {
+      /// <summary>The task whose settings the view binds.</summary>
+      public SaveStageOverviewTask Task { get; }
+
       public SaveStageOverviewTaskGUI(SaveStageOverviewTask task)
       {
-         DataContext = task;
+         Task = task;
+         DataContext = this;
          InitializeComponent();
       }
    }
