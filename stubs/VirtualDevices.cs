@@ -1,7 +1,8 @@
 // Stand-in for the host SDK's virtual devices (Aspex.Internal.SDK.VirtualDevices): the instrument is a
 // device and is not rebuilt. A request becomes the engine value after a short delay on the instrument's
 // own event thread and raises the change events the plug-in waits for; a device marked Stuck answers
-// with its old value. Operator routines run and come back idle with a steerable outcome. The instrument scans images of a generated sample onto the host's image stream,
+// with its old value. Operator routines run and come back idle with a steerable outcome (the EDX calibration with
+// the one its spectrum gives). The instrument scans images of a generated sample onto the host's image stream,
 // runs its auto-focus and particle-search routines on that sample and answers a stage overview request. Its EDS
 // detector acquires spectra of the sample's elements on its (steerably drifting) energy scale.
 using System;
@@ -75,6 +76,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
 
         private readonly InstrumentClock _clock;
         private float _engine, _requested;
+        private bool _onItsWay;
 
         public VirtualDevice(InstrumentClock clock, string name, float initial = 0)
         {
@@ -100,10 +102,13 @@ namespace Aspex.Internal.SDK.VirtualDevices
 
         public float RequestedValue { get => _requested; set => Request(value); }
         public uint RequestedPos { get => (uint)_requested; set => Request(value); }
+        /// <summary>What the device is going to: the last request while the instrument has not answered it, else the engine value.</summary>
+        public float Coming => _onItsWay ? _requested : _engine;
 
         private void Request(float value)
         {
             _requested = value;
+            _onItsWay = true;
             _clock.After(0, () => Raise(VDEvents.RequestedPosChange));
             if (Follow != null)
                 Follow(this, value);
@@ -116,6 +121,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
         {
             if (!Stuck)
                 _engine = value;
+            _onItsWay = false;
             Raise(VDEvents.VD_EVENT_ENGINEVAL_CHANGED);
         }
 
@@ -139,9 +145,10 @@ namespace Aspex.Internal
         public static Task WaitForPosition(this VirtualDevice device, uint position, CancellationToken cancellationToken = default)
             => WaitFor(device, d => d.EnginePos == position, cancellationToken);
 
+        /// <summary>A request equal to the value the device is going to (see Coming) is reached at once; else it waits for its answer.</summary>
         public static Task SetValue(this VirtualDevice device, float value, double tolerance = 1e-3, CancellationToken cancellationToken = default)
         {
-            var wait = device.WaitForValue(value, (float)tolerance, cancellationToken);
+            var wait = WaitFor(device, d => Math.Abs(d.Val - value) <= tolerance, cancellationToken, Math.Abs(device.Coming - value) <= tolerance);
             device.RequestedValue = value;
             return wait;
         }
@@ -151,12 +158,12 @@ namespace Aspex.Internal
 
         public static Task SetPosition(this VirtualDevice device, uint position, CancellationToken cancellationToken = default)
         {
-            var wait = device.WaitForPosition(position, cancellationToken);
+            var wait = WaitFor(device, d => d.EnginePos == position, cancellationToken, (uint)device.Coming == position);
             device.RequestedPos = position;
             return wait;
         }
 
-        private static Task WaitFor(VirtualDevice device, Func<VirtualDevice, bool> reached, CancellationToken token)
+        private static Task WaitFor(VirtualDevice device, Func<VirtualDevice, bool> reached, CancellationToken token, bool? reachedNow = null)
         {
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             VirtualDevice.OnVDChangedType handler = null;
@@ -170,7 +177,7 @@ namespace Aspex.Internal
             };
             device.OnVDChanged += handler;
             token.Register(() => { device.OnVDChanged -= handler; tcs.TrySetCanceled(); });
-            if (reached(device))
+            if (reachedNow ?? reached(device))
             {
                 device.OnVDChanged -= handler;
                 tcs.TrySetResult(true);
@@ -246,7 +253,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
             JoinAutoFocus(VirtualOperator.AutoFocus);
             JoinParticleSearch(VirtualOperator.AutomatedFeatureAnalysis);
             JoinRoutine(VirtualOperator.AutoGun);
-            JoinRoutine(VirtualOperator.AutoEDXCalib, VirtualOperator.AutoEDXCalib.EDXCalibState);
+            JoinRoutine(VirtualOperator.AutoEDXCalib, CalibrateEds, VirtualOperator.AutoEDXCalib.EDXCalibState);
             JoinAutoVideo(VirtualOperator.AutoVideo, VirtualSEM.Imaging.Mixer.QuadBackscatter);
             JoinAutoSpot(LocalDevices.AutoSpot, VirtualSEM.Imaging.Optics.COSpot);
             JoinEds(VirtualSEM.EDS);
@@ -261,10 +268,10 @@ namespace Aspex.Internal.SDK.VirtualDevices
         }
 
         /// <summary>
-        /// Requesting 1 runs a routine: after the routine time its result devices take its Outcome and its TaskControl
-        /// comes back to its EndPos (0, idle). Other requests (0 stop, 2 pause) are taken as they are.
+        /// Requesting 1 runs a routine: after the routine time its result devices take what its run gives (by default its
+        /// Outcome) and its TaskControl comes back to its EndPos (0, idle). Other requests (0 stop, 2 pause) are taken as they are.
         /// </summary>
-        private void JoinRoutine(_Routine routine, params VirtualDevice[] results)
+        private void JoinRoutine(_Routine routine, Func<float> runs = null, params VirtualDevice[] results)
         {
             int run = 0;
             routine.TaskControl.Follow = (d, v) =>
@@ -275,8 +282,9 @@ namespace Aspex.Internal.SDK.VirtualDevices
                     d.After(RoutineMilliseconds, () =>
                     {
                         if (thisRun != run) return;
+                        float outcome = runs?.Invoke() ?? routine.Outcome;
                         foreach (var result in results)
-                            result.SetEngine(routine.Outcome);
+                            result.SetEngine(outcome);
                         d.SetEngine(routine.EndPos);
                     });
             };
@@ -288,7 +296,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
         /// </summary>
         private void JoinAutoVideo(_Routine autoVideo, _VirtualSEM._Detector detector)
         {
-            JoinRoutine(autoVideo, autoVideo.Status);
+            JoinRoutine(autoVideo, null, autoVideo.Status);
             autoVideo.Status.OnVDChanged += (d, e) =>
             {
                 float z1 = autoVideo.Element1.Val, z2 = autoVideo.Element2.Val;
@@ -447,7 +455,8 @@ namespace Aspex.Internal.SDK.VirtualDevices
 
         /// <summary>
         /// The auto-focus routine: started through its TaskControl, it focuses on the field (the working distance goes to
-        /// the best focus) and comes back to 0 with Result set; a field without particles gives not enough signal.
+        /// the best focus) and comes back to 0 with Result set; with the beam off or no particle in the scanned image it
+        /// has not enough signal.
         /// </summary>
         private void JoinAutoFocus(_Routine autoFocus)
         {
@@ -458,9 +467,10 @@ namespace Aspex.Internal.SDK.VirtualDevices
                     d.After(StageMoveMilliseconds, () =>
                     {
                         if (d.EnginePos != 1) return;
-                        if (ParticlesPerField > 0)
+                        bool signal = VirtualSEM.MainOnOff.EnginePos == 1 && ScanImage((int)VirtualSEM.Imaging.Scanning.HPixelDim.Val).Any(p => p > Ground);
+                        if (signal)
                             VirtualSEM.Imaging.Optics.WorkingDistance.SetEngine(BestFocusWorkingDistance);
-                        autoFocus.Result.SetEngine((float)(ParticlesPerField > 0 ? AutoFocusResult.Success : AutoFocusResult.NotEnoughSignal));
+                        autoFocus.Result.SetEngine((float)(signal ? AutoFocusResult.Success : AutoFocusResult.NotEnoughSignal));
                         d.SetEngine(0);
                     });
             });
@@ -490,8 +500,8 @@ namespace Aspex.Internal.SDK.VirtualDevices
         /// <summary>
         /// An EDS start (EDSStartStop 1) acquires for DesiredTime (ms): each second the video level at the spot
         /// (ScanSelectH/V) goes onto the image stream; at the end the spectrum goes onto the EDS stream, the times and dead
-        /// percent are set, with the calibration enabled its fit (channel width, offset), and EDSStartStop comes back to 0.
-        /// A stop (0) ends the acquisition at once.
+        /// percent are set, with the calibration enabled its fit (channel width measured from the spectrum, offset), and
+        /// EDSStartStop comes back to 0. A stop (0) ends the acquisition at once.
         /// </summary>
         private void JoinEds(_VirtualSEM._EDS eds)
         {
@@ -511,19 +521,62 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 d.After((int)(seconds * EdsMillisecondsPerSecond), () =>
                 {
                     if (thisRun != run) return;
-                    float width = eds.AmptekTotalGain.Val * (1 + EdsGainDrift), rate = VirtualSEM.MainOnOff.EnginePos == 1 ? 2000 : 0, dead = rate * 1e-5f / (1 + rate * 1e-5f);
-                    EdsStream.Deliver(new _EDSSpectrumDataMessage { Spectrum = Spectrum(rate * seconds * (1 - dead), width) });
+                    var spectrum = Acquire(seconds, out float dead);
+                    EdsStream.Deliver(new _EDSSpectrumDataMessage { Spectrum = spectrum });
                     eds.AcquisitionTime.SetEngine(seconds);
                     eds.LiveTime.SetEngine(seconds * (1 - dead));
                     eds.DeadPercent.SetEngine(dead * 100);
                     if (LocalDevices.EnableEDSCalibration.EnginePos == 1)
                     {
-                        LocalDevices.EDSCalibrationFit.SetEngine(width);
+                        LocalDevices.EDSCalibrationFit.SetEngine(CalibrationFit(spectrum));
                         LocalDevices.EDSCalibrationSpectrumOffset.SetEngine(eds.Offset.Val);
                     }
                     d.SetEngine(0);
                 });
             });
+        }
+
+        /// <summary>
+        /// The spectrum the detector acquires in the given seconds on its true channel width (its gain, drifted): 2000 counts
+        /// a second with the beam on, none with it off; dead is the share of the time the detector was busy.
+        /// </summary>
+        private uint[] Acquire(float seconds, out float dead)
+        {
+            float rate = VirtualSEM.MainOnOff.EnginePos == 1 ? 2000 : 0;
+            dead = rate * 1e-5f / (1 + rate * 1e-5f);
+            return Spectrum(rate * seconds * (1 - dead), VirtualSEM.EDS.AmptekTotalGain.Val * (1 + EdsGainDrift));
+        }
+
+        /// <summary>
+        /// The calibration fit: the channel width (eV) that puts the copper Ka peak at its energy, the peak being the highest
+        /// channel within a tenth of the line's channel at the gain setting and its centre the centroid of the counts above the
+        /// lower of the levels two FWHM either side. 0 (no fit) when no peak stands at twice that level.
+        /// </summary>
+        private float CalibrationFit(uint[] spectrum)
+        {
+            double energy = ChemicalElements.Cu.BasicEmissionLines[0].Energy, gain = VirtualSEM.EDS.AmptekTotalGain.Val;
+            int nominal = (int)(energy / gain), peak = nominal, half = (int)Math.Ceiling(2 * SpectrumFitter.Fwhm(energy, 130) / gain);
+            for (int c = nominal * 9 / 10; c <= nominal * 11 / 10; c++)
+                if (spectrum[c] > spectrum[peak]) peak = c;
+            double level = Math.Min(spectrum[peak - half], spectrum[peak + half]), counts = 0, sum = 0;
+            for (int c = peak - half; c <= peak + half; c++)
+            {
+                counts += Math.Max(0, spectrum[c] - level);
+                sum += Math.Max(0, spectrum[c] - level) * c;
+            }
+            return spectrum[peak] > 2 * level ? (float)(energy * counts / sum) : 0;
+        }
+
+        /// <summary>
+        /// The EDX calibration routine: it acquires 10 s of spectrum and, when its copper line gives a fit, corrects the drift
+        /// of the detector's channel width so that the line stands at its energy (state 0); without a fit it fails (state 1).
+        /// </summary>
+        private float CalibrateEds()
+        {
+            float fit = CalibrationFit(Acquire(10, out _));
+            if (fit > 0)
+                EdsGainDrift = (1 + EdsGainDrift) * VirtualSEM.EDS.AmptekTotalGain.Val / fit - 1;
+            return fit > 0 ? 0 : 1;
         }
 
         /// <summary>
@@ -627,13 +680,28 @@ namespace Aspex.Internal.SDK.VirtualDevices
             });
         }
 
-        /// <summary>A state request puts the system in transition until the state, and with it the holder, is reached.</summary>
+        /// <summary>
+        /// A state request puts the system in transition until the state, and with it the holder, is reached. The power
+        /// states and the main on/off are one: On is on, Off and Standby are off (a new main on/off gives On or Standby).
+        /// </summary>
         private void JoinPhenomState(_VirtualSEM._Phenom phenom)
         {
             phenom.State.Follow = (d, v) =>
             {
                 d.After(1, () => phenom.InTransition.SetEngine(1));
-                d.After(StageMoveMilliseconds, () => { d.SetEngine(v); phenom.DoorAndHolderStatus.SetEngine(d.Val); phenom.InTransition.SetEngine(0); });
+                d.After(StageMoveMilliseconds, () =>
+                {
+                    d.SetEngine(v);
+                    if (v <= (float)SEMState.On)
+                        VirtualSEM.MainOnOff.SetEngine(v == (float)SEMState.On ? 1 : 0);
+                    phenom.DoorAndHolderStatus.SetEngine(d.Val);
+                    phenom.InTransition.SetEngine(0);
+                });
+            };
+            VirtualSEM.MainOnOff.OnVDChanged += (d, e) =>
+            {
+                if (e == VDEvents.EngineValue && phenom.State.Val <= (float)SEMState.On && (phenom.State.Val == (float)SEMState.On) != (d.EnginePos == 1))
+                    phenom.State.SetEngine((float)(d.EnginePos == 1 ? SEMState.On : SEMState.Standby));
             };
         }
 
@@ -797,7 +865,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 VacuumWGauge = new _VacuumWGauge(c);
             }
 
-            /// <summary>A detector of a known type (2; 0 is none) is fitted, its gain set to 10 eV per channel.</summary>
+            /// <summary>A detector of a known type (XIA; 0 is none) is fitted, its gain (one device under both names) set to 10 eV per channel.</summary>
             public class _EDS
             {
                 public readonly VirtualDevice AcquisitionMode, AcquisitionTime, AmptekTotalGain, DeadPercent, DesiredTime, DetectorTilt, DetectorType, EDSStartStop, IAGain, IAMode, IAState, LiveTime, Offset;
@@ -805,13 +873,12 @@ namespace Aspex.Internal.SDK.VirtualDevices
                 {
                     AcquisitionMode = new VirtualDevice(c, "EDS.AcquisitionMode");
                     AcquisitionTime = new VirtualDevice(c, "EDS.AcquisitionTime");
-                    AmptekTotalGain = new VirtualDevice(c, "EDS.AmptekTotalGain", 10);
+                    AmptekTotalGain = IAGain = new VirtualDevice(c, "EDS.Gain", 10);
                     DeadPercent = new VirtualDevice(c, "EDS.DeadPercent");
                     DesiredTime = new VirtualDevice(c, "EDS.DesiredTime");
                     DetectorTilt = new VirtualDevice(c, "EDS.DetectorTilt");
                     DetectorType = new VirtualDevice(c, "EDS.DetectorType", (float)Aspex.Internal.EDS.EDSDetectorType.Xia);
                     EDSStartStop = new VirtualDevice(c, "EDS.EDSStartStop");
-                    IAGain = new VirtualDevice(c, "EDS.IAGain");
                     IAMode = new VirtualDevice(c, "EDS.IAMode");
                     IAState = new VirtualDevice(c, "EDS.IAState");
                     LiveTime = new VirtualDevice(c, "EDS.LiveTime");

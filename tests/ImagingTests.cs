@@ -46,13 +46,14 @@ namespace RAFA.Tests
         [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><UseWDAid>True</UseWDAid></AutoFocusTask>", 3, null, false)]
         [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></AutoStigmateTask>", 3, "\\Auto/AutoStigmateTask1_Stage.tif", true)]
         [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoStigmateTask>", 0, null, false)]
+        [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoStigmateTask>", 3, null, false, false)]
         [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></AutoFineFocusTask>", 3, "\\Auto/AutoFineFocusTask1_None.tif", true)]
         [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoFineFocusTask>", 0, null, false)]
         [InlineData("S_TEN_0", "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></ImageAutoFineFocusTask>", 3, "\\Auto/ImageAutoFineFocusTask1_Stage.tif", true)]
         [InlineData("S_TEN_0", "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask>", 0, null, false)]
-        public void ImagingTaskRunsFromARecipe(string model, string task, int particles, string file, bool succeeds)
+        public void ImagingTaskRunsFromARecipe(string model, string task, int particles, string file, bool succeeds, bool beamOn = true)
         {
-            var host = new Host(Enum.Parse<SEMModelType>(model));
+            var host = new Host(Enum.Parse<SEMModelType>(model), beamOn);
             host.Instrument.ParticlesPerField = particles;
             Assert.Equal(succeeds ? TaskStatus.Succeeded : TaskStatus.Failed, RunRecipe(host, task));
             Assert.True(file == null || File.Exists(host.Folder + file), file);

@@ -2,10 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Aspex.Internal;
+using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Message;
 using Aspex.Version1_0;
 using RAFA.Tasks;
+using ThermoScientific.AFA.Enums;
 using ThermoScientific.RAFA.Enums;
 using Xunit;
 
@@ -13,18 +16,18 @@ namespace RAFA.Tests
 {
     public class QcTests
     {
-        /// <summary>Runs a QC task from a recipe in the host's folder at stub A's point; returns its outcome and the .qc text.</summary>
-        private static (TaskStatus, string) RunQc(Host host, string settings)
+        /// <summary>Runs a QC task (after the tasks before it) from a recipe in the host's folder at stub A's point; returns its outcome and the .qc text.</summary>
+        private static (TaskStatus, string) RunQc(Host host, string settings, string before = "")
         {
             host.Instrument.EdsMillisecondsPerSecond = 10;
             Directory.CreateDirectory(host.Folder);
             var stage = Path.Combine(host.Folder, "qc.stg");
             File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1004\" Y=\"1000\" WD=\"10\" /></Stub></StageFile>");
             var recipe = Path.Combine(host.Folder, "qc.rafa");
-            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><QCAnalysisTask><StubName>A</StubName><TimerInterval>10</TimerInterval>{settings}</QCAnalysisTask></StartupTasks></RafaRecipe>");
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks>{before}<QCAnalysisTask><StubName>A</StubName><TimerInterval>10</TimerInterval>{settings}</QCAnalysisTask></StartupTasks></RafaRecipe>");
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(60000));
             var qc = Path.Combine(host.Folder, "qc.qc");
-            return (host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State, File.Exists(qc) ? File.ReadAllText(qc) : null);
+            return (host.Announcements.Last(a => a.Summaries.Last().State >= TaskStatus.Succeeded).Summaries.Last().State, File.Exists(qc) ? File.ReadAllText(qc) : null);
         }
 
         [Theory]
@@ -33,19 +36,40 @@ namespace RAFA.Tests
         [InlineData("13", 0.05f, 20000, "<QcElement>Al</QcElement>", "10 s", "Eds calibration: FAIL", "1) Al  Ka (1486)       1417", "Failed")]
         [InlineData("26 29 30", 0f, 20000, "<QcElement>Custom</QcElement><QCElement1>26</QCElement1><QCElement2>29</QCElement2><QCLine2>0</QCLine2><QCElement3>30</QCElement3><QCLine3>0</QCLine3>",
             "10 s", "Eds calibration: 10.000 eV/ch, 0.000 (gain: 10, offset: 0) PASS", "3) Zn  Ka (8638)       8643", "Succeeded")]
-        public void QcOnAStandardPassesOnlyOnACalibratedDetectorAndWritesItsBlock(string elements, float drift, float beamEnergy, string settings, string time, string calibration, string line, string outcome)
+        [InlineData("29", 0f, 20000, "", "10 s", "Eds calibration: One of the elements isn't copper.", "Overall Rate: 0 cps", "Failed", false)]
+        public void QcOnAStandardPassesOnlyOnACalibratedDetectorAndWritesItsBlock(string elements, float drift, float beamEnergy, string settings, string time, string calibration, string line, string outcome, bool beamOn = true)
         {
-            var host = new Host();
+            var host = new Host(beamOn: beamOn);
             host.Instrument.EdsSampleElements = elements.Split(' ').Select(int.Parse).ToArray();
             host.Instrument.EdsGainDrift = drift;
             host.Instrument.VirtualSEM.Imaging.Optics.TungstenFilament.BeamEnergy.SetEngine(beamEnergy);
             var (status, qc) = RunQc(host, "<SaveStageImage>" + (drift > 0) + "</SaveStageImage>" + settings);
             Assert.Equal(Enum.Parse<TaskStatus>(outcome), status);
-            foreach (var text in new[] { "Acquisition time: " + time, "Overall Rate: 197", calibration, line })
+            foreach (var text in new[] { "Acquisition time: " + time, beamOn ? "Overall Rate: 197" : "", calibration, line })
                 Assert.Contains(text, qc);
             var sent = host.Published.Single(m => m.mType == SEMMessage.SEMMessages.ChemistryFileData);
             Assert.Equal(qc, Encoding.UTF8.GetString(Serialize.rawDeserialize<GeneralTxtFile>(sent.data).Data));
             Assert.Equal(drift > 0, Directory.GetFiles(Path.GetTempPath()).Any(f => f.StartsWith(host.Folder + "\\QC\\Mt1_")));
+        }
+
+        [Fact]
+        public void EdxCalibrationCorrectsTheDriftSoThatTheQcPasses()
+        {
+            var host = new Host(SEMModelType.Apreo);
+            host.Instrument.EdsGainDrift = 0.05f;
+            var (status, qc) = RunQc(host, "<SaveStageImage>False</SaveStageImage>", "<AutoEdxCalibTask><StubName>A</StubName></AutoEdxCalibTask>");
+            Assert.Equal(TaskStatus.Succeeded, status);
+            Assert.Contains("Eds calibration: 10.000 eV/ch", qc);
+        }
+
+        [Fact]
+        public void TwoQcsAtOnePointBothAcquireTheirTime()
+        {
+            var host = new Host();
+            // the instrument is busy a while as the first QC puts the desired time back, so that its answer is late
+            host.Instrument.VirtualSEM.EDS.DesiredTime.OnVDChanged += (d, e) => { if (e == VDEvents.RequestedPosChange && d.RequestedValue == 0) Thread.Sleep(30); };
+            var qc = RunQc(host, "<SaveStageImage>False</SaveStageImage>", "<QCAnalysisTask><StubName>A</StubName><TimerInterval>10</TimerInterval><SaveStageImage>False</SaveStageImage></QCAnalysisTask>").Item2;
+            Assert.Equal(2, qc.Split("Acquisition time: 10 s").Length - 1);
         }
 
         [Theory]

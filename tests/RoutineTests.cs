@@ -30,7 +30,7 @@ namespace RAFA.Tests
         [InlineData("Quanta", "AutoSpotTask><DesiredCurrent>5</DesiredCurrent", "", nameof(Resources.AutoSpotTask_FailedToAttainDesiredSC), "Failed to set sample current to 5 ± 0.2")]
         [InlineData("Quanta", "AutoSpotTask", "stage", null, null)]
         [InlineData("Quanta", "AutoGunAlignTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), null)]
-        [InlineData("Apreo", "AutoEdxCalibTask", "calibration", nameof(Resources.Task_CheckCalibrationSettingsAndVerifySampleIsCopper), null)]
+        [InlineData("Apreo", "AutoEdxCalibTask", "no copper", nameof(Resources.Task_CheckCalibrationSettingsAndVerifySampleIsCopper), null)]
         [InlineData("Apreo", "AutoEdxCalibTask", "detector", nameof(Resources.Task_EDSDetectorIsNotAvailable), null)]
         [InlineData("Apreo", "AutoEdxCalibTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), null)]
         [InlineData("Versa", "AutoVideoTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), "Couldn't reach AutoVideo point")]
@@ -48,7 +48,8 @@ namespace RAFA.Tests
             instrument.VirtualSEM.SmallStage.XPosition.Stuck = fault == "stage";
             if (fault == "detector")
                 instrument.VirtualSEM.EDS.DetectorType.SetEngine(0);
-            instrument.VirtualOperator.AutoEDXCalib.Outcome = fault == "calibration" ? 1 : 0;
+            if (fault == "no copper")
+                instrument.EdsSampleElements = new[] { 13 };
             instrument.VirtualOperator.AutoVideo.Outcome = Enum.TryParse<AutoVideoStatus>(fault, out var status) ? (float)status : 0;
             var stage = Path.GetTempFileName();
             File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"12000\" Y=\"8000\" /><DefPoint X=\"11000\" Y=\"8000\" /></Stub></StageFile>");
