@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace ThermoScientific.Chemistry
 {
-    public enum EmissionLineId { Ka, Kb, La, Lb, Ma }
+    public enum EmissionLineId { Ka, Kb, La }
 
     public class EmissionLine
     {

@@ -10,7 +10,7 @@ using ThermoScientific.Chemistry;
 
 namespace Aspex.Internal.EDS
 {
-    public enum EdsAcquisitionMode { RealTime, LiveTime }
+    public enum EdsAcquisitionMode { LiveTime }
 }
 
 namespace Aspex.Message

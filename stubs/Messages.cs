@@ -90,7 +90,7 @@ namespace Aspex.Internal
 namespace Aspex.Version1_0
 {
     /// <summary>Who a message is for; the ADM (BECKHOFF) forwards what it receives to the client.</summary>
-    public enum SubscriberType : uint { CLIENT, BECKHOFF }
+    public enum SubscriberType : uint { BECKHOFF }
 
     /// <summary>A text file sent as message data.</summary>
     public class GeneralTxtFile

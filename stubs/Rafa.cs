@@ -46,12 +46,12 @@ namespace ThermoScientific.RAFA.Enums
     /// <summary>Tasks written against the older vocabulary (Init, Run, Stop, Terminate) name the same values.</summary>
     public enum TaskStatus
     {
-        Uninitialized, Loading, Loaded, Starting, Started, Pausing, Paused, Resuming, Resumed,
+        Uninitialized, Loading, Loaded, Starting, Started, Pausing, Paused,
         Aborting, Aborted, Unloading, Unloaded, Succeeded, Failed,
         Initializing = Loading, Initialized = Loaded, Running = Started, Stopping = Aborting, Stopped = Aborted
     }
 
     public enum TaskControl { Load, Start, Resume, Pause, Abort, StatusReport, Unload, Restart, Init = Load, Run = Start, Stop = Abort, Terminate = Unload, Report = StatusReport }
 
-    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, AppMessage, Spot, TimedActive }
+    public enum TaskStyle { Undefined, Startup, EveryTime, Run, Shutdown, Spot, TimedActive }
 }

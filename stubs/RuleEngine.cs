@@ -12,7 +12,7 @@ using ThermoScientific.AFA.DataTypes;
 namespace Aspex.RuleEngine
 {
     /// <summary>What is kept of a particle of a class.</summary>
-    public enum ParticleSaveOption { Discard, Save, SaveWithImage }
+    public enum ParticleSaveOption { SaveWithImage }
 
     public static class ParticleSaveOptionExtensions
     {

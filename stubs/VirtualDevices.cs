@@ -91,7 +91,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
         public bool Stuck { get; set; }
         /// <summary>What a request does; by default the engine takes the requested value.</summary>
         public Action<VirtualDevice, float> Follow { get; set; }
-        public int ResponseMilliseconds { get; set; } = 5;
+        public int ResponseMilliseconds { get; } = 5;
 
         public VDValue EngineValue { get; }
         public VDValue Value => EngineValue;
@@ -218,7 +218,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
         /// <summary>How long the stage takes for a move or a homing.</summary>
         public int StageMoveMilliseconds { get; set; } = 30;
         /// <summary>How long a routine of the operator runs, a change of EDS IA mode or of vacuum takes.</summary>
-        public int RoutineMilliseconds { get; set; } = 30;
+        public int RoutineMilliseconds { get; } = 30;
         /// <summary>The host's streams (images, overviews and particles; spectra) and the plug-in's stream the instrument answers.</summary>
         public readonly MessageStream ImageStream = new MessageStream(), EdsStream = new MessageStream();
         public readonly PlugInMessageStream PlugInStream = new PlugInMessageStream();

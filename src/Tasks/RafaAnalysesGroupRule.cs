@@ -6,8 +6,8 @@ namespace RAFA.Tasks
     using ThermoScientific.Utils;
 
     /// <summary>
-    /// An analysis group: the classification rules whose particles count together across the group's tasks,
-    /// and the threshold the count is held against.
+    /// An analysis group: the classification rules whose particles count together across the group's tasks. The
+    /// threshold and tasks it is made with are not kept: nothing reads them.
     /// </summary>
     public class RafaAnalysesGroupRule : Notifies
     {
@@ -18,14 +18,10 @@ namespace RAFA.Tasks
             Id = id;
             _name = name;
             Rules = rules;
-            Threshold = threshold;
-            Tasks = tasks;
         }
 
         public int Id { get; }
         public string Name { get => _name; set { _name = value; OnPropertyChanged(nameof(Name)); } }
         public ObservableCollection<ZrrRule> Rules { get; }
-        public double Threshold { get; }
-        public List<Task> Tasks { get; }
     }
 }
