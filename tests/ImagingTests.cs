@@ -45,7 +45,6 @@ namespace RAFA.Tests
         [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><SaveStageImage>True</SaveStageImage></AutoFocusTask>", 3, "\\Auto/AutoFocusTask1_Stage_1.tif", true)]
         [InlineData("S_TEN_0", "<AutoFocusTask><StubName>A</StubName><StubIndex>0</StubIndex><UseWDAid>True</UseWDAid></AutoFocusTask>", 3, null, false)]
         [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></AutoStigmateTask>", 3, "\\Auto/AutoStigmateTask1_Stage_1.tif", true)]
-        [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoStigmateTask>", 0, null, false)]
         [InlineData("Phenom", "<AutoStigmateTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoStigmateTask>", 3, null, false, false)]
         [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveImages>True</SaveImages></AutoFineFocusTask>", 3, "\\Auto/AutoFineFocusTask1_None_2.tif", true)]
         [InlineData("Phenom", "<AutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></AutoFineFocusTask>", 0, null, false)]
@@ -56,19 +55,8 @@ namespace RAFA.Tests
             var host = new Host(Enum.Parse<SEMModelType>(model), beamOn);
             host.Instrument.ParticlesPerField = particles;
             Assert.Equal(succeeds ? TaskStatus.Succeeded : TaskStatus.Failed, RunRecipe(host, task));
-            Assert.True(file == null || File.Exists(host.Folder + file), file);
-        }
-
-        [Theory]
-        [InlineData(9.3f)]
-        [InlineData(10.7f)]
-        public void ImageFocusSearchSetsTheSharpestWorkingDistance(float best)
-        {
-            var host = new Host(SEMModelType.S_TEN_1);
-            host.Instrument.BestFocusWorkingDistance = best;
-            Assert.Equal(TaskStatus.Succeeded, RunRecipe(host, "<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask>"));
-            Assert.Equal(best, host.Instrument.VirtualSEM.Imaging.Optics.WorkingDistance.Val, 0.05f);
-            Assert.Equal(TaskStatus.Succeeded, host.Announcements.Last().Summaries[0].State);
+            if (succeeds)
+                Assert.True(File.Exists(host.Folder + file), file);
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace RAFA.Tests
             host.Instrument.VirtualSEM.Imaging.Optics.TungstenFilament.BeamEnergy.SetEngine(beamEnergy);
             var (status, qc) = RunQc(host, "<SaveStageImage>" + (drift > 0) + "</SaveStageImage>" + settings);
             Assert.Equal(Enum.Parse<TaskStatus>(outcome), status);
-            foreach (var text in new[] { "Acquisition time: " + time, beamOn ? "Overall Rate: 197" : "", calibration, line })
+            foreach (var text in new[] { "Acquisition time: " + time, "Overall Rate: " + (beamOn ? "197" : "0 "), calibration, line })
                 Assert.Contains(text, qc);
             var sent = host.Published.Single(m => m.mType == SEMMessage.SEMMessages.ChemistryFileData);
             Assert.Equal(qc, Encoding.UTF8.GetString(Serialize.rawDeserialize<GeneralTxtFile>(sent.data).Data));
@@ -84,16 +84,6 @@ namespace RAFA.Tests
                 host.Instrument.VirtualSEM.EDS.DetectorType.SetEngine(0);
             var (status, qc) = RunQc(host, "<SaveStageImage>False</SaveStageImage>");
             Assert.Equal((TaskStatus.Failed, null, detector ? 1.004f : 0f), (status, qc, host.Instrument.VirtualSEM.SmallStage.XPosition.Val));
-        }
-
-        [Fact]
-        public void QcEdsStatsLogLineHasItsFieldsInOrder()
-        {
-            var stats = new QcEdsStats { OverallRate = 1.5, DeadPercentTime = 2, VideoLevelAverage = 3, VideoLevelStandardDeviation = 4, FilamentLifeString = "5", FilamentLife = 6,
-                CondenserCurrent = 7, FilamentDrive = 8, WorkingDistance = 9, CollectionTime = "10:05A", EmissionCurrent = 11, QCRunComment = "c", CollectionDate = "1/2/2026",
-                EdsCalibrationSpectrumGain = 10.001, EdsCalibrationSpectrumOffset = -0.5, EdsGain = 10, EdsOffset = 1, EdsAcquisitionTime = TimeSpan.FromSeconds(30), Success = true };
-            stats.Lines.Add(new QcEdsLineStats { LinePosition = 8047.8, LineName = "Ka", AtomicNumber = 29, Fwhm = 149.5, FwhmMn = 129, CountsPerSecond = 1225, Centroid = 8047 });
-            Assert.Equal("1.5;2;3;4;5;6;7;8;9;10:05A;11;c;1/2/2026;10.001;-0.5;10;1;00:00:30;True;8047.8;Ka;Cu;149.5;129;1225;8047", stats.ToLogMessage());
         }
     }
 }

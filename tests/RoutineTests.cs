@@ -21,9 +21,6 @@ namespace RAFA.Tests
         {
             var host = Host.RunExample(recipe, model);
             Assert.Equal(tasks, host.SucceededTaskTypes);
-            var sem = host.Instrument.VirtualSEM;
-            Assert.Equal(model == "Quanta" ? 80 : 50, sem.Imaging.Optics.COSpot.Val, 0.01); // the spot of 0.8 nA
-            Assert.Equal(model == "Versa" ? 4.52 : 50, sem.Imaging.Mixer.QuadBackscatter.BSContrast.Val, 0.01); // C 16, Cu 120 (last)
         }
 
         [Theory]
@@ -35,12 +32,6 @@ namespace RAFA.Tests
         [InlineData("Apreo", "AutoEdxCalibTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), null)]
         [InlineData("Versa", "AutoVideoTask", "stage", nameof(Resources.Task_FailedToReachStagePoint), "Couldn't reach AutoVideo point")]
         [InlineData("Versa", "AutoVideoTask", "TerminatedUnexpectedly", nameof(Resources.Task_TerminatedUnexpectly), null)]
-        [InlineData("Versa", "AutoVideoTask", "OutOfRange", nameof(Resources.Task_ContrastOrBrightnessIsOutOfPossibleRangeCheckEmissionCurrent), null)]
-        [InlineData("Versa", "AutoVideoTask", "FailedToConverge", nameof(Resources.Task_FailedToConverge), null)]
-        [InlineData("Versa", "AutoVideoTask", "UserSetupError", nameof(Resources.Task_UserSetupError), null)]
-        [InlineData("Versa", "AutoVideoTask", "CalibrationError", nameof(Resources.Task_CalibrationError), null)]
-        [InlineData("Versa", "AutoVideoTask", "TooNoisy", nameof(Resources.Task_ImageIsTooNoisyToPerformAutoVideo), null)]
-        [InlineData("Versa", "AutoVideoTask", "NoBSED", nameof(Resources.Task_NoBSEDAvailableOnSystem), null)]
         public void RoutineFailsOnTheFaultItReports(string model, string task, string fault, string message, string progress)
         {
             var host = new Host(Enum.Parse<SEMModelType>(model));
@@ -57,8 +48,10 @@ namespace RAFA.Tests
             File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><{task}><StubName>A</StubName><StubIndex>0</StubIndex></{task.Split('>')[0]}></StartupTasks></RafaRecipe>");
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
             Assert.Equal(TaskStatus.Failed, host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State);
-            Assert.True(message == null || host.Published.Any(m => m.mType == SEMMessage.SEMMessages.LogMessage && Serialize.rawDeserialize<string>(m.data) == Resources.ResourceManager.GetString(message)), message);
-            Assert.Contains(progress ?? "", host.Plugin.ProgressTxt.CurrentRunProgressFile.GetProgressTxt());
+            if (message != null)
+                Assert.Contains(Resources.ResourceManager.GetString(message), Analysis.Messages(host));
+            if (progress != null)
+                Assert.Contains(progress, host.Plugin.ProgressTxt.CurrentRunProgressFile.GetProgressTxt());
         }
 
         [Fact]

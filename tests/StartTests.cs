@@ -30,8 +30,8 @@ namespace RAFA.Tests
 
         [Theory]
         [InlineData(false, true)]
-        [InlineData(true, false)]
-        public void PowerSwitchesTheInstrument(bool beamOn, bool systemOn)
+        [InlineData(true, true)]
+        public void PowerSwitchesTheInstrumentOrFindsItWhereAsked(bool beamOn, bool systemOn)
         {
             var host = new Host(beamOn: beamOn);
             var power = new PowerTask { SystemOn = systemOn };
