@@ -655,7 +655,7 @@ namespace Aspex.Internal.SDK.VirtualDevices
             public readonly _AutoSpot AutoSpot;
             internal _LocalDevices(InstrumentClock c)
             {
-                DisplayWidth = new VirtualDevice(c, "DisplayWidth", 1000);
+                DisplayWidth = new VirtualDevice(c, "DisplayWidth", 100000);
                 EDSCalibrationFit = new VirtualDevice(c, "EDSCalibrationFit");
                 EDSCalibrationSpectrumOffset = new VirtualDevice(c, "EDSCalibrationSpectrumOffset");
                 EnableEDSCalibration = new VirtualDevice(c, "EnableEDSCalibration");

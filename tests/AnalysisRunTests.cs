@@ -51,8 +51,8 @@ namespace RAFA.Tests
         [Theory]
         [InlineData("AnalyzeStagePointTask", "SydaLia", "", "1010 1030 1050")]
         [InlineData("PhenomAfaTask", "Phenom", "", "1010 1030 1050")]
-        [InlineData("AnalyzeStagePointTask", "SydaLia", "<UseMagnification>True</UseMagnification><Magnification>25</Magnification>", "1020 1060")]
-        [InlineData("AnalyzeStagePointTask", "SydaLia", "<UseMagnification>True</UseMagnification><Magnification>25</Magnification><AdjustableOverscan>True</AdjustableOverscan>", "1010 1030 1050")]
+        [InlineData("AnalyzeStagePointTask", "SydaLia", "<UseMagnification>True</UseMagnification><Magnification>2500</Magnification>", "1020 1060")]
+        [InlineData("AnalyzeStagePointTask", "SydaLia", "<UseMagnification>True</UseMagnification><Magnification>2500</Magnification><AdjustableOverscan>True</AdjustableOverscan>", "1010 1030 1050")]
         public void AnalysisVisitsItsFieldsInOrderAndReportsTheirParticles(string type, string model, string settings, string fields)
         {
             var host = new Host(Enum.Parse<SEMModelType>(model));

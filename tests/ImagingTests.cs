@@ -28,11 +28,11 @@ namespace RAFA.Tests
                 Assert.Equal(Enumerable.Range(0, 9).Select(b => (byte)b), request.Result.Pixels);
         }
 
-        /// <summary>Runs one task from a recipe on a stub 8 µm across; returns the task's outcome.</summary>
+        /// <summary>Runs one task from a recipe on a stub 800 µm across; returns the task's outcome.</summary>
         private static TaskStatus RunRecipe(Host host, string task)
         {
             var stage = Path.GetTempFileName();
-            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1004\" Y=\"1000\" /><DefPoint X=\"1000\" Y=\"1000\" /><DefPoint X=\"1008\" Y=\"1000\" /><DefPoint X=\"1004\" Y=\"1004\" /></Stub></StageFile>");
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1400\" Y=\"1000\" /><DefPoint X=\"1000\" Y=\"1000\" /><DefPoint X=\"1800\" Y=\"1000\" /><DefPoint X=\"1400\" Y=\"1400\" /></Stub></StageFile>");
             var recipe = Path.GetTempFileName();
             File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks>{task}</StartupTasks></RafaRecipe>");
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(60000));

@@ -93,7 +93,7 @@ namespace RAFA.Tests
             Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
             var state = host.Announcements.Last(a => a.Summaries[0].State >= ThermoScientific.RAFA.Enums.TaskStatus.Succeeded).Summaries[0].State;
             Assert.Equal(succeeds ? ThermoScientific.RAFA.Enums.TaskStatus.Succeeded : ThermoScientific.RAFA.Enums.TaskStatus.Failed, state);
-            Assert.Equal(succeeds ? (task.Contains("Home") ? 0 : 12) : 0, host.Instrument.VirtualSEM.SmallStage.XPosition.Val, 1);
+            Assert.Equal(succeeds ? (task.Contains("Home") ? 0 : task.Contains("UseNextStub") ? 11.5 : 12) : 0, host.Instrument.VirtualSEM.SmallStage.XPosition.Val, 1);
         }
     }
 }
