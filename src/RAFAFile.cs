@@ -10,7 +10,7 @@ namespace RAFA
    /// <summary>
    /// Reads and writes recipe files. The elements are named after the recipe's properties; each task is an element
    /// named after its type, holding its persisted ([PropertyData]) settings; each report is stored as its
-   /// ReportDescription text.
+   /// ReportDescription text, which is empty, and so not stored, for a report without passes.
    /// </summary>
    public static class RAFAFile
    {
@@ -33,7 +33,7 @@ namespace RAFA
             new XElement("StageFileName", recipe.StageFileName),
             new XElement("AnalysisName", recipe.AnalysisName),
             TaskGroups.Select((group, i) => new XElement(group, groups[i].Select(WriteTask))),
-            new XElement("ReportsToCreate", recipe.ReportsToCreate.Select(r => new XElement("ReportDescription", r.ToString())))))
+            new XElement("ReportsToCreate", recipe.ReportsToCreate.Select(r => r.ToString()).Where(r => r != string.Empty).Select(r => new XElement("ReportDescription", r)))))
             .Save(fileName);
       }
 

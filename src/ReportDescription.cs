@@ -111,23 +111,27 @@ namespace RAFA
             OnPropertyChanged("PassesToMerge");
         }
 
+        // Returns an empty string when there are no passes to merge.
         public override string ToString()
         {
             string stringified = "";
             try
             {
-                // An empty pass list gives an empty pass field. Any exception leaves the result
-                // empty.
+                // An empty pass list gives an empty string here, which makes the whole result
+                // empty. Any exception also leaves the result empty.
                 string passesToMergeStringified = PassesToMerge.ToParsableString("[:]", "[,]");
-                stringified = string.Format("{0}[PROP]{1}[PROP]{2}[PROP]{3}[PROP]{4}",
-                    UploadedAFAFileName, passesToMergeStringified, TemplateToApply, PathToPDFReport, PathToExcelReport);
+                if (passesToMergeStringified != string.Empty)
+                {
+                    stringified = string.Format("{0}[PROP]{1}[PROP]{2}[PROP]{3}[PROP]{4}",
+                        UploadedAFAFileName, passesToMergeStringified, TemplateToApply, PathToPDFReport, PathToExcelReport);
+                }
             }
             catch { }
             return stringified;
         }
 
         /// <summary>
-        /// Expects at least five "[PROP]" fields; the pass list may be empty. Each pass must be
+        /// Expects at least five "[PROP]" fields and a non-empty pass list. Each pass must be
         /// "key[:]integer". A missing field or a non-numeric count throws.
         /// </summary>
         public static ReportDescription Parse(string ToCreateFrom)
@@ -138,7 +142,7 @@ namespace RAFA
 
             // Passes are added one by one, so the collection handler keeps only the first one.
             List<string> regions = parts[1].Split("[,]");
-            foreach (string region in regions.FindAll(r => r != string.Empty))
+            foreach (string region in regions)
             {
                 List<string> components = region.Split("[:]");
                 string newKey = components[0];

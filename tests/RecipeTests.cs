@@ -37,8 +37,8 @@ namespace RAFA.Tests
             Assert.Equal(2, Assert.IsType<PauseTask>(loaded.EveryTimeTasks.Single()).SecondsToPause);
             var mock = Assert.IsType<MockTask>(loaded.ShutdownTasks.Single());
             Assert.Equal((true, "rules.rul"), (mock.HasWarning, mock.FileName));
-            Assert.Equal(("run.afa", "A", 2), (loaded.ReportsToCreate[0].UploadedAFAFileName, loaded.ReportsToCreate[0].PassesToMerge.Single().Key, loaded.ReportsToCreate[0].PassesToMerge.Single().Value));
-            Assert.Equal("nopasses.xml", loaded.ReportsToCreate[1].TemplateToApply);
+            var saved = loaded.ReportsToCreate.Single(); // a report without passes is not written
+            Assert.Equal(("run.afa", "A", 2), (saved.UploadedAFAFileName, saved.PassesToMerge.Single().Key, saved.PassesToMerge.Single().Value));
             var analysis = Assert.IsType<PhenomAfaTask>(loaded.RunTasks.Single());
             Assert.Equal(("A", 7, TaskStyle.Run), (analysis.StubName, analysis.MaxFields, analysis.Style));
         }

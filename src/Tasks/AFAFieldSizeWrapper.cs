@@ -18,7 +18,7 @@ namespace RAFA.Tasks
             _displayWidth = displayWidth;
         }
 
-        public double Magnification
+        public int Magnification
         {
             get => _task.Magnification;
             set
@@ -35,7 +35,7 @@ namespace RAFA.Tasks
             set
             {
                 _task.AfaFieldSize = value;
-                _task.Magnification = _displayWidth() / value;
+                _task.Magnification = (int)(_displayWidth() / value);
                 OnPropertyChanged(nameof(Magnification));
             }
         }

@@ -40,8 +40,8 @@ namespace RAFA.Tasks
         private string _stubName, _morphologyFileName = string.Empty, _vectorFileName = string.Empty, _classRuleFileName = string.Empty;
         private string _morphologyFileChecksum, _vectorFileChecksum, _classRuleFileChecksum;
         private bool _stopOnFailure, _useMagnification = true, _adjustableOverscan, _shouldAcceptLargeParticles, _collectEDS, _enableFeretMax;
-        private double _magnification = 100, _afaFieldSize = 1000, _guardBand, _maxDuration = 60, _elementThreshold = 0.5, _minEDS = 1, _maxEDS = 5;
-        private int _searchDimensions = 512, _searchQuality = 1, _measureQuality = 4, _maxFields = 100, _maxParticles = 1000, _maxParticlesPerEField = 100;
+        private double _afaFieldSize = 1000, _guardBand, _maxDuration = 60, _elementThreshold = 0.5, _minEDS = 1, _maxEDS = 5;
+        private int _magnification = 100, _searchDimensions = 512, _searchQuality = 1, _measureQuality = 4, _maxFields = 100, _maxParticles = 1000, _maxParticlesPerEField = 100;
         private int _edsResultFormat, _minEDSCounts = 1000, _targetCounts = 10000, _rasterMode, _brightness = -1, _contrast = -1, _analysisGroupId = -1;
         private uint _dPerpStyle;
         private float _stageImageQuality = 1, _fBrightness, _fContrast;
@@ -57,7 +57,7 @@ namespace RAFA.Tasks
         [PropertyData] public string StubName { get => _stubName; set => Set(ref _stubName, value); }
         [PropertyData] public bool StopOnFailure { get => _stopOnFailure; set => Set(ref _stopOnFailure, value); }
         [PropertyData] public bool UseMagnification { get => _useMagnification; set => Set(ref _useMagnification, value); }
-        [PropertyData] public double Magnification { get => _magnification; set => Set(ref _magnification, value); }
+        [PropertyData] public int Magnification { get => _magnification; set => Set(ref _magnification, value); }
         /// <summary>Width of a stage field in micrometres, used when UseMagnification is off.</summary>
         [PropertyData] public double AfaFieldSize { get => _afaFieldSize; set => Set(ref _afaFieldSize, value); }
         [PropertyData] public bool AdjustableOverscan { get => _adjustableOverscan; set => Set(ref _adjustableOverscan, value); }

@@ -43,8 +43,8 @@ public class PhenomAfaTask : AnalyzeStagePointTaskBase
         {
             "1x1",
         };
-        // The field size depends on the magnification, for example 1000 / 270 times 100 gives
-        // about 370.
+        // The field size depends on the magnification, for example 1000 / 270 in integer division
+        // is 3, times 100 gives 300.
         Magnification = 270;
         AfaFieldSize = (1000 / Magnification) * 100;
     }
