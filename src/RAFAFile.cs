@@ -37,8 +37,9 @@ namespace RAFA
             .Save(fileName);
       }
 
+      /// <summary>An unset (null) setting is not written, so it reads back unset.</summary>
       private static XElement WriteTask(Task task) => new XElement(task.GetType().Name,
-         ObjectSummary.Summarize(task, new[] { typeof(PropertyData) }).Properties.Select(p => new XElement(p[0], p[1])));
+         ObjectSummary.Summarize(task, new[] { typeof(PropertyData) }).Properties.Where(p => task.GetType().GetProperty(p[0]).GetValue(task) != null).Select(p => new XElement(p[0], p[1])));
 
       /// <summary>
       /// Sets each setting the way TaskClonner copies it: primitives, strings and enums directly, other types

@@ -44,6 +44,18 @@ namespace RAFA.Tests
         }
 
         [Fact]
+        public void SavedRecipeRunsAsTheFileItWasLoadedFrom()
+        {
+            var original = Host.RunExample("analysis.rafa", "SydaLia");
+            var saved = Path.Combine(original.Folder, "saved.rafa");
+            RAFAFile.SaveToFile(RAFAFile.LoadFromFile(RafaXmlFile.Open(Path.Combine("example", "analysis.rafa"))), saved);
+            var again = new Host(ThermoScientific.AFA.Enums.SEMModelType.SydaLia);
+            Assert.True(again.Plugin.RunRecipe(saved).Result);
+            string RunStatus(Host host) => File.ReadAllText(Path.Combine(host.Folder, "AFAData", "Analysis\\RunStatus.xml"));
+            Assert.Equal(RunStatus(original), RunStatus(again));
+        }
+
+        [Fact]
         public void ExpansionPutsEveryTimeClonesBeforeEachRunTaskWithItsStub()
         {
             var recipe = Recipe("stage.stg");
