@@ -204,10 +204,12 @@ namespace ThermoScientific.AFA.Particle
     {
         private readonly StreamWriter _writer;
 
-        public AnalysisParticleOutput(string fileName)
+        /// <summary>Starts the file with its heading line, or appends to the particles it holds.</summary>
+        public AnalysisParticleOutput(string fileName, bool append)
         {
-            _writer = new StreamWriter(fileName) { AutoFlush = true };
-            _writer.WriteLine("Number\tClass\tStitched\tMinX\tMinY\tWidth\tHeight\tArea");
+            _writer = new StreamWriter(fileName, append) { AutoFlush = true };
+            if (!append)
+                _writer.WriteLine("Number\tClass\tStitched\tMinX\tMinY\tWidth\tHeight\tArea");
         }
 
         public void SaveParticle(TokenValueMap particle, int number, string className) => Write(particle, number, className, 0);

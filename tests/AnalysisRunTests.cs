@@ -85,14 +85,37 @@ namespace RAFA.Tests
             var host = new Host(SEMModelType.SydaLia);
             host.Plugin.OnNewParticle += p => host.Instrument.VirtualSEM.MainOnOff.SetEngine(0);
             Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask"));
-            Assert.Equal(((int)RunStatus.RunAbort, 1, 0), Analysis.RunStatus(host));
+            Assert.Equal(((int)RunStatus.RunAbort, 0, 0), Analysis.RunStatus(host));
             Assert.Contains(Resources.AnalyzeStagePointTask_TheBeamNoLongerHasPower, Analysis.Messages(host));
+        }
+
+        [Fact]
+        public void AnalysisResumedFromTheResumeFileKeepsTheParticlesAndAreaOfTheFieldsItVisited()
+        {
+            var host = new Host(SEMModelType.SydaLia);
+            int delivered = 0;
+            host.Plugin.OnNewParticle += p => { if (++delivered == 4) host.Plugin.Stop(); };
+            Assert.False(Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", "<StopOnFailure>True</StopOnFailure>")));
+            Assert.True(Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", "<StopOnFailure>True</StopOnFailure>"), resume: true));
+            Assert.Equal(((int)RunStatus.RunComplete, 3, 9), Analysis.RunStatus(host));
+            Assert.Equal(10, File.ReadAllLines(Path.Combine(Analysis.RunFolder(host), "A_1", "particles.txt")).Length);
+            Assert.Contains("Area = 0.0012 mm²", File.ReadAllText(Path.Combine(host.Folder, "progress.txt")));
+        }
+
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void AnalysisFailingBeforeItsFirstFieldIsAbortedInTheRunStatus(bool beamOn, bool holderLoaded)
+        {
+            var host = new Host(SEMModelType.SydaLia, beamOn, holderLoaded);
+            Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask"));
+            Assert.Equal((int)RunStatus.RunAbort, Analysis.RunStatus(host).Status);
         }
 
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void AnalysisPausedByTheInstrumentCompletesWhenResumedOrFailsWhenStopped(bool stop)
+        public void AnalysisPausedByTheInstrumentAnalysesTheCutFieldWhenResumedOrFailsWhenStopped(bool stop)
         {
             var host = new Host(SEMModelType.SydaLia);
             var control = host.Instrument.VirtualOperator.AutomatedFeatureAnalysis.TaskControl;
@@ -104,7 +127,8 @@ namespace RAFA.Tests
                 if (stop) host.Plugin.Stop(); else host.Plugin.Resume();
             }).Start();
             Assert.Equal(!stop, Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", "<StopOnFailure>True</StopOnFailure>")));
-            Assert.Equal(stop ? ((int)RunStatus.RunAbort, 1) : ((int)RunStatus.RunComplete, 3), (Analysis.RunStatus(host).Status, Analysis.RunStatus(host).Field));
+            Assert.Equal(stop ? ((int)RunStatus.RunAbort, 0, 0) : ((int)RunStatus.RunComplete, 3, 9), Analysis.RunStatus(host));
+            Assert.Equal(stop ? 1 : 10, File.ReadAllLines(Path.Combine(Analysis.RunFolder(host), "A_1", "particles.txt")).Length);
             Assert.Contains("A_1 paused at", File.ReadAllText(Path.Combine(host.Folder, "progress.txt")));
         }
     }

@@ -9,6 +9,7 @@ namespace RAFA.Tasks
     using System.Security.Cryptography;
     using System.Threading;
     using System.Threading.Tasks;
+    using System.Xml.Linq;
     using Aspex.Engine.AFA.Stitching;
     using Aspex.Internal;
     using Aspex.Internal.AFA;
@@ -202,6 +203,7 @@ namespace RAFA.Tasks
 
         private readonly object _particleLock = new object();
         private readonly List<int> _visitedFields = new List<int>();
+        private readonly List<Action> _fieldOutput = new List<Action>();
         private CancellationTokenSource _stop, _duration, _field, _resume;
         private IAfaAnalysis _analysis;
         private List<StageField> _fields;
@@ -214,6 +216,16 @@ namespace RAFA.Tasks
         private LocalizedString _fault;
         private double _fieldMagnification, _pixelSize, _originX, _originY;
         private int _runNo, _fieldsDone, _particles, _fieldParticles, _wholeParticles;
+
+        /// <summary>A run that fails before its first field (the holder check of RunTask included) fails in the run status too.</summary>
+        protected AnalyzeStagePointTaskBase()
+        {
+            OnTaskStatus += (task, status, message) =>
+            {
+                if (status == ThermoScientific.RAFA.Enums.TaskStatus.Failed && _record == null)
+                    RunStatusDataEntry(RunStatusDataType.RunFailure, Plugin.RunFullName, Plugin.ExecutionTasks.OfType<AnalyzeStagePointTaskBase>().ToList().IndexOf(this) + 1, 0, 0);
+            };
+        }
 
         protected override void Load() => _analysis = CreateAnalysisInstance();
 
@@ -305,10 +317,23 @@ namespace RAFA.Tasks
             _classRules = CollectEDS ? new ZrrRuleEngine(ClassRuleFileName, true) : _morphology;
             _classes = _classRules.Rules.Select(r => new ParticleClass { ClassName = r.RuleName }).ToList();
             _stitching = new StitchingDataSource(Path.Combine(runDirectory, "Stitching"), Plugin.Recipe?.AnalysisName ?? RunName, RunName, _pixelSize);
-            _output = new AnalysisParticleOutput(Path.Combine(runDirectory, "particles.txt"));
-            Plugin.OutputRecord.LogFileEvent(JAFARFileTypes.PXZ, JAFARFileActions.Created, Path.Combine(runDirectory, "particles.txt"));
+            // A resumed run keeps what its visited fields gave: their area, the particles of its particle file and the
+            // particle count of its run status.
+            var particlesFile = Path.Combine(runDirectory, "particles.txt");
+            bool resumed = _visitedFields.Count > 0 && File.Exists(particlesFile);
+            var earlier = resumed ? File.ReadAllLines(particlesFile).Skip(1).Select(line => line.Split('\t')[1]).ToList() : new List<string>();
+            foreach (var particleClass in _classes)
+                particleClass.Classified = earlier.Count(name => name == particleClass.ClassName);
+            foreach (var field in _visitedFields)
+            {
+                _area.FieldStarted(new Position(0, 0));
+                _area.EfieldEnded();
+            }
+            _output = new AnalysisParticleOutput(particlesFile, resumed);
+            Plugin.OutputRecord.LogFileEvent(JAFARFileTypes.PXZ, JAFARFileActions.Created, particlesFile);
             _fieldsDone = _visitedFields.Count;
-            _particles = _wholeParticles = 0;
+            _wholeParticles = earlier.Count;
+            _particles = resumed ? int.Parse(XDocument.Load(Plugin.RunDirectory + "\\RunStatus.xml").Descendants("ParticleCount").ElementAt(_runNo - 1).Value) : 0;
             _fault = null;
             _duration = new CancellationTokenSource(TimeSpan.FromMinutes(MaxDuration));
             Plugin.OnNewParticle += OnParticle;
@@ -346,13 +371,22 @@ namespace RAFA.Tasks
                 bool ended = await _analysis.AnalyzeField(_field.Token);
                 lock (_particleLock)
                     _field.Cancel();
-                _fieldsDone++;
-                _area.EfieldEnded();
-                RunStatusDataEntry(RunStatusDataType.EField, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+                // A field that ended keeps its particles and is visited; one cut off by a pause, stop or fault is left
+                // for a resume to analyse whole.
+                if (ended && Fault() == null)
+                {
+                    _fieldOutput.ForEach(output => output());
+                    _fieldsDone++;
+                    _area.EfieldEnded();
+                    RunStatusDataEntry(RunStatusDataType.EField, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+                    RunStatusDataEntry(RunStatusDataType.StageFieldEnd, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
+                    _visitedFields.Add(i);
+                    Plugin.FieldVisited(i);
+                }
+                else
+                    _particles -= _fieldParticles;
+                _fieldOutput.Clear();
                 Plugin.RafaDurationEstimate.StopField();
-                RunStatusDataEntry(RunStatusDataType.StageFieldEnd, Plugin.RunFullName, _runNo, _fieldsDone, _particles);
-                _visitedFields.Add(i);
-                Plugin.FieldVisited(i);
                 RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}/{2}: {3} particles, {4} in all", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_MoreFieldsToScan)), i + 1, _fields.Count, _fieldParticles, _particles));
                 if (!ended)
                     return TaskFinished.Pause(ResourceManager.GetLocalizatedString(nameof(Task_TaskWasInterrupted)));
@@ -381,8 +415,9 @@ namespace RAFA.Tasks
         }
 
         /// <summary>
-        /// A particle of the field being analysed: counted, its area taken into the scanned area, kept as a fragment when it
-        /// touches the field's edge, else saved with its class. The field ends at its particle limit or the run's.
+        /// A particle of the field being analysed: counted, its area taken into the scanned area and, when the field ends,
+        /// kept as a fragment when it touches the field's edge, else saved with its class. The field ends at its particle
+        /// limit or the run's.
         /// </summary>
         private void OnParticle(TokenValueMap particle)
         {
@@ -397,14 +432,20 @@ namespace RAFA.Tasks
                 float width = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Width], height = particle[ApaTokens.ApaTknContoured_Particle_Bound_Box_Height];
                 _area.UpdateScannedEfieldArea(new Position((float)(_originX + (x + width / 2) * _pixelSize), (float)(_originY - (y + height / 2) * _pixelSize)), (float)(width * _pixelSize), (float)(height * _pixelSize));
                 if (x <= 0 || y <= 0 || x + width >= SearchDimensions || y + height >= SearchDimensions)
-                    _stitching.AddFragment(new CFAFragmentRecord(particle, _originX, _originY));
+                {
+                    var fragment = new CFAFragmentRecord(particle, _originX, _originY);
+                    _fieldOutput.Add(() => _stitching.AddFragment(fragment));
+                }
                 else
                 {
                     var match = particle.HasToken(ApaTokens.ApaClassificationRuleMatch) ? (int)particle[ApaTokens.ApaClassificationRuleMatch] : -1;
                     var particleClass = match >= 0 && match < _classes.Count ? _classes[match] : null;
-                    if (particleClass != null)
-                        particleClass.Classified++;
-                    _output.SaveParticle(particle, ++_wholeParticles, particleClass?.ClassName ?? "Unclassified");
+                    _fieldOutput.Add(() =>
+                    {
+                        if (particleClass != null)
+                            particleClass.Classified++;
+                        _output.SaveParticle(particle, ++_wholeParticles, particleClass?.ClassName ?? "Unclassified");
+                    });
                 }
                 if (_particles >= MaxParticles || _fieldParticles >= MaxParticlesPerEField)
                     _field.Cancel();
