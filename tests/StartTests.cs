@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using Aspex.Engine.SydaLia.WorkingHours;
 using Aspex.Internal.SDK;
 using ThermoScientific.AFA.Enums;
@@ -96,7 +97,11 @@ namespace RAFA.Tests
         public void RefusedImageRequestFailsTheTaskWithItsReason()
         {
             var host = new Host(beamOn: false);
-            Assert.True(Analysis.Run(host, "", startupTasks: "<DriveToStagePointTask><UseNextStub>True</UseNextStub><StubName>A</StubName><SaveStageImage>True</SaveStageImage></DriveToStagePointTask>"));
+            var stage = Path.GetTempFileName();
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1000\" Y=\"1000\" /></Stub></StageFile>");
+            var recipe = Path.GetTempFileName();
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><DriveToStagePointTask><StubName>A</StubName><SaveStageImage>True</SaveStageImage></DriveToStagePointTask></StartupTasks></RafaRecipe>");
+            Assert.True(host.Plugin.RunRecipe(recipe).Wait(30000));
             Assert.Equal(TaskStatus.Failed, host.Announcements.Last().Summaries[0].State);
             Assert.Contains("Attempting to request image when beam is turned off!", Analysis.Messages(host));
         }
