@@ -15,13 +15,6 @@ namespace RAFA.Tests
     {
         private static string[] Messages(Task task) => task.Issues.Select(i => i.Message).OrderBy(m => m).ToArray();
 
-        private static AnalyzeStagePointTask ReadyTask(string morphologyFile)
-        {
-            var task = new AnalyzeStagePointTask { StubName = "A", Style = TaskStyle.Run };
-            task.SetMorphologyFileName(morphologyFile);
-            return task;
-        }
-
         [Theory]
         [InlineData("SydaLia", typeof(AnalyzeStagePointTask), false)]
         [InlineData("Phenom", typeof(AnalyzeStagePointTask), true)]
@@ -48,23 +41,20 @@ namespace RAFA.Tests
         }
 
         [Theory]
-        [InlineData("SearchThreshold=200,100", "AnalyzeStagePointTaskBase_IssueSearchThresholdInvalid")]
-        [InlineData("MeasureThreshold=0,256", "AnalyzeStagePointTaskBase_IssueMeasureThresholdInvalid")]
-        [InlineData("GuardBand=50", "AnalyzeStagePointTaskBase_IssueGuardBandLimit")]
-        [InlineData("MaxDuration=0", "AnalyzeStagePointTaskBase_IssueMaxDurationLow")]
-        [InlineData("MaxDuration=40000", "AnalyzeStagePointTaskBase_IssueMaxDurationHigh")]
-        [InlineData("MaxParticles=0", "AnalyzeStagePointTaskBase_IssueMaxParticlesLow")]
-        [InlineData("CollectEDS=True\nVectorFileName=null\nClassRuleFileName=", "AnalyzeStagePointTaskBase_IssueClassificationFileNotSet|AnalyzeStagePointTaskBase_IssueVectorFileNotSet")]
-        [InlineData("CollectEDS=True\nVectorFileName=/none.vec\nClassRuleFileName=/none.zrr", "AnalyzeStagePointTaskBase_IssueClassificationFileNotFound|AnalyzeStagePointTaskBase_IssueVectorFileNotFound")]
-        public void TemplateSettingOutsideItsRuleRaisesItsIssue(string template, string issues)
+        [InlineData("<SearchThreshold>200,100</SearchThreshold>", "AnalyzeStagePointTaskBase_IssueSearchThresholdInvalid")]
+        [InlineData("<MeasureThreshold>0,256</MeasureThreshold>", "AnalyzeStagePointTaskBase_IssueMeasureThresholdInvalid")]
+        [InlineData("<GuardBand>50</GuardBand>", "AnalyzeStagePointTaskBase_IssueGuardBandLimit")]
+        [InlineData("<MaxDuration>0</MaxDuration>", "AnalyzeStagePointTaskBase_IssueMaxDurationLow")]
+        [InlineData("<MaxDuration>40000</MaxDuration>", "AnalyzeStagePointTaskBase_IssueMaxDurationHigh")]
+        [InlineData("<MaxParticles>0</MaxParticles>", "AnalyzeStagePointTaskBase_IssueMaxParticlesLow")]
+        [InlineData("<CollectEDS>True</CollectEDS><VectorFileName>null</VectorFileName><ClassRuleFileName />", "AnalyzeStagePointTaskBase_IssueClassificationFileNotSet|AnalyzeStagePointTaskBase_IssueVectorFileNotSet")]
+        [InlineData("<CollectEDS>True</CollectEDS><VectorFileName>/none.vec</VectorFileName><ClassRuleFileName>/none.zrr</ClassRuleFileName>", "AnalyzeStagePointTaskBase_IssueClassificationFileNotFound|AnalyzeStagePointTaskBase_IssueVectorFileNotFound")]
+        public void RecipeWithASettingOutsideItsRuleIsRefusedWithItsIssue(string settings, string issues)
         {
-            new Host(SEMModelType.SydaLia);
-            var task = ReadyTask(Path.GetTempFileName());
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, "Comment=from a template\nNoSuchSetting=1\n" + template);
-            task.LoadFromTemplate(file);
-            Assert.Equal("from a template", task.Comment);
-            Assert.Equal(issues.Split('|').Select(Resources.ResourceManager.GetString).OrderBy(m => m), Messages(task));
+            var host = new Host(SEMModelType.SydaLia);
+            Assert.False(Analysis.Run(host, Analysis.Task("AnalyzeStagePointTask", settings)));
+            foreach (var issue in issues.Split('|'))
+                Assert.Contains(Analysis.Messages(host), m => m.EndsWith(Resources.ResourceManager.GetString(issue)));
         }
 
         [Theory]

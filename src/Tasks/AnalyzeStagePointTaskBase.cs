@@ -52,8 +52,8 @@ namespace RAFA.Tasks
 
         public abstract LocalizedString LocalizedName { get; }
 
-        /// <summary>The field layouts offered, "1x1" to "5x5".</summary>
-        public ObservableCollection<string> EFieldEnums { get; protected set; } = new ObservableCollection<string> { "1x1", "2x2", "3x3", "4x4", "5x5" };
+        /// <summary>The field layouts a task offers.</summary>
+        public ObservableCollection<string> EFieldEnums { get; protected set; }
 
         [PropertyData] public string StubName { get => _stubName; set => Set(ref _stubName, value); }
         [PropertyData] public bool StopOnFailure { get => _stopOnFailure; set => Set(ref _stopOnFailure, value); }
