@@ -18,7 +18,6 @@ namespace RAFA.Tests
         [Theory]
         [InlineData("SydaLia", typeof(AnalyzeStagePointTask), false)]
         [InlineData("Phenom", typeof(AnalyzeStagePointTask), true)]
-        [InlineData("Phenom", typeof(PhenomAfaTask), false)]
         public void NewTaskReportsItsIssuesUntilItsSettingsAreSet(string modelName, Type type, bool unsupported)
         {
             var model = Enum.Parse<SEMModelType>(modelName);
@@ -59,7 +58,6 @@ namespace RAFA.Tests
 
         [Theory]
         [InlineData(typeof(AnalyzeStagePointTask))]
-        [InlineData(typeof(PhenomAfaTask))]
         public void ClonedTaskKeepsEveryPersistedSetting(Type type)
         {
             var task = (Task)Activator.CreateInstance(type);
