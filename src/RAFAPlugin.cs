@@ -345,11 +345,9 @@ namespace RAFA
                PublishString(status == TaskStatus.Failed ? LogLevel.Error : LogLevel.Information, text);
             if (status == TaskStatus.Succeeded || status == TaskStatus.Failed)
                finished.TrySetResult(status);
-            else if (status == TaskStatus.Aborted && !rafaTask.IsWorking)
-               finished.TrySetResult(status);
             else if (status == TaskStatus.Aborted)
-               // Work still on its way winds down and reports the outcome; work that ends without one has ended a moment later.
-               System.Threading.Tasks.Task.Delay(StopGraceMilliseconds).ContinueWith(_ => finished.TrySetResult(status));
+               // Work still on its way gets a moment to wind down and report the outcome; a task without any has ended.
+               System.Threading.Tasks.Task.Delay(rafaTask.IsWorking ? StopGraceMilliseconds : 0).ContinueWith(_ => finished.TrySetResult(status));
          };
          TaskRequestRAFAStop onStop = (sender, control) => sender.Control(control, null);
          // A stage field is one e-field (1x1) here, so the e-field count is the field count.

@@ -223,9 +223,12 @@ namespace RAFA.Tasks
             OnTaskStatus += (task, status, message) =>
             {
                 if (status == ThermoScientific.RAFA.Enums.TaskStatus.Failed && _record == null)
-                    RunStatusDataEntry(RunStatusDataType.RunFailure, Plugin.RunFullName, Plugin.ExecutionTasks.OfType<AnalyzeStagePointTaskBase>().ToList().IndexOf(this) + 1, 0, 0);
+                    RunStatusDataEntry(RunStatusDataType.RunFailure, Plugin.RunFullName, Analyses.IndexOf(this) + 1, 0, 0);
             };
         }
+
+        /// <summary>The analyses of the run, in order: an analysis's run number is its place among them, from 1.</summary>
+        private List<AnalyzeStagePointTaskBase> Analyses => Plugin.ExecutionTasks.OfType<AnalyzeStagePointTaskBase>().ToList();
 
         protected override void Load() => _analysis = CreateAnalysisInstance();
 
@@ -302,7 +305,7 @@ namespace RAFA.Tasks
                 return TaskFinished.Failed(ResourceManager.GetLocalizatedString(nameof(Task_SelectedStubInStageFileDidntContainAnyFields)));
             _pixelSize = displayWidth / _fieldMagnification / SearchDimensions;
 
-            var analyses = Plugin.ExecutionTasks.OfType<AnalyzeStagePointTaskBase>().ToList();
+            var analyses = Analyses;
             _runNo = analyses.IndexOf(this) + 1;
             RecordMessage(LogLevel.Information, "Analysis", new LocalizedString("{0} {1}/{2}", ResourceManager.GetLocalizatedString(nameof(AnalyzeStagePointTask_StartingAnalysisIndexOf)), _runNo, analyses.Count));
             var runDirectory = RAFAPlugin.CurrentRunDirectory = Path.Combine(Plugin.RunDirectory, RunName);
