@@ -60,7 +60,15 @@ namespace RAFA.Tests
             var visited = new List<float>();
             host.Instrument.VirtualSEM.SmallStage.XPosition.OnVDChanged += (d, e) => { if (e == 0) visited.Add(d.Val * 1000); };
             int delivered = 0, statusAtFirst = -1;
-            host.Plugin.OnNewParticle += p => { if (delivered++ == 0) statusAtFirst = Analysis.RunStatus(host).Status; };
+            host.Plugin.OnNewParticle += p =>
+            {
+                if (delivered++ != 0)
+                    return;
+                statusAtFirst = Analysis.RunStatus(host).Status;
+                // A reader holds the run status file a moment: the field's update waits for it.
+                var held = new FileStream(Analysis.RunFolder(host) + "\\RunStatus.xml", FileMode.Open, FileAccess.Read, FileShare.None);
+                System.Threading.Tasks.Task.Delay(500).ContinueWith(_ => held.Dispose());
+            };
             Assert.True(Analysis.Run(host, Analysis.Task(type, settings)));
             Assert.Equal(fields, string.Join(" ", visited.Select(x => Math.Round(x))));
             Assert.Equal(3 * visited.Count, delivered);

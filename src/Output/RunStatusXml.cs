@@ -58,9 +58,9 @@ namespace RAFA.Output
         public static int NumRuns = 0;
 
         /// <summary>
-        /// Loads the file and retries by recursion on any failure, up to a million attempts. It
-        /// returns null only if every attempt fails. OpenOrCreate means a missing file is created
-        /// empty, and loading an empty file throws, so a missing file consumes the retries.
+        /// Loads the file and retries by recursion on any failure, up to a hundred attempts 10 ms
+        /// apart. It returns null only if every attempt fails. OpenOrCreate means a missing file is
+        /// created empty, and loading an empty file throws, so a missing file consumes the retries.
         /// </summary>
         private static XmlDocument OpenXML(string filename, int retryCount)
         {
@@ -74,7 +74,8 @@ namespace RAFA.Output
             catch
             {
                 if (fs != null) fs.Close();
-                if (retryCount < 1000000)
+                Thread.Sleep(10);
+                if (retryCount < 100)
                     xDoc = OpenXML(filename, retryCount + 1);
                 else
                 {
@@ -88,23 +89,26 @@ namespace RAFA.Output
         }
 
         /// <summary>
-        /// Replaces the file by deleting it and then writing it fresh. A failed attempt retries by
-        /// recursion. The result of that retry is not used, so the caller still receives xDoc.
+        /// Writes the file fresh; a file that can't be opened is left as it was. A failed attempt
+        /// retries by recursion, up to a hundred attempts 10 ms apart. The result of that retry is
+        /// not used, so the caller still receives xDoc. A null document (one that couldn't be
+        /// opened) is not saved.
         /// </summary>
         private static XmlDocument SaveXML(string filename, XmlDocument xDoc, int retryCount)
         {
+            if (xDoc == null) return null;
             FileStream fs = null;
             try
             {
-                File.Delete(filename);
-                fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+                fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
                 xDoc.Save(fs);
             }
             catch
             {
-                if (retryCount < 1000000)
+                if (retryCount < 100)
                 {
                     if (fs != null) fs.Close();
+                    Thread.Sleep(10);
                     SaveXML(filename, xDoc, retryCount + 1);
                 }
                 else
@@ -126,50 +130,56 @@ namespace RAFA.Output
         public static void WriteInitialRunStatusXml(string xmlFile, string afaFile)
         {
             runStatusMutex.WaitOne();
-            if (File.Exists(xmlFile))
+            try
             {
-                try
+                if (File.Exists(xmlFile))
                 {
-                    File.Delete(xmlFile);
-                }
-                catch
-                {
-                    _log.LogError("Failure in RunStatusXml!!!");
-                }
-            }
-            // The folder is taken from the text before the last backslash. A path without a
-            // backslash gives -1 there, and Substring throws.
-            string dir = xmlFile.Substring(0, xmlFile.LastIndexOf('\\'));
-
-            XmlWriterSettings settings = new XmlWriterSettings();
-            settings.CloseOutput = true;
-
-            if (Directory.Exists(dir))
-            {
-                using (XmlWriter writer = XmlWriter.Create(xmlFile, settings))
-                {
-                    writer.WriteStartDocument();
-                    writer.WriteStartElement("DoAnalysisSet");
-                    writer.WriteElementString("ActiveAnalysis", DEFAULT_NODE_VALUE);
-                    writer.WriteStartElement("DoAnalysisList");
-                    // The template is opened again on every pass of the loop, because the count is
-                    // re-read each time through the loop condition.
-                    for (int i = 0; i < GetAFATemplateRunCount(afaFile); i++)
+                    try
                     {
-                        writer.WriteStartElement("DoAnalysis");
-                        writer.WriteAttributeString("Index", i.ToString());
-                        writer.WriteElementString("Status", DEFAULT_NODE_VALUE);
-                        writer.WriteElementString("CurrentField", DEFAULT_NODE_VALUE);
-                        writer.WriteElementString("CurrentEField", DEFAULT_NODE_VALUE);
-                        writer.WriteElementString("ParticleCount", DEFAULT_NODE_VALUE);
-                        writer.WriteEndElement();
+                        File.Delete(xmlFile);
                     }
-                    writer.WriteEndElement();
-                    writer.WriteEndDocument();
-                    writer.Close();
+                    catch
+                    {
+                        _log.LogError("Failure in RunStatusXml!!!");
+                    }
+                }
+                // The folder is taken from the text before the last backslash. A path without a
+                // backslash gives -1 there, and Substring throws.
+                string dir = xmlFile.Substring(0, xmlFile.LastIndexOf('\\'));
+
+                XmlWriterSettings settings = new XmlWriterSettings();
+                settings.CloseOutput = true;
+
+                if (Directory.Exists(dir))
+                {
+                    using (XmlWriter writer = XmlWriter.Create(xmlFile, settings))
+                    {
+                        writer.WriteStartDocument();
+                        writer.WriteStartElement("DoAnalysisSet");
+                        writer.WriteElementString("ActiveAnalysis", DEFAULT_NODE_VALUE);
+                        writer.WriteStartElement("DoAnalysisList");
+                        // The template is opened again on every pass of the loop, because the count is
+                        // re-read each time through the loop condition.
+                        for (int i = 0; i < GetAFATemplateRunCount(afaFile); i++)
+                        {
+                            writer.WriteStartElement("DoAnalysis");
+                            writer.WriteAttributeString("Index", i.ToString());
+                            writer.WriteElementString("Status", DEFAULT_NODE_VALUE);
+                            writer.WriteElementString("CurrentField", DEFAULT_NODE_VALUE);
+                            writer.WriteElementString("CurrentEField", DEFAULT_NODE_VALUE);
+                            writer.WriteElementString("ParticleCount", DEFAULT_NODE_VALUE);
+                            writer.WriteEndElement();
+                        }
+                        writer.WriteEndElement();
+                        writer.WriteEndDocument();
+                        writer.Close();
+                    }
                 }
             }
-            runStatusMutex.ReleaseMutex();
+            finally
+            {
+                runStatusMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -208,7 +218,7 @@ namespace RAFA.Output
             if (File.Exists(xmlFile))
             {
                 XmlDocument xDoc = OpenXML(xmlFile, 0);
-                XmlNodeList rsAnalysisList = xDoc.SelectNodes(XPATH_RUNSTATUS_STATUS);
+                XmlNodeList rsAnalysisList = xDoc?.SelectNodes(XPATH_RUNSTATUS_STATUS);
                 // Only the upper bound is checked. An index of 0 or less throws, and the catch
                 // below logs it.
                 if (rsAnalysisList != null && analysisIndex <= rsAnalysisList.Count)
@@ -239,7 +249,7 @@ namespace RAFA.Output
                 XmlDocument xDoc = OpenXML(xmlFile, 0);
                 for (int i = 0; i < analysisIndexes.Count; i++)
                 {
-                    XmlNodeList rsAnalysisList = xDoc.SelectNodes(XPATH_RUNSTATUS_STATUS);
+                    XmlNodeList rsAnalysisList = xDoc?.SelectNodes(XPATH_RUNSTATUS_STATUS);
                     if (rsAnalysisList != null && analysisIndexes[i] + 1 <= rsAnalysisList.Count)
                     {
                         try
@@ -292,7 +302,7 @@ namespace RAFA.Output
                         break;
                 }
 
-                XmlNodeList rsAnalysisList = xDoc.SelectNodes(xPath);
+                XmlNodeList rsAnalysisList = xDoc?.SelectNodes(xPath);
                 if (rsAnalysisList != null && analysisIndex + 1 <= rsAnalysisList.Count)
                 {
                     try
@@ -321,7 +331,7 @@ namespace RAFA.Output
             if (File.Exists(xmlFile))
             {
                 // OpenXML signals failure by returning null rather than throwing, so this catch
-                // seldom runs. If it does run, the return leaves the mutex held.
+                // seldom runs; a null document leaves every entry unwritten.
                 XmlDocument xDoc = null;
                 try
                 {
@@ -330,6 +340,7 @@ namespace RAFA.Output
                 catch
                 {
                     Console.WriteLine("Couldn't Open Run Status");
+                    runStatusMutex.ReleaseMutex();
                     return;
                 }
 
@@ -358,7 +369,7 @@ namespace RAFA.Output
                             break;
                     }
 
-                    XmlNodeList rsAnalysisList = xDoc.SelectNodes(xPath);
+                    XmlNodeList rsAnalysisList = xDoc?.SelectNodes(xPath);
                     if (rsAnalysisList != null)
                     {
                         try
