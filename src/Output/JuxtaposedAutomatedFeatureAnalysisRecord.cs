@@ -32,8 +32,8 @@ namespace RAFA.Output
             _filePath = filePath;
 
             // The folder must exist before the first append, because AppendAllLines does not
-            // create directories.
-            var dir = Path.GetDirectoryName(_filePath);
+            // create directories. A bare file name is in the current folder.
+            var dir = Path.GetDirectoryName(Path.GetFullPath(_filePath));
             if (!Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
         }
@@ -70,11 +70,6 @@ namespace RAFA.Output
                 itemsToBeAppended.Add(description);
             string[] text = { ListToString(itemsToBeAppended) };
 
-            // The file is made writable before appending, because a previous write left it
-            // read-only.
-            if (File.Exists(_filePath))
-                File.SetAttributes(_filePath, fileAttributes);
-
             lock (fileMutex)
             {
                 bool waiting = false;
@@ -83,6 +78,10 @@ namespace RAFA.Output
                 {
                     try
                     {
+                        // The file is made writable before each try, because a previous write
+                        // (of this or another writer) left it read-only.
+                        if (File.Exists(_filePath))
+                            File.SetAttributes(_filePath, fileAttributes);
                         File.AppendAllLines(_filePath, text);
                         waiting = true;
                         // Set back to read-only straight after each append, so the file stays
@@ -121,9 +120,6 @@ namespace RAFA.Output
             };
 
             // Same writable, append, read-only cycle and retry limit as LogMessage.
-            if (File.Exists(_filePath))
-                File.SetAttributes(_filePath, fileAttributes);
-
             string[] text = { ListToString(itemsToBeAppended) };
 
             lock (fileMutex)
@@ -134,6 +130,8 @@ namespace RAFA.Output
                 {
                     try
                     {
+                        if (File.Exists(_filePath))
+                            File.SetAttributes(_filePath, fileAttributes);
                         File.AppendAllLines(_filePath, text);
                         waiting = true;
                         fileAttributes = FileAttributes.ReadOnly;
