@@ -932,6 +932,15 @@ namespace RAFA.Output
                 {
                     switch (data.nonPageErrorsCode)
                     {
+                        case NonPageError.FailedAutoVideo:
+                            outputBuilder.Add("Failed in PerformAutoVideo: " + data.description);
+                            break;
+                        case NonPageError.FailedAutoFocus:
+                            outputBuilder.Add("Failed in PerformAutoFocus: " + data.description);
+                            break;
+                        case NonPageError.FailedDoStageField:
+                            outputBuilder.Add("Failed in DoStageField: " + data.description);
+                            break;
                         case NonPageError.FailedGoToStub:
                             outputBuilder.Add("Failed in PerformGoToStub: " + data.description);
                             break;
@@ -961,7 +970,7 @@ namespace RAFA.Output
                     {
                         case PageInformationals.AnalysisPaused:
                             outputBuilder.Add(AnalysisDescription.AnalysisName + " paused at "
-                                + (DateTime.Now.Hour > 12 ? (DateTime.Now.Hour - 12).ToString() : DateTime.Now.Hour.ToString())
+                                + ((DateTime.Now.Hour + 11) % 12 + 1).ToString()
                                 + ":" + (DateTime.Now.Minute < 10 ? string.Format("0{0}", DateTime.Now.Minute).ToString() : DateTime.Now.Minute.ToString())
                                 + ":" + (DateTime.Now.Second < 10 ? string.Format("0{0}", DateTime.Now.Second).ToString() : DateTime.Now.Second.ToString())
                                 + " " + (DateTime.Now.Hour < 12 ? "AM" : "PM")
@@ -970,7 +979,7 @@ namespace RAFA.Output
                             break;
                         case PageInformationals.AnalysisTerminated:
                             outputBuilder.Add(AnalysisDescription.AnalysisName + " terminated at "
-                                + (DateTime.Now.Hour > 12 ? (DateTime.Now.Hour - 12).ToString() : DateTime.Now.Hour.ToString())
+                                + ((DateTime.Now.Hour + 11) % 12 + 1).ToString()
                                 + ":" + (DateTime.Now.Minute < 10 ? string.Format("0{0}", DateTime.Now.Minute).ToString() : DateTime.Now.Minute.ToString())
                                 + ":" + (DateTime.Now.Second < 10 ? string.Format("0{0}", DateTime.Now.Second).ToString() : DateTime.Now.Second.ToString())
                                 + " " + ((DateTime.Now.Hour < 12) ? "AM" : "PM")
