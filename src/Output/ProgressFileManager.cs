@@ -97,9 +97,8 @@ namespace RAFA.Output
 
         private void SaveToFile(string content)
         {
-            var folderPath = Path.GetDirectoryName(ProgressTextPath);
-            // Path.GetDirectoryName returns an empty string for a bare file name, and creating an
-            // empty directory path throws.
+            // A bare file name is in the current folder, which exists.
+            var folderPath = Path.GetDirectoryName(Path.GetFullPath(ProgressTextPath));
             if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
             File.WriteAllText(ProgressTextPath, content);
         }

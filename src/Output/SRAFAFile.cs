@@ -85,10 +85,10 @@ namespace RAFA.Output
         {
             try
             {
-                if (!Directory.Exists(System.IO.Path.GetDirectoryName(pFullFilePath)))
+                // A bare file name is in the current folder, which exists; an empty path throws
+                // and the method returns false.
+                if (!Directory.Exists(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(pFullFilePath))))
                 {
-                    // A root or empty path yields no folder name, so this throws and the method
-                    // returns false.
                     Directory.CreateDirectory(System.IO.Path.GetDirectoryName(pFullFilePath));
                 }
 
