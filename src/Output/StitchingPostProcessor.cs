@@ -507,6 +507,7 @@ namespace RAFA.Output
                 },
             };
             process.Start();
+            process.Dispose();
         }
 
         /// <summary>
