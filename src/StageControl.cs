@@ -324,9 +324,8 @@ namespace RAFA
                 return false;
             }
 
-            // Math.Abs is never below 0, so this condition is always false and Z is not checked
-            // here.
-            if (_pSetWorkingDistance && Math.Abs(engineConnected - 2.0f) < 0.0f)
+            // Z is checked only when working distance is being set and StageConnected reads 2.
+            if (_pSetWorkingDistance && Math.Abs(engineConnected - 2.0f) <= 0.0f)
             {
                 if (z < PointToCheck.Z_Value - zWiggle ||
                     z > PointToCheck.Z_Value + zWiggle)

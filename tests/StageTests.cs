@@ -20,18 +20,22 @@ namespace RAFA.Tests
             Assert.Equal(0u, host.Instrument.VirtualSEM.Phenom.InTransition.EnginePos);
         }
 
-        private static readonly StagePoint Point = new StagePoint(12000, -8000, 0, 90, 0, 0, 10);
+        private static readonly StagePoint Point = new StagePoint(12000, -8000, 1, 90, 0, 0, 10);
 
         private static string Audit(Host host) => File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt"));
 
         [Theory]
-        [InlineData(false, StageMoveResult.Succeeded, 0)]
-        [InlineData(true, StageMoveResult.Failed, 4)]
-        public void StageMoveArrivesOrIsKickedUntilItFails(bool stuck, StageMoveResult expected, int kicks)
+        [InlineData(false, false, StageMoveResult.Succeeded, 0)]
+        [InlineData(true, false, StageMoveResult.Failed, 4)]
+        [InlineData(false, true, StageMoveResult.Failed, 4)]
+        public void StageMoveArrivesOrIsKickedUntilItFails(bool stuck, bool zStuck, StageMoveResult expected, int kicks)
         {
             var host = new Host();
             host.Instrument.VirtualSEM.SmallStage.YPosition.Stuck = stuck;
-            Assert.Equal(expected, Utils.MoveStageTo(host.Plugin, Point).Result);
+            // A stage reading 2 has its Z checked when the move sets the working distance.
+            host.Instrument.VirtualSEM.SmallStage.StageConnected.SetEngine(2);
+            host.Instrument.VirtualSEM.SmallStage.ZPosition.Stuck = zStuck;
+            Assert.Equal(expected, Utils.MoveStageTo(host.Plugin, Point, zStuck).Result);
             Assert.Equal(stuck ? 0 : -8, host.Instrument.VirtualSEM.SmallStage.YPosition.Val);
             Assert.Equal(90, host.Instrument.VirtualSEM.SmallStage.Rotation.Val);
             Assert.Equal(kicks, Audit(host).Split("Kicking to point").Length - 1);
