@@ -356,8 +356,9 @@ namespace RAFA
                     }
 
                 // Without data, tasks whose type name contains "Afa" are counted at one hour each.
-                // Other tasks use the average duration of finished tasks in their group.
-                if (groupedTasks.TaskName.Contains("Afa"))
+                // Other tasks, and those once one of their group has finished, use the average
+                // duration of finished tasks in their group.
+                if (groupedTasks.TaskName.Contains("Afa") && trackingItem.Finished == 0)
                     taskRemainingTime += TimeSpan.FromSeconds(60 * 60 * tasksRemainingCount);
                 else
                     taskRemainingTime += TimeSpan.FromSeconds(trackingItem.AverageDuration.TotalSeconds * tasksRemainingCount);

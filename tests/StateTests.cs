@@ -38,6 +38,18 @@ namespace RAFA.Tests
             Assert.True(remaining[2] > remaining[3] && remaining[3] > remaining[4] && remaining[4] == TimeSpan.Zero);
         }
 
+        [Fact]
+        public void AnalysesOfOneGroupAreEstimatedFromTheFinishedOne()
+        {
+            var host = new Host();
+            Assert.True(Analysis.Run(host, Analysis.Task("PhenomAfaTask") + Analysis.Task("PhenomAfaTask")));
+            var remaining = host.Published.Where(m => m.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaRunningSampleMessage)
+                .Select(m => Serialize.rawDeserialize<TimeSpan>(m.data)).ToList();
+            // Three fields each and each analysis's end; after the first, the second takes about as long, not an hour.
+            Assert.Equal(8, remaining.Count);
+            Assert.True(remaining[3] < TimeSpan.FromMinutes(1), remaining[3].ToString());
+        }
+
         [Theory]
         [InlineData("Paused", AQCStubState.Paused)]
         [InlineData("Started", AQCStubState.Active)]
