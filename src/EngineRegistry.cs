@@ -8,7 +8,7 @@ namespace RAFA
         /// </summary>
         public static LoggingLevel GetLoggingLevel()
         {
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(@"Software\Aspex\Sparky", false);
+            using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(@"Software\Aspex\Sparky", false);
 
             if (key == null) { return LoggingLevel.Default; }
             object value = key.GetValue("LoggingLevel");

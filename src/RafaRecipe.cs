@@ -260,6 +260,11 @@ namespace RAFA
 					((ITask)e.OldItems[0]!).Style = TaskStyle.Undefined;
 					this.OnPropertyChanged("IsValid");
 					break;
+				// A task replaced by index is released as on Remove and the new one taken as on Add.
+				case NotifyCollectionChangedAction.Replace:
+					((Task)e.OldItems![0]!).PropertyChanged -= this.taskIssuesChanged;
+					((ITask)e.OldItems[0]!).Style = TaskStyle.Undefined;
+					goto case NotifyCollectionChangedAction.Add;
 			}
 
 			this.OnPropertyChanged("RunTasks");
@@ -301,6 +306,11 @@ namespace RAFA
 					((ITask)e.OldItems[0]!).Style = TaskStyle.Undefined;
 					this.OnPropertyChanged("IsValid");
 					break;
+				// A task replaced by index is released as on Remove and the new one taken as on Add.
+				case NotifyCollectionChangedAction.Replace:
+					((Task)e.OldItems![0]!).PropertyChanged -= this.taskIssuesChanged;
+					((ITask)e.OldItems[0]!).Style = TaskStyle.Undefined;
+					goto case NotifyCollectionChangedAction.Add;
 			}
 
 			this.OnPropertyChanged("RunTasks");

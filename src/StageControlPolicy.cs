@@ -106,7 +106,11 @@ namespace RAFA
 					return HandleAbort();
 				// The fault is wrapped, so Execute's continuation gets the exception and neither
 				// callback runs.
-				if (task.IsFaulted) throw new Exception("Exception when moving stage", task.Exception);
+				if (task.IsFaulted)
+				{
+					StopTimeoutTimer();
+					throw new Exception("Exception when moving stage", task.Exception);
+				}
 				return TaskHelper.Create(task.Result);
 			});
 		}
