@@ -50,6 +50,8 @@ namespace RAFA.Tests
             var sent = host.Published.Single(m => m.mType == SEMMessage.SEMMessages.ChemistryFileData);
             Assert.Equal(qc, Encoding.UTF8.GetString(Serialize.rawDeserialize<GeneralTxtFile>(sent.data).Data));
             Assert.Equal(drift > 0, Directory.GetFiles(Path.GetTempPath()).Any(f => f.StartsWith(host.Folder + "\\QC\\Mt1_")));
+            // the spot scan of the acquisition is put back to the scan mode before it
+            Assert.Equal(0f, host.Instrument.VirtualSEM.Imaging.Scanning.ScanMode.Coming);
         }
 
         [Fact]

@@ -27,6 +27,8 @@ namespace RAFA.Tasks
         private float _previousDesiredTime;
         private Aspex.Internal.EDS.EdsAcquisitionMode _previousAcquisitionMode;
         private float _previousMag;
+        private uint _previousScanMode;
+        private CancellationTokenRegistration _cancelRegistration;
         private TaskCompletionSource<AsyncVoid> _tcs;
 
         public uint[] EDSSpectrum { get; private set; }
@@ -53,6 +55,7 @@ namespace RAFA.Tasks
         {
             // Captured before anything is changed so the finally block can put it back.
             _previousMag = _vdTree.LocalDevices.Magnification.EngineValue.Quantity;
+            _previousScanMode = _vdTree.VirtualSEM.Imaging.Scanning.ScanMode.Position;
 
             // Handlers are attached before the scan and EDS settings change, so messages from the
             // whole acquisition are caught; they are detached first in the finally block.
@@ -70,17 +73,17 @@ namespace RAFA.Tasks
             _previousDesiredTime = _vdTree.VirtualSEM.EDS.DesiredTime.Value.Quantity;
             _previousAcquisitionMode = (Aspex.Internal.EDS.EdsAcquisitionMode)_vdTree.VirtualSEM.EDS.AcquisitionMode.Position;
 
-            // Duration is passed in milliseconds, e.g. 30 seconds becomes 30000.
-            await _vdTree.VirtualSEM.EDS.DesiredTime.SetValue((float)_duration.TotalMilliseconds, 0.1);
-            await _vdTree.VirtualSEM.EDS.AcquisitionMode.SetPosition(0);
-
-            if (_runCalibration)
-            {
-                _vdTree.LocalDevices.EnableEDSCalibration.RequestedPos = 1;
-            }
-
             try
             {
+                // Duration is passed in milliseconds, e.g. 30 seconds becomes 30000.
+                await _vdTree.VirtualSEM.EDS.DesiredTime.SetValue((float)_duration.TotalMilliseconds, 0.1);
+                await _vdTree.VirtualSEM.EDS.AcquisitionMode.SetPosition(0);
+
+                if (_runCalibration)
+                {
+                    _vdTree.LocalDevices.EnableEDSCalibration.RequestedPos = 1;
+                }
+
                 // Completes when the detector reports it has stopped, or is cancelled through the
                 // token.
                 await EdsAcquire(token);
@@ -97,9 +100,10 @@ namespace RAFA.Tasks
             {
                 _plugin.ImageStream.AllMessagesEvent -= imageStream_QCAVGVideoLevel;
                 _plugin.EDSStream.AllMessagesEvent -= edsStream_AllMessagesEvent;
+                _cancelRegistration.Dispose();
 
                 _vdTree.LocalDevices.EnableEDSCalibration.RequestedPos = 0;
-                _vdTree.VirtualSEM.Imaging.Scanning.ScanMode.RequestedPos = 2;
+                _vdTree.VirtualSEM.Imaging.Scanning.ScanMode.RequestedPos = _previousScanMode;
                 _vdTree.LocalDevices.Magnification.RequestedValue = _previousMag;
                 _vdTree.VirtualSEM.EDS.DesiredTime.RequestedValue = _previousDesiredTime;
                 _vdTree.VirtualSEM.EDS.AcquisitionMode.RequestedPos = (uint)_previousAcquisitionMode;
@@ -112,7 +116,7 @@ namespace RAFA.Tasks
             // Registered before the check below, so a token that is already cancelled runs
             // CancelAcquire right away; TrySetCanceled then does nothing because the task is
             // already cancelled.
-            token.Register(CancelAcquire);
+            _cancelRegistration = token.Register(CancelAcquire);
 
             if (token.IsCancellationRequested)
             {
