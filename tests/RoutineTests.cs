@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Aspex.Internal.VirtualTasks;
 using Aspex.Internal;
 using Aspex.Message;
@@ -67,18 +68,37 @@ namespace RAFA.Tests
             Assert.Equal(new[] { "AV0.tif", "AutoVideoTask0_None_1.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
         }
 
-        [Fact]
-        public void GunAlignmentThatDoesNotEndKeepsTheTaskRunning()
+        [Theory]
+        [InlineData("Quanta", "AutoGunAlignTask", "")]
+        [InlineData("Quanta", "AutoGunAlignTask", "pause")]
+        [InlineData("Versa", "AutoVideoTask", "pause")]
+        [InlineData("Versa", "AutoVideoTask", "stop")]
+        public void RoutineThatDoesNotEndKeepsTheTaskRunningTillStoppedOrPausedAndResumed(string model, string task, string control)
         {
-            var host = new Host(SEMModelType.Quanta);
-            host.Instrument.VirtualOperator.AutoGun.EndPos = 1;
+            var host = new Host(Enum.Parse<SEMModelType>(model));
+            var routine = task == "AutoVideoTask" ? host.Instrument.VirtualOperator.AutoVideo : host.Instrument.VirtualOperator.AutoGun;
+            routine.EndPos = 1;
             var stage = Path.GetTempFileName();
-            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"0\" Y=\"0\" /></Stub></StageFile>");
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"0\" Y=\"0\" /><DefPoint X=\"0\" Y=\"0\" /></Stub></StageFile>");
             var recipe = Path.GetTempFileName();
-            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><AutoGunAlignTask><StubName>A</StubName></AutoGunAlignTask></StartupTasks></RafaRecipe>");
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><{task}><StubName>A</StubName><StubIndex>0</StubIndex><SaveStageImage>True</SaveStageImage></{task}></StartupTasks></RafaRecipe>");
             var run = host.Plugin.RunRecipe(recipe);
-            Assert.False(run.Wait(1000));
-            Assert.Equal(TaskStatus.Started, host.Announcements.Last().Summaries[0].State);
+            Assert.True(SpinWait.SpinUntil(() => routine.TaskControl.EnginePos == 1, 10000));
+            if (control == "pause")
+                host.Plugin.ExecutionTasks[0].Control(TaskControl.Pause, null);
+            if (control == "stop")
+                host.Plugin.Stop();
+            // a pause is no end of the routine, and a stopped routine's end is not the task's outcome: the task takes no image
+            Assert.Equal(control == "stop", run.Wait(1000));
+            Assert.DoesNotContain(Analysis.Messages(host), m => m.Contains("Requesting an image"));
+            Assert.Equal(control == "pause" ? TaskStatus.Paused : control == "stop" ? TaskStatus.Succeeded : TaskStatus.Started, host.Announcements.Last().Summaries[0].State);
+            if (control != "pause")
+                return;
+            // resumed, the routine goes on to its end
+            routine.EndPos = 0;
+            host.Plugin.Resume();
+            Assert.True(run.Wait(10000));
+            Assert.Equal(TaskStatus.Succeeded, host.Announcements.Last().Summaries[0].State);
         }
     }
 }

@@ -116,9 +116,9 @@ namespace RAFA.Tasks
 
         private void agaTaskControlChanged(VirtualDevice virtualDevice, VDEvents eventType)
         {
-            // Position 1 means alignment is still running; any other engine position on an Action
-            // event is taken as the end of the run.
-            if (eventType == VDEvents.Action && virtualDevice.EnginePos != 1u)
+            // Position 1 means alignment is still running and 2 that it is paused; any other engine
+            // position on an Action event is taken as the end of the run.
+            if (eventType == VDEvents.Action && virtualDevice.EnginePos != 1u && virtualDevice.EnginePos != 2u)
             {
                 // Detached first so later events from the same device cannot run the completion
                 // path twice.
@@ -338,8 +338,9 @@ namespace RAFA.Tasks
 
         protected override void Stop()
         {
-            // Setting position 0 asks the gun alignment to stop; imaging is then turned back on
-            // and any stage move in progress is cancelled.
+            // Setting position 0 asks the gun alignment to stop, which is no end of the task's run;
+            // imaging is then turned back on and any stage move in progress is cancelled.
+            RAFAPlugin.TaskVDTree.VirtualOperator.AutoGun.TaskControl.OnVDChanged -= this.agaTaskControlChanged;
             RAFAPlugin.TaskVDTree.VirtualOperator.AutoGun.TaskControl.RequestedPos = 0u;
             RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.AcquireImage.RequestedPos = 1u;
             Utils.CancelCurrentMovement();
@@ -358,6 +359,11 @@ namespace RAFA.Tasks
 
         protected override void Resume(object data = null)
         {
+            // A paused alignment (position 2) goes on.
+            if (RAFAPlugin.TaskVDTree.VirtualOperator.AutoGun.TaskControl.EnginePos == 2u)
+            {
+                RAFAPlugin.TaskVDTree.VirtualOperator.AutoGun.TaskControl.RequestedPos = 1u;
+            }
             // Clears leftovers in the Auto folder before resuming: non-image files whose names
             // start with "AG" plus this task's ID, and every subfolder regardless of owner.
             string path = $"{RAFAPlugin.CurrentAnalysisDirectory}\\Auto";

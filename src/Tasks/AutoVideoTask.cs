@@ -497,6 +497,8 @@ namespace RAFA.Tasks
       VirtualDevice taskControl = RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl;
       if (taskControl.EnginePos == 1U)
       {
+        // The stopped routine's end is not the task's run ending, so its handler goes first.
+        taskControl.OnVDChanged -= new VirtualDevice.OnVDChangedType(this.TaskControl_OnVDChanged);
         taskControl.RequestedPos = 0U;
         await RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.WaitForPosition(0U);
         this.restoreTree();
@@ -526,6 +528,9 @@ namespace RAFA.Tasks
     /// </summary>
     protected override void Resume(object data = null)
     {
+      // A paused routine (position 2) goes on.
+      if (RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.EnginePos == 2U)
+        RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.RequestedPos = 1U;
       string path = string.Format("{0}\\Auto", (object) RAFAPlugin.CurrentAnalysisDirectory);
       if (!System.IO.Directory.Exists(path))
         return;
