@@ -243,6 +243,7 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             Utils.CancelCurrentMovement();
+            _cancellation.Cancel();
         }
 
         protected override void Pause()

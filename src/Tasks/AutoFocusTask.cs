@@ -414,6 +414,7 @@ namespace RAFA.Tasks
 
         protected override bool Start()
         {
+            _cancellation?.Dispose();
             _cancellation = new CancellationTokenSource();
             RunTask(Execute);
             return true;

@@ -97,7 +97,7 @@ namespace RAFA.Tasks
             if (_disposed)
                 return;
 
-            _cancellation.Dispose();
+            _cancellation?.Dispose();
             _disposed = true;
             if (disposing)
                 GC.SuppressFinalize(this);
@@ -274,6 +274,7 @@ namespace RAFA.Tasks
         System.Threading.CancellationTokenSource _cancellation;
         protected override bool Start()
         {
+            _cancellation?.Dispose();
             _cancellation = new System.Threading.CancellationTokenSource();
             RunTask(Execute);
             return true;

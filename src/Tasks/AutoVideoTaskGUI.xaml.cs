@@ -28,6 +28,7 @@ namespace RAFA.Tasks
 
         public void UnregisterEvents()
         {
+            MessagingManager.Instance.UnSubscribe(this);
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged;
