@@ -81,6 +81,8 @@ namespace RAFA.Tests
             Assert.Equal(TaskStatus.Uninitialized, next.CurrentStatus);
             Assert.Equal(Resources.RafaPlugin_RAFAFinished, Analysis.Messages(host).Last());
             Assert.DoesNotContain("\"Show\":true", Encoding.UTF8.GetString(host.Published.LastOrDefault(m => m.mType == SEMMessage.SEMMessages.ProgressBar)?.data ?? new byte[0]));
+            host.Instrument.VirtualSEM.SmallStage.StageBusy.SetEngine(0); // the stage comes to rest after the stop
+            Assert.Equal(TaskStatus.Unloaded, first.CurrentStatus);
         }
 
         [Fact]

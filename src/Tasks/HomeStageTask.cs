@@ -187,8 +187,8 @@ namespace RAFA.Tasks
         /// </summary>
         protected override void Stop()
         {
-            // Stop only cancels the current movement; the busy handler stays attached until the
-            // stage reports idle.
+            // The busy handler is detached, so the stage going idle later reports nothing.
+            RAFAPlugin.TaskVDTree.VirtualSEM.SmallStage.StageBusy.OnVDChanged -= StageBusy_OnVDChanged;
             Utils.CancelCurrentMovement();
         }
 
