@@ -87,6 +87,34 @@ namespace RAFA.Tests
         }
 
         [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FilamentDriveRampGoesOnWhenResumed(bool fromResumeFile)
+        {
+            var host = new Host(SEMModelType.Quattro);
+            var drive = host.Instrument.VirtualSEM.Imaging.Optics.TungstenFilament.FilamentDrive;
+            const string task = "<FilamentDriveTask><FilamentDriveToUse>60</FilamentDriveToUse><RampSeconds>1</RampSeconds><StopOnFailure>True</StopOnFailure></FilamentDriveTask>";
+            if (fromResumeFile)
+            {
+                drive.Stuck = true;
+                Assert.False(Analysis.Run(host, "", startupTasks: task));
+                drive.Stuck = false;
+                Assert.True(Analysis.Run(host, "", startupTasks: task, resume: true));
+            }
+            else
+            {
+                var ramp = new FilamentDriveTask { FilamentDriveToUse = 60, RampSeconds = 1 };
+                var run = host.Plugin.Run(new[] { ramp });
+                Thread.Sleep(300);
+                ramp.Control(TaskControl.Pause, null);
+                Thread.Sleep(1500);
+                host.Plugin.Resume();
+                Assert.True(run.Wait(5000) && run.Result, "the resumed ramp did not end");
+            }
+            Assert.Equal(60f, drive.Val);
+        }
+
+        [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void StoppedTaskDrivesNothingMoreAndEndsTheRun(bool vp)

@@ -275,8 +275,9 @@ namespace RAFA.Tasks
                             Directory.Delete(dir, true);
                         }
                     }
-                    // Re-running Init replaces the timer, which drops the handlers attached to the
-                    // old one.
+                    // The old timer is stopped, and re-running Init replaces it, which drops the
+                    // handlers attached to it.
+                    _rampTimer?.Stop();
                     Control(ThermoScientific.RAFA.Enums.TaskControl.Init, null);
 
 					return true;
@@ -291,12 +292,22 @@ namespace RAFA.Tasks
                     return true;
 
                 case ThermoScientific.RAFA.Enums.TaskControl.Resume:
+                    // A run resumed from its resume file starts here, before any Init; a paused
+                    // ramp or check goes on
+                    if (_rampTimer == null)
+                        Control(ThermoScientific.RAFA.Enums.TaskControl.Init, null);
+                    else if (this.CurrentStatus == ThermoScientific.RAFA.Enums.TaskStatus.Paused)
+                    {
+                        _rampTimer.Start();
+                        this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Running;
+                    }
                     return true;
 
                 case ThermoScientific.RAFA.Enums.TaskControl.Terminate:
                     // TaskStatus: Unloading
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloading;
                     //End Task
+                    _rampTimer?.Stop();
                     // TaskStatus Unloaded
                     this.CurrentStatus = ThermoScientific.RAFA.Enums.TaskStatus.Unloaded;
                     return true;
