@@ -83,6 +83,19 @@ namespace RAFA.Tests
             Assert.DoesNotContain("\"Show\":true", Encoding.UTF8.GetString(host.Published.LastOrDefault(m => m.mType == SEMMessage.SEMMessages.ProgressBar)?.data ?? new byte[0]));
         }
 
+        [Theory]
+        [InlineData(typeof(SaveStageOverviewTask), "DSEM")]
+        [InlineData(typeof(QCAnalysisTask), "Phenom")]
+        public void HostStopBeforeATaskStartsIsNoFault(Type type, string model)
+        {
+            var host = new Host(Enum.Parse<SEMModelType>(model));
+            host.Instrument.VirtualSEM.EDS.DetectorType.SetEngine(0); // a QC started after all fails at once
+            var task = (Task)Activator.CreateInstance(type);
+            task.OnTaskStatus += (sender, status, message) => { if (status == TaskStatus.Loaded) host.Plugin.Stop(); };
+            Assert.False(host.Run((ITask)task));
+            Assert.DoesNotContain(Resources.Task_ExceptionThrownWhenRunningTheTask, File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt")));
+        }
+
         [Fact]
         public void TaskThatThrowsOnAStubTheStageFileLacksFailsAndTheRunGoesOn()
         {

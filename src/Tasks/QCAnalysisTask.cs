@@ -942,8 +942,8 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             // Stop and Pause both cancel; Resume does nothing, so a paused run cannot continue.
-            // Calling either before Start throws because the source is still null.
-            _stopCancellation.Cancel();
+            // Before Start the source is still null: Stop has nothing to cancel, Pause throws.
+            _stopCancellation?.Cancel();
         }
 
         protected override void Pause()

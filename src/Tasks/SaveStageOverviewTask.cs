@@ -140,8 +140,8 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             // Cancels both the overview request and the timeout delay; StartInternal then stops
-            // waiting.
-            _cancellation.Cancel();
+            // waiting. Before Start there is nothing to cancel.
+            _cancellation?.Cancel();
         }
 
         protected override void Pause()
