@@ -81,9 +81,15 @@ namespace RAFA.Tasks
         private Task<AutoFocusResult> RunAutoFocus(CancellationToken cancellationToken)
         {
             // The registration is not disposed, so a token cancelled later still calls Cancel;
-            // Cancel then does nothing once the result is already set.
-            cancellationToken.Register(Cancel);
-            _tcs = new TaskCompletionSource<AutoFocusResult>();
+            // Cancel then does nothing, as this run's result is already set. A token cancelled
+            // already cancels this run here, before it is requested.
+            var tcs = _tcs = new TaskCompletionSource<AutoFocusResult>();
+            cancellationToken.Register(() => Cancel(tcs));
+            if (tcs.Task.IsCanceled)
+            {
+                return tcs.Task;
+            }
+
             // The handler is attached before the request so an early change of the task control is
             // not missed.
             _vdTree.VirtualOperator.AutoFocus.TaskControl.OnVDChanged += AutoFocusTaskChanged;
@@ -108,11 +114,11 @@ namespace RAFA.Tasks
             }
         }
 
-        private void Cancel()
+        private void Cancel(TaskCompletionSource<AutoFocusResult> tcs)
         {
             // Cleanup runs only if this call is what cancels the task, so a finished run is left
             // as it is.
-            if (!_tcs.TrySetCanceled())
+            if (!tcs.TrySetCanceled())
             {
                 return;
             }
