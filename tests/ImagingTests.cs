@@ -85,7 +85,9 @@ namespace RAFA.Tests
         [Theory]
         [InlineData(typeof(SaveAnImageTask), "IGS")]
         [InlineData(typeof(AutoFineFocusTask), "AST")]
-        public void ResumeDeletesTheTasksFilesButKeepsImages(Type type, string prefix)
+        [InlineData(typeof(PauseTask), "AV", true)]
+        [InlineData(typeof(ImageAutoFineFocusTask), "AST", true, true)]
+        public void ResumeDeletesTheTasksFilesButKeepsImages(Type type, string prefix, bool keepsOtherFolders = false, bool report = false)
         {
             var host = new Host(beamOn: false);
             var task = (ThermoScientific.RAFA.ITask)Activator.CreateInstance(type);
@@ -94,8 +96,11 @@ namespace RAFA.Tests
             Directory.CreateDirectory(auto);
             File.WriteAllText(Path.Combine(auto, prefix + "0.txt"), "");
             File.WriteAllText(Path.Combine(auto, prefix + "0.tif"), "");
-            task.Control(TaskControl.Resume, null);
+            Directory.CreateDirectory(Path.Combine(auto, "Other"));
+            task.Control(report ? TaskControl.Report : TaskControl.Resume, null);
             Assert.Equal(new[] { prefix + "0.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName));
+            if (keepsOtherFolders)
+                Assert.True(Directory.Exists(Path.Combine(auto, "Other")));
         }
     }
 }

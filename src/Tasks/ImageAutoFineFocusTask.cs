@@ -466,11 +466,12 @@ namespace RAFA.Tasks
                                     }
                                 }
                             }
-                            // Every subdirectory of the Auto folder is deleted recursively,
-                            // whichever task created it.
+                            // Only this task's subdirectories (named like its files) are deleted
+                            // recursively; other tasks' output stays.
                             foreach (string directory in Directory.GetDirectories(currentAutoDir))
                             {
-                                Directory.Delete(directory, true);
+                                if (Path.GetFileName(directory).StartsWith(String.Format("AST{0}", ID)))
+                                    Directory.Delete(directory, true);
                             }
                         }
                         // After cleaning up, the task is put straight back into the Loaded state.

@@ -279,8 +279,10 @@ namespace RAFA.Tasks
                 string[] directories = System.IO.Directory.GetDirectories(analysisDir);
                 foreach (string d in directories)
                 {
-                    // Every subfolder is deleted with its contents, whatever its name.
-                    System.IO.Directory.Delete(d, true);
+                    // Only this task's subfolders (named like its files) are deleted, with their
+                    // contents; other tasks' output stays.
+                    if (System.IO.Path.GetFileName(d).StartsWith(string.Format("AV{0}", ID)))
+                        System.IO.Directory.Delete(d, true);
                 }
             }
         }
