@@ -82,6 +82,25 @@ namespace RAFA.Tests
             Assert.DoesNotContain("timeout", File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt")));
         }
 
+        [Fact]
+        public void StoppedImageFineFocusSetsNoFurtherWorkingDistance()
+        {
+            var host = new Host(SEMModelType.S_TEN_0);
+            var stage = Path.GetTempFileName();
+            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1400\" Y=\"1000\" /><DefPoint X=\"1000\" Y=\"1000\" /><DefPoint X=\"1800\" Y=\"1000\" /><DefPoint X=\"1400\" Y=\"1400\" /></Stub></StageFile>");
+            var recipe = Path.GetTempFileName();
+            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask></StartupTasks></RafaRecipe>");
+            var run = host.Plugin.RunRecipe(recipe);
+            var auto = host.Folder + "\\Auto";
+            Assert.True(SpinWait.SpinUntil(() => Directory.Exists(auto) && Directory.GetFiles(auto).Length > 1, 30000));
+            host.Plugin.Stop();
+            Thread.Sleep(100); // a request made before the stop still lands
+            var workingDistance = host.Instrument.VirtualSEM.Imaging.Optics.WorkingDistance;
+            var requested = workingDistance.RequestedValue;
+            Assert.True(run.Wait(5000));
+            Assert.Equal(requested, workingDistance.RequestedValue);
+        }
+
         [Theory]
         [InlineData(typeof(SaveAnImageTask), "IGS")]
         [InlineData(typeof(AutoFineFocusTask), "AST")]

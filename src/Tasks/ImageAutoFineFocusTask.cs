@@ -437,7 +437,8 @@ namespace RAFA.Tasks
                         CurrentStatus = TaskStatus.Starting;
                         // A new cancellation source is made on each start. RunTask is given
                         // Execute, which reads _cancellation.Token, so the source has to exist
-                        // before RunTask is called.
+                        // before RunTask is called. The previous run's source is released first.
+                        _cancellation?.Dispose();
                         _cancellation = new CancellationTokenSource();
                         RunTask(Execute);
                         CurrentStatus = TaskStatus.Started;
@@ -445,8 +446,9 @@ namespace RAFA.Tasks
                     }
                 case TaskControl.Stop:
                     CurrentStatus = TaskStatus.Stopping;
-                    // Stop and Pause only cancel stage movement. They do not cancel _cancellation,
-                    // so a focus search that is already running goes on.
+                    // Stop cancels the focus search as well as stage movement; Pause only cancels
+                    // stage movement, so a focus search that is already running goes on.
+                    _cancellation?.Cancel();
                     Utils.CancelCurrentMovement();
                     CurrentStatus = TaskStatus.Stopped;
                     return true;
