@@ -58,7 +58,8 @@ namespace RAFA.Tests
 
         [Theory]
         [InlineData(typeof(AnalyzeStagePointTask))]
-        public void ClonedTaskKeepsEveryPersistedSetting(Type type)
+        [InlineData(typeof(AnalyzeStagePointTask), true)]
+        public void ClonedTaskKeepsEveryPersistedSetting(Type type, bool unsetThresholds = false)
         {
             var task = (Task)Activator.CreateInstance(type);
             foreach (var property in type.GetProperties().Where(p => p.IsDefined(typeof(PropertyData), true)))
@@ -68,7 +69,7 @@ namespace RAFA.Tests
                 {
                     bool b => !b,
                     string _ => "changed",
-                    Threshold t => new Threshold(t.X + 1, t.Y - 1),
+                    Threshold t => unsetThresholds ? null : new Threshold(t.X + 1, t.Y - 1),
                     Enum e => Enum.ToObject(property.PropertyType, Convert.ToInt32(e) + 1),
                     _ => Convert.ChangeType(Convert.ToDouble(value) + 3, property.PropertyType),
                 });

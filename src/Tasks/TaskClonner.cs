@@ -24,9 +24,15 @@ namespace RAFA.Tasks
                 try
                 {
                     // Primitives, strings and enums are set directly; other types go through Parse
-                    // on their string form.
+                    // on their string form, or are set to null when unset.
                     if (setBasicProperty(clone, info, propertyValue))
                     {
+                        continue;
+                    }
+
+                    if (propertyValue == null)
+                    {
+                        info.SetValue(clone, null, null);
                         continue;
                     }
 
