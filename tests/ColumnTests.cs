@@ -25,6 +25,7 @@ namespace RAFA.Tests
         {
             var host = Host.RunExample(recipe, model);
             Assert.Equal(tasks, host.SucceededTaskTypes);
+            host.Plugin.Stop(); // the host's stop after the run has nothing to stop
         }
 
         [Theory]

@@ -148,9 +148,15 @@ namespace RAFA.Tasks
 
         protected override void Stop()
         {
-            // _tokenSrc exists only while StartInternal runs, so calling Stop before Start, or
-            // after the run has ended, cancels a missing or disposed source.
-            _tokenSrc.Cancel();
+            // _tokenSrc exists only while StartInternal runs; a Stop before Start, or after the
+            // run has ended, has no run to cancel.
+            try
+            {
+                _tokenSrc?.Cancel();
+            }
+            catch (System.ObjectDisposedException)
+            {
+            }
         }
 
         protected override void Pause()
@@ -218,8 +224,8 @@ namespace RAFA.Tasks
 
 
             // Gives up after 10 minutes and returns a timeout failure instead of waiting without
-            // limit.
-            if (!await AwaitTaskWithDelay(vacuum.VpSetPointProgress, 0, System.TimeSpan.FromMinutes(10), _tokenSrc.Token))
+            // limit; a cancel that ends the wait is reported as an interruption below.
+            if (!await AwaitTaskWithDelay(vacuum.VpSetPointProgress, 0, System.TimeSpan.FromMinutes(10), _tokenSrc.Token) && !_tokenSrc.IsCancellationRequested)
             {
                 return TaskFinished.Failed(Properties.Resources.ResourceManager.GetLocalizatedString(nameof(Properties.Resources.Task_TaskCouldntFinishWithinTimeout)));
             }
