@@ -44,6 +44,7 @@ namespace RAFA.Tasks
         private readonly Threshold _searchThreshold;
         private readonly Threshold _measureThreshold;
         private readonly Subject<ParticleSearchResult> _found = new Subject<ParticleSearchResult>();
+        private string _morphologyFile;
 
 
         /// <summary>
@@ -121,7 +122,7 @@ namespace RAFA.Tasks
 
             // The morphology file is passed to the engine before the run parameters are applied
             // and the run is started.
-            string morphologyFile = CreateMorphologyFile();
+            string morphologyFile = _morphologyFile = CreateMorphologyFile();
 
             this._plugin.SetMorphologyFileToEngine(morphologyFile);
             this.ApplyRAFARunToTree(RAFAPlugin.TaskVDTree);
@@ -200,6 +201,9 @@ namespace RAFA.Tasks
         {
             RAFAPlugin.TaskVDTree.VirtualOperator.AutomatedFeatureAnalysis.TaskControl.OnVDChanged -= TaskControlOnOnVDChanged;
             this._plugin.OnNewParticle -= PluginOnOnNewParticle;
+            // The search has ended, so the morphology file it was handed is no longer needed.
+            if (_morphologyFile != null)
+                File.Delete(_morphologyFile);
             _found.OnCompleted();
         }
 

@@ -14,6 +14,7 @@ namespace RAFA.Tasks
         private readonly VirtualDeviceTree _vdTree;
         private readonly XIAMode _desiredMode;
         private TaskCompletionSource<AsyncVoid> _tcs;
+        private CancellationTokenRegistration _registration;
 
         public SetEdsXiaMode(VirtualDeviceTree vdTree, XIAMode desiredMode)
         {
@@ -34,7 +35,7 @@ namespace RAFA.Tasks
             _tcs = new TaskCompletionSource<AsyncVoid>();
             // Register runs OnCancelled at once if the token is already cancelled, so the check
             // below skips the mode request.
-            cancellation.Register(OnCancelled);
+            _registration = cancellation.Register(OnCancelled);
             if (!cancellation.IsCancellationRequested)
             {
                 // Subscribes before requesting the position, so a state change raised right after
@@ -58,7 +59,8 @@ namespace RAFA.Tasks
             if (eventType == VDEvents.Open && virtualDevice.Position == 0)
             {
                 _vdTree.VirtualSEM.EDS.IAState.OnVDChanged -= IaStateOnOnVDChanged;
-                _tcs.SetResult(new AsyncVoid());
+                _registration.Dispose();
+                _tcs.TrySetResult(new AsyncVoid());
             }
         }
     }

@@ -55,6 +55,7 @@ namespace RAFA.Tasks
 
         protected override void Stop()
         {
+            RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Optics.COSpot.OnVDChanged -= COSpot_OnVDChanged;
         }
 
         protected override void Pause()

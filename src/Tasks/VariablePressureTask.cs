@@ -315,6 +315,7 @@ namespace RAFA.Tasks
       protected override void Unload()
       {
          Plugin.AnnounceProgressBar(false, "", ProgressBarButonMode.None, false, Aspex.Message.SEMMessage.ProgressBarMode.Blocking);
+         RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.SamplePressure.OnVDChanged -= samplePressureChange;
          _tskTimer.Stop();
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(initalWaitTick);
          _tskTimer.Elapsed -= new System.EventHandler<System.Timers.ElapsedEventArgs>(settleWaitTick);
