@@ -370,7 +370,8 @@ namespace RAFA
             try
             {
                task.Control(resume != null ? TaskControl.Resume : TaskControl.Load, resume);
-               task.Control(TaskControl.Start, null);
+               // A stop that came while the task loaded ends it before it starts.
+               task.Control(_stopRequested ? TaskControl.Abort : TaskControl.Start, null);
             }
             catch (Exception e)
             {
@@ -384,6 +385,7 @@ namespace RAFA
          }
          finally
          {
+            _runningTask = null;
             rafaTask.OnTaskStatus -= onStatus;
             rafaTask.OnRequestRAFAStop -= onStop;
             rafaTask.OnRunStatusDataEntry -= onRunStatus;

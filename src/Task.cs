@@ -287,7 +287,7 @@ namespace RAFA
                   break;
             }
          }
-         catch (TaskCanceledException) {
+         catch (OperationCanceledException) {
          }
          catch (Exception e) {
             // Any other exception is saved to a crash file and logged, and the task is marked

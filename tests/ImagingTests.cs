@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Message;
+using RAFA.Properties;
 using RAFA.Tasks;
 using ThermoScientific.AFA.Enums;
 using ThermoScientific.RAFA.Enums;
@@ -99,14 +100,22 @@ namespace RAFA.Tests
             var requested = workingDistance.RequestedValue;
             Assert.True(run.Wait(5000));
             Assert.Equal(requested, workingDistance.RequestedValue);
+            Assert.DoesNotContain(Resources.Task_ExceptionThrownWhenRunningTheTask, File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt"))); // the stop is no fault
         }
 
         [Theory]
         [InlineData(typeof(SaveAnImageTask), "IGS")]
         [InlineData(typeof(AutoFineFocusTask), "AST")]
-        [InlineData(typeof(PauseTask), "AV", true)]
-        [InlineData(typeof(ImageAutoFineFocusTask), "AST", true, true)]
-        public void ResumeDeletesTheTasksFilesButKeepsImages(Type type, string prefix, bool keepsOtherFolders = false, bool report = false)
+        [InlineData(typeof(PauseTask), "AV")]
+        [InlineData(typeof(AutoGunAlignTask), "AG")]
+        [InlineData(typeof(AutoSpotTask), "AF")]
+        [InlineData(typeof(AutoVideoTask), "AV")]
+        [InlineData(typeof(DriveToStagePointTask), "IMG")]
+        [InlineData(typeof(EdsModeTask), "AV")]
+        [InlineData(typeof(PowerTask), "POW")]
+        [InlineData(typeof(FilamentDriveTask), "FIL", "Restart")]
+        [InlineData(typeof(ImageAutoFineFocusTask), "AST", "Report")]
+        public void ResumeDeletesTheTasksFilesButKeepsImages(Type type, string prefix, string control = "Resume")
         {
             var host = new Host(beamOn: false);
             var task = (ThermoScientific.RAFA.ITask)Activator.CreateInstance(type);
@@ -116,10 +125,9 @@ namespace RAFA.Tests
             File.WriteAllText(Path.Combine(auto, prefix + "0.txt"), "");
             File.WriteAllText(Path.Combine(auto, prefix + "0.tif"), "");
             Directory.CreateDirectory(Path.Combine(auto, "Other"));
-            task.Control(report ? TaskControl.Report : TaskControl.Resume, null);
+            task.Control(Enum.Parse<TaskControl>(control), null);
             Assert.Equal(new[] { prefix + "0.tif" }, Directory.GetFiles(auto).Select(Path.GetFileName));
-            if (keepsOtherFolders)
-                Assert.True(Directory.Exists(Path.Combine(auto, "Other")));
+            Assert.True(Directory.Exists(Path.Combine(auto, "Other")));
         }
     }
 }

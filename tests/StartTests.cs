@@ -88,14 +88,19 @@ namespace RAFA.Tests
         [Theory]
         [InlineData(typeof(SaveStageOverviewTask), "DSEM")]
         [InlineData(typeof(QCAnalysisTask), "Phenom")]
+        [InlineData(typeof(AutoFocusTask), "Phenom")]
+        [InlineData(typeof(AutoStigmateTask), "Phenom")]
+        [InlineData(typeof(AutoFineFocusTask), "Phenom")]
+        [InlineData(typeof(EdsModeTask), "Phenom")]
         public void HostStopBeforeATaskStartsIsNoFault(Type type, string model)
         {
             var host = new Host(Enum.Parse<SEMModelType>(model));
-            host.Instrument.VirtualSEM.EDS.DetectorType.SetEngine(0); // a QC started after all fails at once
             var task = (Task)Activator.CreateInstance(type);
             task.OnTaskStatus += (sender, status, message) => { if (status == TaskStatus.Loaded) host.Plugin.Stop(); };
             Assert.False(host.Run((ITask)task));
-            Assert.DoesNotContain(Resources.Task_ExceptionThrownWhenRunningTheTask, File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt")));
+            var record = File.ReadAllText(Path.Combine(host.Folder, "JAFAR.txt"));
+            Assert.DoesNotContain(Resources.Task_ExceptionThrownWhenRunningTheTask, record);
+            Assert.DoesNotContain(TaskStatus.Starting.ToString(), record); // a task stopped while it loaded never starts
         }
 
         [Fact]

@@ -232,7 +232,7 @@ namespace RAFA.Tasks
 
         protected override void Unload()
         {
-            _cancellation.Cancel();
+            _cancellation?.Cancel();
         }
 
         protected override void StatusReport()
@@ -243,7 +243,7 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             Utils.CancelCurrentMovement();
-            _cancellation.Cancel();
+            _cancellation?.Cancel();
         }
 
         protected override void Pause()
@@ -274,7 +274,8 @@ namespace RAFA.Tasks
                 var directories = System.IO.Directory.GetDirectories(savePath);
                 foreach (var directory in directories)
                 {
-                    System.IO.Directory.Delete(directory, true);
+                    if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AST{0}", ID)))
+                        System.IO.Directory.Delete(directory, true);
                 }
             }
         }

@@ -399,7 +399,7 @@ namespace RAFA.Tasks
             // Stop and Pause cancel the running focus through the token. Neither creates a new
             // source, so work that resumes after this sees a cancelled token until Start runs
             // again.
-            _cancellation.Cancel();
+            _cancellation?.Cancel();
         }
 
         protected override void Pause()

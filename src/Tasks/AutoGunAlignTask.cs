@@ -365,7 +365,7 @@ namespace RAFA.Tasks
                 RAFAPlugin.TaskVDTree.VirtualOperator.AutoGun.TaskControl.RequestedPos = 1u;
             }
             // Clears leftovers in the Auto folder before resuming: non-image files whose names
-            // start with "AG" plus this task's ID, and every subfolder regardless of owner.
+            // start with "AG" plus this task's ID, and the subfolders named the same way.
             string path = $"{RAFAPlugin.CurrentAnalysisDirectory}\\Auto";
             if (System.IO.Directory.Exists(path))
             {
@@ -385,9 +385,10 @@ namespace RAFA.Tasks
                 string[] directories = System.IO.Directory.GetDirectories(path);
                 foreach (string directory in directories)
                 {
-                    // Deletes all subfolders recursively, including ones other tasks may have
-                    // written.
-                    System.IO.Directory.Delete(directory, recursive: true);
+                    // Deletes this task's subfolders (named like its files) recursively; other
+                    // tasks' output stays.
+                    if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AG{0}", ID)))
+                        System.IO.Directory.Delete(directory, recursive: true);
                 }
             }
         }

@@ -385,8 +385,9 @@ namespace RAFA.Tasks
                 string[] directories = System.IO.Directory.GetDirectories(path);
                 foreach (string directory in directories)
                 {
-                    // Every subfolder of Auto is removed, not only ones from this task.
-                    System.IO.Directory.Delete(directory, recursive: true);
+                    // Only this task's subfolders of Auto (named like its files) are removed.
+                    if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AF{0}", ID)))
+                        System.IO.Directory.Delete(directory, recursive: true);
                 }
             }
         }

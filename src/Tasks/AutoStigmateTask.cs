@@ -246,7 +246,7 @@ namespace RAFA.Tasks
 
         protected override void Unload()
         {
-            _cancellation.Cancel();
+            _cancellation?.Cancel();
         }
 
         protected override void StatusReport()
@@ -257,7 +257,7 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             Utils.CancelCurrentMovement();
-            _cancellation.Cancel();
+            _cancellation?.Cancel();
         }
 
         protected override void Pause()

@@ -523,7 +523,7 @@ namespace RAFA.Tasks
     }
 
     /// <summary>
-    /// Clears leftover files for this task under the analysis "Auto" folder and deletes all of its
+    /// Clears leftover files for this task under the analysis "Auto" folder and deletes its
     /// subfolders. Returns at once if the folder does not exist.
     /// </summary>
     protected override void Resume(object data = null)
@@ -545,7 +545,10 @@ namespace RAFA.Tasks
       else
         System.IO.Directory.CreateDirectory(path);
       foreach (string directory in System.IO.Directory.GetDirectories(path))
-        System.IO.Directory.Delete(directory, true);
+      {
+        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AV{0}", (object) this.ID)))
+          System.IO.Directory.Delete(directory, true);
+      }
     }
 
     /// <summary>

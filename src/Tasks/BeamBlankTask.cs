@@ -208,7 +208,7 @@ namespace RAFA.Tasks
     }
 
     /// <summary>
-    /// Deletes this task's files under the analysis "Auto" folder and all of its subfolders.
+    /// Deletes this task's files under the analysis "Auto" folder and its subfolders.
     /// Returns at once if the folder does not exist.
     /// </summary>
     protected override void Resume(object data = null)
@@ -222,7 +222,10 @@ namespace RAFA.Tasks
           System.IO.File.Delete(file);
       }
       foreach (string directory in System.IO.Directory.GetDirectories(path))
-        System.IO.Directory.Delete(directory, true);
+      {
+        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("BB{0}", (object) this.ID)))
+          System.IO.Directory.Delete(directory, true);
+      }
     }
 
     /// <summary>

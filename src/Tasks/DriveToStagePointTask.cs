@@ -227,7 +227,7 @@ namespace RAFA.Tasks
         }
 
         /// <summary>
-        /// Clears leftover IMG{ID} files, except .tif and .bmp, and removes every subfolder of the
+        /// Clears leftover IMG{ID} files, except .tif and .bmp, and removes the IMG{ID} subfolders of the
         /// Auto directory.
         /// </summary>
         protected override void Resume(object data = null)
@@ -243,7 +243,8 @@ namespace RAFA.Tasks
                 }
                
                 foreach (var dir in Directory.GetDirectories(sDirectory))
-                    Directory.Delete(dir, true);
+                    if (Path.GetFileName(dir).StartsWith(string.Format("IMG{0}", this.ID)))
+                        Directory.Delete(dir, true);
             }
         }
 

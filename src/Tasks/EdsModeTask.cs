@@ -164,7 +164,7 @@ namespace RAFA.Tasks
     {
       // Stop and Pause both cancel the same source; nothing here makes a new one, so only Start
       // can create a fresh one.
-      _cancellation.Cancel();
+      _cancellation?.Cancel();
     }
 
     protected override void Pause()
@@ -175,7 +175,7 @@ namespace RAFA.Tasks
     protected override void Resume(object data = null)
     {
       // Deletes files in the Auto folder whose names begin with "AV" and this task's ID, except
-      // .tif and .bmp files, and deletes every subfolder with its contents.
+      // .tif and .bmp files, and deletes the subfolders named the same way with their contents.
       var folderPath = string.Format("{0}\\Auto", RAFAPlugin.CurrentAnalysisDirectory);
       if (Directory.Exists(folderPath))
       {
@@ -189,7 +189,8 @@ namespace RAFA.Tasks
 
         foreach (string folder in Directory.GetDirectories(folderPath))
         {
-          Directory.Delete(folder, true);
+          if (Path.GetFileName(folder).StartsWith(string.Format("AV{0}", ID)))
+            Directory.Delete(folder, true);
         }
       }
     }

@@ -272,7 +272,8 @@ namespace RAFA.Tasks
 
                         foreach (var dir in Directory.GetDirectories(sDirectory))
                         {
-                            Directory.Delete(dir, true);
+                            if (Path.GetFileName(dir).StartsWith(string.Format("FIL{0}", this.ID)))
+                                Directory.Delete(dir, true);
                         }
                     }
                     // The old timer is stopped, and re-running Init replaces it, which drops the

@@ -148,15 +148,9 @@ namespace RAFA.Tasks
 
         protected override void Stop()
         {
-            // _tokenSrc exists only while StartInternal runs; a Stop before Start, or after the
-            // run has ended, has no run to cancel.
-            try
-            {
-                _tokenSrc?.Cancel();
-            }
-            catch (System.ObjectDisposedException)
-            {
-            }
+            // _tokenSrc exists only while StartInternal runs; a Stop before Start has no run to
+            // cancel.
+            _tokenSrc?.Cancel();
         }
 
         protected override void Pause()

@@ -229,7 +229,7 @@ namespace RAFA.Tasks
 
         protected override void Resume(object data = null)
         {
-            // Clears files starting with POW and the task ID, except images, and every subfolder,
+            // Clears files starting with POW and the task ID, except images, and the subfolders named the same way,
             // from the Auto folder of the current analysis.
             var autoFolderPath = RAFAPlugin.CurrentAnalysisDirectory + "\\Auto";
 
@@ -248,7 +248,8 @@ namespace RAFA.Tasks
 
                 foreach (var subDir in System.IO.Directory.GetDirectories(autoFolderPath))
                 {
-                    System.IO.Directory.Delete(subDir, true);
+                    if (System.IO.Path.GetFileName(subDir).StartsWith(string.Format("POW{0}", ID)))
+                        System.IO.Directory.Delete(subDir, true);
                 }
             }
         }

@@ -250,14 +250,15 @@ namespace RAFA.Tasks
                         }
                     }
                 }
-                // Every subdirectory of the Auto folder is removed recursively, whichever task
-                // produced it.
+                // This task's subdirectories of the Auto folder (named like its files) are removed
+                // recursively; other tasks' output stays.
                 var dirNames = Directory.GetDirectories(localImagesDir);
                 foreach (var dirName in dirNames)
                 {
                     // Recursive delete also removes nested files, so the whole folder tree is gone
                     // after Resume.
-                    Directory.Delete(dirName, true);
+                    if (Path.GetFileName(dirName).StartsWith($"IGS{ID}"))
+                        Directory.Delete(dirName, true);
                 }
             }
         }
