@@ -29,14 +29,20 @@ namespace RAFA.Tests
                 Assert.Equal(Enumerable.Range(0, 9).Select(b => (byte)b), request.Result.Pixels);
         }
 
-        /// <summary>Runs one task from a recipe on a stub 800 µm across; returns the task's outcome.</summary>
-        private static TaskStatus RunRecipe(Host host, string task)
+        /// <summary>A recipe of one task on a stub 800 µm across.</summary>
+        private static string Recipe(string task)
         {
             var stage = Path.GetTempFileName();
             File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1400\" Y=\"1000\" /><DefPoint X=\"1000\" Y=\"1000\" /><DefPoint X=\"1800\" Y=\"1000\" /><DefPoint X=\"1400\" Y=\"1400\" /></Stub></StageFile>");
             var recipe = Path.GetTempFileName();
             File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks>{task}</StartupTasks></RafaRecipe>");
-            Assert.True(host.Plugin.RunRecipe(recipe).Wait(60000));
+            return recipe;
+        }
+
+        /// <summary>Runs one task from a recipe on a stub 800 µm across; returns the task's outcome.</summary>
+        private static TaskStatus RunRecipe(Host host, string task)
+        {
+            Assert.True(host.Plugin.RunRecipe(Recipe(task)).Wait(60000));
             return host.Announcements.Last(a => a.Summaries[0].State >= TaskStatus.Succeeded).Summaries[0].State;
         }
 
@@ -87,11 +93,7 @@ namespace RAFA.Tests
         public void StoppedImageFineFocusSetsNoFurtherWorkingDistance()
         {
             var host = new Host(SEMModelType.S_TEN_0);
-            var stage = Path.GetTempFileName();
-            File.WriteAllText(stage, "<StageFile><Stub Name=\"A\"><Point X=\"1400\" Y=\"1000\" /><DefPoint X=\"1000\" Y=\"1000\" /><DefPoint X=\"1800\" Y=\"1000\" /><DefPoint X=\"1400\" Y=\"1400\" /></Stub></StageFile>");
-            var recipe = Path.GetTempFileName();
-            File.WriteAllText(recipe, $"<RafaRecipe><StageFileName>{stage}</StageFileName><StartupTasks><ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask></StartupTasks></RafaRecipe>");
-            var run = host.Plugin.RunRecipe(recipe);
+            var run = host.Plugin.RunRecipe(Recipe("<ImageAutoFineFocusTask><UseNextStub>True</UseNextStub><StubName>A</StubName></ImageAutoFineFocusTask>"));
             var auto = host.Folder + "\\Auto";
             Assert.True(SpinWait.SpinUntil(() => Directory.Exists(auto) && Directory.GetFiles(auto).Length > 1, 30000));
             host.Plugin.Stop();

@@ -294,7 +294,7 @@ namespace RAFA.Tasks
 
                 case ThermoScientific.RAFA.Enums.TaskControl.Resume:
                     // A run resumed from its resume file starts here, before any Init; a paused
-                    // ramp or check goes on
+                    // ramp or check goes on.
                     if (_rampTimer == null)
                         Control(ThermoScientific.RAFA.Enums.TaskControl.Init, null);
                     else if (this.CurrentStatus == ThermoScientific.RAFA.Enums.TaskStatus.Paused)

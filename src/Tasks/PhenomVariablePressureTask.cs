@@ -149,7 +149,7 @@ namespace RAFA.Tasks
         protected override void Stop()
         {
             // _tokenSrc exists only while StartInternal runs; a Stop before Start has no run to
-            // cancel.
+            // cancel, and one after the run has ended meets a disposed source.
             _tokenSrc?.Cancel();
         }
 
