@@ -72,9 +72,9 @@ namespace RAFA.Output
 
             lock (fileMutex)
             {
-                bool waiting = false;
+                bool appended = false;
                 int count = 0;
-                while (!waiting && count < MAX_SLEEP_COUNT)
+                while (!appended && count < MAX_SLEEP_COUNT)
                 {
                     try
                     {
@@ -83,7 +83,7 @@ namespace RAFA.Output
                         if (File.Exists(_filePath))
                             File.SetAttributes(_filePath, fileAttributes);
                         File.AppendAllLines(_filePath, text);
-                        waiting = true;
+                        appended = true;
                         // Set back to read-only straight after each append, so the file stays
                         // read-only between entries.
                         fileAttributes = FileAttributes.ReadOnly;
@@ -124,16 +124,16 @@ namespace RAFA.Output
 
             lock (fileMutex)
             {
-                bool waiting = false;
+                bool appended = false;
                 int count = 0;
-                while (!waiting && count < MAX_SLEEP_COUNT)
+                while (!appended && count < MAX_SLEEP_COUNT)
                 {
                     try
                     {
                         if (File.Exists(_filePath))
                             File.SetAttributes(_filePath, fileAttributes);
                         File.AppendAllLines(_filePath, text);
-                        waiting = true;
+                        appended = true;
                         fileAttributes = FileAttributes.ReadOnly;
                         File.SetAttributes(_filePath, fileAttributes);
                     }
