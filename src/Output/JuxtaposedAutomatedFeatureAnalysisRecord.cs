@@ -156,8 +156,7 @@ namespace RAFA.Output
         /// </summary>
         public void RestoreAccessRights()
         {
-            FileAttributes fileAttributes = FileAttributes.Normal;
-            File.SetAttributes(_filePath, fileAttributes);
+            File.SetAttributes(_filePath, FileAttributes.Normal);
         }
     }
 }

@@ -120,8 +120,7 @@ namespace RAFA.Output
                 XmlSerializer serializer = new XmlSerializer(typeof(SRAFAFile));
                 using (XmlReader reader = XmlReader.Create(pFullFilePath))
                 {
-                    var ret = serializer.Deserialize(reader) as SRAFAFile;
-                    return ret;
+                    return serializer.Deserialize(reader) as SRAFAFile;
                 }
             }
             catch
