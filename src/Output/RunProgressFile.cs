@@ -765,49 +765,49 @@ namespace RAFA.Output
 
             foreach (var data in orderedRulesList)
             {
-                int firstTime = 0;
+                int numberTabsDropped = 0;
                 // IndexOf compares name and count, so two entries equal in both get the same
                 // number.
-                int dataSize = orderedRulesList.IndexOf(data).ToString().Length;
+                int numberLength = orderedRulesList.IndexOf(data).ToString().Length;
 
-                if (dataSize >= 21)
+                if (numberLength >= 21)
                 {
-                    firstTime = 3;
+                    numberTabsDropped = 3;
                 }
-                else if (dataSize >= 14)
+                else if (numberLength >= 14)
                 {
-                    firstTime = 2;
+                    numberTabsDropped = 2;
                 }
-                else if (dataSize >= 7)
+                else if (numberLength >= 7)
                 {
-                    firstTime = 1;
+                    numberTabsDropped = 1;
                 }
 
-                int secondTime = 0;
+                int nameTabsDropped = 0;
 
                 // Name length is bucketed in steps of 7, and one tab is dropped per step, starting
                 // from 5 tabs. For example, a 10-character name gets 4 tabs and a 30-character
                 // name gets 1 tab.
                 if (data.ruleName.Length >= 28)
                 {
-                    secondTime = 4;
+                    nameTabsDropped = 4;
                 }
                 else if (data.ruleName.Length >= 21)
                 {
-                    secondTime = 3;
+                    nameTabsDropped = 3;
                 }
                 else if (data.ruleName.Length >= 14)
                 {
-                    secondTime = 2;
+                    nameTabsDropped = 2;
                 }
                 else if (data.ruleName.Length >= 7)
                 {
-                    secondTime = 1;
+                    nameTabsDropped = 1;
                 }
 
                 // Placeholders 3 and 4 are the tab runs placed after the number and after the
                 // name.
-                outputBuilder.Add(string.Format("{0}{3}{1}{4}{2}", orderedRulesList.IndexOf(data), data.ruleName, data.particleCount, new string('\t', 4 - firstTime), new string('\t', 5 - secondTime)));
+                outputBuilder.Add(string.Format("{0}{3}{1}{4}{2}", orderedRulesList.IndexOf(data), data.ruleName, data.particleCount, new string('\t', 4 - numberTabsDropped), new string('\t', 5 - nameTabsDropped)));
             }
 
             return outputBuilder;
