@@ -160,7 +160,7 @@ namespace RAFA
       {
          // The same message id the engine writes as recipient in TasksStateHandler; the two must
          // stay in step.
-         semClient.RegisterPluginMessageHandler<TaskStatesSummary>(10022, TaskStatusUpdate);
+         semClient.RegisterPluginMessageHandler<TaskStatesSummary>((int)RAFAMessageTypes.rafaStubStatusUpdate, TaskStatusUpdate);
       }
    }
 }

@@ -16,7 +16,7 @@ namespace RAFA
       {
          var msg = Aspex.Message.SEMMessage.getDefaultMessage(Aspex.Message.SEMMessage.SEMMessages.PLUGIN, 0, 0);
          // Recipient 10022 is the id TaskClientStateHandler registers for; the two must match.
-         msg.mHeader.mRecipient.VALUE = 10022;
+         msg.mHeader.mRecipient.VALUE = (uint)RAFAMessageTypes.rafaStubStatusUpdate;
          msg.mHeader.mPacketType = 888;
          msg.data = Serialize.rawSerialize(summary);
 
