@@ -182,9 +182,8 @@ namespace RAFA
                 var exists = afaFieldsCountDb.TryGetValue(afaKey, out var afaFields);
 
                 var totalCount = grouping.Count();
-                var groupingKeyAgain = groupingKey;
 
-                var trackingItem = new TaskDurationTrackingItem(totalCount, groupingKeyAgain, exists ? (int?)afaFields : null);
+                var trackingItem = new TaskDurationTrackingItem(totalCount, groupingKey, exists ? (int?)afaFields : null);
 
                 _taskDurationDb[grouping.Key] = trackingItem;
             }

@@ -553,9 +553,7 @@ namespace RAFA
 			var tTmpRecipe = RAFAFile.LoadFromFile(RafaXmlFile.Open(tempFileName));
 
 			//creation of list to be sent to panda
-			var tList = tTmpRecipe.GetRecipeFiles();
-
-			return tList;
+			return tTmpRecipe.GetRecipeFiles();
 		}
 	}
 }

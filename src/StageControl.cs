@@ -107,8 +107,7 @@ namespace RAFA
 
         protected override System.Threading.Tasks.Task MoveStage(CancellationToken cancelToken)
         {
-            StagePoint stagePoint = this.Target;
-            return this.MoveStage(stagePoint, cancelToken);
+            return this.MoveStage(this.Target, cancelToken);
         }
 
         private System.Threading.Tasks.Task MoveStage(StagePoint stagePoint, CancellationToken cancelToken)
