@@ -304,13 +304,13 @@ namespace RAFA
                         // I believe the solution is to estimate the time to finish. We count the numbers of particles. If there are zero particles, we can assume 1 second per particle. 
                         // We count the number of fields that have had this task run on them so far, then use that information for estimating field times.
 
-                        var estimatedField = _globalFieldTimeSum.TotalSeconds / _globalParticleCount;
+                        var particleTimeEstimate = _globalFieldTimeSum.TotalSeconds / _globalParticleCount;
                         if (_globalParticleCount <= 0)
-                            estimatedField = 1;
+                            particleTimeEstimate = 1;
 
                         // For example, MaxParticles 100, 40 particles so far and 0.5 s per
                         // particle give 30 s.
-                        var particleTimeRemaining = (timeLimits.MaxParticles - _runParticleCount) * estimatedField;
+                        var particleTimeRemaining = (timeLimits.MaxParticles - _runParticleCount) * particleTimeEstimate;
                         var runTimeRemaining = (timeLimits.MaxTime - (DateTime.Now - _taskStartTime)).TotalSeconds;
                         // Counts at least one field so the per-field average never divides by
                         // zero.
