@@ -206,7 +206,7 @@ namespace RAFA
         /// <summary>
         ///     Create an overscanned collection of fields to estimate afa field count
         /// </summary>
-        private IEnumerable<StageField> CreateRAFAStageFields(Stub source, bool pMode, double pMag, double pFieldSize, double pSearchDim)
+        private IEnumerable<StageField> CreateRAFAStageFields(Stub source, bool pUseMagnification, double pMag, double pFieldSize, double pSearchDim)
         {
             var stageWidth = _getStageWidth();
             var stageHeight = _getStageHeight();
@@ -214,7 +214,7 @@ namespace RAFA
             // Spacing always equals searchDim times afaFieldSize. In magnification mode, display
             // 100, mag 10 and searchDim 2 give a field of 5 and a spacing of 10. Otherwise
             // fieldSize 200 and searchDim 4 give a field of 50 and a spacing of 200.
-            var afaFieldSize = pMode ? displayWidth / (pMag * pSearchDim) : pFieldSize / pSearchDim;
+            var afaFieldSize = pUseMagnification ? displayWidth / (pMag * pSearchDim) : pFieldSize / pSearchDim;
             var newSpacing = Math.Abs(pSearchDim * afaFieldSize);
             return StageController.CreateStageFields(source, stageWidth, stageHeight, (float)newSpacing);
         }
