@@ -48,8 +48,8 @@ namespace RAFA
          // SupportedMicroscope list also applies to its subclasses.
          _supportedMicroscopesAttributeList =
             new Lazy<List<SupportedMicroscopeAttribute>>(() =>
-                 (from type in GetType().GetCustomAttributes(typeof(SupportedMicroscopeAttribute), true)
-                  select type as SupportedMicroscopeAttribute).ToList()
+                 (from attribute in GetType().GetCustomAttributes(typeof(SupportedMicroscopeAttribute), true)
+                  select attribute as SupportedMicroscopeAttribute).ToList()
             );
       }
 
