@@ -243,7 +243,7 @@ namespace RAFA
 		{
 			var lowerbound1 = target - wiggleRoom;
 			var higherbound1 = target + wiggleRoom;
-			// -1 marks "no second interval", and line 226 skips result2 while lowerbound2 stays at
+			// -1 marks "no second interval", and the return skips result2 while lowerbound2 stays at
 			// -1.
 			double lowerbound2 = -1;
 			double higherbound2 = -1;
