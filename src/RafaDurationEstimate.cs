@@ -182,9 +182,8 @@ namespace RAFA
                 var exists = afaFieldsCountDb.TryGetValue(afaKey, out var afaFields);
 
                 var totalCount = grouping.Count();
-                var groupingKeyAgain = groupingKey;
 
-                var trackingItem = new TaskDurationTrackingItem(totalCount, groupingKeyAgain, exists ? (int?)afaFields : null);
+                var trackingItem = new TaskDurationTrackingItem(totalCount, groupingKey, exists ? (int?)afaFields : null);
 
                 _taskDurationDb[grouping.Key] = trackingItem;
             }
@@ -207,7 +206,7 @@ namespace RAFA
         /// <summary>
         ///     Create an overscanned collection of fields to estimate afa field count
         /// </summary>
-        private IEnumerable<StageField> CreateRAFAStageFields(Stub source, bool pMode, double pMag, double pFieldSize, double pSearchDim)
+        private IEnumerable<StageField> CreateRAFAStageFields(Stub source, bool pUseMagnification, double pMag, double pFieldSize, double pSearchDim)
         {
             var stageWidth = _getStageWidth();
             var stageHeight = _getStageHeight();
@@ -215,7 +214,7 @@ namespace RAFA
             // Spacing always equals searchDim times afaFieldSize. In magnification mode, display
             // 100, mag 10 and searchDim 2 give a field of 5 and a spacing of 10. Otherwise
             // fieldSize 200 and searchDim 4 give a field of 50 and a spacing of 200.
-            var afaFieldSize = pMode ? displayWidth / (pMag * pSearchDim) : pFieldSize / pSearchDim;
+            var afaFieldSize = pUseMagnification ? displayWidth / (pMag * pSearchDim) : pFieldSize / pSearchDim;
             var newSpacing = Math.Abs(pSearchDim * afaFieldSize);
             return StageController.CreateStageFields(source, stageWidth, stageHeight, (float)newSpacing);
         }
@@ -305,13 +304,13 @@ namespace RAFA
                         // I believe the solution is to estimate the time to finish. We count the numbers of particles. If there are zero particles, we can assume 1 second per particle. 
                         // We count the number of fields that have had this task run on them so far, then use that information for estimating field times.
 
-                        var estimatedField = _globalFieldTimeSum.TotalSeconds / _globalParticleCount;
+                        var particleTimeEstimate = _globalFieldTimeSum.TotalSeconds / _globalParticleCount;
                         if (_globalParticleCount <= 0)
-                            estimatedField = 1;
+                            particleTimeEstimate = 1;
 
                         // For example, MaxParticles 100, 40 particles so far and 0.5 s per
                         // particle give 30 s.
-                        var particleTimeRemaining = (timeLimits.MaxParticles - _runParticleCount) * estimatedField;
+                        var particleTimeRemaining = (timeLimits.MaxParticles - _runParticleCount) * particleTimeEstimate;
                         var runTimeRemaining = (timeLimits.MaxTime - (DateTime.Now - _taskStartTime)).TotalSeconds;
                         // Counts at least one field so the per-field average never divides by
                         // zero.
