@@ -17,7 +17,7 @@ namespace RAFA.Tasks
         private readonly List<string> eFieldEnums = (new List<string> { "1x1", "2x2", "3x3", "4x4", "5x5" });
 		private readonly List<int> searchGridDimensionEnums = (new List<int> { 64, 128, 256, 512, 1024, 2048 });
 		private readonly List<float> pixelDwellsEnums = (new List<float> { 1, 2, 4, 8, 16, 32, 64, 128, 256 });
-		private enum EnumEnum
+		private enum LookupTable
 		{
 			EField = 3,
 			SearchGridDimension = 4,
@@ -30,20 +30,20 @@ namespace RAFA.Tasks
 		{
 			try
 			{
-				EnumEnum enumEnum = (EnumEnum)System.Convert.ToInt32(parameter);
-				switch (enumEnum)
+				LookupTable table = (LookupTable)System.Convert.ToInt32(parameter);
+				switch (table)
 				{
-					case EnumEnum.EField:
+					case LookupTable.EField:
 						// The EField value is 1-based, so 3 maps to "3x3".
 						return eFieldEnums[System.Convert.ToInt32(value)-1];
-					case EnumEnum.SearchGridDimension:
+					case LookupTable.SearchGridDimension:
 						for (int i = 0; i < searchGridDimensionEnums.Count; i++)
 						{
 							if (searchGridDimensionEnums[i] == (int)value)
 								return string.Format("{0}x{1}", searchGridDimensionEnums[i], searchGridDimensionEnums[i]);
 						}
 						break;
-					case EnumEnum.DwellTime:
+					case LookupTable.DwellTime:
 						return pixelDwellsEnums[System.Convert.ToInt32( value)];
 					default:
 						break;
@@ -58,17 +58,17 @@ namespace RAFA.Tasks
 		{
 			try
 			{
-				EnumEnum enumEnum = (EnumEnum)System.Convert.ToInt32(parameter);
-				switch (enumEnum)
+				LookupTable table = (LookupTable)System.Convert.ToInt32(parameter);
+				switch (table)
 				{
-					case EnumEnum.EField:
+					case LookupTable.EField:
 						for (int i = 0; i < eFieldEnums.Count; i++)
 						{
 							if (eFieldEnums[i] == System.Convert.ToString(value))
 								return i+1;
 						}
 						break;
-					case EnumEnum.SearchGridDimension:
+					case LookupTable.SearchGridDimension:
 						for (int i = 0; i < searchGridDimensionEnums.Count; i++)
 						{
 							// The match uses Contains in table order, so "1024x1024" finds 1024
@@ -78,7 +78,7 @@ namespace RAFA.Tasks
 								return searchGridDimensionEnums[i];
 						}
 						break;
-					case EnumEnum.DwellTime:
+					case LookupTable.DwellTime:
 						for (int i = 0; i < pixelDwellsEnums.Count; i++)
 						{
 							// Dwell text is compared in the current culture. The result is the
