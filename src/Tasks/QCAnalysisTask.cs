@@ -285,8 +285,7 @@ namespace RAFA.Tasks
                 Log.LogDebug("Image completed");
                 RecordMessage(LogLevel.Information, "Output", Resources.ResourceManager.GetLocalizatedString("AnalyzeStagePointTask_ReceivedAnImage"));
             }
-            var acquiredSpectrum = await AcquireEDS(token);
-            return acquiredSpectrum;
+            return await AcquireEDS(token);
         }
 
         private async Task<TaskFinished> AcquireEDS(CancellationToken token)
