@@ -83,7 +83,7 @@ public class PhenomAfaTask : AnalyzeStagePointTaskBase
             EdsVectorFile = VectorFileName,
             EdsRuleFile = ClassRuleFileName,
             EdsFormat = (ThermoScientific.EDS.EDSResultFormatEnum)EDSResultFormat,
-            ElementThreshold = (double)ElementThreshold,
+            ElementThreshold = ElementThreshold,
             MinimumEdsTime = TimeSpan.FromSeconds(MinEDS),
             MaximumEdsTime = TimeSpan.FromSeconds(MaxEDS),
             MinimumEdsCounts = (uint)MinEDSCounts,

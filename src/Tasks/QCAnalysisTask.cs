@@ -425,7 +425,7 @@ namespace RAFA.Tasks
                 // Share of all spectrum counts in the fitted peak, e.g. 6,000 of 10,000 counts
                 // gives 60 %, which passes the 50 % threshold. A spectrum summing to zero yields
                 // NaN or infinity here.
-                double fitsum = ((double)(fit.Counts / (double)sum) * 100.0d);
+                double fitsum = ((fit.Counts / (double)sum) * 100.0d);
                 Log.LogDebug($"Counts {sum}; % {fitsum}" );
                 // Below 50 % the line is still recorded with zeroed values so the report shows a
                 // row for the element.
@@ -491,7 +491,7 @@ namespace RAFA.Tasks
                 Log.LogDebug(fit.ToLogMessage());
                 //check for peaks
                 long sum = edsSpectrum.Sum(item => item);
-                double fitsum = ((double)(fit.Counts / (double)sum) * 100.0d);
+                double fitsum = ((fit.Counts / (double)sum) * 100.0d);
                 Log.LogDebug($"Counts {sum}; % {fitsum}" );
                 // Same 50 % peak share rule as the C analysis, applied to the Al line.
                 if (fitsum < 50.0d)
