@@ -81,7 +81,7 @@ namespace RAFA.Tasks
 			LoadAllRulesFromRuleFile();
 			RetrieveSelectedRulesFromAnalysisGroup();
 			_onTabSelected += PhenomAfaTaskGUI__onTabSelected;
-			Loaded += AnalyzeStagePointTaskGUI_Loaded;
+			Loaded += PhenomAfaTaskGUI_Loaded;
 			Unloaded += OnUnloaded;
 			MessagingManager.Instance.Subscribe(this);
 		}
@@ -225,7 +225,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.UnregisterVDTreeHandlers();
 
 			_onTabSelected -= PhenomAfaTaskGUI__onTabSelected;
-			Loaded -= AnalyzeStagePointTaskGUI_Loaded;
+			Loaded -= PhenomAfaTaskGUI_Loaded;
 
 			Task.PropertyChanged -= TaskOnPropertyChanged;
 			MessagingManager.Instance.UnSubscribe(this);
@@ -345,7 +345,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.UnregisterVDTreeHandlers();
 		}
 
-		private void AnalyzeStagePointTaskGUI_Loaded(object sender, RoutedEventArgs e)
+		private void PhenomAfaTaskGUI_Loaded(object sender, RoutedEventArgs e)
 		{
 			UpdateBrightnessAndContrastGUI();
 			// Position 0 is requested when the search Y is at or below the measure Y, and 1
