@@ -18,6 +18,7 @@ using ThermoScientific.KnowledgeBase;
 using ThermoScientific.RAFA;
 using UserControlMessaging;
 using ThermoScientific.AFA;
+using ThermoScientific.AFA.Enums;
 using RAFA.Properties;
 using RAFA.Tasks;
 using ThermoScientific.Utils.Option;
@@ -359,7 +360,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.RegisterVDTreeHandlers();
 
 			// A DPerpStyle of 0 is Classic, and any other value shows MIC.
-			if (Task.DPerpStyle == 0)
+			if (Task.DPerpStyle == (uint)DPerpStyle.Classic)
 			{
 				DPerpClassicRadioBtn.IsChecked = true;
 				DPerpMICRadioBtn.IsChecked = false;
@@ -508,12 +509,12 @@ namespace RAFA.Tasks
 
 		private void DPerpClassicRadioBtn_Checked(object sender, RoutedEventArgs e)
 		{
-			Task.DPerpStyle = 0;
+			Task.DPerpStyle = (uint)DPerpStyle.Classic;
 		}
 
 		private void DPerpMICRadioBtn_Checked(object sender, RoutedEventArgs e)
 		{
-			Task.DPerpStyle = 1;
+			Task.DPerpStyle = (uint)DPerpStyle.Mic;
 		}
 
 		private void btnCreateAnalysisGroup_Click(object sender, RoutedEventArgs e)
