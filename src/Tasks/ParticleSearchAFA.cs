@@ -122,9 +122,9 @@ namespace RAFA.Tasks
 
             // The morphology file is passed to the engine before the run parameters are applied
             // and the run is started.
-            string morphologyFile = _morphologyFile = CreateMorphologyFile();
+            _morphologyFile = CreateMorphologyFile();
 
-            this._plugin.SetMorphologyFileToEngine(morphologyFile);
+            this._plugin.SetMorphologyFileToEngine(_morphologyFile);
             this.ApplyRAFARunToTree(RAFAPlugin.TaskVDTree);
            
             // Handlers are attached before the start request, so stop events and early particles
