@@ -18,6 +18,7 @@ using ThermoScientific.KnowledgeBase;
 using ThermoScientific.RAFA;
 using UserControlMessaging;
 using ThermoScientific.AFA;
+using ThermoScientific.AFA.Enums;
 using RAFA.Properties;
 using RAFA.Tasks;
 using ThermoScientific.Utils.Option;
@@ -81,7 +82,7 @@ namespace RAFA.Tasks
 			LoadAllRulesFromRuleFile();
 			RetrieveSelectedRulesFromAnalysisGroup();
 			_onTabSelected += PhenomAfaTaskGUI__onTabSelected;
-			Loaded += AnalyzeStagePointTaskGUI_Loaded;
+			Loaded += PhenomAfaTaskGUI_Loaded;
 			Unloaded += OnUnloaded;
 			MessagingManager.Instance.Subscribe(this);
 		}
@@ -225,7 +226,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.UnregisterVDTreeHandlers();
 
 			_onTabSelected -= PhenomAfaTaskGUI__onTabSelected;
-			Loaded -= AnalyzeStagePointTaskGUI_Loaded;
+			Loaded -= PhenomAfaTaskGUI_Loaded;
 
 			Task.PropertyChanged -= TaskOnPropertyChanged;
 			MessagingManager.Instance.UnSubscribe(this);
@@ -345,7 +346,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.UnregisterVDTreeHandlers();
 		}
 
-		private void AnalyzeStagePointTaskGUI_Loaded(object sender, RoutedEventArgs e)
+		private void PhenomAfaTaskGUI_Loaded(object sender, RoutedEventArgs e)
 		{
 			UpdateBrightnessAndContrastGUI();
 			// Position 0 is requested when the search Y is at or below the measure Y, and 1
@@ -359,7 +360,7 @@ namespace RAFA.Tasks
 			MeasureWrapper.RegisterVDTreeHandlers();
 
 			// A DPerpStyle of 0 is Classic, and any other value shows MIC.
-			if (Task.DPerpStyle == 0)
+			if (Task.DPerpStyle == (uint)DPerpStyle.Classic)
 			{
 				DPerpClassicRadioBtn.IsChecked = true;
 				DPerpMICRadioBtn.IsChecked = false;
@@ -508,12 +509,12 @@ namespace RAFA.Tasks
 
 		private void DPerpClassicRadioBtn_Checked(object sender, RoutedEventArgs e)
 		{
-			Task.DPerpStyle = 0;
+			Task.DPerpStyle = (uint)DPerpStyle.Classic;
 		}
 
 		private void DPerpMICRadioBtn_Checked(object sender, RoutedEventArgs e)
 		{
-			Task.DPerpStyle = 1;
+			Task.DPerpStyle = (uint)DPerpStyle.Mic;
 		}
 
 		private void btnCreateAnalysisGroup_Click(object sender, RoutedEventArgs e)
