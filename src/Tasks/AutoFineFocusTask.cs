@@ -36,7 +36,7 @@ namespace RAFA.Tasks
         private int timeOutValue = 15;
         private TaskStyle style = TaskStyle.TimedActive;
         private string stubName = "";
-        private uint stubIndex = 10515;
+        private uint stubIndex = INVALID_STUB_INDEX;
         private bool useNextStub = false;
         private bool _saveImages = false;
         #endregion
