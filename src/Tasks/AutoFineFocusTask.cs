@@ -214,8 +214,8 @@ namespace RAFA.Tasks
         private List<StageField> CreateStageFields(Stub stub)
         {
 
-            var fieldSizeMicron = ZOOMBOX_RESOLUTION;
-            return StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, SearchMagnification, 0, fieldSizeMicron).ToList();
+            var searchDimensions = ZOOMBOX_RESOLUTION;
+            return StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, SearchMagnification, 0, searchDimensions).ToList();
         }
 
         protected override void GetIssues(Task.IssuesCollection issues)

@@ -133,8 +133,8 @@ namespace RAFA.Tasks
 
         private async Task<TaskFinished> PerformFieldAutoFocus(ThermoScientific.File.Stage.Stub stub)
         {
-            var fieldSizeMicron = 512;
-            var stageFieldsEnumeration = StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, Mag, 0, fieldSizeMicron);
+            var searchDimensions = 512;
+            var stageFieldsEnumeration = StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, Mag, 0, searchDimensions);
             var stageFields = stageFieldsEnumeration.ToList();
             var fieldCounter = StageFieldHelper.CreateFieldCounterStartingInTheMiddle(stub, stageFields);
             Option<TaskFinished> result;
