@@ -9,7 +9,7 @@ namespace RAFA.Tasks
     using static Aspex.Internal.VirtualDeviceExtension;
     using static RAFA.Properties.Resources;
     using static ThermoScientific.Localization.LocalizedString;
-    using ResourceExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
+    using LoggerExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
 
     [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.SydaLiaMicrogel)]
     [SupportedMicroscope(ThermoScientific.AFA.Enums.SEMModelType.SydaLia)]
@@ -298,7 +298,7 @@ namespace RAFA.Tasks
                 // so the system is not put back to standby right after it woke.
                 if (WasWakeScheduled())
                 {
-                    ResourceExtensions.LogWarning(this.Log, ResourceManager.GetLocalizatedString("PowerTask_Ignored"));
+                    LoggerExtensions.LogWarning(this.Log, ResourceManager.GetLocalizatedString("PowerTask_Ignored"));
                 }
                 else
                 {
