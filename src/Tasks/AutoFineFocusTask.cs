@@ -264,8 +264,8 @@ namespace RAFA.Tasks
                     var ext = System.IO.Path.GetExtension(file);
                     if (ext != ".tif" && ext != ".bmp")
                     {
-                        var currentIndex = string.Format("AST{0}", ID);
-                        if (System.IO.Path.GetFileName(file).StartsWith(currentIndex))
+                        var filePrefix = string.Format("AST{0}", ID);
+                        if (System.IO.Path.GetFileName(file).StartsWith(filePrefix))
                         {
                             System.IO.File.Delete(file);
                         }

@@ -243,8 +243,8 @@ namespace RAFA.Tasks
                     {
                         // Files are matched by the IGS prefix followed by this task's ID, so with
                         // ID 3 a file named IGS3 matches, and so does IGS31.
-                        var file = $"IGS{ID}";
-                        if (Path.GetFileName(fileName).StartsWith(file))
+                        var filePrefix = $"IGS{ID}";
+                        if (Path.GetFileName(fileName).StartsWith(filePrefix))
                         {
                             File.Delete(fileName);
                         }
