@@ -36,7 +36,7 @@ namespace RAFA.Tasks
         private int timeOutValue = 15;
         private TaskStyle style = TaskStyle.TimedActive;
         private string stubName = "";
-        private uint stubIndex = 10515;
+        private uint stubIndex = INVALID_STUB_INDEX;
         private bool useNextStub = false;
         private bool _saveImages = false;
         #endregion
@@ -214,8 +214,8 @@ namespace RAFA.Tasks
         private List<StageField> CreateStageFields(Stub stub)
         {
 
-            var fieldSizeMicron = ZOOMBOX_RESOLUTION;
-            return StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, SearchMagnification, 0, fieldSizeMicron).ToList();
+            var searchDimensions = ZOOMBOX_RESOLUTION;
+            return StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, SearchMagnification, 0, searchDimensions).ToList();
         }
 
         protected override void GetIssues(Task.IssuesCollection issues)
@@ -264,8 +264,8 @@ namespace RAFA.Tasks
                     var ext = System.IO.Path.GetExtension(file);
                     if (ext != ".tif" && ext != ".bmp")
                     {
-                        var currentIndex = string.Format("AST{0}", ID);
-                        if (System.IO.Path.GetFileName(file).StartsWith(currentIndex))
+                        var filePrefix = string.Format("AST{0}", ID);
+                        if (System.IO.Path.GetFileName(file).StartsWith(filePrefix))
                         {
                             System.IO.File.Delete(file);
                         }

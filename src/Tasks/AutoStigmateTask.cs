@@ -34,7 +34,7 @@ namespace RAFA.Tasks
         private int timeOutValue = 15;
         private TaskStyle style = TaskStyle.TimedActive;
         private string stubName = "";
-        private uint stubIndex = 10515;
+        private uint stubIndex = INVALID_STUB_INDEX;
         private bool useNextStub = false;
         private bool saveStageImage = false;
         #endregion
@@ -133,8 +133,8 @@ namespace RAFA.Tasks
 
         private async Task<TaskFinished> PerformFieldAutoFocus(ThermoScientific.File.Stage.Stub stub)
         {
-            var fieldSizeMicron = 512;
-            var stageFieldsEnumeration = StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, Mag, 0, fieldSizeMicron);
+            var searchDimensions = 512;
+            var stageFieldsEnumeration = StageFields.CreateRAFAStageFields(RAFAPlugin.TaskVDTree, stub, true, Mag, 0, searchDimensions);
             var stageFields = stageFieldsEnumeration.ToList();
             var fieldCounter = StageFieldHelper.CreateFieldCounterStartingInTheMiddle(stub, stageFields);
             Option<TaskFinished> result;
