@@ -98,10 +98,10 @@ namespace RAFA.Tasks
         private bool useStubIndex = true;
 
         /// <summary>
-        /// Starts at a fixed non-zero index; setting StubName replaces it with INVALID_STUB_INDEX,
-        /// so a point has to be chosen after each stub change.
+        /// Starts at INVALID_STUB_INDEX, and setting StubName puts it back there, so a point has
+        /// to be chosen after each stub change.
         /// </summary>
-        private uint stubIndex = 10515u;
+        private uint stubIndex = Task2.INVALID_STUB_INDEX;
 
         public override UserControl CreateSettingsGUI(ITaskGUIParent parent)
         {
