@@ -114,7 +114,7 @@ namespace RAFA.Tasks
             RAFAPlugin.TaskVDTree.VirtualOperator.Degauss.TaskControl.OnVDChanged += new VirtualDevice.OnVDChangedType(TaskControl_OnVDChanged);
             // Requesting position 1 starts the degauss. Stop puts the request back to
             // ReadyForDegauss.
-            RAFAPlugin.TaskVDTree.VirtualOperator.Degauss.TaskControl.RequestedPos = 1; // 0 = Degauss_ReadyForDegauss, 1 = Degauss_DegaussFinished
+            RAFAPlugin.TaskVDTree.VirtualOperator.Degauss.TaskControl.RequestedPos = (uint)DegaussPos.Degauss_DegaussFinished; // 0 = Degauss_ReadyForDegauss, 1 = Degauss_DegaussFinished
             return true;
         }
 
