@@ -297,7 +297,7 @@ namespace RAFA.Tasks
         case StageMoveResult.Failed:
           // The failure is written to the run progress file and to the run status before the task
           // reports failure.
-          Plugin.ProgressTxt.CurrentRunProgressFile.AddData(typeof (NonPageError), 3, "Couldn't reach AutoVideo point", 0.0f, 0.0f, 0, 0, 0U);
+          Plugin.ProgressTxt.CurrentRunProgressFile.AddData(typeof (NonPageError), (int) NonPageError.FailedGoToStub, "Couldn't reach AutoVideo point", 0.0f, 0.0f, 0, 0, 0U);
           this.RunStatusDataEntry(RunStatusDataType.RunFailure, "", 0, 0, 0);
           this.OnTaskFailed(Resources.ResourceManager.GetLocalizatedString("Task_FailedToReachStagePoint"));
           break;
