@@ -235,16 +235,16 @@ namespace RAFA.Tasks
     /// </summary>
     private void RecordContrastBrightnessMessage(bool start)
     {
-      float quantity1 = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Mixer.QuadBackscatter.BSBrightness.EngineValue.Quantity;
-      float quantity2 = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Mixer.QuadBackscatter.BSContrast.EngineValue.Quantity;
-      LocalizedString str = start ? Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesBeforeAutoVideo") : Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesAfterAutoVideo");
+      float brightness = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Mixer.QuadBackscatter.BSBrightness.EngineValue.Quantity;
+      float contrast = RAFAPlugin.TaskVDTree.VirtualSEM.Imaging.Mixer.QuadBackscatter.BSContrast.EngineValue.Quantity;
+      LocalizedString label = start ? Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesBeforeAutoVideo") : Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesAfterAutoVideo");
       this.RecordMessage(LogLevel.Information, "Auto video task", new LocalizedString("{0}: {1} {2}, {3} {4}", new object[5]
       {
-        (object) str,
+        (object) label,
         (object) Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Brightness"),
-        (object) quantity1,
+        (object) brightness,
         (object) Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Contrast"),
-        (object) quantity2
+        (object) contrast
       }));
     }
 
