@@ -156,7 +156,7 @@ namespace RAFA.Tasks
 
     public override System.Windows.Controls.UserControl CreateSettingsGUI(ITaskGUIParent parent)
     {
-      return (System.Windows.Controls.UserControl) new AutoVideoTaskGUI(this, parent);
+      return new AutoVideoTaskGUI(this, parent);
     }
 
     /// <summary>
@@ -175,13 +175,13 @@ namespace RAFA.Tasks
       this.previousElement2 = RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element2.EnginePos;
       this.previousElement2VideoLevel = RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element2Level.EnginePos;
       // Magnification is captured here but is not written back by restoreTree.
-      this.previousMag = (float) ((VirtualDevice) RAFAPlugin.TaskVDTree.LocalDevices.Magnification).EngineValue.Quantity;
+      this.previousMag = RAFAPlugin.TaskVDTree.LocalDevices.Magnification.EngineValue.Quantity;
       this.previousMode = RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.AFAMode.EnginePos;
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element1.RequestedPos = (uint) this.Element1AtomicNumber;
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element1Level.RequestedPos = (uint) this.Element1VideoLevel;
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element2.RequestedPos = (uint) this.Element2AtomicNumber;
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.Element2Level.RequestedPos = (uint) this.Element2VideoLevel;
-      ((VirtualDevice) RAFAPlugin.TaskVDTree.LocalDevices.Magnification).RequestedValue = this.Mag;
+      RAFAPlugin.TaskVDTree.LocalDevices.Magnification.RequestedValue = this.Mag;
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.AFAMode.RequestedPos = 1U;
       // The handler is attached before TaskControl is set to 1, so a routine that ends quickly
       // still raises the event that is being listened for.
@@ -203,7 +203,7 @@ namespace RAFA.Tasks
       RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.OnVDChanged -= new VirtualDevice.OnVDChangedType(this.TaskControl_OnVDChanged);
       if (this.SaveStageImage)
       {
-        ((VirtualDevice) RAFAPlugin.TaskVDTree.LocalDevices.Magnification).RequestedValue = this.Mag;
+        RAFAPlugin.TaskVDTree.LocalDevices.Magnification.RequestedValue = this.Mag;
         this.RequestImage(new System.Action<GrayscaleBitmap>(this.ProcessImage));
       }
       else
@@ -240,11 +240,11 @@ namespace RAFA.Tasks
       LocalizedString label = start ? Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesBeforeAutoVideo") : Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_ValuesAfterAutoVideo");
       this.RecordMessage(LogLevel.Information, "Auto video task", new LocalizedString("{0}: {1} {2}, {3} {4}", new object[5]
       {
-        (object) label,
-        (object) Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Brightness"),
-        (object) brightness,
-        (object) Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Contrast"),
-        (object) contrast
+        label,
+        Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Brightness"),
+        brightness,
+        Resources.ResourceManager.GetLocalizatedString("AutoVideoTask_Contrast"),
+        contrast
       }));
     }
 
@@ -270,7 +270,7 @@ namespace RAFA.Tasks
         case AutoVideoStatus.NoBSED:
           return Resources.ResourceManager.GetLocalizatedString("Task_NoBSEDAvailableOnSystem");
         default:
-          return (LocalizedString) null;
+          return null;
       }
     }
 
@@ -531,14 +531,14 @@ namespace RAFA.Tasks
       // A paused routine (position 2) goes on.
       if (RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.EnginePos == 2U)
         RAFAPlugin.TaskVDTree.VirtualOperator.AutoVideo.TaskControl.RequestedPos = 1U;
-      string path = string.Format("{0}\\Auto", (object) RAFAPlugin.CurrentAnalysisDirectory);
+      string path = string.Format("{0}\\Auto", RAFAPlugin.CurrentAnalysisDirectory);
       if (!System.IO.Directory.Exists(path))
         return;
       if (System.IO.Directory.Exists(path))
       {
         foreach (string file in System.IO.Directory.GetFiles(path))
         {
-          if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("AV{0}", (object) this.ID)))
+          if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("AV{0}", this.ID)))
             System.IO.File.Delete(file);
         }
       }
@@ -546,7 +546,7 @@ namespace RAFA.Tasks
         System.IO.Directory.CreateDirectory(path);
       foreach (string directory in System.IO.Directory.GetDirectories(path))
       {
-        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AV{0}", (object) this.ID)))
+        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("AV{0}", this.ID)))
           System.IO.Directory.Delete(directory, true);
       }
     }

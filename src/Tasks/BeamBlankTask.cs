@@ -46,7 +46,7 @@ namespace RAFA.Tasks
 
     public override System.Windows.Controls.UserControl CreateSettingsGUI(ITaskGUIParent parent)
     {
-      return (System.Windows.Controls.UserControl) new BlankTaskGUI();
+      return new BlankTaskGUI();
     }
 
     protected override void GetIssues(IssuesCollection issues)
@@ -213,17 +213,17 @@ namespace RAFA.Tasks
     /// </summary>
     protected override void Resume(object data = null)
     {
-      string path = string.Format("{0}\\Auto", (object) RAFAPlugin.CurrentAnalysisDirectory);
+      string path = string.Format("{0}\\Auto", RAFAPlugin.CurrentAnalysisDirectory);
       if (!System.IO.Directory.Exists(path))
         return;
       foreach (string file in System.IO.Directory.GetFiles(path))
       {
-        if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("BB{0}", (object) this.ID)))
+        if ((System.IO.Path.GetExtension(file) != ".tif" && System.IO.Path.GetExtension(file) != ".bmp") && System.IO.Path.GetFileName(file).StartsWith(string.Format("BB{0}", this.ID)))
           System.IO.File.Delete(file);
       }
       foreach (string directory in System.IO.Directory.GetDirectories(path))
       {
-        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("BB{0}", (object) this.ID)))
+        if (System.IO.Path.GetFileName(directory).StartsWith(string.Format("BB{0}", this.ID)))
           System.IO.Directory.Delete(directory, true);
       }
     }
