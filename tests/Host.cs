@@ -53,7 +53,7 @@ namespace RAFA.Tests
             .Where(s => s.State == ThermoScientific.RAFA.Enums.TaskStatus.Succeeded).Select(s => s.TaskName).Distinct().Count();
 
         public IEnumerable<TaskStatesSummary> Announcements => Published
-            .Where(m => m.mType == SEMMessage.SEMMessages.PLUGIN && m.mHeader.mRecipient.VALUE == 10022)
+            .Where(m => m.mType == SEMMessage.SEMMessages.PLUGIN && m.mHeader.mRecipient.VALUE == (uint)RAFAMessageTypes.rafaStubStatusUpdate)
             .Select(m => Serialize.rawDeserialize<TaskStatesSummary>(m.data));
     }
 }
