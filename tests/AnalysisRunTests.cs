@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Aspex.Internal;
 using Aspex.Internal.SDK.Interfaces;
+using Aspex.Internal.SDK.VirtualDevices;
 using Aspex.Message;
 using RAFA.Properties;
 using ThermoScientific.AFA.Enums;
@@ -58,7 +59,7 @@ namespace RAFA.Tests
         {
             var host = new Host(Enum.Parse<SEMModelType>(model));
             var visited = new List<float>();
-            host.Instrument.VirtualSEM.SmallStage.XPosition.OnVDChanged += (d, e) => { if (e == 0) visited.Add(d.Val * 1000); };
+            host.Instrument.VirtualSEM.SmallStage.XPosition.OnVDChanged += (d, e) => { if (e == VDEvents.EngineValue) visited.Add(d.Val * 1000); };
             int delivered = 0, statusAtFirst = -1;
             host.Plugin.OnNewParticle += p =>
             {
