@@ -113,11 +113,11 @@ namespace RAFA.Tasks
          {
             // The setpoint is written before VP is switched on, so it is in place when VP engages.
             RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.VPSetPoint.RequestedValue = DesiredPressure;
-            RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.VPOnOff.RequestedPos = (uint)1;
+            RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.VPOnOff.RequestedPos = 1;
          }
          else
          {
-            RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.VPOnOff.RequestedPos = (uint)0;
+            RAFAPlugin.TaskVDTree.VirtualSEM.VacuumWGauge.VPOnOff.RequestedPos = 0;
          }
 
          RecordMessage(LogLevel.Information, "Output", new ThermoScientific.Localization.LocalizedString(Resources.ResourceManager.GetLocalizatedString(nameof(Resources.VariablePressureTask_WaitingDelayBeforeCheckingForMinutes)), minuteDelayBeforeChecking));
